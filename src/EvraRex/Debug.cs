@@ -26,9 +26,26 @@ namespace EvraRex
             return $"<color=#{_hexColor}>{_message}</color>";
         }
 
+        public static void Log(string _message)
+        {
+            UnityEngine.Debug.Log(_message);
+        }
+
         public static void LogError(string _message)
         {
             UnityEngine.Debug.LogError(Colorize(_message, red));
+        }
+    }
+}
+
+namespace chronicle
+{
+    public static class DebugExtensions
+    {
+        /// <summary>"[x]".Colorize(EvraRex.Debug.blue) is EvraRex.Debug.Colorize("[x]", EvraRex.Debug.blue).</summary>
+        public static string Colorize(this string _message, string _hexColor)
+        {
+            return EvraRex.Debug.Colorize(_message, _hexColor);
         }
     }
 }
