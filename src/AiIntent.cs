@@ -6,17 +6,6 @@ using UnityEngine;
 
 namespace chronicle
 {
-    /// <summary>
-    /// Integer values are explicit, so reordering members does not change what a stored or compared
-    /// number means.
-    /// </summary>
-    public enum AccountStep : int
-    {
-        Lobby = 0,
-        ResumeStored = 1,
-        Login = 2,
-        Unreachable = 3,
-    }
 
     public enum Act : int
     {
@@ -129,16 +118,6 @@ namespace chronicle
         SoundEffects = 4,
     }
 
-    public enum BandResource : int
-    {
-        Health = 0,
-        Stamina = 1,
-        StaminaReg = 2,
-        Mana = 3,
-        ManaReg = 4,
-        HealthReg = 5,
-    }
-
     /// <summary>
     /// Values 1-6 match BaseStatID 1-6 member for member, so a perk id and its stat id compare
     /// equal as integers. Keep both enums aligned when editing either.
@@ -213,14 +192,6 @@ namespace chronicle
         Activity = 4,
     }
 
-    /// <summary>V7 connect verdict: reserved ticket/peer first; any unreadable payload is refused deterministically.</summary>
-    public enum ConnectVerdict : byte
-    {
-        Accept = 0,
-        RefuseUnreadable = 1,
-        RefuseNotReserved = 2,
-    }
-
     public enum CooldownCategory : int
     {
         Melee = 0,
@@ -283,13 +254,6 @@ namespace chronicle
         Dwarf = 2,
         Elf = 3,
         Orc = 4,
-    }
-
-    public enum DamageLogKind : int
-    {
-        Done = 0,
-        Received = 1,
-        Xp = 2,
     }
 
     public static class DashBalance
@@ -521,11 +485,6 @@ namespace chronicle
         OwnGoal = 2,
     }
 
-    public interface IApiTransport
-    {
-        Awaitable<ApiResponse> Send(ApiRequest _request);
-    }
-
     public interface ICharacterPreview
     {
         bool IsActive { get; }
@@ -708,13 +667,6 @@ namespace chronicle
     {
         float value { get; }
         void Recalculate(uint _revision = uint.MaxValue);
-    }
-
-    public enum ImpactShapeKind : int
-    {
-        Box = 0,
-        Sphere = 1,
-        Capsule = 2,
     }
 
     /// <summary>
@@ -900,12 +852,6 @@ namespace chronicle
         Season = 4,
     }
 
-    public enum MatchStatsKind
-    {
-        Kda = 0,
-        Football = 1
-    }
-
     public enum MatchmakingState : int
     {
         Idle = 0,
@@ -995,13 +941,6 @@ namespace chronicle
         public short goals;
         public short ownGoals;
         public int damage;
-    }
-
-    public enum PoolCallOutcome : byte
-    {
-        Ok = 0,
-        Retry = 1,
-        Fatal = 2,
     }
 
     public enum PoolLight : int
@@ -1130,21 +1069,6 @@ namespace chronicle
         Nothing = 0,
         Area = 1,
         OrbitOldest = 2,
-    }
-
-    public enum RaceNodeKind : int
-    {
-        Root = 0,
-        Spine = 1,
-        Deed = 2,
-    }
-
-    public enum RaceRowMark : int
-    {
-        None = 0,
-        Start = 1,
-        RosterUnlock = 2,
-        Awakening = 3,
     }
 
     public enum RampCap : int

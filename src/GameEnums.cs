@@ -1,17 +1,5 @@
 namespace chronicle
 {
-    /// <summary>
-    /// Values are explicit; unit-related actions start at 1000, so their numbers stay apart from
-    /// Player.
-    /// </summary>
-    public enum TickActionType
-    {
-        Player = 1,
-        UnitAction = 1000,
-        ExecuteSkill = 1001,
-        SkillEffect = 1002,
-        XpCredit = 1003,
-    }
 
     public enum TreeVisibility
     {
@@ -78,13 +66,6 @@ namespace chronicle
         Piercing = 2,
         Slashing = 3,
         Blunt = 4,
-    }
-
-    public enum WeaponHands
-    {
-        Right,
-        Left,
-        Both,
     }
 
     public enum XpTrigger

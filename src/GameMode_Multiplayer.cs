@@ -972,7 +972,7 @@ namespace chronicle
         protected virtual float matchSeconds => 0;
 
         /// <summary>The round's result shape.</summary>
-        public virtual MatchStatsKind statsKind => MatchStatsKind.Kda;
+        public virtual MatchStatsKind statsKind => MatchStatsKind.Arena;
 
         /// <summary>The round's team of a player; modes without teams keep this 0.</summary>
         protected virtual byte MatchTeamOf(PlayerRef _player) => 0;
@@ -2441,7 +2441,7 @@ namespace chronicle
                 case PostMatchPhase.Voting:
                     PostMatchOutcome Outcome = postBook.Decide(Now);
 
-                    if (Outcome.kind == PostMatchOutcomeKind.None)
+                    if (Outcome.kind == PostMatchOutcomeKind.Pending)
                         break;
 
                     postOutcome = Outcome;

@@ -28,13 +28,6 @@ namespace chronicle.UI
         Fight,
     }
 
-    public enum FillSlotState
-    {
-        Joined,
-        Needed,
-        Open,
-    }
-
     public enum LobbyPlayMode
     {
         Host,
@@ -138,11 +131,5 @@ namespace chronicle.UI
         Hidden,
         Idle,
         Valid,
-    }
-
-    public enum TimelineSide
-    {
-        Above,
-        Below,
     }
 }

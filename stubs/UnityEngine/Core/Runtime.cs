@@ -49,7 +49,8 @@ namespace UnityEngine
             string text = _message?.ToString() ?? "Null";
             logged?.Invoke(text, Environment.StackTrace, _type);
             string prefix = _type switch { LogType.Warning => "[warning] ", LogType.Error => "[error] ", LogType.Exception => "[exception] ", LogType.Assert => "[assert] ", _ => "" };
-            Console.Error.WriteLine(prefix + text);
+            // The console shows rich text as Unity's does: colour tags are rendered, not printed.
+            Console.Error.WriteLine(prefix + System.Text.RegularExpressions.Regex.Replace(text, "</?color(=[^>]*)?>", ""));
         }
 
         public static void Log(object _message) => Write(LogType.Log, _message);
