@@ -467,6 +467,9 @@ namespace chronicle
     /// </summary>
     public enum GameModeType : int
     {
+        /// <summary>No mode given; ANY is a matchmaking preference for every mode. Neither is a playable mode.</summary>
+        None = -1,
+        ANY = -2,
         Singleplayer = 0,
         Arena_Deathmatch = 1000,
         Playground_Football = 2000,
@@ -653,6 +656,11 @@ namespace chronicle
     /// <summary>
     /// The default revision of uint.MaxValue is used when no revision is passed in.
     /// </summary>
+    /// <summary>What every unit stat is: a scaler or a resource (see Stat).</summary>
+    public interface IStat
+    {
+    }
+
     public interface IStatResource : IStat
     {
         float current { get; }

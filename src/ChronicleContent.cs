@@ -4,7 +4,7 @@ using System.Runtime.CompilerServices;
 using Fusion;
 using UnityEngine;
 using UnityEngine.Assertions;
-using static GameMode_withChronicle;
+using static chronicle.GameMode_withChronicle;
 using Object = UnityEngine.Object;
 
 namespace chronicle;

@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using EvraRex;
 using UnityEngine;
+using Debug = UnityEngine.Debug;
 
 namespace chronicle
 {

@@ -35,7 +35,7 @@ namespace chronicle
         {
             return new EnemyArchetype[]
             {
-                new EnemyArchetype(EnemyArchetypeId.Melee, "Melee", "Data/UnitStats/Chronicle/Goblin_Warrior", SwiftStartingTier.Novice,
+                new EnemyArchetype(EnemyArchetypeId.Melee, "Melee", "Data/UnitStats/Chronicle/Goblin_Warrior", SwiftStartingTier.Beginner,
                     Loadout(
                         (EnemySkillRole.LightAttack, GameMode_withChronicle.SkillID.WeaponAttack_Light),
                         (EnemySkillRole.HeavyAttack, GameMode_withChronicle.SkillID.WeaponAttack_Heavy),
@@ -46,7 +46,7 @@ namespace chronicle
                         aggression = 0.4f, preferredRange = 2f, engageRange = 3f, manaFloor = 0f
                     },
                     CustomizableRace.Human),
-                new EnemyArchetype(EnemyArchetypeId.Caster, "Caster", "Data/UnitStats/Chronicle/Goblin_Archer", SwiftStartingTier.Novice,
+                new EnemyArchetype(EnemyArchetypeId.Caster, "Caster", "Data/UnitStats/Chronicle/Goblin_Archer", SwiftStartingTier.Beginner,
                     Loadout(
                         (EnemySkillRole.Pull, GameMode_withChronicle.SkillID.Pull),
                         (EnemySkillRole.Levitate, GameMode_withChronicle.SkillID.Levitate),
@@ -61,7 +61,7 @@ namespace chronicle
                         aggression = 0.6f, preferredRange = 11f, engageRange = 14f, manaFloor = 0.25f
                     },
                     CustomizableRace.Human),
-                new EnemyArchetype(EnemyArchetypeId.Hybrid, "Hybrid", "Data/UnitStats/Chronicle/Goblin_Warrior", SwiftStartingTier.Novice,
+                new EnemyArchetype(EnemyArchetypeId.Hybrid, "Hybrid", "Data/UnitStats/Chronicle/Goblin_Warrior", SwiftStartingTier.Beginner,
                     Loadout(
                         (EnemySkillRole.LightAttack, GameMode_withChronicle.SkillID.WeaponAttack_Light),
                         (EnemySkillRole.HeavyAttack, GameMode_withChronicle.SkillID.WeaponAttack_Heavy),

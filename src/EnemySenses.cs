@@ -228,7 +228,7 @@ namespace chronicle
                 present.Add(_unit);
                 float _d = Vector3.Distance(_botPos, _unit.transform.position);
                 candidateList.Add(new TargetCandidate(
-                    _unit.Object.InputAuthority.PlayerId, _d, alive: true));
+                    _unit.Object.InputAuthority.PlayerId, _d, _alive: true));
                 playerList.Add(_unit);
                 if (_d <= NEARBY_PLAYER_RANGE) playersWithin4m++;
 

@@ -28,7 +28,7 @@ namespace chronicle
 
 		public async Task<bool> StartSingleplayer(string _scene)
 		{
-			StartGameResult result = await StartGame(GameMode.Single, "Singleplayer", _scene, new Dictionary<string, SessionProperty>
+			StartGameResult result = await StartGame(Fusion.GameMode.Single, "Singleplayer", _scene, new Dictionary<string, SessionProperty>
 			{
 				{ "mode", 0 },
 				{ "map", _scene }
@@ -79,7 +79,7 @@ namespace chronicle
 		/// </summary>
 		public async Task<bool> HostServer(string _sessionName, string _scene, GameModeType _mode, MatchRulesetType _ruleset, IReadOnlyDictionary<string, int> _settings = null, byte[] _connectionToken = null)
 		{
-			StartGameResult result = await StartGame(GameMode.Host, _sessionName, _scene, SessionPropertiesFor(_scene, _mode, _ruleset, _settings), _connectionToken);
+			StartGameResult result = await StartGame(Fusion.GameMode.Host, _sessionName, _scene, SessionPropertiesFor(_scene, _mode, _ruleset, _settings), _connectionToken);
 
 			if (result == null || !result.Ok)
 			{
@@ -96,7 +96,7 @@ namespace chronicle
 		/// </summary>
 		public async Task<bool> JoinServerByInfo(SessionInfo _info, byte[] _connectionToken = null)
 		{
-			StartGameResult result = await StartGame(GameMode.Client, _info.Name, null, new Dictionary<string, SessionProperty>(_info.Properties), _connectionToken);
+			StartGameResult result = await StartGame(Fusion.GameMode.Client, _info.Name, null, new Dictionary<string, SessionProperty>(_info.Properties), _connectionToken);
 
 			if (result == null || !result.Ok)
 			{
@@ -113,7 +113,7 @@ namespace chronicle
 		/// </summary>
 		public async Task<bool> JoinServer(string _sessionName, Dictionary<string, SessionProperty> _properties, byte[] _connectionToken = null)
 		{
-			StartGameResult result = await StartGame(GameMode.Client, _sessionName, null, new Dictionary<string, SessionProperty>(_properties), _connectionToken);
+			StartGameResult result = await StartGame(Fusion.GameMode.Client, _sessionName, null, new Dictionary<string, SessionProperty>(_properties), _connectionToken);
 
 			if (result == null || !result.Ok)
 			{
@@ -138,7 +138,7 @@ namespace chronicle
 
 			// Dedicated starts pass null settings, so each ruleset setting takes its default
 			// value.
-			StartGameResult result = await StartGame(GameMode.Server, _a.sessionName, _a.map, SessionPropertiesFor(_a.map, _a.mode, _a.ruleset), null, args =>
+			StartGameResult result = await StartGame(Fusion.GameMode.Server, _a.sessionName, _a.map, SessionPropertiesFor(_a.map, _a.mode, _a.ruleset), null, args =>
 			{
 				// The runner binds on all interfaces at the given port; a public address is
 				// advertised only when a public IP is set.
@@ -181,7 +181,7 @@ namespace chronicle
 
 			// An empty property set means the join supplies nothing of its own and takes the
 			// room's properties.
-			StartGameResult result = await StartGame(GameMode.Client, _sessionName, null, new Dictionary<string, SessionProperty>(), _connectionToken, args =>
+			StartGameResult result = await StartGame(Fusion.GameMode.Client, _sessionName, null, new Dictionary<string, SessionProperty>(), _connectionToken, args =>
 			{
 				FusionAppSettings appSettings = PhotonAppSettings.Global.AppSettings.GetCopy();
 				appSettings.FixedRegion = _region;
@@ -255,7 +255,7 @@ namespace chronicle
 		/// <summary>The Build Settings index of a scene - the name is the base name of its asset, which is how a server's map is stored on the session.</summary>
 		public static int SceneIndexOf(string _name)
 		{
-			for (int _i = 0; _i < SceneManager.sceneCountInBuildSettings; _i++)
+			for (int _i = 0; _i < UnityEngine.SceneManagement.SceneManager.sceneCountInBuildSettings; _i++)
 			{
 				if (Path.GetFileNameWithoutExtension(SceneUtility.GetScenePathByBuildIndex(_i)) == _name)
 					return _i;
@@ -264,7 +264,7 @@ namespace chronicle
 			return -1;
 		}
 
-		private async Task<StartGameResult> StartGame(GameMode _gameMode, string _sessionName,
+		private async Task<StartGameResult> StartGame(Fusion.GameMode _gameMode, string _sessionName,
 			string _scene = null,
 			Dictionary<string, SessionProperty> _sessionProperties = null,
 			byte[] _connectionToken = null,
@@ -299,7 +299,7 @@ namespace chronicle
 				if (!ServerMode.IsActive)
 					await LoadScreenManager.ShowLoadingScreen(map);
 
-				_runner = await CreateRunner(_gameMode != GameMode.Server);
+				_runner = await CreateRunner(_gameMode != Fusion.GameMode.Server);
 				FusionSceneManager sceneManager = _runner.GetComponent<FusionSceneManager>();
 
 				StartGameArgs args = new StartGameArgs()

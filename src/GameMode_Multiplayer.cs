@@ -394,7 +394,7 @@ namespace chronicle
 
             if (rejoinDedicated)
             {
-                TaskObserver.Observe(DedicatedRejoin.Run(() => API.Rejoin(true), UI.MatchmakingLobby.JoinFor(NetworkManager.JoinAssigned, null, null, null), () => UI.MatchmakingLobby.ClientIfAny?.JoinPending ?? false, delegate
+                TaskObserver.Observe(DedicatedRejoin.Run(async () => await API.Rejoin(true), UI.MatchmakingLobby.JoinFor(NetworkManager.JoinAssigned, null, null, null), () => UI.MatchmakingLobby.ClientIfAny?.JoinPending ?? false, delegate
                 {
                     UI.RejoinLobby.NoteDropped(Time.realtimeSinceStartupAsDouble);
                     HostLeftDialog.ReconnectFailed(NotifyRefused, () => MenuReturn.LeaveGame(mode, mode));
@@ -783,7 +783,7 @@ namespace chronicle
                 }
             }
             
-            nextXPSync++;
+            nextXPSync = Runner.SimulationTime + XP_SYNC_TIME;
         }
 		
         /// <summary>
@@ -2367,9 +2367,9 @@ namespace chronicle
         /// <summary>Opens the vote: builds the map options from the game mode's maps and the current map, sets the deadline and seats everyone present.</summary>
         private void BeginPostMatch()
         {
-            // The vote opens once. It needs the post phase still at Announced, and BeginPostMatch
+            // The vote opens once. It needs the post phase still at None, and BeginPostMatch
             // resets the flags and refs of any earlier vote.
-            if (!HasStateAuthority || !PostMatchApplies || PostPhase != PostMatchPhase.Announced)
+            if (!HasStateAuthority || !PostMatchApplies || PostPhase != PostMatchPhase.None)
                 return;
 
             ReadOnlyDictionary<string, SessionProperty> Properties = Runner.SessionInfo?.Properties;
@@ -2387,7 +2387,7 @@ namespace chronicle
             // current map.
             if (string.IsNullOrEmpty(CurrentMap))
             {
-                CurrentMap = SceneManager.GetActiveScene().name;
+                CurrentMap = UnityEngine.SceneManagement.SceneManager.GetActiveScene().name;
             }
 
             postRng = new System.Random();

@@ -49,7 +49,7 @@ namespace chronicle
 		{
 			return (byte)FindPlayerFootballData( _player ).team;
 		}
-		protected override (int teamA, int teamB) MatchTeamScores => ( TeamRed_Score, TeamBlue_Score );
+		protected override (int own, int other) MatchTeamScores => ( TeamRed_Score, TeamBlue_Score );
 
 		[ Networked ] public int TeamBlue_Score { get; set; }
 		[ Networked ] public int TeamRed_Score { get; set; }

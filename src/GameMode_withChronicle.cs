@@ -102,7 +102,16 @@ namespace chronicle
 
             CreateShape_Orb = 2000,
             CreateShape_Thorn = 2001,
-            CreateShape_Wall = 2002
+            CreateShape_Wall = 2002,
+
+            /// <summary>
+            /// The arena's default bar offers these too; no definition carries their ids, so
+            /// GameMode_Arena_Deathmatch.BuildDefaults leaves their slots empty.
+            /// </summary>
+            Fireball = 3000,
+            IceShard = 3001,
+            Heal = 3002,
+            Tourniquet = 3003
         };
         public enum StatID
         {

@@ -1,6 +1,6 @@
 using System;
 using System.Collections.Generic;
-using GameMode_Multiplayer;
+using static chronicle.GameMode_Multiplayer;
 using Newtonsoft.Json.Linq;
 
 namespace chronicle {

@@ -69,8 +69,8 @@ namespace chronicle
             // Ids of zero or below never play a cast.
             if (_skillId <= 0) return false;
             GameMode_withChronicle.SkillID skill = (GameMode_withChronicle.SkillID)_skillId;
-            return !(skill == GameMode_withChronicle.SkillID.Attack
-                     || skill == GameMode_withChronicle.SkillID.HeavyAttack
+            return !(skill == GameMode_withChronicle.SkillID.WeaponAttack_Light
+                     || skill == GameMode_withChronicle.SkillID.WeaponAttack_Heavy
                      || skill == GameMode_withChronicle.SkillID.Dash
                      || skill == GameMode_withChronicle.SkillID.AirDash);
         }

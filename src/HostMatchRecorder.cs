@@ -207,8 +207,8 @@ namespace chronicle
             MatchRecordState read = state();
             IReadOnlyDictionary<int, PlayerMatchStats> live = read.live ?? new Dictionary<int, PlayerMatchStats>();
             var rows = MatchStatsTable.Build(read.kind,
-                live.Select(kv => (kv.Key, kv.Value)));
-            MatchOutcome outcome = MatchStatsTable.Outcome(read.kind, rows, -1, read.red, read.blue);
+                live.Select(kv => (kv.Key, kv.Value)), -1, read.red, read.blue);
+            MatchOutcome outcome = MatchStatsTable.Outcome(read.kind, rows);
             var payload = new MatchRecordPayload
             {
                 seq = ++seq,

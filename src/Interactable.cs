@@ -16,7 +16,7 @@ namespace chronicle
         [SerializeField]
         private InteractionTypes allowedInteractions;
 
-        [Networked] private InteractableState state { get; set; }
+        [Networked] public InteractableState state { get; set; }
         [Networked] private NetworkId holder { get; set; }
         [Networked] private int levitateEndTick { get; set; }
         [Networked] private int forceEndTick { get; set; }

@@ -82,7 +82,7 @@ namespace chronicle
         {
             Prepare(_mapName);
             // Prepare runs first so the overlay is up before the scene swap begins.
-            await SceneManager.LoadSceneAsync(Instance.loadingSceneName, LoadSceneMode.Single);
+            await UnityEngine.SceneManagement.SceneManager.LoadSceneAsync(Instance.loadingSceneName, LoadSceneMode.Single);
         }
 
         /// <summary>

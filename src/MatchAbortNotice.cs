@@ -42,7 +42,7 @@ namespace chronicle
 
             pending = false;
             CursorManager.SetMenuActive(true);
-            _dialog.Notice(TITLE_KEY, TEXT_KEY, DETAIL_KEY, OK_KEY);
+            _dialog.Notice(TITLE_KEY, TEXT_KEY, DETAIL_KEY, OK_KEY, null);
             return true;
         }
 

@@ -18,8 +18,8 @@ namespace chronicle
     public PerkLevelInfo currentLevelInfo { get { return level == 0 ? null : definition.levelInfos[ level - 1 ]; } }
     public PerkLevelInfo nextLevelInfo { get { return level == definition.maxLevel ? null : definition.levelInfos[ level ]; } }
     public float nextLevelXP { get { return (nextLevelInfo?.conditions.Find( c => c.kind == ConditionKind.XP ) as Condition_XP)?.requiredXP ?? 0; } }
-    public virtual string description { get { string text = currentLevelInfo?.descriptionOverride ?? definition.description; return LabelManager.Instance?.GetLabel( text, new Dictionary<string, string>() { { "value", currentValue.ToString() } } ); } }
-    public virtual string nextLevelDescription { get { PerkLevelInfo inf = nextLevelInfo; if ( inf == null ) return null; string text = inf?.descriptionOverride ?? definition.description; return LabelManager.Instance?.GetLabel( text, new Dictionary<string, string>() { { "value", inf.value.ToString() } } ); } }
+    public virtual string description { get { string text = currentLevelInfo?.descriptionOverride ?? definition.description; return LabelManager.Instance?.GetLabel( text, new Dictionary<string, string>() { { "value", currentValue.ToString() } }, null ); } }
+    public virtual string nextLevelDescription { get { PerkLevelInfo inf = nextLevelInfo; if ( inf == null ) return null; string text = inf?.descriptionOverride ?? definition.description; return LabelManager.Instance?.GetLabel( text, new Dictionary<string, string>() { { "value", inf.value.ToString() } }, null ); } }
     public float currentValue { get => level == 0 ? 0 : definition.levelInfos[ level - 1 ].value; }
     /// <summary>
     /// <see cref="PerkDefinition.maxLevel"/> tightened by the graph's reachability, when one is set, and by
@@ -264,6 +264,19 @@ namespace chronicle
         byte[] ret = new byte[ _changedPerks.Count ];
         for ( int i = 0; i < _changedPerks.Count; i++ )
           ret[ i ] = (byte)_changedPerks[ i ].level;
+        return ret;
+      }
+
+      /// <summary>
+      /// The perks whose entry differs between two snapshots taken over <c>_definitions</c>, in
+      /// definition order.
+      /// </summary>
+      public static List<PerkState> GetSnapshotDifferences<T>( List<PerkDefinition> _definitions, Dictionary<int, PerkState> _perks, T[] _previous, T[] _current )
+      {
+        List<PerkState> ret = new List<PerkState>();
+        for ( int i = 0; i < _definitions.Count; i++ )
+          if ( !EqualityComparer<T>.Default.Equals( _previous[ i ], _current[ i ] ) )
+            ret.Add( _perks[ _definitions[ i ].id ] );
         return ret;
       }
 

@@ -63,7 +63,7 @@ namespace chronicle {
         public static void GrantOnDictionary(Dictionary<int, PerkState> _perks, int _perkID, float _xp) {
             PerkState _state;
             if (_perks != null && _perks.TryGetValue(_perkID, out _state)) {
-                _state.GrantXP(_xp, _perks);
+                _state.GrantXP(_xp, _perks, _state.revision);
             }
         }
 

@@ -231,7 +231,7 @@ namespace chronicle
 			foreach(UnlockCondition _c in _conditions)
 			{
 				if(_c is Condition_Act _a) _card.act = _a.act;
-				if(_c.kind == UnlockKind.GainXP) _card.needsXP = true;
+				if(_c.kind == ConditionKind.XP) _card.needsXP = true;
 				// Only the first edge from the root is left out, since the card's position already
 				// shows it; any further edge still becomes a chip.
 				if(!_edge && IsEdgeFrom(_c, _rootPerkID, out int _))

@@ -31,8 +31,8 @@ namespace chronicle
 			float sum = tags.TryGetValue( _tag, out float share ) ? share : 0f;
 
 			LedgerGroup group = LedgerTags.GroupOf( _tag );
-			// A tag with no group takes only its own share, even if a share was added under NONE.
-			if( group != LedgerGroup.NONE && groups.TryGetValue( group, out float groupShare ) )
+			// A tag with no group takes only its own share, even if a share was added under None.
+			if( group != LedgerGroup.None && groups.TryGetValue( group, out float groupShare ) )
 				sum += groupShare;
 
 			return sum;

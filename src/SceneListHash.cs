@@ -73,7 +73,7 @@ namespace chronicle
         public static string OfRunningBuild()
         {
             List<string> paths = new List<string>();
-            int count = SceneManager.sceneCountInBuildSettings;
+            int count = UnityEngine.SceneManagement.SceneManager.sceneCountInBuildSettings;
             for (int index = 0; index < count; ++index)
             {
                 // Paths are taken in build index order, so reordering scenes in build settings

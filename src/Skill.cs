@@ -7,6 +7,7 @@ using System.Collections.Generic;
 using System.Runtime.InteropServices;
 using UnityEngine;
 using UnityEngine.UIElements;
+using Debug = UnityEngine.Debug;
 
 namespace chronicle {
     public class Skill {
@@ -410,16 +411,16 @@ namespace chronicle {
         /// The check uses &gt;=, so a unit holding exactly the cost can still cast.
         /// </summary>
         public bool CanAfford(UnitBase _caster) {
-            var manaStat = _caster.GetUnitStat<IStatResource>(UnitStatTypes.Mana);
-            var staminaStat = _caster.GetUnitStat<IStatResource>(UnitStatTypes.Stamina);
+            var manaStat = _caster.GetUnitStat<IStatResource>(UnitStats.mana);
+            var staminaStat = _caster.GetUnitStat<IStatResource>(UnitStats.stamina);
 
             EffectiveCost(_caster.perksDict, out float effMana, out float effStamina);
             return manaStat.current >= effMana && staminaStat.current >= effStamina;
         }
 
         public virtual SlotReason MissingResource(UnitBase _caster) {
-            var manaStat = _caster.GetUnitStat<IStatResource>(UnitStatTypes.Mana);
-            var staminaStat = _caster.GetUnitStat<IStatResource>(UnitStatTypes.Stamina);
+            var manaStat = _caster.GetUnitStat<IStatResource>(UnitStats.mana);
+            var staminaStat = _caster.GetUnitStat<IStatResource>(UnitStats.stamina);
 
             EffectiveCost(_caster.perksDict, out float effMana, out float effStamina);
             return SlotReasons.Resource(manaStat.current, effMana, staminaStat.current, effStamina);

@@ -16,7 +16,7 @@ namespace chronicle
         /// </summary>
         public const int TELEKINESIS_LEVEL = 1;
 
-        public SkillDefintion_Levitate( int _id, Category _category ) : base( _id, "gameMode.chronicle.skills.levitate.name", "gameMode.chronicle.skills.levitate.description", ChronicleContent.Icon(i => i.skills.levitate), skill_paramsAlwaysUnlocked: new List<SkillParameter> { GameMode_withChronicle.makeSkillParam_Telekinesis( EvraRex.SlotRenderer.Mass) , GameMode_withChronicle.skillParameter_concentration, GameMode_withChronicle.skillParameter_wisdom, GameMode_withChronicle.skillParameter_resolve}, skill_paramsUnlockconditions: new List<UnlockCondition> { new Condition_PerkLevel(3000, 1) }, _category )
+        public SkillDefintion_Levitate( int _id, Category _category ) : base( _id, "gameMode.chronicle.skills.levitate.name", "gameMode.chronicle.skills.levitate.description", ChronicleContent.Icon(i => i.skills.levitate), _parameters: new List<SkillParameter> { GameMode_withChronicle.makeSkillParam_Telekinesis( SlotRenderer.Mass) , GameMode_withChronicle.skillParameter_concentration, GameMode_withChronicle.skillParameter_wisdom, GameMode_withChronicle.skillParameter_resolve}, _unlockRequirements: new List<UnlockCondition> { new Condition_PerkLevel(3000, 1) }, _category )
         { }
 
         public override CooldownCategory cooldownCategory { get { return CooldownCategory.Spell; } }

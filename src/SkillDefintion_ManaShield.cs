@@ -78,12 +78,12 @@ namespace chronicle
                 var manaLed = SkillDefinition.ResolveLedger(absorbLedger, _caster.perksDict);
                 // The absorb share and perk-resolved cost are captured at toggle-on; changes to
                 // perks while it is on don't reach the status until it is toggled again.
-                _caster.ApplyStatus(StatusType.ManaShield, 0, Fusion.PlayerRef.None, absorbShare, manaLed.total, 0f);
+                _caster.ApplyStatus((byte)StatusID.ManaShield, 0, Fusion.PlayerRef.None, absorbShare, manaLed.total, 0f);
             }
             public override void OnToggleOff(UnitBase _caster)
             {
                 // Removes every ManaShield status on the caster, not only this skill's.
-                _caster.RemoveStatusesOf(StatusType.ManaShield);
+                _caster.RemoveStatusesOf((byte)StatusID.ManaShield);
             }
         }
     }

@@ -14,7 +14,7 @@ namespace chronicle
         /// </summary>
         public const int TELEKINESIS_LEVEL = 3;
 
-        public SkillDefintion_Orbit( int _id, Category _category ) : base( _id, "gameMode.chronicle.skills.orbit.name", "gameMode.chronicle.skills.orbit.description", ChronicleContent.Icon(i => IconManager.PickIcon(i.skills.orbit, i.skills.levitate)), skill_paramsAlwaysUnlocked: new List<SkillParameter> { GameMode_withChronicle.makeSkillParam_Telekinesis( EvraRex.SlotRenderer.Mass) , GameMode_withChronicle.skillParameter_wisdom, GameMode_withChronicle.skillParameter_resolve}, skill_paramsUnlockconditions: new List<UnlockCondition> { new Condition_PerkLevel(3000, 3) }, _category )
+        public SkillDefintion_Orbit( int _id, Category _category ) : base( _id, "gameMode.chronicle.skills.orbit.name", "gameMode.chronicle.skills.orbit.description", ChronicleContent.Icon(i => IconManager.PickIcon(i.skills.orbit, i.skills.levitate)), _parameters: new List<SkillParameter> { GameMode_withChronicle.makeSkillParam_Telekinesis( SlotRenderer.Mass) , GameMode_withChronicle.skillParameter_wisdom, GameMode_withChronicle.skillParameter_resolve}, _unlockRequirements: new List<UnlockCondition> { new Condition_PerkLevel(3000, 3) }, _category )
         { }
 
         public override CooldownCategory cooldownCategory => CooldownCategory.Spell;

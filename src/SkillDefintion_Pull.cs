@@ -16,7 +16,7 @@ namespace chronicle
         /// </summary>
         public const int TELEKINESIS_LEVEL = 2;
 
-        public SkillDefintion_Pull( int _id, Category _category ) : base( _id, "gameMode.chronicle.skills.pull.name", "gameMode.chronicle.skills.pull.description", ChronicleContent.Icon(i => IconManager.PickIcon(i.skills.pull, i.skills.push)), skill_paramsAlwaysUnlocked: new List<SkillParameter> { GameMode_withChronicle.makeSkillParam_Telekinesis( EvraRex.SlotRenderer.Mass) , GameMode_withChronicle.skillParameter_concentration, GameMode_withChronicle.skillParameter_wisdom, GameMode_withChronicle.skillParameter_resolve}, skill_paramsUnlockconditions: new List<UnlockCondition> { new Condition_PerkLevel(3000, 2) }, _category )
+        public SkillDefintion_Pull( int _id, Category _category ) : base( _id, "gameMode.chronicle.skills.pull.name", "gameMode.chronicle.skills.pull.description", ChronicleContent.Icon(i => IconManager.PickIcon(i.skills.pull, i.skills.push)), _parameters: new List<SkillParameter> { GameMode_withChronicle.makeSkillParam_Telekinesis( SlotRenderer.Mass) , GameMode_withChronicle.skillParameter_concentration, GameMode_withChronicle.skillParameter_wisdom, GameMode_withChronicle.skillParameter_resolve}, _unlockRequirements: new List<UnlockCondition> { new Condition_PerkLevel(3000, 2) }, _category )
         { }
 
         public override CooldownCategory cooldownCategory => CooldownCategory.Spell;

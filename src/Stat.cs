@@ -106,4 +106,20 @@ namespace chronicle
 			return dict;
 		}
 	}
+
+	/// <summary>The stat ids a unit reads by name, as GameMode_withChronicle.StatID numbers them.</summary>
+	public static class UnitStats
+	{
+		public const int health = (int)GameMode_withChronicle.StatID.Health;
+		public const int healthRegen = (int)GameMode_withChronicle.StatID.HealthReg;
+		public const int mana = (int)GameMode_withChronicle.StatID.Mana;
+		public const int manaRegen = (int)GameMode_withChronicle.StatID.ManaReg;
+		public const int stamina = (int)GameMode_withChronicle.StatID.Stamina;
+		public const int staminaRegen = (int)GameMode_withChronicle.StatID.StaminaReg;
+		public const int moveSpeed = (int)GameMode_withChronicle.StatID.Walk_Speed;
+		public const int runSpeed = (int)GameMode_withChronicle.StatID.Run_Speed;
+		public const int runStaminaCost = (int)GameMode_withChronicle.StatID.Run_Consumption;
+		public const int jumpHeight = (int)GameMode_withChronicle.StatID.Jump_Height;
+		public const int jumpStaminaCost = (int)GameMode_withChronicle.StatID.Jump_Consumption;
+	}
 }

@@ -42,7 +42,7 @@ namespace chronicle
         {
             // Only the Telekinesis slot reads the trained level; every other slot, or a missing
             // perk table, falls back to the caller's default.
-            if (_slot == SLOT && _perks != null && _perks.TryGetValue((int)GameEvents.telekinesis, out var state))
+            if (_slot == SLOT && _perks != null && _perks.TryGetValue((int)GameMode_withChronicle.PerkID.Telekinesis, out var state))
             {
                 // This is not clamped to MAX_LEVEL, unlike Level.
                 return state.level;
@@ -56,7 +56,7 @@ namespace chronicle
         /// </summary>
         public static int Level(System.Collections.Generic.Dictionary<int, PerkState> _perks)
         {
-            if (_perks == null || !_perks.TryGetValue((int)GameEvents.telekinesis, out var state))
+            if (_perks == null || !_perks.TryGetValue((int)GameMode_withChronicle.PerkID.Telekinesis, out var state))
             {
                 return 0;
             }
@@ -72,7 +72,7 @@ namespace chronicle
         /// </summary>
         public static float MaxMass(System.Collections.Generic.Dictionary<int, PerkState> _perks)
         {
-            if (_perks == null || !_perks.TryGetValue((int)GameEvents.telekinesis, out var state))
+            if (_perks == null || !_perks.TryGetValue((int)GameMode_withChronicle.PerkID.Telekinesis, out var state))
             {
                 return 0f;
             }
@@ -104,7 +104,7 @@ namespace chronicle
         public static float MassAt(int _level)
         {
             // A non-positive level is untrained, so 0.
-            if (_level <= 0 || !PerkDefinition.gamePerkDefinitionsDict.TryGetValue((int)GameEvents.telekinesis, out var def))
+            if (_level <= 0 || !PerkDefinition.gamePerkDefinitionsDict.TryGetValue((int)GameMode_withChronicle.PerkID.Telekinesis, out var def))
             {
                 return 0f;
             }
@@ -126,7 +126,7 @@ namespace chronicle
         /// </summary>
         public static int HunterLevel(System.Collections.Generic.Dictionary<int, PerkState> _perks)
         {
-            if (_perks == null || !_perks.TryGetValue((int)GameEvents.telekinesis_hunter, out var state))
+            if (_perks == null || !_perks.TryGetValue((int)GameMode_withChronicle.PerkID.Hunter, out var state))
             {
                 return 0;
             }
@@ -140,7 +140,7 @@ namespace chronicle
         /// </summary>
         public static int MarksmanLevel(System.Collections.Generic.Dictionary<int, PerkState> _perks)
         {
-            if (_perks == null || !_perks.TryGetValue((int)GameEvents.telekinesis_marksman, out var state))
+            if (_perks == null || !_perks.TryGetValue((int)GameMode_withChronicle.PerkID.Marksman, out var state))
             {
                 return 0;
             }

@@ -28,9 +28,9 @@ namespace chronicle
     protected CharacterController cc;
     protected KCC kcc;
 
-    [Networked][Capacity(3)] protected NetworkArray<float> categoryCooldownUntil { get; }
+    [Networked][Capacity(3)] public NetworkArray<float> categoryCooldownUntil { get; }
     [Networked][Capacity(3)] protected NetworkArray<float> categoryCooldownDuration { get; }
-    [Networked] protected float globalCooldownUntil { get; set; }
+    [Networked] public float globalCooldownUntil { get; set; }
     [Networked] protected float globalCooldownDuration { get; set; }
 
     [Networked] public DashInfo dashInfo { get; protected set; }
@@ -42,13 +42,13 @@ namespace chronicle
     [Networked][Capacity(MAX_STATUS_SLOTS)] private NetworkArray<StatusNetworked> statusEffects { get; }
     [Networked] private byte statusInstanceCounter { get; set; }
 
-    [Networked] private byte attackCounter { get; set; }
+    [Networked] public byte attackCounter { get; set; }
     [Networked] private int attackWeaponStep { get; set; }
     [Networked] private int attackKind { get; set; }
     [Networked] private float attackDuration { get; set; }
     [Networked][Capacity(13)] public NetworkArray<WeaponBuffNetworked> weaponBuffs { get; }
     [Networked] public AnimationStance animationStance { get; set; }
-    [Networked] private short animationHitCounter { get; set; }
+    [Networked] public short animationHitCounter { get; set; }
     protected short lastHitCounter;
     protected byte lastAttackCounter;
     [Networked] private byte castSfxCounter { get; set; }
@@ -63,12 +63,12 @@ namespace chronicle
     public ModifierSet modifiers => ModifierSets.For(perksDict);
     public TelekinesisAnchor telekinesis { get; protected set; }
 
-    [Networked] private float networkCurHealth { get; set; }
-    [Networked] private float networkMaxHealth { get; set; }
-    [Networked] private float networkCurMana { get; set; }
-    [Networked] private float networkMaxMana { get; set; }
-    [Networked] private float networkCurStamina { get; set; }
-    [Networked] private float networkMaxStamina { get; set; }
+    [Networked] public float networkCurHealth { get; set; }
+    [Networked] public float networkMaxHealth { get; set; }
+    [Networked] public float networkCurMana { get; set; }
+    [Networked] public float networkMaxMana { get; set; }
+    [Networked] public float networkCurStamina { get; set; }
+    [Networked] public float networkMaxStamina { get; set; }
 
     public uint perkRevision { get; protected set; } = 1;
     protected float lastStaminaSpend = -999f;

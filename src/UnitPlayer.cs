@@ -22,7 +22,7 @@ namespace chronicle
         /// past the last written one stay at their default.
         /// </summary>
         [Networked, Capacity(INITIAL_PERK_CAPACITY)]
-        private NetworkArray<PerkState.PerkStateNetworked> initialPerkData { get; }
+        public NetworkArray<PerkState.PerkStateNetworked> initialPerkData { get; }
         /// <summary>
         /// Eight bars of eight slots each, 64 entries; slot s of bar b lives at b*8+s.
         /// </summary>

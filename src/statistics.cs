@@ -484,7 +484,7 @@ namespace chronicle
 			string _valueString = EvraRex.Format.FloatToString(_value, 2);
 
 			// Falls back to the bare number when the label has no translation.
-			return LabelManager.Translate(valueString, new () { { "value", _valueString } }) ?? _valueString;
+			return LabelManager.Translate(valueString, new () { { "value", _valueString } }, null) ?? _valueString;
 		}
 
 		protected abstract KeyValuePair <string, string> GenerateTooltipBaseValue(Dictionary <int, PerkState> _perksDict, float _vBase, float _vTotal);
@@ -600,7 +600,7 @@ namespace chronicle
 
 		protected override KeyValuePair <string, string> GenerateTooltipBaseValue(Dictionary <int, PerkState> _perksDict, float _vBase, float _vTotal)
 		{
-			string _name = EvraRex.LabelManager.Translate(name);
+			string _name = LabelManager.Translate(name);
 			var (a, b) = ($"{_name}\n\n{_name}", $"{ColorManager.ColorizeString(EvraRex.Format.FloatToString(_vTotal, 2), ColorManager.Instance.tooltipInfo2)}\n\n{ColorManager.ColorizeString(EvraRex.Format.FloatToString(_vBase, 2), ColorManager.Instance.tooltipInfo2)}");
 
 			return new (a, b);

@@ -107,7 +107,7 @@ namespace chronicle.UI
         /// <summary>
         /// True when the active scene is not the lobby. Replaced by tests.
         /// </summary>
-        public Func<bool> AwayFromLobby { get; set; } = () => SceneManager.GetActiveScene().name != "Start";
+        public Func<bool> AwayFromLobby { get; set; } = () => UnityEngine.SceneManagement.SceneManager.GetActiveScene().name != "Start";
 
         /// <summary>
         /// Back to the lobby. Replaced by tests.

@@ -582,7 +582,7 @@ namespace chronicle.UI
 			string scene = SessionFilter.MapOf(properties);
 			// Falls back to the active scene when the session has no map property.
 			if (string.IsNullOrEmpty(scene))
-				scene = SceneManager.GetActiveScene().name;
+				scene = UnityEngine.SceneManagement.SceneManager.GetActiveScene().name;
 
 			return (mode, MatchmakingLobby.MapText(scene));
 		}

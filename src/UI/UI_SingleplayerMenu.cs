@@ -159,7 +159,7 @@ namespace chronicle.UI
 
         private static IEnumerable<string> BuildScenePaths()
         {
-            int _count = SceneManager.sceneCountInBuildSettings;
+            int _count = UnityEngine.SceneManagement.SceneManager.sceneCountInBuildSettings;
 
             for (int _index = 0; _index < _count; _index++)
             {

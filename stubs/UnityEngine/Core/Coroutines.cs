@@ -79,7 +79,6 @@ namespace UnityEngine
             return wrapper;
         }
 
-        public static implicit operator Task(Awaitable _a) => _a.task;
     }
 
     [AsyncMethodBuilder(typeof(AwaitableMethodBuilder<>))]
@@ -89,9 +88,6 @@ namespace UnityEngine
         internal Awaitable(Task<T> _task) { task = _task; }
         public TaskAwaiter<T> GetAwaiter() => task.GetAwaiter();
         public bool IsCompleted => task.IsCompleted;
-        public static implicit operator Task<T>(Awaitable<T> _a) => _a.task;
-        /// <summary>Stand-in: an Awaitable that has its result already (a test or a transport hands one back).</summary>
-        public static Awaitable<T> FromResult(T _value) => new Awaitable<T>(Task.FromResult(_value));
     }
 
     public struct AwaitableMethodBuilder

@@ -156,6 +156,9 @@ namespace UnityEngine
         public bool allowSceneActivation { get; set; } = true;
         public int priority { get; set; }
         public event Action<AsyncOperation> completed;
-        internal void Complete() { isDone = true; completed?.Invoke(this); }
+        readonly System.Threading.Tasks.TaskCompletionSource done = new();
+        internal void Complete() { isDone = true; done.TrySetResult(); completed?.Invoke(this); }
+        /// <summary>Awaiting an operation resumes once it is done, as Unity's awaitable extension does.</summary>
+        public System.Runtime.CompilerServices.TaskAwaiter GetAwaiter() => done.Task.GetAwaiter();
     }
 }
