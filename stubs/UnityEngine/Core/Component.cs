@@ -18,12 +18,14 @@ namespace UnityEngine
         public T[] GetComponents<T>() => gameObject.GetComponents<T>();
         public void GetComponents<T>(List<T> _result) => gameObject.GetComponents(_result);
         public T GetComponentInChildren<T>() => gameObject.GetComponentInChildren<T>();
-        public T GetComponentInChildren<T>(bool _includeInactive) => gameObject.GetComponentInChildren<T>(_includeInactive);
+        public T GetComponentInChildren<T>(bool includeInactive) => gameObject.GetComponentInChildren<T>(includeInactive);
         public T[] GetComponentsInChildren<T>() => gameObject.GetComponentsInChildren<T>();
-        public T[] GetComponentsInChildren<T>(bool _includeInactive) => gameObject.GetComponentsInChildren<T>(_includeInactive);
+        public T[] GetComponentsInChildren<T>(bool includeInactive) => gameObject.GetComponentsInChildren<T>(includeInactive);
+        public void GetComponentsInChildren<T>(List<T> _result) => gameObject.GetComponentsInChildren(false, _result);
+        public void GetComponentsInChildren<T>(bool includeInactive, List<T> _result) => gameObject.GetComponentsInChildren(includeInactive, _result);
         public T GetComponentInParent<T>() => gameObject.GetComponentInParent<T>();
-        public T GetComponentInParent<T>(bool _includeInactive) => gameObject.GetComponentInParent<T>(_includeInactive);
-        public T[] GetComponentsInParent<T>(bool _includeInactive = false) => gameObject.GetComponentsInParent<T>(_includeInactive);
+        public T GetComponentInParent<T>(bool includeInactive) => gameObject.GetComponentInParent<T>(includeInactive);
+        public T[] GetComponentsInParent<T>(bool includeInactive = false) => gameObject.GetComponentsInParent<T>(includeInactive);
         public bool CompareTag(string _tag) => gameObject.CompareTag(_tag);
 
         internal override void DestroyNow()

@@ -72,27 +72,29 @@ namespace UnityEngine
         public T[] GetComponents<T>() => components.Where(_c => !_c.destroyed).OfType<T>().ToArray();
         public void GetComponents<T>(List<T> _result) { _result.Clear(); _result.AddRange(GetComponents<T>()); }
         public T GetComponentInChildren<T>() => GetComponentInChildren<T>(false);
-        public T GetComponentInChildren<T>(bool _includeInactive) => GetComponentsInChildren<T>(_includeInactive).FirstOrDefault();
+        public T GetComponentInChildren<T>(bool includeInactive) => GetComponentsInChildren<T>(includeInactive).FirstOrDefault();
         public T[] GetComponentsInChildren<T>() => GetComponentsInChildren<T>(false);
-        public T[] GetComponentsInChildren<T>(bool _includeInactive)
+        public T[] GetComponentsInChildren<T>(bool includeInactive)
         {
             var list = new List<T>();
-            Collect(this, _includeInactive, list);
+            Collect(this, includeInactive, list);
             return list.ToArray();
         }
-        static void Collect<T>(GameObject _go, bool _includeInactive, List<T> _list)
+        public void GetComponentsInChildren<T>(List<T> _result) => GetComponentsInChildren(false, _result);
+        public void GetComponentsInChildren<T>(bool includeInactive, List<T> _result) { _result.Clear(); Collect(this, includeInactive, _result); }
+        static void Collect<T>(GameObject _go, bool includeInactive, List<T> _list)
         {
-            if (!_includeInactive && !_go.activeInHierarchy && _go.scene.IsValid()) return;
+            if (!includeInactive && !_go.activeInHierarchy && _go.scene.IsValid()) return;
             _list.AddRange(_go.GetComponents<T>());
-            for (int i = 0; i < _go.transform.childCount; i++) Collect(_go.transform.GetChild(i).gameObject, _includeInactive, _list);
+            for (int i = 0; i < _go.transform.childCount; i++) Collect(_go.transform.GetChild(i).gameObject, includeInactive, _list);
         }
         public T GetComponentInParent<T>() => GetComponentInParent<T>(false);
-        public T GetComponentInParent<T>(bool _includeInactive) => GetComponentsInParent<T>(_includeInactive).FirstOrDefault();
-        public T[] GetComponentsInParent<T>(bool _includeInactive = false)
+        public T GetComponentInParent<T>(bool includeInactive) => GetComponentsInParent<T>(includeInactive).FirstOrDefault();
+        public T[] GetComponentsInParent<T>(bool includeInactive = false)
         {
             var list = new List<T>();
             for (Transform t = transform; t != null; t = t.parent)
-                if (_includeInactive || t.gameObject.activeInHierarchy || !t.gameObject.scene.IsValid()) list.AddRange(t.gameObject.GetComponents<T>());
+                if (includeInactive || t.gameObject.activeInHierarchy || !t.gameObject.scene.IsValid()) list.AddRange(t.gameObject.GetComponents<T>());
             return list.ToArray();
         }
 

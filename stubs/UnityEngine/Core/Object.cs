@@ -141,11 +141,15 @@ namespace UnityEngine
             return go;
         }
 
+        static readonly Type[] bases = { typeof(object), typeof(Object), typeof(Component), typeof(Behaviour), typeof(MonoBehaviour) };
+
         static IEnumerable<FieldInfo> SerializedFields(Type _type)
         {
-            for (Type t = _type; t != null && t != typeof(object) && t.Assembly != typeof(Object).Assembly; t = t.BaseType)
+            for (Type t = _type; t != null && Array.IndexOf(bases, t) < 0; t = t.BaseType)
                 foreach (FieldInfo f in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
                 {
+                    // The engine's own components keep all their state; a script keeps its serialized fields.
+                    if (t.Assembly == typeof(Object).Assembly) { yield return f; continue; }
                     if (f.IsNotSerialized || f.IsInitOnly && f.IsPublic == false && f.GetCustomAttribute<SerializeField>() == null) continue;
                     if (f.IsPublic || f.GetCustomAttribute<SerializeField>() != null || f.GetCustomAttribute<SerializeReference>() != null)
                         yield return f;

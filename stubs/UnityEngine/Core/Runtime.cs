@@ -174,3 +174,9 @@ namespace UnityEngine
         public static string operatingSystem => Environment.OSVersion.ToString();
     }
 }
+
+namespace UnityEngine
+{
+    /// <summary>Key codes with Unity's numbers, for the keys the game names.</summary>
+    public enum KeyCode { None = 0, Backspace = 8, Tab = 9, Return = 13, Escape = 27, Space = 32, KeypadEnter = 271 }
+}
