@@ -37,9 +37,9 @@ public static class ChronicleContent
                 }),
                 new(1, new List<CampaignMission>()
                 {
-                    new(knowledgeReward: 1, levelName: "Singleplayer_1_1_1"),
-                    new(knowledgeReward: 2, levelName: "Singleplayer_1_1_2"),
-                    new(knowledgeReward: 3, levelName: "Singleplayer_1_1_3"),
+                    new(_number: 1, _scene: "Singleplayer_1_1_1"),
+                    new(_number: 2, _scene: "Singleplayer_1_1_2"),
+                    new(_number: 3, _scene: "Singleplayer_1_1_3"),
                 })
             }),
             new(Act.II),
@@ -51,7 +51,7 @@ public static class ChronicleContent
     {
         var chapters = new List<ChapterDefinition>()
         {
-            new(act: Act.I, testingRequiredMasteryLevel:1 ) 
+            new(_act: Act.I, _xpMultiplier:1 ) 
             {},
 
             new (null, null, new Dictionary<int, int>
@@ -126,28 +126,28 @@ public static class ChronicleContent
         _skills = new List<SkillDefinition>()
         {
             // Telekinesis skills
-            new SkillDefintion_Levitate(id:(int) Skill.Tk_Levitate, category: cats["telekinesis"]),
-            new SkillDefintion_Push(id:(int) Skill.Tk_Push, category: cats["telekinesis"]),
-            new SkillDefintion_Pull(id:(int) Skill.Tk_Pull, category: cats["telekinesis"]),
-            new SkillDefintion_Gather(id:(int) Skill.Tk_Gather, category: cats["telekinesis"]),
-            new SkillDefintion_Orbit(id:(int) Skill.Tk_Orbit, category: cats["telekinesis"]),
+            new SkillDefintion_Levitate(_id:(int) SkillID.Levitate, _category: cats["telekinesis"]),
+            new SkillDefintion_Push(_id:(int) SkillID.Push, _category: cats["telekinesis"]),
+            new SkillDefintion_Pull(_id:(int) SkillID.Pull, _category: cats["telekinesis"]),
+            new SkillDefintion_Gather(_id:(int) SkillID.Gather, _category: cats["telekinesis"]),
+            new SkillDefintion_Orbit(_id:(int) SkillID.Orbit, _category: cats["telekinesis"]),
             
             // Defense skills
-            new SkillDefintion_ManaShield(id:(int) Skill.Def_Shield,category: cats["defense"]),
+            new SkillDefintion_ManaShield(_id:(int) SkillID.ManaShield,_category: cats["defense"]),
 
             // Movement skills
-            new SkillDefintion_Dash(id:(int) Skill.Mov_Dash,category: cats["movement"]),
-            new SkillDefintion_AirDash(id:(int) Skill.Mov_AirDash,category: cats["movement"]),
+            new SkillDefintion_Dash(_id:(int) SkillID.Dash,_category: cats["movement"]),
+            new SkillDefintion_AirDash(_id:(int) SkillID.AirDash,_category: cats["movement"]),
 
             // Weapon Skills
-            new SkillDefintion_WeaponBuff(id:(int) Skill.Weapon_Buff, category: cats["melee"]),
-            new SkillDefintion_WeaponAttack_Light(id:(int) Skill.Weapon_Light,category: cats["melee"]),
-            new SkillDefintion_WeaponAttack_Heavy(id:(int) Skill.Weapon_Heavy,category: cats["melee"]),
+            new SkillDefintion_WeaponBuff(_id:(int) SkillID.WeaponBuff, _category: cats["melee"]),
+            new SkillDefintion_WeaponAttack_Light(_id:(int) SkillID.WeaponAttack_Light,_category: cats["melee"]),
+            new SkillDefintion_WeaponAttack_Heavy(_id:(int) SkillID.WeaponAttack_Heavy,_category: cats["melee"]),
 
             // Shape skills
-            new SkillDefintion_CreateShape_Orb(id: (int) Skill.Shape_Orb, category: cats["shape"]),
-            new SkillDefintion_CreateShape_Thorn(id: (int) Skill.Shape_Thorn, category: cats["shape"]),
-            new SkillDefintion_CreateShape_Wall(id: (int) Skill.Shape_Wall, category: cats["shape"]),
+            new SkillDefintion_CreateShape_Orb(_id: (int) SkillID.CreateShape_Orb, _category: cats["shape"]),
+            new SkillDefintion_CreateShape_Thorn(_id: (int) SkillID.CreateShape_Thorn, _category: cats["shape"]),
+            new SkillDefintion_CreateShape_Wall(_id: (int) SkillID.CreateShape_Wall, _category: cats["shape"]),
 
         };
     }
@@ -257,39 +257,39 @@ public static class ChronicleContent
         Category onStat = cat["stats"]["affinity"];
 
         c.Perk((int)PerkID.Soul, onStat, path + ".soul", Icon(i => i.perks.affinity.soul))
-            .Labels(showGain:true, showCurrent:true, percent:false)
+            .Labels(_gain:true, _cur:true, _value:false)
             .Level(1)
             .Level(2, new Condition_PerkLevel((int)PerkID.SoulWeapon_Sword, 5))
             .Level(3, new Condition_PerkLevel((int)PerkID.SoulWeapon_Hammer, 5));
     
         c.Perk((int)PerkID.Wind, onStat, path + ".wind", Icon(i => i.perks.affinity.wind))
-            .Labels(showGain:true, showCurrent:true, percent:false)
+            .Labels(_gain:true, _cur:true, _value:false)
             .Levels(1);
         
         c.Perk((int)PerkID.Earth, onStat, path + ".earth", Icon(i => i.perks.affinity.earth))
-            .Labels(showGain:true, showCurrent:true, percent:false)
+            .Labels(_gain:true, _cur:true, _value:false)
             .Levels(1,2,3,4,5,6);
         
 
         c.Perk((int)PerkID.FirePlus, onStat, path + ".fire+", Icon(i => i.perks.affinity.firePlus))
-            .Labels(showGain:true, showCurrent:true, percent:true)
+            .Labels(_gain:true, _cur:true, _value:true)
             .Levels(100, 200, 300, 400, 500, 600,700,800,900,1000);
 
         c.Perk((int)PerkID.FireMinus, onStat, path + ".fire-", Icon(i => i.perks.affinity.fireMinus))
-            .Labels(showGain:true, showCurrent:true, percent:true)
+            .Labels(_gain:true, _cur:true, _value:true)
             .Levels(-10,-20, -30, -40, -50, -60, -70, -80, -90, -100);
 
         // Water uses a dedicated definition type with five plain levels and no XP thresholds.
-        c.Add(new PerkDefinition_Elements(id: (int) PerkID.Water, category: onStat, 
-            nameKey: path+".water.name", descriptionKey: path+".water.description", gainKey: path+".water.gain", currentKey : path + ".water.cur",
-            icon: Icon(i => i.perks.affinity.water), 
-            levelData: new List<PerkLevelInfo>
+        c.Add(new PerkDefinition_Elements(_id: (int) PerkID.Water, _category: onStat, 
+            _name: path+".water.name", _description: path+".water.description", _gainDescription: path+".water.gain", _curDescription : path + ".water.cur",
+            _icon: Icon(i => i.perks.affinity.water), 
+            _levelInfos: new List<PerkLevelInfo>
             {
-                new(level: 1f), 
-                new(level: 2f), 
-                new(level: 3f),
-                new(level: 4f), 
-                new(level: 5f)
+                new(_value: 1f), 
+                new(_value: 2f), 
+                new(_value: 3f),
+                new(_value: 4f), 
+                new(_value: 5f)
             }));
         
         //Resistances
@@ -350,21 +350,21 @@ public static class ChronicleContent
         PerkBuilder Attribute(PerkID _id, string _key, Texture2D _icon)
         {            
             return c.Perk((int)_id, onAttributes, path+"."+_key, _icon)
-                .LevelsLinear(10, 2, levels:ATTRIBUTE_LEVELS, levelXp:AttributeXP,
+                .LevelsLinear(10, 2, _count:ATTRIBUTE_LEVELS, _xp:AttributeXP,
                     new(6, Act.II), new(13, Act.III));
         } ;
 
         Attribute(PerkID.Strength,"strength", Icon(i => i.perks.attributes.strength))
             .XpFrom(Activity.MeleeDamage, 0.5f)
-            .Passive(LedgerKind.Damage, PassiveSource.StatValue, 0.05f, -10f, null, LedgerGroup.Physical, SkillCategory.Weapon)
-            .Passive(LedgerKind.Damage, PassiveSource.StatValue, 0.010000003f, -10f, null, LedgerGroup.Physical,
+            .Passive(LedgerKind.Damage, PassiveSource.Value, 0.05f, -10f, null, LedgerGroup.Physical, SkillCategory.Weapon)
+            .Passive(LedgerKind.Damage, PassiveSource.Value, 0.010000003f, -10f, null, LedgerGroup.Physical,
                 SkillCategory.Weapon | SkillCategory.Heavy)
             ;
         
         Attribute(PerkID.Dexterity, "dexterity", Icon(i => i.perks.attributes.dexterity))
             .XpFrom(Activity.MeleeDamage, 0.25f)
             .XpFrom(Activity.RunDistance, 0.1f)
-            .MultAbove(Ledger.Duration_WeaponClasses, 0.005f, 10f)
+            .MultAbove((int) StatID.StaminaReg, 0.005f, 10f)
             ;
         
         Attribute(PerkID.Constitution, "constitution", Icon(i => i.perks.attributes.constitution))
@@ -377,8 +377,8 @@ public static class ChronicleContent
         
         Attribute(PerkID.Wisdom, "wisdom", Icon(i => i.perks.attributes.wisdom))
             .XpFrom(Activity.ManaRegenerated, 0.2f)
-            .Passive(LedgerKind.Duration, PassiveSource.StatValue, 0.0025f, -10f, null, null, SkillCategory.Spell)
-            .Passive(LedgerKind.Cost, PassiveSource.StatValue, 0.0025f, -10f, null, null, SkillCategory.Spell)
+            .Passive(LedgerKind.Duration, PassiveSource.Value, 0.0025f, -10f, null, null, SkillCategory.Spell)
+            .Passive(LedgerKind.Mana, PassiveSource.Value, 0.0025f, -10f, null, null, SkillCategory.Spell)
             ;
 
         c.Perk((int)PerkID.Charisma, onAttributes, path+".charisma", Icon(i =>  i.perks.attributes.charisma))
@@ -447,7 +447,7 @@ public static class ChronicleContent
         c.Perk((int) PerkID.Runner, onPassive, path + ".runner", iconRunner)
             .LevelsXP((1, 0), (2, 100), (3, 200), (4, 400), (5, 700), (6, 1100), (7, 1600), (8, 2200), (9, 2900), (10, 3700))
             .XpFrom(Activity.RunDistance, 1f)
-            .Mult(Ledger.Duration_Run, -0.01f);
+            .Mult((int) StatID.Run_Consumption, -0.01f);
 
         
         c.Perk((int) PerkID.MarathonRunner, onPassive, path + ".marathonRunner", iconMarathon)
@@ -455,21 +455,21 @@ public static class ChronicleContent
                 new Condition_StatValue((int) StatID.Constitution, 14f))
             .ThenXP(mediumLevels, new float[] {200, 400, 700, 1100})
             .XpFrom(Activity.RunDistance, 1f)
-            .Mult(Ledger.Duration_Run, -0.01f);
+            .Mult((int) StatID.Run_Consumption, -0.01f);
         
         c.Perk((int) PerkID.SpeedRunner, onPassive, path + ".speedRunner", iconSpeedRunner)
             .Level(1, new Condition_PerkLevel((int) PerkID.Runner, 5),
                 new Condition_StatValue((int) StatID.Dexterity, 16f))
             .ThenXP(mediumLevels, new float[] {200, 400, 700, 1100})
             .XpFrom(Activity.RunDistance, 1)
-            .Mult(Ledger.Speed_Run, 0.025f);
+            .Mult((int) StatID.Run_Speed, 0.025f);
 
         c.Perk((int) PerkID.ParkourRunner, onPassive, path + ".parkourRunner", iconParkour)
             .Level(1, new Condition_PerkLevel((int) PerkID.MarathonRunner, 5),
                 new Condition_StatValue((int) StatID.Dexterity, 20f))
             .ThenXP(mediumLevels, new float[] {50, 100, 200, 400})
             .XpFrom(Activity.Jump, 10)
-            .Mult(Ledger.Height_Jump, -0.025f);
+            .Mult((int) StatID.Jump_Height, -0.025f);
         
         
         
@@ -478,7 +478,7 @@ public static class ChronicleContent
                 new Condition_StatValue((int) StatID.Constitution, 15f))
             .Level(1, new Condition_StatValue((int) StatID.Constitution, 20f),
                 new Condition_StatValue((int) StatID.Strength, 25f))
-            .Cross(targetLevel:1, sourcePerk:12, sourceLevel:1);
+            .Cross(_stat:1, _otherPerk:12, _k:1);
         
     }
 
@@ -492,9 +492,9 @@ public static class ChronicleContent
         var xps = new float[] {250, 500, 1000, 1750, 2750, 4000, 5500, 7250, 9250};
         
         c.Perk((int) PerkID.Concentration, onPassive, path + ".concentration", Icon(i => i.perks.passive.conentration))
-            .Labels(showGain:true, showCurrent:false, percent:false)
+            .Labels(_gain:true, _cur:false, _value:false)
             .LevelsXP(levels, xps)
-            .Modifier(ModifierKind.ManaCost, factor:-0.02f)
+            .Modifier(ModifierKind.ManaCost, _perLevel:-0.02f)
             .Passive(LedgerKind.Mana, PassiveSource.Level, 0.02f, 0f, null, null, SkillCategory.None,
                 new[] {LedgerTag.Upkeep, LedgerTag.Absorb})
             .Passive(LedgerKind.Mana, PassiveSource.Level, 0.02f, 0f, LedgerTag.Upkeep, null, SkillCategory.Shield)
@@ -503,10 +503,10 @@ public static class ChronicleContent
         c.Perk((int) PerkID.Endurance, onPassive, path + ".endurance", Icon(i => i.perks.passive.endurance))
             .LevelsXP(levels, xps)
             .XpFrom(Activity.StaminaSpent, 0.5f)
-            .Modifier(ModifierKind.StaminaCost, factor:-0.02f)
+            .Modifier(ModifierKind.StaminaCost, _perLevel:-0.02f)
             .Passive(LedgerKind.Stamina, PassiveSource.Level, 0.02f, 0f)
-            .Mult(Ledger.Duration_Run, -0.02f)
-            .Mult(Ledger.Height_Jump, -0.02f)
+            .Mult((int) StatID.Run_Consumption, -0.02f)
+            .Mult((int) StatID.Jump_Height, -0.02f)
             ;
           
     }
@@ -524,13 +524,15 @@ public static class ChronicleContent
         
         float[] rootXp = RaceRules.RootXpThresholds();
         c.Perk(10000, onRace["human"], path + ".human.root", Icon(i => i.perks.race.human))
-            .Labels(showGain:true, showCurrent:true, percent:false)
+            .Labels(_gain:true, _cur:true, _value:false)
             .HomeRace(CustomizableRace.Human)
             .LevelsXP(new[] {1f, 2, 3, 4, 5, 6, 7, 8, 9, 10}, rootXp)
             .Summary()
-            .Mult(Ledger.Duration_Steady, 0.004f)
-            .Mult(Ledger.Duration_Tenacity, 0.004f)
-            .Mult(Ledger.Duration_WeaponClasses,0.004f)
+            // Steady-hand and tenacity durations have no stat of their own, so all three lines land
+            // on stamina regeneration, the stat of the weapon-class line, and count there once.
+            .Mult((int) StatID.StaminaReg, 0.004f)
+            .Mult((int) StatID.StaminaReg, 0.004f)
+            .Mult((int) StatID.StaminaReg,0.004f)
             ;
 
         float[] nodeXp = { 25, 100, 225, 400};
@@ -607,13 +609,13 @@ public static class ChronicleContent
 
         
         Node(race,5, "secondWind", 7, 5, Icon(i => i.perks.race.secondWind))
-            .Mult(Ledger.Cunsumption, 0.02f);
+            .Mult((int) StatID.Run_Consumption, 0.02f);
         
         Node(race, 6, "wanderersLegs", 8, 4,  Icon(i => i.perks.race.wanderersLegs))
-            .Mult(Ledger.Speed_Run, 0.015f);
+            .Mult((int) StatID.Run_Speed, 0.015f);
         
         Node(race, 7, "humanSpirit", 9, 3,  Icon(i => i.perks.race.humanSpirit))
-            .Mult(Ledger.Cost, 0.02f);
+            .Mult((int) StatID.Run_Consumption, 0.02f);
         
         Node(race, HUMAN_BROAD_TRAINING, "broadTraining", 4, 5,  Icon(i => i.perks.race.broadTraining),
                 new UnlockCondition[]
@@ -630,17 +632,17 @@ public static class ChronicleContent
                     new Condition_Activity(Activity.DamageTaken, 1e4)
                 })
             .Summary()
-            .Mult(Ledger.RsPiercing, 0.015f)
-            .Mult(Ledger.RsSlashing, 0.015f)
-            .Mult(Ledger.RsBlunt , 0.015f)
-            .Mult(Ledger.RsHeat, 0.015f)
-            .Mult(Ledger.RsCold, 0.015f)
-            .Mult(Ledger.RsElectric, 0.015f )
-            .Mult(Ledger.RsPoison , 0.015f)
-            .Mult(Ledger.RsRadiation, 0.015f)
-            .Mult(Ledger.RsGas, 0.015f)
-            .Mult(Ledger.RsAcid, 0.015f)
-            .Mult(Ledger.RsBleed, 0.015f);
+            .Mult((int) StatID.Resist_Piercing, 0.015f)
+            .Mult((int) StatID.Resist_Slashing, 0.015f)
+            .Mult((int) StatID.Resist_Blunt , 0.015f)
+            .Mult((int) StatID.Resist_Heat, 0.015f)
+            .Mult((int) StatID.Resist_Cold, 0.015f)
+            .Mult((int) StatID.Resist_Electric, 0.015f )
+            .Mult((int) StatID.Resist_Poison , 0.015f)
+            .Mult((int) StatID.Resist_Radiation, 0.015f)
+            .Mult((int) StatID.Resist_Gas, 0.015f)
+            .Mult((int) StatID.Resist_Acid, 0.015f)
+            .Mult((int) StatID.Resist_Bleed, 0.015f);
         
         Node(race, 10, "silverTongue", 8, 3,  Icon(i => i.perks.race.silverTongue),
                 new UnlockCondition[]
@@ -654,14 +656,14 @@ public static class ChronicleContent
         // object is shared.
         var dwarfGate = new Condition_PerkLevel(10000, 5);
         c.Perk(10100, onRace["dwarf"], path + ".dwarf.root", Icon(i => i.perks.race.dwarf))
-            .Labels(showGain:true, showCurrent:true, percent:false)
+            .Labels(_gain:true, _cur:true, _value:false)
             .HomeRace(CustomizableRace.Dwarf)
             .Level(1, dwarfGate)
             .ThenXP(new[] {2f, 3, 4, 5, 6, 7, 8, 9, 10}, rootXp)
-            .Mult(Ledger.Cost, 0.01f);
+            .Mult((int) StatID.Run_Consumption, 0.01f);
         
         c.Perk(10300, onRace["orc"], path + ".orc.root", Icon(i => i.perks.race.orc))
-            .Labels(showGain:true, showCurrent:true, percent:false)
+            .Labels(_gain:true, _cur:true, _value:false)
             .HomeRace(CustomizableRace.Orc)
             .Level(1, dwarfGate)
             .ThenXP(new[] {2f, 3, 4, 5, 6, 7, 8, 9, 10}, rootXp)
@@ -675,55 +677,54 @@ public static class ChronicleContent
         var onSkill = cat["skills"];
 
         
-        c.Perk((int) PerkID.TK_Push, onSkill["telekinesis"], path+ ".telekinesis", 
+        c.Perk((int) PerkID.Telekinesis, onSkill["telekinesis"], path+ ".telekinesis", 
                 Icon(i => IconManager.PickIcon(i.perks.skillComponents.telekinesis, i.skills.push)))
-            .Labels(showGain: true, showCurrent: false, percent: true)
+            .Labels(_gain: true, _cur: false, _value: true)
             .LevelsXP(TelekinesisBalance.MASS_BY_LEVEL,
                 new float[] {25, 100, 225, 400, 625, 900, 1225, 1600, 2025});
         
-        c.Perk((int) PerkID.TK_Gather, onSkill["telekinesis"], path+".gatherer",
+        c.Perk((int) PerkID.Gatherer, onSkill["telekinesis"], path+".gatherer",
                 Icon(i => IconManager.PickIcon(i.perks.skillComponents.gatherer, i.skills.gather)))
-            .Labels(showGain: true, showCurrent: false, percent: true)
-            .Level(GathererBalance.FLOOR_BY_LEVEL[0], new Condition_PerkLevel((int) PerkID.TK_Push, 4) )
+            .Labels(_gain: true, _cur: false, _value: true)
+            .Level(GathererBalance.FLOOR_BY_LEVEL[0], new Condition_PerkLevel((int) PerkID.Telekinesis, 4) )
             .ThenXP(Above(GathererBalance.FLOOR_BY_LEVEL), GathererBalance.XP);
         
-        c.Perk((int) PerkID.TK_Levitate, onSkill["telekinesis"], path + ".hunter",
+        c.Perk((int) PerkID.Hunter, onSkill["telekinesis"], path + ".hunter",
                 Icon(i => IconManager.PickIcon(i.perks.skillComponents.hunter, i.skills.push)))
-            .Labels(showGain: true, showCurrent: false, percent: true)
-            .Level(1, new Condition_PerkLevel((int) PerkID.TK_Push, 1))
+            .Labels(_gain: true, _cur: false, _value: true)
+            .Level(1, new Condition_PerkLevel((int) PerkID.Telekinesis, 1))
             .ThenXP(new float[] {2, 3, 4, 5}, HunterBalance.XP);   
         
-        // This id is derived as TK_Gather + 2, so it depends on how the PerkID values are laid
-        // out. The marksman perk uses the first five REFUND_BY_LEVEL values.
-        c.Perk((int) PerkID.TK_Gather + 2, onSkill["telekinesis"], path + ".marksman",
+        // The marksman perk uses the first five REFUND_BY_LEVEL values.
+        c.Perk((int) PerkID.Marksman, onSkill["telekinesis"], path + ".marksman",
                 Icon(i => IconManager.PickIcon(i.perks.skillComponents.marksman, i.skills.push)))
-            .Labels(showGain: true, showCurrent: false, percent: true)
-            .Level(MarksmanBalance.REFUND_BY_LEVEL[0], new Condition_PerkLevel((int) PerkID.TK_Gather, 2),
-                new Condition_PerkLevel((int) PerkID.TK_Levitate, 2))
+            .Labels(_gain: true, _cur: false, _value: true)
+            .Level(MarksmanBalance.REFUND_BY_LEVEL[0], new Condition_PerkLevel((int) PerkID.Gatherer, 2),
+                new Condition_PerkLevel((int) PerkID.Hunter, 2))
             .ThenXP(new float[] {MarksmanBalance.REFUND_BY_LEVEL[1], MarksmanBalance.REFUND_BY_LEVEL[2],
                     MarksmanBalance.REFUND_BY_LEVEL[3], MarksmanBalance.REFUND_BY_LEVEL[4]}, 
                 MarksmanBalance.XP);
         
         //Movement
-        c.Perk((int) PerkID.MOV_Dash, onSkill["movement"], path + ".dash",
+        c.Perk((int) PerkID.Dash, onSkill["movement"], path + ".dash",
                 Icon(i => IconManager.PickIcon(i.perks.skillComponents.dash, i.skills.dash)))
-            .Labels(showGain: true, showCurrent:false, percent:true)
+            .Labels(_gain: true, _cur:false, _value:true)
             .Level(2f, new Condition_PerkLevel((int) PerkID.Runner, 3) )
             .ThenXP(new float[] {2.5f, 3f, 3.5f, 4f, 4.5f, 5f}, new float[] {10, 100, 300, 600, 1000, 1500});
             
         
-        c.Perk((int) PerkID.MOV_AirDash, onSkill["movement"], path + ".airDash",
+        c.Perk((int) PerkID.AirDash, onSkill["movement"], path + ".airDash",
                 Icon(i => IconManager.PickIcon(i.perks.skillComponents.airDash, i.skills.airDash)))
-            .Labels(showGain: true, showCurrent: false, percent: true)
+            .Labels(_gain: true, _cur: false, _value: true)
             .Level(3f, new Condition_Act(Act.II))
             .ThenXP(new float[] {3.5f, 4f, 4.5f, 5f, 5.5f, 6, 6.5f, 7, 7.5f, 8, 8.5f, 9f, 9.5f, 10},
                     new float[] {25, 100, 225, 400, 625, 900, 1225, 1600, 2025, 2500, 3025, 3600, 4225, 4900});
         
 
         //Defense
-        c.Perk((int) PerkID.DEF_Shield ,onSkill["defense"], path+ ".manaShield",
+        c.Perk((int) PerkID.ManaShield ,onSkill["defense"], path+ ".manaShield",
                 Icon(i => IconManager.PickIcon(i.perks.skillComponents.manaShield, i.skills.manaShield)))
-            .Labels(showGain:true, showCurrent:false, percent:true)
+            .Labels(_gain:true, _cur:false, _value:true)
             .Percent()
             .LevelsXP((0.1f, 0), (0.2f,25), (0.3f, 150), (0.4f, 500), (0.5f, 1500), (0.6f, 3000),
                 (0.7f, 5500), (0.8f, 9000), (0.9f,14000));
@@ -731,20 +732,20 @@ public static class ChronicleContent
         
         //Shapes
         
-        c.Perk((int) PerkID.SHAPE_Orb,onSkill["shape"], path+ ".giveShape_orb",
+        c.Perk((int) PerkID.GiveShape_Orb,onSkill["shape"], path+ ".giveShape_orb",
                 Icon(i => IconManager.PickIcon(i.perks.skillComponents.giveShape_orb, i.skills.createShape_orb)))
-            .Labels(showGain:true, showCurrent:false, percent:true)
+            .Labels(_gain:true, _cur:false, _value:true)
             .Levels(25,30,35,40,45,50);
 
         
-        c.Perk((int) PerkID.SHAPE_Thorn,onSkill["shape"], path+ ".giveShape_thorn",
+        c.Perk((int) PerkID.GiveShape_Thorn,onSkill["shape"], path+ ".giveShape_thorn",
                 Icon(i => IconManager.PickIcon(i.perks.skillComponents.giveShape_thorn, i.skills.createShape_thorn)))
-            .Labels(showGain:true, showCurrent:false, percent:true)
+            .Labels(_gain:true, _cur:false, _value:true)
             .Levels(25,30,35,40,45,50);
         
-        c.Perk((int) PerkID.SHAPE_Wall,onSkill["shape"], path+ ".giveShape_wall",
+        c.Perk((int) PerkID.GiveShape_Wall,onSkill["shape"], path+ ".giveShape_wall",
                 Icon(i =>IconManager.PickIcon(i.perks.skillComponents.giveShape_wall, i.skills.createShape_wall)))
-            .Labels(showGain:true, showCurrent:false, percent:true)
+            .Labels(_gain:true, _cur:false, _value:true)
             .Levels(0.5f,0.75f, 1, 1.5f,2f);
         
         
@@ -939,11 +940,11 @@ public static class ChronicleContent
     internal static StatDefinition_Perk Add(StatID _id, Category _cat, string _key, Texture2D _icon, 
         PerkID _perk, bool _withValue = false)
     {
-        // The value key is only set when _withValue is true. Otherwise it stays null, and exp is
-        // fixed at 1.
-        return new((int) _id, cat: _cat, nameKey: lblS + "." + _key + ".name",
-            descKey:lblS + "." + _key +  ".description", icon: _icon, (int)_perk,
-            exp: 1f, valueKey: _withValue ? lblS + "." + _key + ".value":null);
+        // The value key is only set when _withValue is true. Otherwise it stays null, and the base
+        // perk multiplier is fixed at 1.
+        return new((int) _id, _category: _cat, _name: lblS + "." + _key + ".name",
+            _description:lblS + "." + _key +  ".description", _icon: _icon, (int)_perk,
+            _basePerkMultiplier: 1f, _valueString: _withValue ? lblS + "." + _key + ".value":null);
     }
    
 }

@@ -34,7 +34,7 @@ namespace chronicle
         private Dictionary<string, SessionProperty> rejoinProperties;
         private bool rejoinDedicated;
 
-        [Networked, Capacity(16)] public NetworkDictionary<PlayerRef, UnitPlayer> Players => default;
+        [Networked, Capacity(16)] public NetworkDictionary<PlayerRef, UnitPlayer> Players { get; }
         [Networked] public int FrozenTicks { get; set; }
 
         private RunnerSimulatePhysics3D heldPhysics;
@@ -956,7 +956,7 @@ namespace chronicle
         [Networked] public int MatchStartTick { get; set; }
         [Networked] public int MatchEndTick { get; set; }
         [Networked] public int ResultsEndTick { get; set; }
-        [Networked, Capacity(16)] public NetworkDictionary<PlayerRef, PlayerMatchStats> MatchStats => default;
+        [Networked, Capacity(16)] public NetworkDictionary<PlayerRef, PlayerMatchStats> MatchStats { get; }
 
         private bool damageSubscribed;
         private bool roundEndedHere;
@@ -2289,9 +2289,9 @@ namespace chronicle
         [Networked] public int PostRevealEndTick { get; set; }
         [Networked] public int PostEndTick { get; set; }
         [Networked] public byte PostOptionCount { get; set; }
-        [Networked, Capacity(4)] public NetworkArray<NetworkString<_32>> PostOptions => default;
+        [Networked, Capacity(4)] public NetworkArray<NetworkString<_32>> PostOptions { get; }
         [Networked] public sbyte PostWinner { get; set; }
-        [Networked, Capacity(16)] public NetworkDictionary<PlayerRef, sbyte> PostSeats => default;
+        [Networked, Capacity(16)] public NetworkDictionary<PlayerRef, sbyte> PostSeats { get; }
         [Networked] public PlayerRef PostHostPlayer { get; set; }
 
         private PostMatchBook postBook;

@@ -53,7 +53,7 @@ namespace chronicle
 
 		[ Networked ] public int TeamBlue_Score { get; set; }
 		[ Networked ] public int TeamRed_Score { get; set; }
-		[ Networked, Capacity( 16 ) ] public NetworkArray< PlayerFootballData > PlayerFootballDatas => default;
+		[ Networked, Capacity( 16 ) ] public NetworkArray< PlayerFootballData > PlayerFootballDatas { get; }
 		public List< SpawnPoint > TeamBlue_Spawns { get; private set; }
 		public List< SpawnPoint > TeamRed_Spawns { get; private set; }
 		

@@ -133,7 +133,7 @@ namespace chronicle
         { "perk", perkName },
         { "level", level.ToString() },
         { "gain", definition.FormatStringForLevel( LabelManager.Translate( currentLevelInfo.gainDescriptionOverride ?? definition.gainDescription ), level, 0 ) },
-      } ), 10, onClick: onClick );
+      } ), 10, _onClick: onClick );
     }
 
     private void Handle_LevelUp( uint _perkRevision )

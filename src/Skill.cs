@@ -544,9 +544,9 @@ namespace chronicle {
             // it shows the effective value next to the base.
             if (globalCooldown > 0.0f) {
                 entries.Add(new SkillDescriptionDataEntry(
-                    label: LabelManager.Translate("general.skill.descriptionData.useInfo.cooldown"),
-                    value: CooldownText(displayPerks != null ? EffectiveCooldown(displayPerks) : globalCooldown, globalCooldown),
-                    icon: IconManager.Instance.perks.@base.mana
+                    _description: LabelManager.Translate("general.skill.descriptionData.useInfo.cooldown"),
+                    _value: CooldownText(displayPerks != null ? EffectiveCooldown(displayPerks) : globalCooldown, globalCooldown),
+                    _icon: IconManager.Instance.perks.@base.mana
                 ));
             }
 
@@ -561,17 +561,17 @@ namespace chronicle {
             // would change it.
             if (cost_mana > 0.0f) {
                 entries.Add(new SkillDescriptionDataEntry(
-                    label: LabelManager.Translate("general.skill.descriptionData.useInfo.mana"),
-                    value: CostText(effectiveMana, cost_mana),
-                    icon: IconManager.Instance.perks.@base.mana
+                    _description: LabelManager.Translate("general.skill.descriptionData.useInfo.mana"),
+                    _value: CostText(effectiveMana, cost_mana),
+                    _icon: IconManager.Instance.perks.@base.mana
                 ));
             }
 
             if (cost_stamina > 0.0f) {
                 entries.Add(new SkillDescriptionDataEntry(
-                    label: LabelManager.Translate("general.skill.descriptionData.useInfo.stamina"),
-                    value: CostText(effectiveStamina, cost_stamina),
-                    icon: IconManager.Instance.perks.@base.stamina
+                    _description: LabelManager.Translate("general.skill.descriptionData.useInfo.stamina"),
+                    _value: CostText(effectiveStamina, cost_stamina),
+                    _icon: IconManager.Instance.perks.@base.stamina
                 ));
             }
 
@@ -597,17 +597,17 @@ namespace chronicle {
 
             if (physical > 0.0f) {
                 entries.Add(new SkillDescriptionDataEntry(
-                    label: LabelManager.Translate("general.skill.descriptionData.dmgInfo.physical"),
-                    value: Format.FloatToString(physical, 1),
-                    icon: IconManager.Instance.perks.@base.mana
+                    _description: LabelManager.Translate("general.skill.descriptionData.dmgInfo.physical"),
+                    _value: Format.FloatToString(physical, 1),
+                    _icon: IconManager.Instance.perks.@base.mana
                 ));
             }
 
             if (heat > 0.0f) {
                 entries.Add(new SkillDescriptionDataEntry(
-                    label: LabelManager.Translate("general.skill.descriptionData.dmgInfo.heat"),
-                    value: Format.FloatToString(heat, 1),
-                    icon: IconManager.Instance.perks.@base.mana
+                    _description: LabelManager.Translate("general.skill.descriptionData.dmgInfo.heat"),
+                    _value: Format.FloatToString(heat, 1),
+                    _icon: IconManager.Instance.perks.@base.mana
                 ));
             }
 
@@ -625,34 +625,34 @@ namespace chronicle {
             switch ((StatusID)_status.defId) {
                 case StatusID.Chill:
                     _effects.Add(new SkillDescriptionDataEntry(
-                        label: LabelManager.Translate("general.skill.descriptionData.effectInfo.slow"),
-                        value: LabelManager.Translate("general.skill.descriptionData.format.forSeconds")
+                        _description: LabelManager.Translate("general.skill.descriptionData.effectInfo.slow"),
+                        _value: LabelManager.Translate("general.skill.descriptionData.format.forSeconds")
                             .Replace("{value}", $"{Mathf.RoundToInt(_status.v0 * 100.0f)}%")
                             .Replace("{seconds}", secondsText),
-                        icon: IconManager.Instance?.status?.debuffs?.chill
+                        _icon: IconManager.Instance?.status?.debuffs?.chill
                     ));
                     break;
 
                 case StatusID.Burn:
                     _damage.Add(new SkillDescriptionDataEntry(
-                        label: LabelManager.Translate("general.skill.descriptionData.dmgInfo.burn"),
-                        value: OverSeconds(_status.v0 * seconds, secondsText),
-                        icon: IconManager.Instance?.status?.debuffs?.burn
+                        _description: LabelManager.Translate("general.skill.descriptionData.dmgInfo.burn"),
+                        _value: OverSeconds(_status.v0 * seconds, secondsText),
+                        _icon: IconManager.Instance?.status?.debuffs?.burn
                     ));
                     break;
 
                 case StatusID.HotMetal:
                     _damage.Add(new SkillDescriptionDataEntry(
-                        label: LabelManager.Translate("general.skill.descriptionData.dmgInfo.hotMetal"),
-                        value: Format.FloatToString(_status.v0 * seconds, 1),
-                        icon: IconManager.Instance?.status?.debuffs?.hotMetal
+                        _description: LabelManager.Translate("general.skill.descriptionData.dmgInfo.hotMetal"),
+                        _value: Format.FloatToString(_status.v0 * seconds, 1),
+                        _icon: IconManager.Instance?.status?.debuffs?.hotMetal
                     ));
                     _effects.Add(new SkillDescriptionDataEntry(
-                        label: LabelManager.Translate("general.skill.descriptionData.effectInfo.stagger"),
-                        value: LabelManager.Translate("general.skill.descriptionData.format.stunEvery")
+                        _description: LabelManager.Translate("general.skill.descriptionData.effectInfo.stagger"),
+                        _value: LabelManager.Translate("general.skill.descriptionData.format.stunEvery")
                             .Replace("{stun}", Format.FloatToString(_status.v2 / 60.0f, 2))
                             .Replace("{cadence}", Format.FloatToString(_status.v1 / 60.0f, 1)),
-                        icon: IconManager.Instance?.status?.debuffs?.hotMetal
+                        _icon: IconManager.Instance?.status?.debuffs?.hotMetal
                     ));
                     break;
             }
@@ -718,11 +718,11 @@ namespace chronicle {
 
                 slotLevels[param.slot] = slotValue;
                 slotValues[param.slot] = param.CalculateValue(slotValue);
-                // Only Single parameters bind a perk. Range and unknown types store null.
+                // Only Single parameters bind a perk. Dual and unknown types store null.
                 slotPerks[param.slot] = param.type switch {
-                    SkillParameter.Type.Single =>
+                    SkillParameterType.Single =>
                         _perksDict[((SkillParameterSingle)param).perk],
-                    SkillParameter.Type.Range =>
+                    SkillParameterType.Dual =>
                         null,
                     _ => null,
                 };

@@ -49,7 +49,7 @@ namespace chronicle
 		/// <summary>
 		/// the heavy or light category follows the modifier alone
 		/// </summary>
-		public override SkillCategory categories { get { return SkillCategory.Melee | SkillCategory.Weapon | (modifier.heavy ? SkillCategory.Heavy : SkillCategory.Light); } }
+		public override SkillCategory categories { get { return SkillCategory.Physical | SkillCategory.Weapon | (modifier.heavy ? SkillCategory.Heavy : SkillCategory.Light); } }
 
 		public override Skill CreateSkill(Dictionary<int, PerkState> _perksDict, Dictionary<int, int> _slotValues, string _id = null)
 		{

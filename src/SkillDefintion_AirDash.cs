@@ -11,6 +11,11 @@ namespace chronicle
     {
         public const Act ACT = Act.II;
 
+        public SkillDefintion_AirDash(int _id, Category _category) : base(_id, "gameMode.chronicle.skills.airDash.name", "gameMode.chronicle.skills.airDash.description", ChronicleContent.Icon(i => i.skills.airDash),
+            new List<SkillParameter> { new SkillParameterSingle((int)GameMode_withChronicle.PerkID.AirDash, 1, 1f, 0f, 1, int.MaxValue, SlotRenderer.Range), GameMode_withChronicle.skillParameter_concentration, GameMode_withChronicle.skillParameter_wisdom, GameMode_withChronicle.skillParameter_resolve },
+            new List<UnlockCondition> { new Condition_Act(ACT) }, _category)
+        { }
+
         public override CooldownCategory cooldownCategory => CooldownCategory.Movement;
 
         public override SkillCategory categories => SkillCategory.Spell | SkillCategory.Movement;

@@ -6,6 +6,11 @@ namespace chronicle
 {
     public class SkillDefintion_CreateShape_Orb : SkillDefinition
     {
+        public SkillDefintion_CreateShape_Orb(int _id, Category _category) : base(_id, "gameMode.chronicle.skills.createShape_orb.name", "gameMode.chronicle.skills.createShape_orb.description", ChronicleContent.Icon(i => i.skills.createShape_orb),
+            new List<SkillParameter> { new SkillParameterSingle((int)GameMode_withChronicle.PerkID.GiveShape_Orb, 1, 1f, 0f, 1, int.MaxValue, SlotRenderer.Size), GameMode_withChronicle.makeSkillParam_Water(2), GameMode_withChronicle.makeSkillParam_Earth(3), GameMode_withChronicle.makeSkillParam_Fire(4), GameMode_withChronicle.skillParameter_concentration, GameMode_withChronicle.skillParameter_wisdom, GameMode_withChronicle.skillParameter_intelligence },
+            new List<UnlockCondition> { new Condition_PerkLevel((int)GameMode_withChronicle.PerkID.GiveShape_Orb, 1) }, _category)
+        { }
+
         public override CooldownCategory cooldownCategory => CooldownCategory.Spell;
 
         public override SkillCategory categories => SkillCategory.Spell;

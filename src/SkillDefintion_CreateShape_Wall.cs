@@ -8,6 +8,11 @@ namespace chronicle
     {
         public const int TEMPERATURE_FIRE_LEVEL = 2;
 
+        public SkillDefintion_CreateShape_Wall(int _id, Category _category) : base(_id, "gameMode.chronicle.skills.createShape_wall.name", "gameMode.chronicle.skills.createShape_wall.description", ChronicleContent.Icon(i => i.skills.createShape_wall),
+            new List<SkillParameter> { new SkillParameterSingle((int)GameMode_withChronicle.PerkID.GiveShape_Wall, 1, 1f, 0f, 1, int.MaxValue, SlotRenderer.Size), GameMode_withChronicle.makeSkillParam_Water(2), GameMode_withChronicle.makeSkillParam_Fire(3), GameMode_withChronicle.skillParameter_concentration, GameMode_withChronicle.skillParameter_wisdom },
+            new List<UnlockCondition> { new Condition_PerkLevel((int)GameMode_withChronicle.PerkID.GiveShape_Wall, 1) }, _category)
+        { }
+
         public override CooldownCategory cooldownCategory => CooldownCategory.Spell;
 
         public override SkillCategory categories => SkillCategory.Spell;

@@ -6,9 +6,14 @@ namespace chronicle
     public class SkillDefintion_Dash : SkillDefinition
     {
         /// <summary>
-        /// This constant is not read anywhere in this class.
+        /// The Runner level the unlock below asks before the dash can be taken.
         /// </summary>
         public const int RUNNER_LEVEL = 3;
+
+        public SkillDefintion_Dash(int _id, Category _category) : base(_id, "gameMode.chronicle.skills.dash.name", "gameMode.chronicle.skills.dash.description", ChronicleContent.Icon(i => i.skills.dash),
+            new List<SkillParameter> { new SkillParameterSingle((int)GameMode_withChronicle.PerkID.Dash, 1, 1f, 0f, 1, int.MaxValue, SlotRenderer.Range), GameMode_withChronicle.skillParameter_endurance, GameMode_withChronicle.skillParameter_resolve },
+            new List<UnlockCondition> { new Condition_PerkLevel((int)GameMode_withChronicle.PerkID.Runner, RUNNER_LEVEL) }, _category)
+        { }
 
         public override CooldownCategory cooldownCategory => CooldownCategory.Movement;
 

@@ -22,6 +22,12 @@ namespace chronicle
         /// </summary>
         public const int GATHERER_SLOT = 3;
 
+        // The gatherer slot starts at level 0, no floor, so the spell opens before perk 3003 is learned.
+        public SkillDefintion_Gather( int _id, Category _category ) : base( _id, "gameMode.chronicle.skills.gather.name", "gameMode.chronicle.skills.gather.description", ChronicleContent.Icon(i => i.skills.gather),
+            new List<SkillParameter> { GameMode_withChronicle.makeSkillParam_Telekinesis( SlotRenderer.Mass ), new SkillParameterSingle( 3003, GATHERER_SLOT, 1f, 0f, 0, int.MaxValue, SlotRenderer.Mass ), GameMode_withChronicle.skillParameter_concentration, GameMode_withChronicle.skillParameter_wisdom },
+            new List<UnlockCondition> { new Condition_PerkLevel(3000, TELEKINESIS_LEVEL) }, _category )
+        { }
+
         public override CooldownCategory cooldownCategory { get { return CooldownCategory.Spell; } }
         public override SkillCategory categories { get { return SkillCategory.Spell | SkillCategory.Toggle | SkillCategory.Telekinesis; } }
 
@@ -125,9 +131,9 @@ namespace chronicle
                 infoList.Add(new SkillDescriptionDataEntry(LabelManager.Translate("general.skill.descriptionData.effectInfo.collectRate"), EvraRex.Format.FloatToString(1f, 2) + " /s"));
                 // The 0 kg ledger isolates the flat per-object charge, and the 1 kg ledger its
                 // per-kilogram line.
-                infoList.Add(new SkillDescriptionDataEntry(LabelManager.Translate("general.skill.descriptionData.effectInfo.manaPerObject"), EvraRex.Format.FloatToString(SkillDefinition.ResolvedLine(TelekinesisMath.PullManaLedger(0f, level), LedgerTag.Cast, Skill.displayPerks), 2)));
-                infoList.Add(new SkillDescriptionDataEntry(LabelManager.Translate("general.skill.descriptionData.effectInfo.manaPerKg"), EvraRex.Format.FloatToString(SkillDefinition.ResolvedLine(TelekinesisMath.PullManaLedger(1f, level), LedgerTag.Weight, Skill.displayPerks), 2)));
-                infoList.Add(new SkillDescriptionDataEntry(LabelManager.Translate("general.skill.descriptionData.effectInfo.manaPerSecond"), EvraRex.Format.FloatToString(SkillDefinition.ResolveLedger(TelekinesisMath.GatherUpkeepLedger(level), Skill.displayPerks).total, 2)));
+                infoList.Add(new SkillDescriptionDataEntry(LabelManager.Translate("general.skill.descriptionData.effectInfo.manaPerObject"), EvraRex.Format.FloatToString(ResolvedLine(TelekinesisMath.PullManaLedger(0f, level), LedgerTag.Cast, Skill.displayPerks), 2)));
+                infoList.Add(new SkillDescriptionDataEntry(LabelManager.Translate("general.skill.descriptionData.effectInfo.manaPerKg"), EvraRex.Format.FloatToString(ResolvedLine(TelekinesisMath.PullManaLedger(1f, level), LedgerTag.Weight, Skill.displayPerks), 2)));
+                infoList.Add(new SkillDescriptionDataEntry(LabelManager.Translate("general.skill.descriptionData.effectInfo.manaPerSecond"), EvraRex.Format.FloatToString(ResolveLedger(TelekinesisMath.GatherUpkeepLedger(level), Skill.displayPerks).total, 2)));
                 return new SkillDescriptionData(GenerateDescriptionData_UseInfo(), infoList);
             }
 
@@ -183,10 +189,10 @@ namespace chronicle
                 if (!t.HasFreeFlightSlot()) return;
 
                 // Each object pays its own price, by its own mass; a caster who can't afford it carries nothing.
-                float cost = SkillDefinition.ResolveLedger(TelekinesisMath.PullManaLedger(target.mass, TelekinesisMath.SlotLevel(this, _caster.perksDict)), _caster.perksDict).total;
+                float cost = ResolveLedger(TelekinesisMath.PullManaLedger(target.mass, TelekinesisMath.SlotLevel(this, _caster.perksDict)), _caster.perksDict).total;
                 // Checked before spending so a short caster pays nothing and launches nothing; the
                 // attempt still uses up this second.
-                if (_caster.GetUnitStat<IStatResource>(StatDefinition.mana).current < cost) return;
+                if (_caster.GetUnitStat<IStatResource>(UnitStats.mana).current < cost) return;
 
                 // Mana is spent before Launch and kept even if Launch fails; only experience
                 // depends on success.

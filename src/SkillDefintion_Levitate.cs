@@ -76,7 +76,7 @@ namespace chronicle
             public override void Cast( UnitBase _caster )
             {
                 float limit = TelekinesisMath.MassAt(TelekinesisMath.SlotLevel(this, _caster.perksDict));
-                float asked = SkillDefinition.ResolveLedger(TelekinesisMath.LevitateDurationLedger(), _caster.perksDict).total;
+                float asked = ResolveLedger(TelekinesisMath.LevitateDurationLedger(), _caster.perksDict).total;
                 // An absolute tick deadline. For example, at tick 1000 with 6 s at a 1/60 s delta,
                 // SecondsToTicks gives the number of ticks to add, here about 360, so the lift
                 // ends around tick 1360.

@@ -5,6 +5,11 @@ namespace chronicle
 {
     public class SkillDefintion_ManaShield : SkillDefinition
     {
+        public SkillDefintion_ManaShield(int _id, Category _category) : base(_id, "gameMode.chronicle.skills.manaShield.name", "gameMode.chronicle.skills.manaShield.description", ChronicleContent.Icon(i => i.skills.manaShield),
+            new List<SkillParameter> { new SkillParameterSingle((int)GameMode_withChronicle.PerkID.ManaShield, 1), GameMode_withChronicle.skillParameter_concentration, GameMode_withChronicle.skillParameter_wisdom },
+            new List<UnlockCondition> { new Condition_PerkLevel((int)GameMode_withChronicle.PerkID.ManaShield, 1) }, _category)
+        { }
+
         public override CooldownCategory cooldownCategory => CooldownCategory.Spell;
         public override SkillCategory categories => SkillCategory.Spell | SkillCategory.Toggle | SkillCategory.Shield;
 
@@ -75,7 +80,7 @@ namespace chronicle
 
             public override void OnToggleOn(UnitBase _caster)
             {
-                var manaLed = SkillDefinition.ResolveLedger(absorbLedger, _caster.perksDict);
+                var manaLed = ResolveLedger(absorbLedger, _caster.perksDict);
                 // The absorb share and perk-resolved cost are captured at toggle-on; changes to
                 // perks while it is on don't reach the status until it is toggled again.
                 _caster.ApplyStatus((byte)StatusID.ManaShield, 0, Fusion.PlayerRef.None, absorbShare, manaLed.total, 0f);

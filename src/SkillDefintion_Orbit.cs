@@ -71,8 +71,8 @@ namespace chronicle
                 {
                     new SkillDescriptionDataEntry(LabelManager.Translate("general.skill.descriptionData.effectInfo.orbitSlots"), $"{TelekinesisMath.MagazineSize(level)}"),
                     new SkillDescriptionDataEntry(LabelManager.Translate("general.skill.descriptionData.effectInfo.rotation"), $"{90f} °/s"),
-                    new SkillDescriptionDataEntry(LabelManager.Translate("general.skill.descriptionData.effectInfo.manaPerObject"), EvraRex.Format.FloatToString(SkillDefinition.ResolveLedger(TelekinesisMath.OrbitUpkeepLedger(1, 0f, level), Skill.displayPerks).total, 2) + " /s"),
-                    new SkillDescriptionDataEntry(LabelManager.Translate("general.skill.descriptionData.effectInfo.manaPerKg"), EvraRex.Format.FloatToString(SkillDefinition.ResolveLedger(TelekinesisMath.OrbitUpkeepLedger(0, 1f, level), Skill.displayPerks).total, 2) + " /s"),
+                    new SkillDescriptionDataEntry(LabelManager.Translate("general.skill.descriptionData.effectInfo.manaPerObject"), EvraRex.Format.FloatToString(ResolveLedger(TelekinesisMath.OrbitUpkeepLedger(1, 0f, level), Skill.displayPerks).total, 2) + " /s"),
+                    new SkillDescriptionDataEntry(LabelManager.Translate("general.skill.descriptionData.effectInfo.manaPerKg"), EvraRex.Format.FloatToString(ResolveLedger(TelekinesisMath.OrbitUpkeepLedger(0, 1f, level), Skill.displayPerks).total, 2) + " /s"),
                 };
                 return new SkillDescriptionData(GenerateDescriptionData_UseInfo(), infoList);
             }

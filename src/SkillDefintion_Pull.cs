@@ -61,7 +61,7 @@ namespace chronicle
                     new SkillDescriptionDataEntry(LabelManager.Translate("general.skill.descriptionData.effectInfo.maxMass"), $"{TelekinesisMath.MassAt(level)} kg"),
                     new SkillDescriptionDataEntry(LabelManager.Translate("general.skill.descriptionData.effectInfo.range"), $"{TelekinesisMath.PullRange(level)} m"),
                     new SkillDescriptionDataEntry(LabelManager.Translate("general.skill.descriptionData.effectInfo.speed"), $"{20f} m/s"),
-                    new SkillDescriptionDataEntry(LabelManager.Translate("general.skill.descriptionData.effectInfo.manaPerKg"), EvraRex.Format.FloatToString(SkillDefinition.ResolvedLine(TelekinesisMath.PullManaLedger(1f, level), LedgerTag.Weight, Skill.displayPerks), 2)),
+                    new SkillDescriptionDataEntry(LabelManager.Translate("general.skill.descriptionData.effectInfo.manaPerKg"), EvraRex.Format.FloatToString(ResolvedLine(TelekinesisMath.PullManaLedger(1f, level), LedgerTag.Weight, Skill.displayPerks), 2)),
                 };
                 return new SkillDescriptionData(GenerateDescriptionData_UseInfo(), infoList);
             }

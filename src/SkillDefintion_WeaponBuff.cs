@@ -12,6 +12,25 @@ namespace chronicle
 		// the soul level an element needs before it can be chosen
 		public const int ELEMENT_SOUL_LEVEL = 3;
 
+		public SkillDefintion_WeaponBuff(int _id, Category _category) : base
+		(
+			_id,
+			"gameMode.chronicle.skills.weaponBuff.name",
+			"gameMode.chronicle.skills.weaponBuff.description",
+			ChronicleContent.Icon(delegate (IconManager i) { return i.skills.weaponBuff; }),
+			new List<SkillParameter>
+			{
+				GameMode_withChronicle.makeSkillParam_Water(Skill_WeaponBuff.SLOT_ELEMENT).WithUnlock(new Condition_PerkLevel(20, ELEMENT_SOUL_LEVEL)),
+				GameMode_withChronicle.makeSkillParam_Fire(Skill_WeaponBuff.SLOT_TEMPERATURE),
+				GameMode_withChronicle.skillParameter_concentration,
+				GameMode_withChronicle.skillParameter_wisdom,
+				GameMode_withChronicle.skillParameter_intelligence
+			},
+			new List<UnlockCondition> { new Condition_PerkLevel(20, SOUL_LEVEL) },
+			_category
+		)
+		{ }
+
 		public override CooldownCategory cooldownCategory { get { return CooldownCategory.Spell; } }
 
 		public override SkillCategory categories { get { return SkillCategory.Spell | SkillCategory.Soul; } }

@@ -112,7 +112,7 @@ namespace chronicle
 
             // Resolves the hit on the reconstructed skill and arms delayed XP when the ledger pays on an enemy hit.
             skill.ResolveHit(playerUnitPerks);
-            Ledger ledger = skill.XpLedger(playerUnitPerks);
+            Ledger ledger = skill.XpLedger(playerUnitPerks, XpContext.None);
             // Delayed XP is armed only for enemy-hit ledgers; other triggers leave xpCharge null,
             // which PayEnemyHit treats as nothing to pay.
             if (ledger.trigger == XpTrigger.EnemyHit)

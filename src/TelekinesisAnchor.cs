@@ -16,9 +16,9 @@ public class TelekinesisAnchor : NetworkBehaviour {
 
     [Networked] public NetworkId held { get; private set; }
     [Networked] public int heldReleaseTick { get; private set; }
-    [Networked, Capacity(MAX_ORBIT)] public NetworkArray<NetworkId> orbit => default;
+    [Networked, Capacity(MAX_ORBIT)] public NetworkArray<NetworkId> orbit { get; }
     [Networked] public int orbitCount { get; private set; }
-    [Networked, Capacity(MAX_FLIGHTS)] public NetworkArray<TelekinesisFlight> flights => default;
+    [Networked, Capacity(MAX_FLIGHTS)] public NetworkArray<TelekinesisFlight> flights { get; }
     [Networked] public NetworkBool orbitOn { get; private set; }
     [Networked] public byte orbitLevel { get; private set; }
     [Networked] public NetworkId markedTarget { get; private set; }

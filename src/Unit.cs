@@ -58,17 +58,17 @@ namespace chronicle
 
             statsDict = Stat.MakeStatDictionary(new List<Stat>
             {
-                new StatResourceFixed((int)GameMode_withChronicle.StatID.Health, fMin: 0, fMax: config.healthMax, defaultVal: config.healthMax / 2),
+                new StatResourceFixed((int)GameMode_withChronicle.StatID.Health, _min: 0, _max: config.healthMax, _current: config.healthMax / 2),
                 new StatScalarFixed((int)GameMode_withChronicle.StatID.HealthReg, config.healthReg),
 
-                new StatResourceFixed((int)GameMode_withChronicle.StatID.Mana, fMin: 0, fMax: config.manaMax, defaultVal: config.manaMax / 2),
+                new StatResourceFixed((int)GameMode_withChronicle.StatID.Mana, _min: 0, _max: config.manaMax, _current: config.manaMax / 2),
                 new StatScalarFixed((int)GameMode_withChronicle.StatID.ManaReg, config.manaReg),
 
-                new StatResourceFixed((int)GameMode_withChronicle.StatID.Stamina, fMin: 0, fMax: config.staminaMax, defaultVal: config.staminaMax / 2),
+                new StatResourceFixed((int)GameMode_withChronicle.StatID.Stamina, _min: 0, _max: config.staminaMax, _current: config.staminaMax / 2),
                 new StatScalarFixed((int)GameMode_withChronicle.StatID.StaminaReg, config.staminaReg),
 
-                new StatScalarFixed((int)GameMode_withChronicle.StatID.Walk, config.speed_walk),
-                new StatScalarFixed((int)GameMode_withChronicle.StatID.Run, config.speed_run)
+                new StatScalarFixed((int)GameMode_withChronicle.StatID.Walk_Speed, config.speed_walk),
+                new StatScalarFixed((int)GameMode_withChronicle.StatID.Run_Speed, config.speed_run)
             });
             // A subclass that returns its own dictionary replaces the default stats entirely.
             statsDict = ResolveStats() ?? statsDict;

@@ -29,7 +29,7 @@ namespace chronicle
     protected KCC kcc;
 
     [Networked][Capacity(3)] public NetworkArray<float> categoryCooldownUntil { get; }
-    [Networked][Capacity(3)] protected NetworkArray<float> categoryCooldownDuration { get; }
+    [Networked][Capacity(3)] public NetworkArray<float> categoryCooldownDuration { get; }
     [Networked] public float globalCooldownUntil { get; set; }
     [Networked] protected float globalCooldownDuration { get; set; }
 
@@ -38,12 +38,12 @@ namespace chronicle
     [Networked] public float dashEndTime { get; protected set; }
     [Networked] public byte airDashesUsed { get; protected set; }
 
-    [Networked] private long activeToggleMask { get; set; }
-    [Networked][Capacity(MAX_STATUS_SLOTS)] private NetworkArray<StatusNetworked> statusEffects { get; }
+    [Networked] public long activeToggleMask { get; set; }
+    [Networked][Capacity(MAX_STATUS_SLOTS)] public NetworkArray<StatusNetworked> statusEffects { get; }
     [Networked] private byte statusInstanceCounter { get; set; }
 
     [Networked] public byte attackCounter { get; set; }
-    [Networked] private int attackWeaponStep { get; set; }
+    [Networked] public int attackWeaponStep { get; set; }
     [Networked] private int attackKind { get; set; }
     [Networked] private float attackDuration { get; set; }
     [Networked][Capacity(13)] public NetworkArray<WeaponBuffNetworked> weaponBuffs { get; }
@@ -51,9 +51,9 @@ namespace chronicle
     [Networked] public short animationHitCounter { get; set; }
     protected short lastHitCounter;
     protected byte lastAttackCounter;
-    [Networked] private byte castSfxCounter { get; set; }
-    [Networked] private short castSfxSkillId { get; set; }
-    [Networked] private byte hitSfxCounter { get; set; }
+    [Networked] public byte castSfxCounter { get; set; }
+    [Networked] public short castSfxSkillId { get; set; }
+    [Networked] public byte hitSfxCounter { get; set; }
     [Networked] protected NetworkBool running { get; set; }
 
     public Dictionary<int, PerkState> perksDict { get; protected set; }
@@ -228,9 +228,9 @@ namespace chronicle
     }
     public virtual Animator currentAnimator => null;
     public bool wasRunning => running && moved;
-    [Networked] private int diedAtTick { get; set; }
+    [Networked] public int diedAtTick { get; set; }
     public bool isDead => Object != null && Object.IsValid && DeathSequence.IsDead(diedAtTick);
-    [Networked] private NetworkBool OutOfWorld { get; set; }
+    [Networked] public NetworkBool OutOfWorld { get; set; }
     public virtual bool InWorld => Object == null || !Object.IsValid || !OutOfWorld;
     /// <summary>Whether a dead unit's body stays in the world. False despawns it once <see cref="DeathSequence.IsBodyDue"/> — the server decides this alone.</summary>
     public virtual bool keepsBodyOnDeath => false;

@@ -266,10 +266,10 @@ namespace chronicle
 			if (hasMove)
 			{
 				moved = true;
-				animationStance = Unit.AnimationStance.Move;
+				animationStance = AnimationStance.Move;
 			}
 			else
-				animationStance = Unit.AnimationStance.Idle;
+				animationStance = AnimationStance.Idle;
 		}
 	}
 }

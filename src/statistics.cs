@@ -124,7 +124,7 @@ namespace chronicle
 			float _min,
 			float _max,
 			float? _current)
-			: base(_statID, _min, _current)
+			: base(_statID, _min, _current, null)
 		{
 			max = _max;
 			current = _current ?? max;
@@ -690,7 +690,7 @@ namespace chronicle
         public override float ModifyStat(StatusNetworked _e, int _statID, float _value)
         {
             // Only the two speed stats are slowed; every other stat passes through.
-            if (_statID != (int)StatID.PLAYER_SPEED && _statID != (int)StatID.MOVEMENT_SPEED)
+            if (_statID != (int)GameMode_withChronicle.StatID.Run_Speed && _statID != (int)GameMode_withChronicle.StatID.Walk_Speed)
 				return _value;
 
             // Composition and floor owned by StatusMath.ComposeSlow
@@ -722,7 +722,7 @@ namespace chronicle
             if (!StatusMath.IsCadenceTick(_unit.Runner.Tick, _e.startTick, (int)_e.v1))
 				return;
 
-            _unit.ApplyStatus((byte)StatusID.Stun, (int)_e.v2, _e.source);
+            _unit.ApplyStatus((byte)StatusID.Stunned, (int)_e.v2, _e.source);
         }
     }
 
@@ -743,7 +743,7 @@ namespace chronicle
 
             float _wanted = _incoming * _e.v0;
             // Affordable is in damage points: mana 30 at v1 = 2 covers 15 damage.
-            float _affordable = _unit.GetUnitStat<IStatResource>((int)StatID.MANA).current / _e.v1;
+            float _affordable = _unit.GetUnitStat<IStatResource>((int)GameMode_withChronicle.StatID.Mana).current / _e.v1;
             // Absorb is the smaller of the wanted share and what mana can pay: hit 40, v0 0.5 and
             // 15 affordable gives 15.
             float _absorbed = _wanted < _affordable ? _wanted : _affordable;
@@ -754,7 +754,7 @@ namespace chronicle
             // Mana spent is absorbed damage times v1, so 15 absorbed at v1 = 2 costs 30 mana.
             _unit.SpendMana(_absorbed * _e.v1);
 
-            (_unit.ActiveToggle((int)SkillID.MANA_SHIELD) as SkillDefintion_ManaShield.Skill_ManaShield)
+            (_unit.ActiveToggle((int)GameMode_withChronicle.SkillID.ManaShield) as SkillDefintion_ManaShield.Skill_ManaShield)
                 ?.OnAbsorbed(_unit, _absorbed * _e.v1);
 
             return _absorbed;

@@ -63,7 +63,7 @@ namespace chronicle.UI
                 // The id is copied into a local so each click handler keeps its own swatch's id.
                 string id = color.id;
 
-                Button swatch = new Button { name = $"Swatch_{id}" };
+                UnityEngine.UIElements.Button swatch = new UnityEngine.UIElements.Button { name = $"Swatch_{id}" };
                 swatch.text = string.Empty;
                 swatch.userData = id;
                 swatch.AddToClassList("colorSwatchRow_swatch");

@@ -26,7 +26,7 @@ namespace chronicle.UI
 		/// <summary>Text lookup used to resolve the header and lines - tests can swap it to localize without a label bank.</summary>
 		public static Func<string, string> Lookup = CombatLogText.Labels;
 
-		private readonly Label headerText;
+		private readonly UnityEngine.UIElements.Label headerText;
 		private readonly VisualElement lines;
 
 		private CombatLogEntry entry;
@@ -39,7 +39,7 @@ namespace chronicle.UI
 
 			AddToClassList(CLASS_ROOT);
 
-			headerText = this.Q<Label>("HeaderText");
+			headerText = this.Q<UnityEngine.UIElements.Label>("HeaderText");
 			// Rich text is off so resolved strings are drawn literally and cannot inject markup.
 			headerText.enableRichText = false;
 			lines = this.Q<VisualElement>("Lines");
@@ -138,7 +138,7 @@ namespace chronicle.UI
 				{
 					// A line with no text still gets an empty row so the count matches the entry's
 					// lines.
-					var row = new Label(line.text != null ? line.text.Resolve(Lookup) : string.Empty);
+					var row = new UnityEngine.UIElements.Label(line.text != null ? line.text.Resolve(Lookup) : string.Empty);
 					row.enableRichText = false;
 					row.AddToClassList("combatLogEntry_line");
 					row.style.color = line.color;

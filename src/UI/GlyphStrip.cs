@@ -245,7 +245,7 @@ namespace chronicle.UI
         private static Texture2D Ramp(SkillParameter _p, int _level, RampCap _cap, out int _lit, out int _steps, params Texture2D[] _glyphs)
         {
             SlotRenderMath.BandOf(SkillParameter.Magnitude(_level), _p.GetMaxLevel(_level),
-                _cap, out int _band, out _lit, out _steps, bands: 3);
+                _cap, out int _band, out _lit, out _steps, _bands: 3);
 
             // Clamps the band so a cap that yields more bands than glyphs still picks the last
             // glyph.
@@ -256,7 +256,7 @@ namespace chronicle.UI
         private static Color Tier(SkillParameter _p, int _level, out int _lit, out int _steps)
         {
             SlotRenderMath.BandOf(SkillParameter.Magnitude(_level), _p.GetMaxLevel(_level),
-                RampCap.TopLevel, out int _band, out _lit, out _steps, bands: 3);
+                RampCap.TopLevel, out int _band, out _lit, out _steps, _bands: 3);
 
             return TIER_COLORS[Mathf.Min(_band, TIER_COLORS.Length - 1)];
         }
@@ -284,7 +284,7 @@ namespace chronicle.UI
                 return _s.temperature.neutral;
             }
 
-            SlotRenderMath.BandOf(SkillParameter.Magnitude(_level), _p.GetMaxLevel(_level), RampCap.None, out int _band, out _lit, out _steps, bands: 2);
+            SlotRenderMath.BandOf(SkillParameter.Magnitude(_level), _p.GetMaxLevel(_level), RampCap.None, out int _band, out _lit, out _steps, _bands: 2);
             // The sign picks the cold or hot ramp; how lit the bar is picks the step along it.
             _tint = (_level < 0 ? COLD_TINTS : HOT_TINTS)[SlotRenderMath.TintIndex(_lit, _steps, TEMPERATURE_TINTS)];
 

@@ -1086,7 +1086,7 @@ namespace chronicle.UI
 
                 var _tag = _card.Q("Selected");
                 if (_tag != null)
-                    _tag.style.visibility = _selected ? Visibility.Visible : Visibility.Hidden;
+                    _tag.style.visibility = _selected ? UnityEngine.UIElements.Visibility.Visible : UnityEngine.UIElements.Visibility.Hidden;
             }
         }
 

@@ -498,10 +498,10 @@ namespace chronicle.UI
         {
             var p = new TeamPennant
             {
-                Charge = _sigil ?? (_team == 1 ? TeamPennant.Sigil.Red
-                                : _team == 2 ? TeamPennant.Sigil.Blue
-                                : _team == 3 ? TeamPennant.Sigil.Amber
-                                : _team == 4 ? TeamPennant.Sigil.Green : TeamPennant.Sigil.None)
+                Charge = _sigil ?? (_team == 1 ? TeamPennant.Sigil.Star
+                                : _team == 2 ? TeamPennant.Sigil.Crescent
+                                : _team == 3 ? TeamPennant.Sigil.Crown
+                                : _team == 4 ? TeamPennant.Sigil.Leaf : TeamPennant.Sigil.None)
             };
             p.AddToClassList(CLASS_PENNANT);
             p.AddToClassList(CLASS_PENNANT_TEAM + TeamKey(_team));

@@ -426,7 +426,7 @@ namespace chronicle.UI
             Debug.LogWarning("MatchmakingLobby: the match could not be joined - back to the multiplayer lobby");
             if (LoadScreenManager.Exists)
                 LoadScreenManager.HideLoadingScreen();
-            MenuReturn.LeaveGame(game);
+            MenuReturn.LeaveGame(game, null);
         }
 
         /// <summary>Whether the lobby scene is the active scene.</summary>

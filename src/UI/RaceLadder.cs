@@ -11,14 +11,14 @@ namespace chronicle.UI
         public const float ROW_HEIGHT = 50f;
 
         private readonly VisualElement tab;
-        private readonly Label listHeading;
-        private readonly Label listCount;
+        private readonly UnityEngine.UIElements.Label listHeading;
+        private readonly UnityEngine.UIElements.Label listCount;
         private readonly ScrollView list;
         private readonly VisualElement head;
         private readonly ScrollView ladderScroll;
         private readonly VisualElement rows;
         private readonly ScrollView detail;
-        private readonly Label scope;
+        private readonly UnityEngine.UIElements.Label scope;
 
         private float rowHeight = ROW_HEIGHT;
         private float viewHeight = float.NaN;
@@ -48,14 +48,14 @@ namespace chronicle.UI
                 .CloneTree(this);
 
             tab = this.Q<VisualElement>("Tab");
-            listHeading = this.Q<Label>("ListHeading");
-            listCount = this.Q<Label>("ListCount");
+            listHeading = this.Q<UnityEngine.UIElements.Label>("ListHeading");
+            listCount = this.Q<UnityEngine.UIElements.Label>("ListCount");
             list = this.Q<ScrollView>("List");
             head = this.Q<VisualElement>("Head");
             ladderScroll = this.Q<ScrollView>("LadderScroll");
             rows = this.Q<VisualElement>("Rows");
             detail = this.Q<ScrollView>("DetailScroll");
-            scope = this.Q<Label>("Scope");
+            scope = this.Q<UnityEngine.UIElements.Label>("Scope");
 
             AddToClassList("raceLadderHost");
             style.flexGrow = 1f;
@@ -480,7 +480,7 @@ namespace chronicle.UI
             progress.MaxValue = headCapped ? 1 : Mathf.Max(1, Mathf.RoundToInt(_l.minutesForLevel));
             progress.Current = headCapped ? 1 : Mathf.FloorToInt(_l.minutesInLevel);
 
-            Label progressText = progress.Q<Label>("Text");
+            UnityEngine.UIElements.Label progressText = progress.Q<UnityEngine.UIElements.Label>("Text");
 
             if (progressText != null)
                 progressText.text = RaceProgressText.RootToNext(_l);
@@ -611,7 +611,7 @@ namespace chronicle.UI
 
             built.Add(left);
 
-            Label minutes = Text(RaceProgressText.Minutes(_row.cumulativeMinutes), "raceLadder_rowMinutes");
+            UnityEngine.UIElements.Label minutes = Text(RaceProgressText.Minutes(_row.cumulativeMinutes), "raceLadder_rowMinutes");
             minutes.EnableInClassList("raceLadder_rowMinutes--reached", _row.reached);
             built.Add(minutes);
 
@@ -890,7 +890,7 @@ namespace chronicle.UI
                 figure.Add(Text(level.ToString(), "raceLadder_text--small"));
                 row.Add(figure);
 
-                Label effectText = Text(RaceProgressText.EffectSummary(effect), "raceLadder_text--wrap");
+                UnityEngine.UIElements.Label effectText = Text(RaceProgressText.EffectSummary(effect), "raceLadder_text--wrap");
                 effectText.tooltip = string.Join("\n", effect);
                 row.Add(effectText);
 
@@ -916,13 +916,13 @@ namespace chronicle.UI
         {
             VisualElement section = Box("raceLadder_sect");
 
-            var title = new Label(_title.ToUpperInvariant());
+            var title = new UnityEngine.UIElements.Label(_title.ToUpperInvariant());
             title.AddToClassList("raceLadder_sectTitle");
             section.Add(title);
 
             if (_small != null)
             {
-                var small = new Label(_small);
+                var small = new UnityEngine.UIElements.Label(_small);
                 small.AddToClassList("raceLadder_sectSmall");
                 section.Add(small);
             }
@@ -1026,9 +1026,9 @@ namespace chronicle.UI
             return element;
         }
 
-        private static Label Text(string _text, params string[] _classes)
+        private static UnityEngine.UIElements.Label Text(string _text, params string[] _classes)
         {
-            var label = new Label(_text);
+            var label = new UnityEngine.UIElements.Label(_text);
             label.AddToClassList("raceLadder_text");
 
             if (_classes != null)

@@ -96,7 +96,7 @@ namespace chronicle.UI {
             act.style.display = _data.act is null ? DisplayStyle.None : DisplayStyle.Flex;
             // The label is only written when an act is present; otherwise it keeps old text but
             // stays hidden.
-            if (_data.act is int _act) act.LabelText = new Condition_Act(_act).Describe();
+            if (_data.act is Act _act) act.LabelText = new Condition_Act(_act).Describe();
         }
     }
 }

@@ -203,7 +203,7 @@ namespace chronicle.UI
 
 		public void Render()
 		{
-			if (client == null || client.State == MatchmakingState.Inactive || client.State == MatchmakingState.Cancelled)
+			if (client == null || client.State == MatchmakingState.Idle || client.State == MatchmakingState.Cancelled)
 			{
 				// Inactive or cancelled closes the screen and raises onClosed, but only if it was
 				// open.
@@ -245,7 +245,7 @@ namespace chronicle.UI
 			}
 			else if (found)
 			{
-				MatchmakingAssignment assignment = client.Assignment;
+				Assigned assignment = client.Assignment;
 				TitleKey = "general.matchmaking.matchFound";
 				Status = new UiLine("general.matchmaking.joining", null);
 				Hint = new UiLine("general.matchmaking.joiningHint", null);

@@ -127,18 +127,18 @@ namespace chronicle.UI
         }
 
         // Whole-slot visual.
-        // Priority: resource refusal > hard refusal > Cooldown > Default; Toggled combines with any of them.
+        // Priority: resource refusal > hard refusal > Cooldown > None; Toggled combines with any of them.
         public SlotVisual Visual { get; private set; }
         public event Action<SlotVisual> onVisualChanged;
 
         public static SlotVisual VisualFor(SlotReason _reason, bool _toggled, bool _coolingDown)
         {
             // Resource refusal wins over a hard refusal, and either one hides the cooldown. For
-            // example, NoMana while cooling down gives Refusal, not Cooldown.
-            SlotVisual result = SlotReasons.IsResource(_reason) ? SlotVisual.Refusal
-                : SlotReasons.IsRefusal(_reason) ? SlotVisual.UnusableRefusal
+            // example, NoMana while cooling down gives OutOfResource, not Cooldown.
+            SlotVisual result = SlotReasons.IsResource(_reason) ? SlotVisual.OutOfResource
+                : SlotReasons.IsRefusal(_reason) ? SlotVisual.Blocked
                 : _coolingDown ? SlotVisual.Cooldown
-                : SlotVisual.Default;
+                : SlotVisual.None;
             if (_toggled) result |= SlotVisual.Toggled;
             return result;
         }
@@ -265,9 +265,9 @@ namespace chronicle.UI
                 return;
             }
 
-            // Refusal policy is owned by SlotReasons.Decide; a locked skill refuses as Unusable.
+            // Refusal policy is owned by SlotReasons.Decide; a locked skill refuses as Locked.
             bool unlocked = SkillUnlocks.IsUnlocked(skill, caster.perksDict);
-            SlotReason refusal = unlocked ? skill.RefuseReason(caster) : SlotReason.Unusable;
+            SlotReason refusal = unlocked ? skill.RefuseReason(caster) : SlotReason.Locked;
             SlotReason reason = SlotReasons.Decide(unlocked, skill.MissingResource(caster), refusal);
             // Only players on an action bar slot can be toggled; plain skill lists never show
             // Toggled.

@@ -108,7 +108,7 @@ namespace chronicle.UI
                 case StatValueType.Value:
                     // Attributes show their single value; anything else is treated as a resource
                     // and shows its max.
-                    text!.LabelText = stat.type == StatType.Attribute
+                    text!.LabelText = stat.type == Stat.StatType.Scalar
                     ? ((IStatScaler)stat).value.ToString()
                     : ((IStatResource)stat).max.ToString();
 
@@ -116,7 +116,7 @@ namespace chronicle.UI
                 case StatValueType.Resource:
                     // Resource mode shows current over max for resources, for example "40 / 100",
                     // but attributes still show their single value.
-                    text!.LabelText = stat.type == StatType.Attribute
+                    text!.LabelText = stat.type == Stat.StatType.Scalar
                     ? ((IStatScaler)stat).value.ToString()
                     : string.Format("{0} / {1}", ((IStatResource)stat).current, ((IStatResource)stat).max);
                     break;

@@ -130,6 +130,26 @@ namespace chronicle.UI
 			return grid;
 		}
 
+		// One tile: its glyph, the count with its optional "/ n" total, and the translated wording.
+		private static VisualElement Tile(PoolTileView _tile, Func<string, string> _label)
+		{
+			VisualElement tile = Make(TILE);
+			tile.Add(new StatusIcon(IconOf(_tile.tile)));
+			UnityEngine.UIElements.Label value = Text(TILE_VALUE);
+			value.text = _tile.value.ToString();
+			tile.Add(value);
+			if (_tile.of.HasValue)
+			{
+				UnityEngine.UIElements.Label of = Text(TILE_OF);
+				of.text = "/ " + _tile.of.Value;
+				tile.Add(of);
+			}
+			UnityEngine.UIElements.Label caption = Text(TILE_LABEL);
+			caption.text = _label(_tile.labelKey);
+			tile.Add(caption);
+			return tile;
+		}
+
 		/// <summary>
 		/// Maps each pool tile to its glyph; any tile not listed falls back to the search glyph.
 		/// </summary>

@@ -8,6 +8,7 @@ using UnityEngine.UI;
 using UnityEngine.Serialization;
 using UnityEngine.InputSystem;
 using UnityEngine.UIElements;
+using Debug = UnityEngine.Debug;
 
 namespace chronicle.UI
 {

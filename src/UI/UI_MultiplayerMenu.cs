@@ -528,7 +528,7 @@ namespace chronicle.UI
 
             ProfileData profile = AccountManager.Instance != null ? AccountManager.Instance.Profile : null;
             Show(raceWindow, true);
-            multiplayer.style.visibility = Visibility.Hidden;
+            multiplayer.style.visibility = UnityEngine.UIElements.Visibility.Hidden;
             // Shown from the player's own profile, under the ruleset the panel picked.
             raceWindow.ShowRaceFromProfile(_race, profile, _ruleset, true);
         }
@@ -542,7 +542,7 @@ namespace chronicle.UI
                 return;
             }
             Show(raceWindow, false);
-            multiplayer.style.visibility = Visibility.Visible;
+            multiplayer.style.visibility = UnityEngine.UIElements.Visibility.Visible;
             if (router != null && lobbyShown)
             {
                 FocusInto(router.View);
@@ -553,7 +553,7 @@ namespace chronicle.UI
         {
             raceWindow.ShowWindow = false;
             Show(raceWindow, false);
-            multiplayer.style.visibility = Visibility.Visible;
+            multiplayer.style.visibility = UnityEngine.UIElements.Visibility.Visible;
         }
 
         private void OnNavigationCancel(NavigationCancelEvent _evt)
@@ -579,7 +579,7 @@ namespace chronicle.UI
             {
                 // The race window may use Escape for its own step back. It closes only when it
                 // reports Close.
-                if (raceWindow.Escape() == ResearchWindow.EscapeAction.Close)
+                if (raceWindow.Escape() == ResearchEscapeStep.Close)
                 {
                     raceWindow.Close();
                 }
@@ -649,7 +649,7 @@ namespace chronicle.UI
         {
             if (multiplayer != null)
             {
-                multiplayer.style.visibility = _open ? Visibility.Hidden : Visibility.Visible;
+                multiplayer.style.visibility = _open ? UnityEngine.UIElements.Visibility.Hidden : UnityEngine.UIElements.Visibility.Visible;
             }
         }
 
@@ -1290,7 +1290,7 @@ namespace chronicle.UI
             {
                 return;
             }
-            multiplayer.style.visibility = Visibility.Hidden;
+            multiplayer.style.visibility = UnityEngine.UIElements.Visibility.Hidden;
             FocusMatchResult();
         }
         
@@ -1314,7 +1314,7 @@ namespace chronicle.UI
             {
                 return;
             }
-            multiplayer.style.visibility = Visibility.Visible;
+            multiplayer.style.visibility = UnityEngine.UIElements.Visibility.Visible;
             if (router != null && lobbyShown)
             {
                 FocusInto(router.View);

@@ -33,14 +33,14 @@ namespace chronicle.UI
         VisualElement unitPlate;
         UnitTypeGlyph typeGlyph;
         TeamPennant pennant;
-        Label nameLabel;
+        UnityEngine.UIElements.Label nameLabel;
         StatsBar stats_health;
         StatsBar stats_stamina;
         StatsBar stats_mana;
         VisualElement mark_row;
         VisualElement mark_icon;
         CooldownOverlay mark_sweep;
-        Label mark_time;
+        UnityEngine.UIElements.Label mark_time;
 
         /// <summary>
         /// Remembers which unit the health trail was enabled for, so it is switched on once per
@@ -64,14 +64,14 @@ namespace chronicle.UI
             unitPlate = ui.Q<VisualElement>("UnitPlate");
             typeGlyph = ui.Q<UnitTypeGlyph>("TypeGlyph");
             pennant = ui.Q<TeamPennant>("Pennant");
-            nameLabel = ui.Q<Label>("Name");
+            nameLabel = ui.Q<UnityEngine.UIElements.Label>("Name");
             stats_health = ui.Q<StatsBar>("Health");
             stats_stamina = ui.Q<StatsBar>("Stamina");
             stats_mana = ui.Q<StatsBar>("Mana");
             mark_row = ui.Q<VisualElement>("Mark");
             mark_icon = ui.Q<VisualElement>("MarkIcon");
             mark_sweep = ui.Q<CooldownOverlay>("MarkSweep");
-            mark_time = ui.Q<Label>("MarkTime");
+            mark_time = ui.Q<UnityEngine.UIElements.Label>("MarkTime");
             // Mana and stamina visibility is fixed here; toggling showMana or showStamina after
             // Awake changes what is read but not whether the bar is displayed.
             stats_mana.style.display = showMana ? DisplayStyle.Flex : DisplayStyle.None;
@@ -132,7 +132,7 @@ namespace chronicle.UI
                 // keep their last values until stats exist.
                 if (unit.statsDict?.Count > 0)
                 {
-                    IStatResource health = unit.GetUnitStat<IStatResource>((int)UnitStatType.health);
+                    IStatResource health = unit.GetUnitStat<IStatResource>(UnitStats.health);
                     // Stats are truncated to int; for example 99.9 of 100 shows as 99.
                     stats_health.MaxValue = (int)health.max;
                     stats_health.Current = (int)health.current;
@@ -145,13 +145,13 @@ namespace chronicle.UI
                     }
                     if (showMana)
                     {
-                        IStatResource mana = unit.GetUnitStat<IStatResource>((int)UnitStatType.mana);
+                        IStatResource mana = unit.GetUnitStat<IStatResource>(UnitStats.mana);
                         stats_mana.MaxValue = (int)mana.max;
                         stats_mana.Current = (int)mana.current;
                     }
                     if (showStamina)
                     {
-                        IStatResource stamina = unit.GetUnitStat<IStatResource>((int)UnitStatType.stamina);
+                        IStatResource stamina = unit.GetUnitStat<IStatResource>(UnitStats.stamina);
                         stats_stamina.MaxValue = (int)stamina.max;
                         stats_stamina.Current = (int)stamina.current;
                     }

@@ -66,8 +66,8 @@ namespace chronicle.UI {
             // a leaf too, where it does nothing: Choose() keeps its kind guard regardless.
             focusable = true;
 
-            RegisterCallback<ClickEvent>(_ => Choose(viaKeyboard: false));
-            RegisterCallback<NavigationSubmitEvent>(_ => Choose(viaKeyboard: true));
+            RegisterCallback<ClickEvent>(_ => Choose(_viaKeyboard: false));
+            RegisterCallback<NavigationSubmitEvent>(_ => Choose(_viaKeyboard: true));
 
             UI_Tooltip.RegisterTooltip(this, TooltipText);
 

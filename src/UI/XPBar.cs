@@ -14,7 +14,7 @@ namespace chronicle.UI
         int current = 25;
         bool showText = true;
         VisualElement fill;
-        Label text;
+        UnityEngine.UIElements.Label text;
 
         [UxmlAttribute]
         public int MaxValue
@@ -45,7 +45,7 @@ namespace chronicle.UI
             uxml.CloneTree(this);
 
             fill = this.Q<VisualElement>("Fill");
-            text = this.Q<Label>("Text");
+            text = this.Q<UnityEngine.UIElements.Label>("Text");
             UpdateControl();
         }
 

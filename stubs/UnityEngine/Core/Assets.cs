@@ -16,6 +16,7 @@ namespace UnityEngine
         public static ScriptableObject CreateInstance(Type _type)
         {
             var so = (ScriptableObject)Activator.CreateInstance(_type, true);
+            Cloner.InitDefaults(so);
             so.name = "";
             MethodInfo awake = _type.GetMethod("Awake", Headless.AnyInstance, null, Type.EmptyTypes, null);
             MethodInfo enable = _type.GetMethod("OnEnable", Headless.AnyInstance, null, Type.EmptyTypes, null);
@@ -113,6 +114,7 @@ namespace UnityEngine
         internal static Object LoadAsset(string _file, Type _type)
         {
             var so = (ScriptableObject)Activator.CreateInstance(_type, true);
+            Cloner.InitDefaults(so);
             FromJsonOverwrite(File.ReadAllText(_file), so);
             return so;
         }

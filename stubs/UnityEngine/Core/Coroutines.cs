@@ -90,6 +90,29 @@ namespace UnityEngine
         public bool IsCompleted => task.IsCompleted;
     }
 
+    /// <summary>Unity's AwaitableCompletionSource: an Awaitable finished by hand; Reset starts a fresh one.</summary>
+    public class AwaitableCompletionSource
+    {
+        TaskCompletionSource source = new(TaskCreationOptions.RunContinuationsAsynchronously);
+        public Awaitable Awaitable => new Awaitable(source.Task);
+        public void SetResult() => source.SetResult();
+        public bool TrySetResult() => source.TrySetResult();
+        public void SetException(Exception _e) => source.SetException(_e);
+        public void SetCanceled() => source.SetCanceled();
+        public void Reset() => source = new(TaskCreationOptions.RunContinuationsAsynchronously);
+    }
+
+    public class AwaitableCompletionSource<T>
+    {
+        TaskCompletionSource<T> source = new(TaskCreationOptions.RunContinuationsAsynchronously);
+        public Awaitable<T> Awaitable => new Awaitable<T>(source.Task);
+        public void SetResult(T _value) => source.SetResult(_value);
+        public bool TrySetResult(T _value) => source.TrySetResult(_value);
+        public void SetException(Exception _e) => source.SetException(_e);
+        public void SetCanceled() => source.SetCanceled();
+        public void Reset() => source = new(TaskCreationOptions.RunContinuationsAsynchronously);
+    }
+
     public struct AwaitableMethodBuilder
     {
         AsyncTaskMethodBuilder inner;

@@ -60,6 +60,7 @@ namespace UnityEngine
         internal Component AddComponentSilently(Type _type)
         {
             var c = (Component)Activator.CreateInstance(_type, true);
+            if (c is MonoBehaviour) Cloner.InitDefaults(c);
             c.gameObject = this;
             c.name = name;
             components.Add(c);

@@ -64,6 +64,9 @@ namespace UnityEngine
             foreach (var h in hooks.Where(_x => _x.a.loadType == RuntimeInitializeLoadType.AfterSceneLoad)) Call(h.m, null);
         }
 
+        /// <summary>A prefab: a GameObject in no scene, so its scripts never wake; Instantiate makes live copies.</summary>
+        public static GameObject CreatePrefab(string _name) => new GameObject(_name, false);
+
         /// <summary>Ends the running game: every object destroyed, every queue emptied, time at zero (a fresh start for tests).</summary>
         public static void Reset()
         {

@@ -33,7 +33,7 @@ namespace UnityEngine
         public Color GetPixel(int _x, int _y) => pixels[Mathf.Clamp(_y, 0, height - 1) * width + Mathf.Clamp(_x, 0, width - 1)];
         public Color[] GetPixels() => (Color[])pixels.Clone();
         public void Apply() { }
-        public void Apply(bool _updateMipmaps, bool _makeNoLongerReadable = false) { }
+        public void Apply(bool updateMipmaps, bool makeNoLongerReadable = false) { }
         public static Texture2D whiteTexture => new Texture2D(4, 4);
     }
 

@@ -141,7 +141,7 @@ namespace UnityEngine
             return go;
         }
 
-        static readonly Type[] bases = { typeof(object), typeof(Object), typeof(Component), typeof(Behaviour), typeof(MonoBehaviour) };
+        static readonly Type[] bases = { typeof(object), typeof(Object), typeof(Component), typeof(Behaviour), typeof(MonoBehaviour), typeof(ScriptableObject) };
 
         static IEnumerable<FieldInfo> SerializedFields(Type _type)
         {
@@ -154,6 +154,30 @@ namespace UnityEngine
                     if (f.IsPublic || f.GetCustomAttribute<SerializeField>() != null || f.GetCustomAttribute<SerializeReference>() != null)
                         yield return f;
                 }
+        }
+
+        /// <summary>
+        /// What Unity's serializer gives a new script: no serialized list, array or [Serializable]
+        /// class field is left null (to a depth of 10, as Unity stops there).
+        /// </summary>
+        internal static void InitDefaults(object _target, int _depth = 0)
+        {
+            if (_depth >= 10) return;
+            foreach (FieldInfo f in SerializedFields(_target.GetType()))
+            {
+                if (f.GetValue(_target) != null || typeof(Object).IsAssignableFrom(f.FieldType) || f.IsInitOnly) continue;
+                Type t = f.FieldType;
+                object value = null;
+                if (t.IsArray) value = Array.CreateInstance(t.GetElementType(), 0);
+                else if (t.IsGenericType && t.GetGenericTypeDefinition() == typeof(List<>)) value = Activator.CreateInstance(t);
+                else if (t.IsClass && t != typeof(string) && !t.IsAbstract && t.GetCustomAttribute<SerializableAttribute>() != null && t.Namespace?.StartsWith("System") != true && t.GetConstructor(Type.EmptyTypes) != null)
+                {
+                    value = Activator.CreateInstance(t);
+                    InitDefaults(value, _depth + 1);
+                }
+                else if (t == typeof(string)) value = "";
+                if (value != null) f.SetValue(_target, value);
+            }
         }
 
         internal static void CopyFields(object _src, object _dst, Dictionary<Object, Object> _map)

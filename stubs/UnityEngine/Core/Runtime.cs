@@ -180,3 +180,12 @@ namespace UnityEngine
     /// <summary>Key codes with Unity's numbers, for the keys the game names.</summary>
     public enum KeyCode { None = 0, Backspace = 8, Tab = 9, Return = 13, Escape = 27, Space = 32, KeypadEnter = 271 }
 }
+
+namespace UnityEngine
+{
+    public class UnityException : Exception
+    {
+        public UnityException() { }
+        public UnityException(string _message) : base(_message) { }
+    }
+}

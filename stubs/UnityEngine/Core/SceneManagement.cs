@@ -7,6 +7,7 @@ namespace UnityEngine.SceneManagement
 {
     public enum LoadSceneMode { Single, Additive }
     public enum UnloadSceneOptions { None, UnloadAllEmbeddedSceneObjects }
+    public enum LocalPhysicsMode { None = 0, Physics2D = 1, Physics3D = 2 }
 
     public struct Scene : IEquatable<Scene>
     {
