@@ -1,10 +1,18 @@
 using System;
+using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
+using System.Linq;
 using UnityEngine;
+using UnityEngine.InputSystem;
+using UnityEngine.UIElements;
 
 namespace Host
 {
-    /// <summary>Text commands a person or a script types on standard input.</summary>
+    /// <summary>
+    /// Text commands a person or a script types on standard input: the screen is printed as text,
+    /// elements are clicked and typed into by name, input actions pressed by name.
+    /// </summary>
     public class TextConsole
     {
         readonly TextWriter output;
@@ -17,7 +25,7 @@ namespace Host
             string[] parts = _line.Trim().Split(' ', 2, StringSplitOptions.RemoveEmptyEntries);
             _seconds = 1f;
             if (parts.Length == 0 || parts[0].ToLowerInvariant() != "wait") return false;
-            if (parts.Length > 1) _seconds = float.Parse(parts[1], System.Globalization.CultureInfo.InvariantCulture);
+            if (parts.Length > 1) _seconds = float.Parse(parts[1], CultureInfo.InvariantCulture);
             return true;
         }
 
@@ -28,18 +36,156 @@ namespace Host
             string argument = parts.Length > 1 ? parts[1].Trim() : "";
             switch (parts[0].ToLowerInvariant())
             {
+                case "show":
+                    output.Write(Screen());
+                    break;
+                case "click":
+                    output.WriteLine(Click(argument));
+                    break;
+                case "type":
+                    string[] field = argument.Split(' ', 2);
+                    output.WriteLine(Type(field[0], field.Length > 1 ? field[1] : ""));
+                    break;
+                case "press":
+                    output.WriteLine(Press(argument));
+                    break;
                 case "quit":
                     Application.Quit();
                     if (!Headless.quitRequested) output.WriteLine("(the game holds the quit)");
                     break;
                 case "help":
-                    output.WriteLine("commands: wait <seconds>, quit");
+                    output.WriteLine("commands: show, click <name>, type <name> <text>, press <action>, wait [seconds], quit");
                     break;
                 default:
                     output.WriteLine($"unknown command '{parts[0]}' (help lists them)");
                     break;
             }
             output.Flush();
+        }
+
+        /// <summary>The visible screen: each shown document, top last, as an indented tree of named or texted elements.</summary>
+        public static string Screen()
+        {
+            var text = new System.Text.StringBuilder();
+            foreach (UIDocument doc in Documents().Reverse())
+            {
+                var lines = new System.Text.StringBuilder();
+                for (int i = 0; i < doc.rootVisualElement.hierarchy.childCount; i++)
+                    Describe(doc.rootVisualElement.hierarchy.ElementAt(i), 1, lines);
+                // A document with nothing shown (an idle tooltip or loading screen) is left out.
+                if (lines.Length > 0) text.AppendLine($"== {doc.gameObject.name}").Append(lines);
+            }
+            return text.ToString();
+        }
+
+        static IEnumerable<UIDocument> Documents() =>
+            UnityEngine.Object.FindObjectsByType<UIDocument>(FindObjectsSortMode.None)
+                .Where(_d => _d.isActiveAndEnabled && _d.rootVisualElement != null)
+                .OrderByDescending(_d => _d.sortingOrder);
+
+        static bool Shown(VisualElement _e) => _e.resolvedStyle.display != DisplayStyle.None && _e.resolvedStyle.visibility != Visibility.Hidden;
+
+        static void Describe(VisualElement _e, int _depth, System.Text.StringBuilder _text)
+        {
+            if (!Shown(_e)) return;
+            List<VisualElement> texts = Descendants(_e).Where(_d => _d is TextElement || IsField(_d)).ToList();
+            // A control of the game's own wrapping one text (its Label, Button) is one line.
+            bool collapse = _e.GetType().Assembly != typeof(VisualElement).Assembly && texts.Count == 1 && Shown(texts[0]);
+            string own = collapse ? Content(texts[0]) : Content(_e);
+            bool print = !string.IsNullOrEmpty(_e.name) || own != null;
+            if (print)
+            {
+                _text.Append(' ', _depth * 2).Append(_e.GetType().Name);
+                if (!string.IsNullOrEmpty(_e.name)) _text.Append(" #").Append(_e.name);
+                if (own != null) _text.Append(' ').Append(own);
+                if (!_e.enabledInHierarchy || collapse && !texts[0].enabledInHierarchy) _text.Append(" (disabled)");
+                _text.AppendLine();
+            }
+            if (collapse) return;
+            for (int i = 0; i < _e.hierarchy.childCount; i++)
+                Describe(_e.hierarchy.ElementAt(i), print ? _depth + 1 : _depth, _text);
+        }
+
+        static bool IsField(VisualElement _e) => _e is TextField || _e is Toggle || _e is Slider || _e is SliderInt || _e is DropdownField;
+
+        static string Content(VisualElement _e) => _e switch
+        {
+            TextField f => $"[{(f.isPasswordField ? new string('*', f.value?.Length ?? 0) : f.value)}]",
+            Toggle t => (t.value ? "[x]" : "[ ]") + (string.IsNullOrEmpty(t.text) ? "" : $" \"{t.text}\""),
+            Slider s => $"<{s.value.ToString(CultureInfo.InvariantCulture)} of {s.lowValue.ToString(CultureInfo.InvariantCulture)}..{s.highValue.ToString(CultureInfo.InvariantCulture)}>",
+            SliderInt s => $"<{s.value} of {s.lowValue}..{s.highValue}>",
+            DropdownField d => $"<{d.value}>",
+            TextElement t when !string.IsNullOrEmpty(t.text) => $"\"{t.text}\"",
+            _ => null,
+        };
+
+        static IEnumerable<VisualElement> Descendants(VisualElement _e)
+        {
+            for (int i = 0; i < _e.hierarchy.childCount; i++)
+            {
+                VisualElement child = _e.hierarchy.ElementAt(i);
+                yield return child;
+                foreach (VisualElement d in Descendants(child)) yield return d;
+            }
+        }
+
+        /// <summary>The first shown element of that name, topmost document first.</summary>
+        public static VisualElement Find(string _name)
+        {
+            foreach (UIDocument doc in Documents())
+            {
+                VisualElement found = Descendants(doc.rootVisualElement).FirstOrDefault(_d => _d.name == _name && ShownInHierarchy(_d));
+                if (found != null) return found;
+            }
+            return null;
+        }
+
+        static bool ShownInHierarchy(VisualElement _e)
+        {
+            for (VisualElement e = _e; e != null; e = e.hierarchy.parent)
+                if (!Shown(e)) return false;
+            return true;
+        }
+
+        /// <summary>Clicks the named element, or the button or toggle it wraps.</summary>
+        public static string Click(string _name)
+        {
+            VisualElement e = Find(_name);
+            if (e == null) return $"no shown element '{_name}'";
+            VisualElement target = e is UnityEngine.UIElements.Button || e is Toggle ? e
+                : Descendants(e).FirstOrDefault(_d => _d is UnityEngine.UIElements.Button || _d is Toggle) ?? e;
+            if (!target.enabledInHierarchy) return $"'{_name}' is disabled";
+            using (ClickEvent click = ClickEvent.GetPooled(target.worldBound.center)) target.SendEvent(click);
+            return $"clicked {_name}";
+        }
+
+        /// <summary>Types into the named field (or the field it wraps): text, a number for a slider, a choice for a dropdown.</summary>
+        public static string Type(string _name, string _text)
+        {
+            VisualElement e = Find(_name);
+            if (e == null) return $"no shown element '{_name}'";
+            VisualElement field = IsField(e) ? e : Descendants(e).FirstOrDefault(IsField);
+            if (field == null) return $"'{_name}' takes no input";
+            if (!field.enabledInHierarchy) return $"'{_name}' is disabled";
+            switch (field)
+            {
+                case TextField t: t.value = _text; break;
+                case Toggle t: t.value = bool.Parse(_text); break;
+                case Slider s: s.value = float.Parse(_text, CultureInfo.InvariantCulture); break;
+                case SliderInt s: s.value = int.Parse(_text, CultureInfo.InvariantCulture); break;
+                case DropdownField d: d.value = _text; break;
+            }
+            return $"{_name} = {_text}";
+        }
+
+        /// <summary>Presses and releases an input action ("Map/Action" or "Action").</summary>
+        public static string Press(string _action)
+        {
+            InputAction action = InputSystem.actions.FindAction(_action);
+            if (action == null) return $"no input action '{_action}'";
+            action.Press();
+            action.Release();
+            return $"pressed {_action}";
         }
     }
 }

@@ -1,19 +1,2 @@
-// Stand-in for the game's web API: a small HTTP server on 127.0.0.1 answering the routes the game
-// calls, in the envelope ApiEnvelope reads ({success, data} or {success:false, error, code}).
-// Settings (appsettings.json, environment variables such as Api__RequiredVersion, or command-line
-// arguments such as --Api:RequiredVersion=1.0.0): the version a build must have to play
-// multiplayer, and the matchmaking switch the info read carries.
-var builder = WebApplication.CreateBuilder(args);
-builder.WebHost.UseUrls(builder.Configuration["Api:Url"] ?? "http://127.0.0.1:3001");
-var app = builder.Build();
-var api = app.MapGroup("/api/v1");
-
-api.MapGet("/info", (IConfiguration _config) => Ok(new
-{
-    version = _config["Api:RequiredVersion"] ?? "1.0.0",
-    matchmaking = _config["Api:Matchmaking"] ?? "host",
-}));
-
-app.Run();
-
-static IResult Ok(object _data) => Results.Json(new { success = true, data = _data });
+// Stand-in for the game's web API: the program that serves it (see Api.cs).
+ApiServer.Api.Build(args).Run();

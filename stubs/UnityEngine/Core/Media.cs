@@ -146,12 +146,20 @@ namespace UnityEngine
     }
     public struct RefreshRate { public uint numerator, denominator; public double value => denominator == 0 ? 0 : (double)numerator / denominator; }
 
-    /// <summary>A headless screen: a window of the last size set, with a fixed list of resolutions.</summary>
+    /// <summary>
+    /// A headless screen: a window of the last size and mode set, which Unity keeps across runs in
+    /// PlayerPrefs under its "Screenmanager" keys.
+    /// </summary>
     public static class Screen
     {
-        public static int width { get; private set; } = 1920;
-        public static int height { get; private set; } = 1080;
-        public static FullScreenMode fullScreenMode { get; set; } = FullScreenMode.FullScreenWindow;
+        const string WIDTH = "Screenmanager Resolution Width", HEIGHT = "Screenmanager Resolution Height", MODE = "Screenmanager Fullscreen mode";
+        public static int width => PlayerPrefs.GetInt(WIDTH, 1920);
+        public static int height => PlayerPrefs.GetInt(HEIGHT, 1080);
+        public static FullScreenMode fullScreenMode
+        {
+            get => (FullScreenMode)PlayerPrefs.GetInt(MODE, (int)FullScreenMode.FullScreenWindow);
+            set { PlayerPrefs.SetInt(MODE, (int)value); PlayerPrefs.Save(); }
+        }
         public static bool fullScreen { get => fullScreenMode != FullScreenMode.Windowed; set => fullScreenMode = value ? FullScreenMode.FullScreenWindow : FullScreenMode.Windowed; }
         public static float dpi => 96f;
         public static Resolution currentResolution => new Resolution { width = width, height = height, refreshRateRatio = new RefreshRate { numerator = 60, denominator = 1 } };
@@ -161,7 +169,12 @@ namespace UnityEngine
             new Resolution { width = 1600, height = 900, refreshRateRatio = new RefreshRate { numerator = 60, denominator = 1 } },
             new Resolution { width = 1920, height = 1080, refreshRateRatio = new RefreshRate { numerator = 60, denominator = 1 } },
         };
-        public static void SetResolution(int _width, int _height, FullScreenMode _mode) { width = _width; height = _height; fullScreenMode = _mode; }
+        public static void SetResolution(int _width, int _height, FullScreenMode _mode)
+        {
+            PlayerPrefs.SetInt(WIDTH, _width);
+            PlayerPrefs.SetInt(HEIGHT, _height);
+            fullScreenMode = _mode;
+        }
         public static void SetResolution(int _width, int _height, bool _fullscreen) => SetResolution(_width, _height, _fullscreen ? FullScreenMode.FullScreenWindow : FullScreenMode.Windowed);
     }
 }
