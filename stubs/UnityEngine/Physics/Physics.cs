@@ -127,8 +127,6 @@ namespace UnityEngine {
         public static bool Raycast(Ray _ray, out RaycastHit _hitInfo, float _maxDistance = float.PositiveInfinity, int _layerMask = DefaultRaycastLayers, QueryTriggerInteraction _queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
             Raycast(_ray.origin, _ray.direction, out _hitInfo, _maxDistance, _layerMask, _queryTriggerInteraction);
 
-        public static RaycastHit[] RaycastAll(Vector3 _origin, Vector3 _direction, float _maxDistance = float.PositiveInfinity, int _layerMask = DefaultRaycastLayers, QueryTriggerInteraction _queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
-            Cast(_origin, 0f, _direction, _maxDistance, _layerMask, _queryTriggerInteraction, false).ToArray();
         public static int RaycastNonAlloc(Vector3 _origin, Vector3 _direction, RaycastHit[] _results, float _maxDistance = float.PositiveInfinity, int _layerMask = DefaultRaycastLayers, QueryTriggerInteraction _queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
             Fill(Cast(_origin, 0f, _direction, _maxDistance, _layerMask, _queryTriggerInteraction, false), _results);
         public static int RaycastNonAlloc(Ray _ray, RaycastHit[] _results, float _maxDistance = float.PositiveInfinity, int _layerMask = DefaultRaycastLayers, QueryTriggerInteraction _queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
@@ -142,27 +140,6 @@ namespace UnityEngine {
         /// <summary>Colliders the sphere starts in come back at distance 0 with point zero, as Unity reports them.</summary>
         public static int SphereCastNonAlloc(Vector3 _origin, float _radius, Vector3 _direction, RaycastHit[] _results, float _maxDistance = float.PositiveInfinity, int _layerMask = DefaultRaycastLayers, QueryTriggerInteraction _queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
             Fill(Cast(_origin, _radius, _direction, _maxDistance, _layerMask, _queryTriggerInteraction, true), _results);
-
-        // ---- capsule casts ----
-        static List<RaycastHit> CapsuleSweep(Vector3 _p1, Vector3 _p2, float _radius, Vector3 _direction, float _max, int _mask, QueryTriggerInteraction _triggers, bool _withOverlaps) {
-            var hits = new List<RaycastHit>();
-            if (_direction.sqrMagnitude < 1e-12f) return hits;
-            Vector3 dir = _direction.normalized;
-            if (float.IsInfinity(_max) || _max > 1e7f) _max = 1e7f;
-            foreach (Collider c in Candidates(null, _mask, _triggers)) {
-                if (!c.TryShape(out Shape s)) continue;
-                if (Geometry.Sweep(_p1, _p2, _radius, dir, _max, s, out float t, out Vector3 n, out Vector3 p, out bool inside))
-                    hits.Add(new RaycastHit { collider = c, distance = t, normal = n, point = p });
-                else if (inside && _withOverlaps)
-                    hits.Add(new RaycastHit { collider = c, distance = 0f, normal = -dir, point = Vector3.zero });
-            }
-            return hits;
-        }
-
-        public static bool CapsuleCast(Vector3 _point1, Vector3 _point2, float _radius, Vector3 _direction, out RaycastHit _hitInfo, float _maxDistance = float.PositiveInfinity, int _layerMask = DefaultRaycastLayers, QueryTriggerInteraction _queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
-            Nearest(CapsuleSweep(_point1, _point2, _radius, _direction, _maxDistance, _layerMask, _queryTriggerInteraction, false), out _hitInfo);
-        public static int CapsuleCastNonAlloc(Vector3 _point1, Vector3 _point2, float _radius, Vector3 _direction, RaycastHit[] _results, float _maxDistance = float.PositiveInfinity, int _layerMask = DefaultRaycastLayers, QueryTriggerInteraction _queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
-            Fill(CapsuleSweep(_point1, _point2, _radius, _direction, _maxDistance, _layerMask, _queryTriggerInteraction, true), _results);
 
         // ---- overlaps ----
         static List<Collider> Overlap(in Shape _query, int _mask, QueryTriggerInteraction _triggers) {
@@ -190,30 +167,10 @@ namespace UnityEngine {
         public static int OverlapBoxNonAlloc(Vector3 _center, Vector3 _halfExtents, Collider[] _results, Quaternion _orientation = default, int _layerMask = AllLayers, QueryTriggerInteraction _queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
             Fill(Overlap(Shape.Box(_center, Orientation(_orientation), _halfExtents), _layerMask, _queryTriggerInteraction), _results);
 
-        public static bool CheckSphere(Vector3 _position, float _radius, int _layerMask = DefaultRaycastLayers, QueryTriggerInteraction _queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
-            Overlap(Shape.Sphere(_position, _radius), _layerMask, _queryTriggerInteraction).Count > 0;
-        public static bool CheckCapsule(Vector3 _start, Vector3 _end, float _radius, int _layerMask = DefaultRaycastLayers, QueryTriggerInteraction _queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
-            Overlap(Shape.Capsule(_start, _end, _radius), _layerMask, _queryTriggerInteraction).Count > 0;
-
         // A default (all-zero) quaternion stands for no rotation, as Unity's optional orientation does.
         static Quaternion Orientation(Quaternion _q) => _q.x == 0f && _q.y == 0f && _q.z == 0f && _q.w == 0f ? Quaternion.identity : _q;
 
-        /// <summary>The translation that separates collider A (placed at positionA/rotationA) from collider B: false when they do not overlap.</summary>
-        public static bool ComputePenetration(Collider _colliderA, Vector3 _positionA, Quaternion _rotationA, Collider _colliderB, Vector3 _positionB, Quaternion _rotationB, out Vector3 _direction, out float _distance) {
-            _direction = Vector3.zero; _distance = 0f;
-            if (_colliderA == null || _colliderB == null) return false;
-            if (!_colliderA.TryShape(_positionA, Orientation(_rotationA), out Shape a) || !_colliderB.TryShape(_positionB, Orientation(_rotationB), out Shape b)) return false;
-            return Geometry.Penetration(a, b, out _direction, out _distance);
-        }
-
         public static Vector3 ClosestPoint(Vector3 _point, Collider _collider, Vector3 _position, Quaternion _rotation) =>
             _collider != null && _collider.TryShape(_position, Orientation(_rotation), out Shape s) ? s.ClosestPoint(_point) : _point;
-
-        // ---- ignored pairs ----
-        internal static readonly HashSet<(Collider, Collider)> ignored = new();
-        public static void IgnoreCollision(Collider _collider1, Collider _collider2, bool _ignore = true) {
-            if (_ignore) { ignored.Add((_collider1, _collider2)); ignored.Add((_collider2, _collider1)); }
-            else { ignored.Remove((_collider1, _collider2)); ignored.Remove((_collider2, _collider1)); }
-        }
     }
 }

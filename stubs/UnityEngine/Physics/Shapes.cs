@@ -155,7 +155,7 @@ namespace UnityEngine {
             return faceBest;
         }
 
-        /// <summary>How far, and along which direction, _x must move to stop overlapping _y (Physics.ComputePenetration).</summary>
+        /// <summary>How far, and along which direction, _x must move to stop overlapping _y .</summary>
         public static bool Penetration(in Shape _x, in Shape _y, out Vector3 _direction, out float _distance) {
             _direction = Vector3.zero; _distance = 0f;
             if (_x.isBox && _y.isBox) {
@@ -313,37 +313,5 @@ namespace UnityEngine {
             return hit;
         }
 
-        /// <summary>Sweeps a capsule (segment _a.._b, radius _r) along _d against a solid by conservative advancement.</summary>
-        public static bool Sweep(Vector3 _a, Vector3 _b, float _r, Vector3 _d, float _max, in Shape _target, out float _t, out Vector3 _normal, out Vector3 _point, out bool _inside) {
-            _t = 0f; _normal = Vector3.zero; _point = Vector3.zero; _inside = false;
-            float t = 0f;
-            for (int i = 0; i < 96; i++) {
-                Vector3 off = _d * t;
-                Vector3 pa = _a + off, pb = _b + off;
-                Vector3 onMoving, onTarget;
-                float gap;
-                if (_target.isBox) {
-                    ClosestSegmentBox(pa, pb, _target, out onMoving, out onTarget);
-                    gap = (onMoving - onTarget).magnitude - _r;
-                } else {
-                    ClosestSegmentSegment(pa, pb, _target.a, _target.b, out onMoving, out Vector3 core);
-                    Vector3 dir = onMoving - core;
-                    float m = dir.magnitude;
-                    onTarget = m > Eps ? core + dir / m * _target.radius : core;
-                    gap = m - _r - _target.radius;
-                }
-                if (gap <= 1e-4f) {
-                    if (i == 0 && gap < 0f) { _inside = true; return false; }
-                    _t = t;
-                    Vector3 n = onMoving - onTarget;
-                    _normal = n.sqrMagnitude > Eps ? n.normalized : -_d;
-                    _point = onTarget;
-                    return true;
-                }
-                t += gap;
-                if (t > _max) return false;
-            }
-            return false;
-        }
     }
 }

@@ -70,7 +70,6 @@ namespace UnityEngine {
                 for (int j = i + 1; j < cols.Count; j++) {
                     var b = cols[j];
                     if (!a.body && !b.body || a.rb != null && a.rb == b.rb) continue;
-                    if (Physics.ignored.Contains((a.c, b.c))) continue;
                     bool trigger = a.c.isTrigger || b.c.isTrigger;
                     if (!trigger && !IsDynamic(a.rb) && !IsDynamic(b.rb)) continue;
                     if (a.rb != null && !a.rb.detectCollisions || b.rb != null && !b.rb.detectCollisions) continue;
