@@ -32,7 +32,6 @@ namespace UnityEngine
         public TextAsset(string _text) { text = _text; }
         public string text { get; }
         public byte[] bytes => System.Text.Encoding.UTF8.GetBytes(text);
-        public long dataSize => bytes.Length;
         public override string ToString() => text;
     }
 
@@ -77,8 +76,6 @@ namespace UnityEngine
                 .Distinct().Select(Load<T>).Where(_a => _a != null).ToArray();
         }
 
-        public static void UnloadAsset(Object _asset) { }
-        public static AsyncOperation UnloadUnusedAssets() { var op = new AsyncOperation(); op.Complete(); return op; }
     }
 
     public static class JsonUtility

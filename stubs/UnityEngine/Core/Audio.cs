@@ -22,15 +22,12 @@ namespace UnityEngine
         public float volume { get; set; } = 1f;
         public float pitch { get; set; } = 1f;
         public bool loop { get; set; }
-        public bool mute { get; set; }
         public bool playOnAwake { get; set; } = true;
         public float spatialBlend { get; set; }
         public bool spatialize { get; set; }
         public float panStereo { get; set; }
         public float minDistance { get; set; } = 1f;
         public float maxDistance { get; set; } = 500f;
-        public float dopplerLevel { get; set; } = 1f;
-        public float spread { get; set; }
         public int priority { get; set; } = 128;
         public AudioRolloffMode rolloffMode { get; set; }
         public Audio.AudioMixerGroup outputAudioMixerGroup { get; set; }
@@ -48,11 +45,6 @@ namespace UnityEngine
         public void PlayOneShot(AudioClip _clip, float _volumeScale) { }
     }
 
-    public class AudioListener : Behaviour
-    {
-        public static float volume { get; set; } = 1f;
-        public static bool pause { get; set; }
-    }
 }
 
 namespace UnityEngine.Audio
@@ -68,7 +60,6 @@ namespace UnityEngine.Audio
         readonly Dictionary<string, float> parameters = new();
         public bool SetFloat(string _name, float _value) { parameters[_name] = _value; return true; }
         public bool GetFloat(string _name, out float _value) => parameters.TryGetValue(_name, out _value);
-        public bool ClearFloat(string _name) => parameters.Remove(_name);
     }
 }
 
@@ -78,6 +69,5 @@ namespace UnityEngine
     {
         /// <summary>The audio clock in seconds; headless, it runs with real time.</summary>
         public static double dspTime => Time.realtimeSinceStartupAsDouble;
-        public static int outputSampleRate => 48000;
     }
 }

@@ -64,18 +64,13 @@ namespace UnityEngine
 
     public class MonoBehaviour : Behaviour
     {
-        internal CancellationTokenSource destroyCts;
-        public CancellationToken destroyCancellationToken => (destroyCts ??= new CancellationTokenSource()).Token;
-        public bool useGUILayout { get; set; } = true;
 
         public Coroutine StartCoroutine(IEnumerator _routine) => Headless.StartCoroutine(this, _routine);
         public Coroutine StartCoroutine(string _methodName) => StartCoroutine((IEnumerator)GetType().GetMethod(_methodName, Headless.AnyInstance).Invoke(this, null));
         public void StopCoroutine(Coroutine _routine) => Headless.StopCoroutine(_routine);
         public void StopCoroutine(IEnumerator _routine) => Headless.StopCoroutine(this, _routine);
-        public void StopAllCoroutines() => Headless.StopCoroutinesOf(this);
 
         public void Invoke(string _methodName, float _time) => Headless.Invoke(this, _methodName, _time, -1f);
-        public void InvokeRepeating(string _methodName, float _time, float _repeatRate) => Headless.Invoke(this, _methodName, _time, _repeatRate);
         public void CancelInvoke() => Headless.CancelInvoke(this, null);
         public void CancelInvoke(string _methodName) => Headless.CancelInvoke(this, _methodName);
         public bool IsInvoking() => Headless.IsInvoking(this, null);

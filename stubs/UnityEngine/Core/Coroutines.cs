@@ -50,18 +50,6 @@ namespace UnityEngine
         public void Cancel() { }
 
         public static Awaitable NextFrameAsync(CancellationToken _cancel = default) => FromFrames(1, _cancel);
-        public static Awaitable EndOfFrameAsync(CancellationToken _cancel = default) => FromFrames(0, _cancel);
-        public static Awaitable FixedUpdateAsync(CancellationToken _cancel = default) => FromFrames(1, _cancel);
-        public static Awaitable WaitForSecondsAsync(float _seconds, CancellationToken _cancel = default)
-        {
-            var tcs = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
-            double until = Time.timeAsDouble + _seconds;
-            void Check() { if (_cancel.IsCancellationRequested) tcs.TrySetCanceled(); else if (Time.timeAsDouble >= until) tcs.TrySetResult(); else Headless.onUpdate += Once(Check); }
-            Headless.onUpdate += Once(Check);
-            return new Awaitable(tcs.Task);
-        }
-        public static Awaitable MainThreadAsync() => new Awaitable(Task.CompletedTask);
-        public static Awaitable BackgroundThreadAsync() => new Awaitable(Task.Run(() => { }));
 
         static Awaitable FromFrames(int _frames, CancellationToken _cancel)
         {

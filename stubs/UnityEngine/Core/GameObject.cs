@@ -44,9 +44,6 @@ namespace UnityEngine
         internal static IEnumerable<GameObject> AllInScenes() => all.Where(_g => !_g.destroyed && _g.scene.IsValid() && _g.scene.isLoaded).ToList();
 
         public static GameObject Find(string _name) => AllInScenes().FirstOrDefault(_g => _g.activeInHierarchy && _g.name == _name);
-        public static GameObject FindWithTag(string _tag) => AllInScenes().FirstOrDefault(_g => _g.activeInHierarchy && _g.tag == _tag);
-        public static GameObject FindGameObjectWithTag(string _tag) => FindWithTag(_tag);
-        public static GameObject[] FindGameObjectsWithTag(string _tag) => AllInScenes().Where(_g => _g.activeInHierarchy && _g.tag == _tag).ToArray();
 
         // ---- components ----
         public T AddComponent<T>() where T : Component => (T)AddComponent(typeof(T));

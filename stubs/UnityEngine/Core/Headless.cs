@@ -171,7 +171,6 @@ namespace UnityEngine
         internal static void Destroyed(MonoBehaviour _m)
         {
             if (awoken.Contains(_m)) Send(_m, "OnDestroy");
-            _m.destroyCts?.Cancel();
             live.Remove(_m); awoken.Remove(_m); enabledNow.Remove(_m); started.Remove(_m);
             StopCoroutinesOf(_m);
             invocations.RemoveAll(_i => _i.target == _m);

@@ -29,12 +29,8 @@ namespace UnityEngine
         }
         public TextureFormat format { get; }
         public void SetPixels(Color[] _colors) => Array.Copy(_colors, pixels, Math.Min(_colors.Length, pixels.Length));
-        public void SetPixel(int _x, int _y, Color _color) => pixels[_y * width + _x] = _color;
-        public Color GetPixel(int _x, int _y) => pixels[Mathf.Clamp(_y, 0, height - 1) * width + Mathf.Clamp(_x, 0, width - 1)];
-        public Color[] GetPixels() => (Color[])pixels.Clone();
         public void Apply() { }
         public void Apply(bool updateMipmaps, bool makeNoLongerReadable = false) { }
-        public static Texture2D whiteTexture => new Texture2D(4, 4);
     }
 
     public class RenderTexture : Texture
@@ -61,7 +57,6 @@ namespace UnityEngine
             if (!found.TryGetValue(_name, out Shader s)) found[_name] = s = new Shader { name = _name };
             return s;
         }
-        public bool isSupported => true;
     }
 
     public class Material : Object
@@ -71,8 +66,6 @@ namespace UnityEngine
         public Material(Material _source) { shader = _source.shader; CopyPropertiesFromMaterial(_source); name = _source.name; }
         public Shader shader { get; set; }
         public Color color { get => GetColor("_Color"); set => SetColor("_Color", value); }
-        public Texture mainTexture { get => GetTexture("_MainTex"); set => SetTexture("_MainTex", value); }
-        public int renderQueue { get; set; }
 
         public void CopyPropertiesFromMaterial(Material _source) { foreach (var kv in _source.values) values[kv.Key] = kv.Value; }
         public bool HasProperty(string _name) => values.ContainsKey(Shader.PropertyToID(_name));
@@ -88,13 +81,8 @@ namespace UnityEngine
         public Color GetColor(int _id) => values.TryGetValue(_id, out object v) && v is Color c ? c : Color.white;
         public void SetVector(string _name, Vector4 _value) => values[Shader.PropertyToID(_name)] = _value;
         public void SetVector(int _id, Vector4 _value) => values[_id] = _value;
-        public Vector4 GetVector(int _id) => values.TryGetValue(_id, out object v) && v is Vector4 c ? c : Vector4.zero;
         public void SetTexture(string _name, Texture _value) => values[Shader.PropertyToID(_name)] = _value;
         public void SetTexture(int _id, Texture _value) => values[_id] = _value;
-        public Texture GetTexture(string _name) => values.TryGetValue(Shader.PropertyToID(_name), out object v) ? v as Texture : null;
-        public void EnableKeyword(string _keyword) => values[Shader.PropertyToID("keyword:" + _keyword)] = true;
-        public void DisableKeyword(string _keyword) => values.Remove(Shader.PropertyToID("keyword:" + _keyword));
-        public bool IsKeywordEnabled(string _keyword) => values.ContainsKey(Shader.PropertyToID("keyword:" + _keyword));
     }
 
     public class Sprite : Object
@@ -104,7 +92,6 @@ namespace UnityEngine
         public static Sprite Create(Texture2D _texture, Rect _rect, Vector2 _pivot) => new Sprite { texture = _texture, rect = _rect };
     }
 
-    public enum CameraClearFlags { Skybox = 1, SolidColor = 2, Depth = 3, Nothing = 4 }
 
     public class Camera : Behaviour
     {
@@ -119,7 +106,6 @@ namespace UnityEngine
         public float aspect { get; set; } = 16f / 9f;
         public float depth { get; set; }
         public Color backgroundColor { get; set; }
-        public CameraClearFlags clearFlags { get; set; } = CameraClearFlags.Skybox;
         public RenderTexture targetTexture { get; set; }
         public Rect rect { get; set; } = new Rect(0, 0, 1, 1);
         public int pixelWidth => targetTexture != null ? targetTexture.width : Screen.width;
@@ -160,9 +146,6 @@ namespace UnityEngine
             get => (FullScreenMode)PlayerPrefs.GetInt(MODE, (int)FullScreenMode.FullScreenWindow);
             set { PlayerPrefs.SetInt(MODE, (int)value); PlayerPrefs.Save(); }
         }
-        public static bool fullScreen { get => fullScreenMode != FullScreenMode.Windowed; set => fullScreenMode = value ? FullScreenMode.FullScreenWindow : FullScreenMode.Windowed; }
-        public static float dpi => 96f;
-        public static Resolution currentResolution => new Resolution { width = width, height = height, refreshRateRatio = new RefreshRate { numerator = 60, denominator = 1 } };
         public static Resolution[] resolutions { get; } =
         {
             new Resolution { width = 1280, height = 720, refreshRateRatio = new RefreshRate { numerator = 60, denominator = 1 } },

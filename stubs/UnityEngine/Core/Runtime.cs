@@ -17,14 +17,12 @@ namespace UnityEngine
         public static float deltaTime => inFixedTimeStep ? fixedDeltaTime : unscaledDeltaTime * timeScale;
         public static float unscaledDeltaTime { get; private set; }
         public static float fixedDeltaTime { get; set; } = 0.02f;
-        public static float fixedTime => time;
         public static float maximumDeltaTime { get; set; } = 0.3333333f;
         public static float timeScale { get; set; } = 1f;
         public static int frameCount { get; private set; }
         public static bool inFixedTimeStep { get; internal set; }
         public static float realtimeSinceStartup => (float)realtimeSinceStartupAsDouble;
         public static double realtimeSinceStartupAsDouble => clock.Elapsed.TotalSeconds;
-        public static float timeSinceLevelLoad => time;
         internal static float targetFrameTime => Application.targetFrameRate > 0 ? 1f / Application.targetFrameRate : 1f / 60f;
 
         internal static void Reset() { timeAsDouble = 0; unscaledTimeAsDouble = 0; frameCount = 0; clock.Restart(); }
@@ -55,13 +53,10 @@ namespace UnityEngine
 
         public static void Log(object _message) => Write(LogType.Log, _message);
         public static void Log(object _message, Object _context) => Write(LogType.Log, _message);
-        public static void LogFormat(string _format, params object[] _args) => Write(LogType.Log, string.Format(_format, _args));
         public static void LogWarning(object _message) => Write(LogType.Warning, _message);
         public static void LogWarning(object _message, Object _context) => Write(LogType.Warning, _message);
-        public static void LogWarningFormat(string _format, params object[] _args) => Write(LogType.Warning, string.Format(_format, _args));
         public static void LogError(object _message) => Write(LogType.Error, _message);
         public static void LogError(object _message, Object _context) => Write(LogType.Error, _message);
-        public static void LogErrorFormat(string _format, params object[] _args) => Write(LogType.Error, string.Format(_format, _args));
         public static void LogException(Exception _e) => Write(LogType.Exception, _e);
         public static void LogException(Exception _e, Object _context) => Write(LogType.Exception, _e);
         public static void Assert(bool _condition) { if (!_condition) Write(LogType.Assert, "Assertion failed"); }
@@ -89,17 +84,14 @@ namespace UnityEngine
             }
         }
         public static string streamingAssetsPath => Path.Combine(AppContext.BaseDirectory, "StreamingAssets");
-        public static string dataPath => AppContext.BaseDirectory;
         public static string version { get; set; } = "1.0.0";
         public static string productName { get; set; } = "Chronicle";
         public static string companyName { get; set; } = "Chronicle";
         public static bool isPlaying => true;
         public static bool isEditor => false;
-        public static bool isBatchMode { get; set; }
         public static bool isFocused { get; set; } = true;
         public static RuntimePlatform platform => RuntimePlatform.LinuxPlayer;
         public static int targetFrameRate { get; set; } = -1;
-        public static bool runInBackground { get; set; }
 
         public static event Func<bool> wantsToQuit;
         public static event Action quitting;
@@ -122,7 +114,6 @@ namespace UnityEngine
             Headless.quitRequested = true;
         }
         public static int exitCode { get; private set; }
-        internal static void SetFocus(bool _focus) { isFocused = _focus; focusChanged?.Invoke(_focus); }
     }
 
     public static class PlayerPrefs
@@ -150,8 +141,6 @@ namespace UnityEngine
         public static float GetFloat(string _key, float _default = 0f) => Values.TryGetValue(_key, out object v) && v is float f ? f : _default;
         public static string GetString(string _key, string _default = "") => Values.TryGetValue(_key, out object v) && v is string s ? s : _default;
         public static bool HasKey(string _key) => Values.ContainsKey(_key);
-        public static void DeleteKey(string _key) => Values.Remove(_key);
-        public static void DeleteAll() => Values.Clear();
         public static void Save() => File.WriteAllText(FilePath, JsonConvert.SerializeObject(Values, Formatting.Indented));
         /// <summary>Stand-in: forget what is in memory, so the next read comes from the file (a restart).</summary>
         public static void Reload() => values = null;
@@ -170,8 +159,6 @@ namespace UnityEngine
     public static class SystemInfo
     {
         public static string deviceName => Environment.MachineName;
-        public static string deviceUniqueIdentifier => Environment.MachineName;
-        public static string operatingSystem => Environment.OSVersion.ToString();
     }
 }
 

@@ -6,7 +6,6 @@ using System.Linq;
 namespace UnityEngine.SceneManagement
 {
     public enum LoadSceneMode { Single, Additive }
-    public enum UnloadSceneOptions { None, UnloadAllEmbeddedSceneObjects }
     public enum LocalPhysicsMode { None = 0, Physics2D = 1, Physics3D = 2 }
 
     public struct Scene : IEquatable<Scene>
@@ -27,14 +26,12 @@ namespace UnityEngine.SceneManagement
         public string path => handle > 0 ? info[handle].path : "";
         public int buildIndex => handle > 0 ? info[handle].index : -1;
         public bool isLoaded => handle == -1 || handle > 0 && info[handle].loaded;
-        public int handleValue => handle;
         public bool IsValid() => handle != 0;
         public GameObject[] GetRootGameObjects()
         {
             Scene self = this;
             return GameObject.AllInScenes().Where(_g => _g.transform.parent == null && _g.sceneField == self).ToArray();
         }
-        public int rootCount => GetRootGameObjects().Length;
         public bool Equals(Scene _other) => handle == _other.handle;
         public override bool Equals(object _o) => _o is Scene s && Equals(s);
         public override int GetHashCode() => handle;
@@ -53,7 +50,6 @@ namespace UnityEngine.SceneManagement
 
         public static int sceneCount => loaded.Count;
         public static int sceneCountInBuildSettings => Headless.scenes.Count;
-        public static int loadedSceneCount => loaded.Count;
 
         public static Scene GetActiveScene()
         {
@@ -71,7 +67,6 @@ namespace UnityEngine.SceneManagement
         }
         public static Scene GetSceneAt(int _index) => loaded[_index];
         public static Scene GetSceneByName(string _name) => loaded.FirstOrDefault(_s => _s.name == _name || _s.path == _name);
-        public static Scene GetSceneByBuildIndex(int _index) => loaded.FirstOrDefault(_s => _s.buildIndex == _index);
 
         public static void LoadScene(string _name) => LoadScene(_name, LoadSceneMode.Single);
         public static void LoadScene(int _index) => LoadScene(SceneUtility.GetScenePathByBuildIndex(_index), LoadSceneMode.Single);
@@ -144,7 +139,6 @@ namespace UnityEngine.SceneManagement
     public static class SceneUtility
     {
         public static string GetScenePathByBuildIndex(int _index) => _index >= 0 && _index < Headless.scenes.Count ? Headless.scenes[_index].path : "";
-        public static int GetBuildIndexByScenePath(string _path) => Headless.scenes.FindIndex(_s => _s.path == _path || System.IO.Path.GetFileNameWithoutExtension(_s.path) == _path);
     }
 }
 
@@ -154,7 +148,6 @@ namespace UnityEngine
     {
         public bool isDone { get; private set; }
         public float progress => isDone ? 1f : 0f;
-        public bool allowSceneActivation { get; set; } = true;
         public int priority { get; set; }
         public event Action<AsyncOperation> completed;
         readonly System.Threading.Tasks.TaskCompletionSource done = new();

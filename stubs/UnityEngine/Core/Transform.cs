@@ -20,10 +20,6 @@ namespace UnityEngine
         public int childCount => children.Count;
         public Transform GetChild(int _index) => children[_index];
         public IEnumerator GetEnumerator() => children.ToArray().GetEnumerator();
-        public int GetSiblingIndex() => parentField == null ? 0 : parentField.children.IndexOf(this);
-        public void SetSiblingIndex(int _index) { if (parentField == null) return; parentField.children.Remove(this); parentField.children.Insert(Mathf.Clamp(_index, 0, parentField.children.Count), this); }
-        public void SetAsFirstSibling() => SetSiblingIndex(0);
-        public void SetAsLastSibling() => SetSiblingIndex(int.MaxValue);
         public bool IsChildOf(Transform _parent) { for (Transform t = this; t != null; t = t.parentField) if (t == _parent) return true; return false; }
         public Transform Find(string _path)
         {
@@ -76,7 +72,6 @@ namespace UnityEngine
         public Matrix4x4 worldToLocalMatrix => localToWorldMatrix.inverse;
 
         public void SetPositionAndRotation(Vector3 _position, Quaternion _rotation) { position = _position; rotation = _rotation; }
-        public void GetPositionAndRotation(out Vector3 _position, out Quaternion _rotation) { _position = position; _rotation = rotation; }
         public Vector3 TransformPoint(Vector3 _p) { Vector3 p = localRotation * Vector3.Scale(localScale, _p) + localPosition; return parentField == null ? p : parentField.TransformPoint(p); }
         public Vector3 InverseTransformPoint(Vector3 _p)
         {
@@ -85,8 +80,6 @@ namespace UnityEngine
             return new Vector3(Div(p.x, localScale.x), Div(p.y, localScale.y), Div(p.z, localScale.z));
         }
         public Vector3 TransformDirection(Vector3 _d) => rotation * _d;
-        public Vector3 InverseTransformDirection(Vector3 _d) => Quaternion.Inverse(rotation) * _d;
-        public Vector3 TransformVector(Vector3 _v) => rotation * Vector3.Scale(lossyScale, _v);
         public void Translate(Vector3 _translation) => Translate(_translation, Space.Self);
         public void Translate(Vector3 _translation, Space _space) => position += _space == Space.Self ? TransformDirection(_translation) : _translation;
         public void Rotate(Vector3 _eulers) => Rotate(_eulers, Space.Self);
@@ -105,6 +98,5 @@ namespace UnityEngine
         public void LookAt(Transform _target) => LookAt(_target.position, Vector3.up);
         public void LookAt(Vector3 _point) => LookAt(_point, Vector3.up);
         public void LookAt(Vector3 _point, Vector3 _up) { Vector3 d = _point - position; if (d != Vector3.zero) rotation = Quaternion.LookRotation(d, _up); }
-        public void DetachChildren() { foreach (Transform c in children.ToArray()) c.SetParent(null, true); }
     }
 }

@@ -64,7 +64,6 @@ namespace UnityEngine.InputSystem {
     public class InputActionAsset : ScriptableObject {
         internal readonly List<InputActionMap> maps = new();
 
-        public ReadOnlyArray<InputActionMap> actionMaps => new ReadOnlyArray<InputActionMap>(maps.ToArray());
         public bool enabled => maps.Count > 0 && maps.All(_m => _m.enabled);
 
         /// <summary>An asset from Unity's .inputactions JSON.</summary>
@@ -194,8 +193,6 @@ namespace UnityEngine.InputSystem {
         public bool IsPressed() => enabled && pressed;
         public bool WasPressedThisFrame() => enabled && pressedFrame == Time.frameCount;
         public bool WasReleasedThisFrame() => enabled && releasedFrame == Time.frameCount;
-        public bool WasPerformedThisFrame() => enabled && performedFrame == Time.frameCount;
-        public bool triggered => WasPerformedThisFrame();
 
         static float Actuation(object _value) => InputValues.Magnitude(_value);
 

@@ -59,7 +59,6 @@ namespace UnityEngine {
 
         // sRGB to linear and back, per channel; alpha is left as is.
         public Color linear => new Color(GammaToLinearSpace(r), GammaToLinearSpace(g), GammaToLinearSpace(b), a);
-        public Color gamma => new Color(LinearToGammaSpace(r), LinearToGammaSpace(g), LinearToGammaSpace(b), a);
 
         public static Color Lerp(Color a, Color b, float t) {
             t = Mathf.Clamp01(t);
@@ -79,37 +78,7 @@ namespace UnityEngine {
         public static implicit operator Vector4(Color c) => new Vector4(c.r, c.g, c.b, c.a);
         public static implicit operator Color(Vector4 v) => new Color(v.x, v.y, v.z, v.w);
 
-        public static void RGBToHSV(Color rgbColor, out float H, out float S, out float V) {
-            if (rgbColor.b > rgbColor.g && rgbColor.b > rgbColor.r) {
-                RGBToHSVHelper(4f, rgbColor.b, rgbColor.r, rgbColor.g, out H, out S, out V);
-            } else if (rgbColor.g > rgbColor.r) {
-                RGBToHSVHelper(2f, rgbColor.g, rgbColor.b, rgbColor.r, out H, out S, out V);
-            } else {
-                RGBToHSVHelper(0f, rgbColor.r, rgbColor.g, rgbColor.b, out H, out S, out V);
-            }
-        }
 
-        private static void RGBToHSVHelper(float offset, float dominantColor, float colorOne, float colorTwo, out float H, out float S, out float V) {
-            V = dominantColor;
-            if (V != 0f) {
-                float small = colorOne > colorTwo ? colorTwo : colorOne;
-                float diff = V - small;
-                if (diff != 0f) {
-                    S = diff / V;
-                    H = offset + (colorOne - colorTwo) / diff;
-                } else {
-                    S = 0f;
-                    H = offset + (colorOne - colorTwo);
-                }
-                H /= 6f;
-                if (H < 0f) {
-                    H += 1f;
-                }
-            } else {
-                S = 0f;
-                H = 0f;
-            }
-        }
 
         public static Color HSVToRGB(float H, float S, float V) => HSVToRGB(H, S, V, true);
 
@@ -177,17 +146,5 @@ namespace UnityEngine {
             return (float)Math.Pow(value, 2.2);
         }
 
-        private static float LinearToGammaSpace(float value) {
-            if (value <= 0f) {
-                return 0f;
-            }
-            if (value <= 0.0031308f) {
-                return 12.92f * value;
-            }
-            if (value < 1f) {
-                return (float)(1.055 * Math.Pow(value, 1.0 / 2.4) - 0.055);
-            }
-            return (float)Math.Pow(value, 1.0 / 2.2);
-        }
     }
 }

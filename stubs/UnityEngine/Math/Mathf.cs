@@ -4,7 +4,6 @@ using System;
 namespace UnityEngine {
     public static class Mathf {
         public const float PI = (float)Math.PI;
-        public const float Infinity = float.PositiveInfinity;
         public const float NegativeInfinity = float.NegativeInfinity;
         public const float Deg2Rad = PI * 2f / 360f;
         public const float Rad2Deg = 1f / Deg2Rad;
@@ -70,22 +69,8 @@ namespace UnityEngine {
 
         public static float Lerp(float a, float b, float t) => a + (b - a) * Clamp01(t);
 
-        public static float LerpUnclamped(float a, float b, float t) => a + (b - a) * t;
 
-        public static float LerpAngle(float a, float b, float t) {
-            float delta = Repeat(b - a, 360f);
-            if (delta > 180f) {
-                delta -= 360f;
-            }
-            return a + delta * Clamp01(t);
-        }
 
-        public static float InverseLerp(float a, float b, float value) {
-            if (a != b) {
-                return Clamp01((value - a) / (b - a));
-            }
-            return 0f;
-        }
 
         public static float MoveTowards(float current, float target, float maxDelta) {
             if (Abs(target - current) <= maxDelta) {
@@ -94,14 +79,6 @@ namespace UnityEngine {
             return current + Sign(target - current) * maxDelta;
         }
 
-        public static float MoveTowardsAngle(float current, float target, float maxDelta) {
-            float deltaAngle = DeltaAngle(current, target);
-            if (-maxDelta < deltaAngle && deltaAngle < maxDelta) {
-                return target;
-            }
-            target = current + deltaAngle;
-            return MoveTowards(current, target, maxDelta);
-        }
 
         public static float SmoothStep(float from, float to, float t) {
             t = Clamp01(t);
@@ -137,10 +114,6 @@ namespace UnityEngine {
 
         public static float Repeat(float t, float length) => Clamp(t - Floor(t / length) * length, 0f, length);
 
-        public static float PingPong(float t, float length) {
-            t = Repeat(t, length * 2f);
-            return length - Abs(t - length);
-        }
 
         public static float DeltaAngle(float current, float target) {
             float delta = Repeat(target - current, 360f);

@@ -13,7 +13,6 @@ namespace UnityEngine {
         public Ray(Vector3 _origin, Vector3 _direction) { origin = _origin; directionField = _direction.normalized; }
         public Vector3 origin { get; set; }
         public Vector3 direction { get => directionField; set => directionField = value.normalized; }
-        public Vector3 GetPoint(float _distance) => origin + directionField * _distance;
         public override string ToString() => $"Origin: {origin}, Dir: {directionField}";
     }
 
@@ -24,7 +23,6 @@ namespace UnityEngine {
         public Collider collider { get; internal set; }
         public Transform transform => collider != null ? collider.transform : null;
         public Rigidbody rigidbody => collider != null ? collider.attachedRigidbody : null;
-        public int colliderInstanceID => collider != null ? collider.GetInstanceID() : 0;
     }
 
     public struct LayerMask {
@@ -42,7 +40,6 @@ namespace UnityEngine {
             if (string.IsNullOrEmpty(_name)) return -1;
             return Array.IndexOf(names, _name);
         }
-        public static string LayerToName(int _layer) => _layer >= 0 && _layer < names.Length ? names[_layer] : "";
         public static int GetMask(params string[] _layerNames) {
             int m = 0;
             foreach (string n in _layerNames) {
@@ -154,16 +151,10 @@ namespace UnityEngine {
             return found;
         }
 
-        public static Collider[] OverlapSphere(Vector3 _position, float _radius, int _layerMask = AllLayers, QueryTriggerInteraction _queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
-            Overlap(Shape.Sphere(_position, _radius), _layerMask, _queryTriggerInteraction).ToArray();
         public static int OverlapSphereNonAlloc(Vector3 _position, float _radius, Collider[] _results, int _layerMask = AllLayers, QueryTriggerInteraction _queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
             Fill(Overlap(Shape.Sphere(_position, _radius), _layerMask, _queryTriggerInteraction), _results);
-        public static Collider[] OverlapCapsule(Vector3 _point0, Vector3 _point1, float _radius, int _layerMask = AllLayers, QueryTriggerInteraction _queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
-            Overlap(Shape.Capsule(_point0, _point1, _radius), _layerMask, _queryTriggerInteraction).ToArray();
         public static int OverlapCapsuleNonAlloc(Vector3 _point0, Vector3 _point1, float _radius, Collider[] _results, int _layerMask = AllLayers, QueryTriggerInteraction _queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
             Fill(Overlap(Shape.Capsule(_point0, _point1, _radius), _layerMask, _queryTriggerInteraction), _results);
-        public static Collider[] OverlapBox(Vector3 _center, Vector3 _halfExtents, Quaternion _orientation = default, int _layerMask = AllLayers, QueryTriggerInteraction _queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
-            Overlap(Shape.Box(_center, Orientation(_orientation), _halfExtents), _layerMask, _queryTriggerInteraction).ToArray();
         public static int OverlapBoxNonAlloc(Vector3 _center, Vector3 _halfExtents, Collider[] _results, Quaternion _orientation = default, int _layerMask = AllLayers, QueryTriggerInteraction _queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
             Fill(Overlap(Shape.Box(_center, Orientation(_orientation), _halfExtents), _layerMask, _queryTriggerInteraction), _results);
 

@@ -30,7 +30,6 @@ namespace UnityEngine {
         public Vector3 worldCenterOfMass => transform.position + transform.rotation * centerOfMass;
 
         public void MovePosition(Vector3 _position) => transform.position = _position;
-        public void MoveRotation(Quaternion _rotation) => transform.rotation = _rotation;
 
         public void AddForce(Vector3 _force) => AddForce(_force, ForceMode.Force);
         public void AddForce(Vector3 _force, ForceMode _mode) {

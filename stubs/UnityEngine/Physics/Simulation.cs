@@ -23,9 +23,7 @@ namespace UnityEngine {
         public Transform transform => collider != null ? collider.transform : null;
         public Rigidbody rigidbody => collider != null ? collider.attachedRigidbody : null;
         public Vector3 relativeVelocity { get; internal set; }
-        public int contactCount => contactsField.Length;
         public ContactPoint[] contacts => (ContactPoint[])contactsField.Clone();
-        public ContactPoint GetContact(int _index) => contactsField[_index];
     }
 
     public struct Pose {

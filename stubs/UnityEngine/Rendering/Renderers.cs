@@ -139,7 +139,6 @@ namespace UnityEngine {
         public static implicit operator RenderingLayerMask(uint _value) => new RenderingLayerMask { mask = _value };
 
         public static int NameToRenderingLayer(string _name) => string.IsNullOrEmpty(_name) ? -1 : Array.IndexOf(names, _name);
-        public static string RenderingLayerToName(int _layer) => _layer >= 0 && _layer < names.Length ? names[_layer] : "";
     }
 
     public struct RenderTextureDescriptor {

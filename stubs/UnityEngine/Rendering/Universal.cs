@@ -79,9 +79,6 @@ namespace UnityEngine.Rendering.Universal {
     }
 
     public sealed class ColorAdjustments : VolumeComponent {
-        public FloatParameter postExposure = new FloatParameter(0f);
-        public ClampedFloatParameter contrast = new ClampedFloatParameter(0f, -100f, 100f);
-        public ClampedFloatParameter hueShift = new ClampedFloatParameter(0f, -180f, 180f);
         public ClampedFloatParameter saturation = new ClampedFloatParameter(0f, -100f, 100f);
     }
 }

@@ -37,8 +37,6 @@ namespace UnityEngine.UIElements {
             set => ((INotifyValueChanged<string>)this).value = value;
         }
         public bool enableRichText { get; set; } = true;
-        public bool displayTooltipWhenElided { get; set; } = true;
-        public bool parseEscapeSequences { get; set; }
 
         string INotifyValueChanged<string>.value {
             get => textField;
@@ -108,7 +106,6 @@ namespace UnityEngine.UIElements {
             remove { if (clickableField != null) clickableField.clicked -= value; }
         }
 
-        public Texture2D iconImage { get; set; }
 
         protected override void ExecuteDefaultAction(EventBase _evt) {
             if (_evt is NavigationSubmitEvent) clickableField?.Invoke(_evt);
@@ -118,7 +115,6 @@ namespace UnityEngine.UIElements {
     public class Image : VisualElement {
         public Texture image { get; set; }
         public Sprite sprite { get; set; }
-        public Color tintColor { get; set; } = Color.white;
         public Rect uv { get; set; } = new Rect(0, 0, 1, 1);
     }
 
@@ -130,7 +126,6 @@ namespace UnityEngine.UIElements {
         protected BaseField(string _label) { focusable = true; label = _label; }
 
         public string label { get; set; }
-        public bool showMixedValue { get; set; }
 
         protected TValueType rawValue { get => valueField; set => valueField = value; }
 
@@ -168,7 +163,6 @@ namespace UnityEngine.UIElements {
         public bool isPasswordField { get; set; }
         public char maskChar { get; set; }
         public bool isReadOnly { get; set; }
-        public bool isDelayed { get; set; }
         public string text => value;
 
         /// <summary>The value is limited to maxLength characters (when maxLength is positive).</summary>
@@ -184,7 +178,6 @@ namespace UnityEngine.UIElements {
             return maxLength > 0 && _s.Length > maxLength ? _s.Substring(0, maxLength) : _s;
         }
 
-        public void SelectAll() { }
     }
 
     public class Toggle : BaseField<bool> {
@@ -224,7 +217,6 @@ namespace UnityEngine.UIElements {
         public SliderDirection direction { get; set; }
         public virtual float pageSize { get; set; }
         public bool showInputField { get; set; }
-        public bool inverted { get; set; }
         public bool fill { get; set; }
 
         public override TValueType value {
@@ -278,8 +270,6 @@ namespace UnityEngine.UIElements {
         }
 
         public string text => value;
-        public Func<string, string> formatSelectedValueCallback { get; set; }
-        public Func<string, string> formatListItemCallback { get; set; }
     }
 
     public class ProgressBar : VisualElement, INotifyValueChanged<float> {
@@ -342,7 +332,6 @@ namespace UnityEngine.UIElements {
     }
 
     public class BindableElement : VisualElement {
-        public string bindingPath { get; set; }
     }
 
     // ---- scrolling ----
@@ -382,7 +371,6 @@ namespace UnityEngine.UIElements {
         public void ScrollPageDown() => ScrollPageDown(1f);
         public void ScrollPageUp(float _factor) => value -= _factor * 20f;
         public void ScrollPageDown(float _factor) => value += _factor * 20f;
-        public void Adjust(float _factor) { }
     }
 
     /// <summary>Content inside a viewport, moved by two scrollers; their range is the content's size beyond the viewport's.</summary>
@@ -414,11 +402,7 @@ namespace UnityEngine.UIElements {
         public Scroller verticalScroller { get; }
         public ScrollViewMode mode { get; set; }
         public ScrollerVisibility horizontalScrollerVisibility { get; set; }
-        public ScrollerVisibility verticalScrollerVisibility { get; set; }
         public float mouseWheelScrollSize { get; set; } = 18f;
-        public float horizontalPageSize { get; set; } = -1f;
-        public float verticalPageSize { get; set; } = -1f;
-        public float elasticity { get; set; } = 0.1f;
 
         public Vector2 scrollOffset {
             get => new Vector2(horizontalScroller.value, verticalScroller.value);

@@ -25,8 +25,6 @@ namespace UnityEngine.UIElements {
         }
 
         public int vertexCount => vertices.Length;
-        public int indexCount => indices.Length;
-        public Rect uvRegion => new Rect(0, 0, 1, 1);
 
         public void SetNextVertex(Vertex _vertex) {
             if (nextVertex >= vertices.Length) throw new ArgumentOutOfRangeException(nameof(_vertex), "More vertices than allocated");
@@ -38,17 +36,7 @@ namespace UnityEngine.UIElements {
             indices[nextIndex++] = _index;
         }
 
-        public void SetAllVertices(Vertex[] _vertices) {
-            if (_vertices.Length != vertices.Length) throw new ArgumentException("Vertex count does not match the allocation");
-            Array.Copy(_vertices, vertices, _vertices.Length);
-            nextVertex = vertices.Length;
-        }
 
-        public void SetAllIndices(ushort[] _indices) {
-            if (_indices.Length != indices.Length) throw new ArgumentException("Index count does not match the allocation");
-            Array.Copy(_indices, indices, _indices.Length);
-            nextIndex = indices.Length;
-        }
     }
 
     public class MeshGenerationContext {
@@ -68,7 +56,6 @@ namespace UnityEngine.UIElements {
         public Color fillColor { get; set; } = Color.black;
         public LineJoin lineJoin { get; set; } = LineJoin.Miter;
         public LineCap lineCap { get; set; } = LineCap.Butt;
-        public float miterLimit { get; set; } = 10f;
 
         public void BeginPath() { }
         public void ClosePath() { }

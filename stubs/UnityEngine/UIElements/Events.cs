@@ -12,13 +12,7 @@ namespace UnityEngine.UIElements {
     [Flags] public enum EventModifiers { None = 0, Shift = 1, Control = 2, Alt = 4, Command = 8, Numeric = 16, CapsLock = 32, FunctionKey = 64 }
 
     public static class PointerId {
-        public static readonly int maxPointers = 32;
         public static readonly int invalidPointerId = -1;
-        public static readonly int mousePointerId = 0;
-        public static readonly int touchPointerIdBase = 1;
-        public static readonly int touchPointerCount = 20;
-        public static readonly int penPointerIdBase = 21;
-        public static readonly int penPointerCount = 2;
     }
 
     public interface IEventHandler {
@@ -59,13 +53,11 @@ namespace UnityEngine.UIElements {
 
         public void StopPropagation() => isPropagationStopped = true;
         public void StopImmediatePropagation() { isPropagationStopped = true; isImmediatePropagationStopped = true; }
-        public void PreventDefault() => isDefaultPrevented = true;
         public virtual void Dispose() { }
     }
 
     public abstract class EventBase<T> : EventBase where T : EventBase<T>, new() {
         static readonly long typeId = RegisterEventType();
-        public static long TypeId() => typeId;
         public override long eventTypeId => typeId;
 
         public static T GetPooled() => new T();
@@ -266,13 +258,10 @@ namespace UnityEngine.UIElements {
         protected PointerEventBase() { bubbles = true; tricklesDown = true; skipDisabledElements = true; }
 
         public int pointerId { get; protected set; }
-        public string pointerType { get; protected set; } = "mouse";
-        public bool isPrimary { get; protected set; } = true;
         public int button { get; protected set; }
         public int pressedButtons { get; protected set; }
         public Vector3 position { get; protected set; }
         public Vector3 localPosition => currentTarget is VisualElement v ? (Vector3)v.WorldToLocal((Vector2)position) : position;
-        public Vector3 deltaPosition { get; protected set; }
         public int clickCount { get; protected set; }
         public EventModifiers modifiers { get; protected set; }
         public bool shiftKey => (modifiers & EventModifiers.Shift) != 0;
@@ -324,7 +313,6 @@ namespace UnityEngine.UIElements {
         public int pressedButtons { get; protected set; }
         public Vector2 mousePosition { get; protected set; }
         public Vector2 localMousePosition => currentTarget is VisualElement v ? v.WorldToLocal(mousePosition) : mousePosition;
-        public Vector2 mouseDelta { get; protected set; }
         public int clickCount { get; protected set; }
         public EventModifiers modifiers { get; protected set; }
 

@@ -121,10 +121,6 @@ namespace UnityEngine.UIElements {
     public static class RuntimePanelUtils {
         /// <summary>Screen pixels (origin bottom-left) to panel pixels (origin top-left); the panel is the size of the screen.</summary>
         public static Vector2 ScreenToPanel(IPanel _panel, Vector2 _screenPosition) => new Vector2(_screenPosition.x, Screen.height - _screenPosition.y);
-        public static Vector2 CameraTransformWorldToPanel(IPanel _panel, Vector3 _worldPosition, Camera _camera) {
-            Vector3 s = _camera.WorldToScreenPoint(_worldPosition);
-            return ScreenToPanel(_panel, new Vector2(s.x, s.y));
-        }
     }
 
     public class PanelSettings : ScriptableObject {
@@ -141,13 +137,10 @@ namespace UnityEngine.UIElements {
             set => sortingOrderField = value;
         }
         public RenderTexture targetTexture { get; set; }
-        public Vector2Int referenceResolution { get; set; } = new Vector2Int(1920, 1080);
         public float scale { get; set; } = 1f;
-        public StyleSheet themeStyleSheet { get; set; }
     }
 
     [DefaultExecutionOrder(-100)]
-    [DisallowMultipleComponent]
     public sealed class UIDocument : MonoBehaviour {
         /// <summary>A document's root: fills its panel.</summary>
         internal sealed class DocumentRoot : TemplateContainer {
@@ -160,16 +153,6 @@ namespace UnityEngine.UIElements {
         DocumentRoot root;
         float sortingOrderField;
 
-        public PanelSettings panelSettings {
-            get => panelSettingsField;
-            set {
-                if (panelSettingsField == value) return;
-                bool attached = root?.panel != null;
-                if (attached) root.RemoveFromHierarchy();
-                panelSettingsField = value;
-                if (attached) Attach();
-            }
-        }
 
         public VisualTreeAsset visualTreeAsset {
             get => visualTreeAssetField;

@@ -46,9 +46,7 @@ namespace UnityEngine.UIElements {
 
         public UQueryBuilder<T> Name(string _name) => With(_e => _e.name == _name);
         public UQueryBuilder<T> Class(string _className) => With(_e => _e.ClassListContains(_className));
-        public UQueryBuilder<T> NotClass(string _className) => With(_e => !_e.ClassListContains(_className));
         public UQueryBuilder<T> Where(Func<T, bool> _selectorPredicate) => With(_e => _e is T t && _selectorPredicate(t));
-        public UQueryBuilder<T> Enabled() => With(_e => _e.enabledInHierarchy);
         public UQueryBuilder<T> Visible() => With(_e => _e.visible);
 
         public UQueryState<T> Build() => new UQueryState<T>(Matches().ToList());

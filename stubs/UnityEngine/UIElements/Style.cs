@@ -29,7 +29,6 @@ namespace UnityEngine.UIElements {
         internal StyleKeyword keyword;
 
         public static Length Percent(float _value) => new Length(_value, LengthUnit.Percent);
-        public static Length Pixels(float _value) => new Length(_value, LengthUnit.Pixel);
         public static Length Auto() => new Length { keyword = StyleKeyword.Auto };
         public static Length None() => new Length { keyword = StyleKeyword.None };
         public bool IsAuto() => keyword == StyleKeyword.Auto;
@@ -56,10 +55,6 @@ namespace UnityEngine.UIElements {
         public static Angle Turns(float _value) => new Angle(_value, AngleUnit.Turn);
         public static Angle None() => new Angle(0f);
 
-        public float ToDegrees() => unit switch {
-            AngleUnit.Radian => value * Mathf.Rad2Deg, AngleUnit.Gradian => value * 0.9f, AngleUnit.Turn => value * 360f, _ => value
-        };
-        public float ToRadians() => ToDegrees() * Mathf.Deg2Rad;
 
         public static implicit operator Angle(float _value) => new Angle(_value);
         public static bool operator ==(Angle _a, Angle _b) => _a.Equals(_b);
@@ -74,7 +69,6 @@ namespace UnityEngine.UIElements {
         public Sprite sprite { get; set; }
         public RenderTexture renderTexture { get; set; }
         public static Background FromTexture2D(Texture2D _t) => new Background { texture = _t };
-        public static Background FromRenderTexture(RenderTexture _rt) => new Background { renderTexture = _rt };
         public static Background FromSprite(Sprite _s) => new Background { sprite = _s };
         public static bool operator ==(Background _a, Background _b) => _a.Equals(_b);
         public static bool operator !=(Background _a, Background _b) => !_a.Equals(_b);

@@ -14,7 +14,6 @@ namespace UnityEngine.UIElements {
         public UxmlElementAttribute() { }
         public UxmlElementAttribute(string _name) { name = _name; }
         public string name { get; set; }
-        public string libraryPath { get; set; }
         public string[] visibility { get; set; }
     }
 

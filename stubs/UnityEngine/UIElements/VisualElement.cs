@@ -10,7 +10,6 @@ namespace UnityEngine.UIElements {
         public abstract FocusController focusController { get; }
         public virtual bool focusable { get; set; }
         public int tabIndex { get; set; }
-        public bool delegatesFocus { get; set; }
         public virtual bool canGrabFocus => focusable;
 
         public virtual void Focus() {
@@ -60,7 +59,6 @@ namespace UnityEngine.UIElements {
         ResolvedStyle resolved;
         CustomStyle custom;
         Scheduler scheduler;
-        internal List<ScheduledItem> scheduledItems;
         internal Rect lastLayout;
         internal bool repaintDirty = true;
         internal bool customStyleDirty = true;
@@ -74,7 +72,6 @@ namespace UnityEngine.UIElements {
         public object userData { get; set; }
         public string tooltip { get; set; }
         public PickingMode pickingMode { get; set; } = PickingMode.Position;
-        public string viewDataKey { get; set; }
         public IStyle style => inlineStyle;
         public IResolvedStyle resolvedStyle => resolved ??= new ResolvedStyle(this);
         public ICustomStyle customStyle => custom ??= new CustomStyle(this);
@@ -189,17 +186,7 @@ namespace UnityEngine.UIElements {
             return false;
         }
 
-        public void BringToFront() {
-            if (hierarchyParent == null) return;
-            hierarchyParent.children.Remove(this);
-            hierarchyParent.children.Add(this);
-        }
 
-        public void SendToBack() {
-            if (hierarchyParent == null) return;
-            hierarchyParent.children.Remove(this);
-            hierarchyParent.children.Insert(0, this);
-        }
 
         public void Sort(Comparison<VisualElement> _comp) { if (contentContainer == this) children.Sort(_comp); else contentContainer?.Sort(_comp); }
 
@@ -259,15 +246,11 @@ namespace UnityEngine.UIElements {
             classes.Add(_className);
         }
         public void RemoveFromClassList(string _className) => classes.Remove(_className);
-        public void ToggleInClassList(string _className) => EnableInClassList(_className, !ClassListContains(_className));
         public void EnableInClassList(string _className, bool _enable) { if (_enable) AddToClassList(_className); else RemoveFromClassList(_className); }
         public bool ClassListContains(string _className) => classes.Contains(_className);
-        public void ClearClassList() => classes.Clear();
-        public IEnumerable<string> GetClasses() => classes.ToArray();
 
         // ---- enabled, visible ----
         public const string disabledUssClassName = "unity-disabled";
-        public bool enabledSelf => enabledSelfField;
         public bool enabledInHierarchy {
             get {
                 for (VisualElement e = this; e != null; e = e.hierarchyParent)
@@ -334,15 +317,7 @@ namespace UnityEngine.UIElements {
             }
         }
 
-        public Rect paddingRect {
-            get {
-                Rect l = layout;
-                IResolvedStyle s = resolvedStyle;
-                return new Rect(s.borderLeftWidth, s.borderTopWidth, Mathf.Max(0f, l.width - s.borderLeftWidth - s.borderRightWidth), Mathf.Max(0f, l.height - s.borderTopWidth - s.borderBottomWidth));
-            }
-        }
 
-        public Rect localBound => layout;
 
         public Rect worldBound {
             get {
@@ -359,7 +334,6 @@ namespace UnityEngine.UIElements {
         public Vector2 ChangeCoordinatesTo(VisualElement _dest, Vector2 _point) => _dest.WorldToLocal(LocalToWorld(_point));
         public Rect ChangeCoordinatesTo(VisualElement _dest, Rect _rect) => _dest.WorldToLocal(LocalToWorld(_rect));
 
-        public bool ContainsPoint(Vector2 _localPoint) => new Rect(0, 0, layout.width, layout.height).Contains(_localPoint);
 
         // ---- drawing (nothing is drawn; generateVisualContent still runs on repaint) ----
         public void MarkDirtyRepaint() => repaintDirty = true;
