@@ -15,6 +15,7 @@ namespace Host
         {
             Headless.Reset();
             Scenes.Register();
+            Prefabs.Register();
             Headless.Boot(typeof(chronicle.LabelManager).Assembly);
         }
 

@@ -1,28 +1,211 @@
 // Stand-in for the game's web API: a small HTTP server on 127.0.0.1 answering the routes the game
-// calls, in the envelope ApiEnvelope reads ({success, data} or {success:false, error, code}).
+// calls, in the envelope ApiEnvelope reads ({success, data} or {success:false, error, code, details}).
 // Settings (appsettings.json, environment variables such as Api__RequiredVersion, or command-line
 // arguments such as --Api:RequiredVersion=1.0.0): the address it listens on, the version a build
-// must have to play multiplayer, and the matchmaking switch the info read carries.
+// must have to play multiplayer, the matchmaking switch the info read carries, the client key
+// account creation must send, what a new account starts with, and the seasons, playlists and regions.
+using System.Text.Json.Nodes;
+using System.Text.RegularExpressions;
+
 namespace ApiServer
 {
     public static class Api
     {
+        static readonly Regex NAME = new Regex(@"^[A-Za-z0-9_-]{3,20}$");
+        static readonly Regex EMAIL = new Regex(@"^[^\s@]+@[^\s@]+\.[^\s@]+$");
+
         public static WebApplication Build(string[] _args)
         {
             var builder = WebApplication.CreateBuilder(new WebApplicationOptions { Args = _args, ContentRootPath = AppContext.BaseDirectory });
             builder.WebHost.UseUrls(builder.Configuration["Api:Url"] ?? "http://127.0.0.1:3001");
             var app = builder.Build();
+            var config = app.Configuration;
+            var accounts = new Accounts();
+            var catalog = Catalog.From(config);
             var api = app.MapGroup("/api/v1");
 
-            api.MapGet("/info", (IConfiguration _config) => Ok(new
+            api.MapGet("/info", () => Ok(new
             {
-                version = _config["Api:RequiredVersion"] ?? "1.0.0",
-                matchmaking = _config["Api:Matchmaking"] ?? "host",
+                version = config["Api:RequiredVersion"] ?? "1.0.0",
+                matchmaking = config["Api:Matchmaking"] ?? "host",
+            }));
+
+            // --- Accounts ----------------------------------------------------------------------
+
+            api.MapPost("/user/create", async (HttpRequest _request) =>
+            {
+                if (_request.Headers["X-Client-Key"] != (config["Api:ClientKey"] ?? ""))
+                    return Fail(403, "CLIENT_KEY_INVALID", "Account creation needs the client key");
+                JsonObject body = await Body(_request);
+                string name = Text(body, "name"), email = Text(body, "email"), password = Text(body, "password");
+                string field = !NAME.IsMatch(name) ? "name" : !EMAIL.IsMatch(email) ? "email" : !PasswordFits(password) ? "password" : null;
+                if (field != null) return Fail(400, "VALIDATION_FAILED", "Invalid " + field, field);
+                Account account = accounts.Create(name, email, password, NewProfile(config), out string taken);
+                if (account == null) return Fail(409, taken, taken == "NAME_TAKEN" ? "Name already taken" : "E-mail already taken");
+                return Ok(account.Public);
+            });
+
+            api.MapPost("/user/login", async (HttpRequest _request) =>
+            {
+                JsonObject body = await Body(_request);
+                Account account = accounts.Check(Text(body, "login"), Text(body, "password"));
+                if (account == null) return Fail(401, "INVALID_CREDENTIALS", "Wrong login or password");
+                return Ok(new { id = account.Id, name = account.Name, email = account.Email, createdAt = account.CreatedAt, updatedAt = account.UpdatedAt, sessionToken = accounts.IssueToken(account) });
+            });
+
+            api.MapPost("/user/logout", (HttpRequest _request) =>
+            {
+                if (!Authed(_request, accounts, out Account _, out IResult refused)) return refused;
+                accounts.DropToken(Token(_request));
+                return Ok(null);
+            });
+
+            api.MapGet("/user/me", (HttpRequest _request) =>
+                Authed(_request, accounts, out Account account, out IResult refused) ? Ok(account.Public) : refused);
+
+            api.MapPost("/user/change-password", async (HttpRequest _request) =>
+            {
+                if (!Authed(_request, accounts, out Account account, out IResult refused)) return refused;
+                JsonObject body = await Body(_request);
+                if (!account.PasswordIs(Text(body, "passwordOld"))) return Fail(401, "INVALID_OLD_PASSWORD", "The old password is wrong");
+                string password = Text(body, "passwordNew");
+                if (!PasswordFits(password)) return Fail(400, "VALIDATION_FAILED", "Invalid password", "passwordNew");
+                account.SetPassword(password);
+                return Ok(null);
+            });
+
+            api.MapPost("/user/password-reset/request", async (HttpRequest _request, ILogger<Accounts> _log) =>
+            {
+                string email = Text(await Body(_request), "email");
+                if (!EMAIL.IsMatch(email)) return Fail(400, "VALIDATION_FAILED", "Invalid e-mail", "email");
+                // No mail leaves this machine: the reset is logged. The answer is the same for an unknown address.
+                if (accounts.ByEmail(email) != null) _log.LogWarning("Password reset requested for {Email}", email);
+                return Ok(new { sent = true });
+            });
+
+            // --- Profile and loadouts ----------------------------------------------------------
+
+            api.MapGet("/me/profile", (HttpRequest _request) =>
+                Authed(_request, accounts, out Account account, out IResult refused) ? Ok(account.Profile) : refused);
+
+            api.MapPost("/me/looks/selection", async (HttpRequest _request) =>
+            {
+                if (!Authed(_request, accounts, out Account account, out IResult refused)) return refused;
+                JsonObject body = await Body(_request);
+                JsonObject looks = account.Profile["looks"].AsObject();
+                if (body["selectedRace"] is JsonValue race) account.Profile["selectedRace"] = race.GetValue<string>();
+                foreach (var slot in body["activeSlots"] as JsonObject ?? new JsonObject())
+                {
+                    if (looks[slot.Key] is not JsonObject raceLooks) looks[slot.Key] = raceLooks = new JsonObject { ["templates"] = new JsonArray(null, null, null) };
+                    raceLooks["activeSlot"] = slot.Value?.DeepClone();
+                }
+                var slots = new JsonObject();
+                foreach (var entry in looks) slots[entry.Key] = entry.Value?["activeSlot"]?.DeepClone();
+                return Ok(new JsonObject { ["selectedRace"] = account.Profile["selectedRace"]?.DeepClone(), ["activeSlots"] = slots });
+            });
+
+            api.MapGet("/me/loadouts", (HttpRequest _request) =>
+            {
+                if (!Authed(_request, accounts, out Account account, out IResult refused)) return refused;
+                lock (account) return Ok(new { scopes = account.Loadouts.ToDictionary(e => e.Key, e => e.Value.DeepClone()) });
+            });
+
+            api.MapPut("/me/loadouts/{scope}", async (HttpRequest _request, string scope) =>
+            {
+                if (!Authed(_request, accounts, out Account account, out IResult refused)) return refused;
+                JsonObject loadout = await Body(_request);
+                long updatedAt = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
+                loadout["updatedAt"] = updatedAt;
+                lock (account) account.Loadouts[scope] = loadout;
+                return Ok(new { scope, updatedAt });
+            });
+
+            api.MapGet("/players/{name}", (string name) =>
+            {
+                Account account = accounts.ByName(name);
+                if (account == null) return Fail(404, "PLAYER_NOT_FOUND", "No such player");
+                return Ok(new { name = account.Name, season = (object)null, progression = account.Profile["progression"] });
+            });
+
+            // --- Seasons, playlists, pools -----------------------------------------------------
+
+            api.MapGet("/seasons", () =>
+            {
+                long now = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
+                return Ok(catalog.Seasons.Select(s => new { s.seasonId, s.name, s.startsAt, s.endsAt, current = s.Current(now) }));
+            });
+
+            api.MapGet("/seasons/{id}", (string id) =>
+            {
+                Season season = catalog.Seasons.Find(s => s.seasonId == id);
+                if (season == null) return Fail(404, "SEASON_NOT_FOUND", "No such season");
+                return Ok(new { season.seasonId, season.name, season.startsAt, season.endsAt, current = season.Current(DateTimeOffset.UtcNow.ToUnixTimeSeconds()), season.playlist, season.playlistLog });
+            });
+
+            api.MapGet("/matchmaking/playlists", () =>
+            {
+                Season season = catalog.CurrentSeason(DateTimeOffset.UtcNow.ToUnixTimeSeconds());
+                return Ok(new
+                {
+                    matchmaking = config["Api:Matchmaking"] ?? "host",
+                    season = season == null ? null : new { season.seasonId, season.name, season.startsAt, season.endsAt, season.playlist },
+                    progression = catalog.Progression == null ? null : new { playlist = catalog.Progression },
+                });
+            });
+
+            // No game server has registered with this stand-in, so every region reads red.
+            api.MapGet("/pool/status", () => Ok(new
+            {
+                state = "red",
+                regions = catalog.Regions.Select(r => new { region = r, state = "red", servers = new { total = 0, online = 0, free = 0 }, matches = new { running = 0, joinable = 0 }, queued = 0 }),
+                at = DateTimeOffset.UtcNow.ToUnixTimeSeconds(),
             }));
 
             return app;
         }
 
+        static JsonObject NewProfile(IConfiguration _config)
+        {
+            var races = new JsonArray((_config.GetSection("Api:NewAccount:Races").Get<string[]>() ?? Array.Empty<string>()).Select(r => (JsonNode)r).ToArray());
+            return new JsonObject
+            {
+                ["selectedRace"] = null,
+                ["unlocked"] = new JsonObject { ["races"] = races, ["cosmetics"] = new JsonArray() },
+                ["looks"] = new JsonObject(),
+                ["progression"] = new JsonObject { ["perks"] = new JsonObject(), ["races"] = new JsonObject() },
+                ["counters"] = new JsonObject(),
+            };
+        }
+
+        static bool PasswordFits(string _password) => _password.Length >= 6 && _password.Length <= 200;
+
+        static string Token(HttpRequest _request)
+        {
+            string header = _request.Headers.Authorization;
+            return header != null && header.StartsWith("Bearer ") ? header.Substring(7) : null;
+        }
+
+        /// <summary>The account the bearer token belongs to; a missing or dead token is a 401.</summary>
+        static bool Authed(HttpRequest _request, Accounts _accounts, out Account _account, out IResult _refused)
+        {
+            string token = Token(_request);
+            _account = _accounts.ByToken(token);
+            _refused = token == null ? Fail(401, "AUTH_MISSING", "No session token")
+                : _account == null ? Fail(401, "AUTH_INVALID", "The session token is not valid") : null;
+            return _account != null;
+        }
+
+        static async Task<JsonObject> Body(HttpRequest _request)
+        {
+            try { return await JsonNode.ParseAsync(_request.Body) as JsonObject ?? new JsonObject(); }
+            catch (System.Text.Json.JsonException) { return new JsonObject(); }
+        }
+
+        static string Text(JsonObject _body, string _name) => _body[_name] is JsonValue v && v.TryGetValue(out string s) ? s : "";
+
         static IResult Ok(object _data) => Results.Json(new { success = true, data = _data });
+
+        static IResult Fail(int _status, string _code, string _error, string _field = null) =>
+            Results.Json(new { success = false, error = _error, code = _code, details = _field == null ? null : new { field = _field } }, statusCode: _status);
     }
 }

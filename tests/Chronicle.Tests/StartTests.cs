@@ -24,13 +24,22 @@ namespace Chronicle.Tests
             Restart();
         }
 
+        static SynchronizationContext mainThread;
+
         /// <summary>The program started again over the same data folder.</summary>
         protected static void Restart()
         {
             Headless.Reset();
             PlayerPrefs.Reload();
             Host.Program.Start();
+            mainThread = SynchronizationContext.Current;
         }
+
+        /// <summary>
+        /// The game's main-thread context in place of the test framework's, which would wait at a
+        /// test's end for every async void the game left awaiting its next frame.
+        /// </summary>
+        static void OnMainThread() => SynchronizationContext.SetSynchronizationContext(mainThread);
 
         /// <summary>
         /// The web API stand-in on the address the game's ApiConfig names, requiring this version;
@@ -46,6 +55,7 @@ namespace Chronicle.Tests
         /// <summary>Runs frames in real time until the condition holds (HTTP answers come back on the loop).</summary>
         protected static bool Until(Func<bool> _condition, float _seconds = 10f)
         {
+            OnMainThread();
             DateTime end = DateTime.UtcNow.AddSeconds(_seconds);
             while (DateTime.UtcNow < end)
             {
@@ -58,6 +68,7 @@ namespace Chronicle.Tests
 
         protected static void Frames(int _count)
         {
+            OnMainThread();
             for (int i = 0; i < _count; i++) Headless.Step(1f / 60f);
         }
 

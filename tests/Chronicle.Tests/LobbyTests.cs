@@ -1,0 +1,203 @@
+using chronicle;
+using Host;
+using UnityEngine;
+using Xunit;
+
+namespace Chronicle.Tests
+{
+    /// <summary>The multiplayer lobby's account side against the web API stand-in, driven as a player drives it.</summary>
+    public class LobbyTests : GameTest
+    {
+        public LobbyTests() { StartApi(Application.version); }
+
+        static bool Shows(string _text) => Until(() => TextConsole.Screen().Contains(_text));
+
+        static bool InLobby() => Until(() => TextConsole.Find("MultiplayerMenu") != null);
+
+        static void OpenMultiplayer()
+        {
+            Assert.True(Until(() => TextConsole.Find("Multiplayer")?.enabledInHierarchy == true));
+            TextConsole.Click("Multiplayer");
+            Assert.True(Until(() => TextConsole.Find("LoginPane") != null || TextConsole.Find("MultiplayerMenu") != null));
+        }
+
+        static void Create(string _name, string _email, string _password = "secret1")
+        {
+            TextConsole.Click("LoginCreate");
+            TextConsole.Type("CreateName", _name);
+            TextConsole.Type("CreateEmail", _email);
+            TextConsole.Type("CreatePassword", _password);
+            TextConsole.Type("CreateRepeat", _password);
+            TextConsole.Click("CreateSubmit");
+        }
+
+        static void LogIn(string _login, string _password, bool _remember = false)
+        {
+            TextConsole.Type("LoginIdentifier", _login);
+            TextConsole.Type("LoginPassword", _password);
+            if (_remember) TextConsole.Click("LoginRemember");
+            TextConsole.Click("LoginSubmit");
+        }
+
+        static void LogOut()
+        {
+            TextConsole.Click("TabProfile");
+            TextConsole.Click("Logout");
+            Assert.True(Until(() => TextConsole.Find("LoginPane") != null));
+        }
+
+        /// <summary>An account made through the create pane, logged out again.</summary>
+        static void Account(string _name)
+        {
+            OpenMultiplayer();
+            Create(_name, _name + "@example.org");
+            Assert.True(InLobby());
+            LogOut();
+        }
+
+        [Fact]
+        public void CreatingAnAccountChecksTheNameInTheFormThenOnTheServer()
+        {
+            Account("amy");
+            Create("ab", "ab@example.org");
+            Assert.Contains("#CreateProblem \"Names have 3 to 20", TextConsole.Screen());
+            Create("amy", "other@example.org");
+            Assert.True(Shows("#CreateProblem \"This name is already taken.\""));
+        }
+
+        [Fact]
+        public void AWrongPasswordShowsTheProblemAndTheRightOneOpensTheLobby()
+        {
+            Account("ben");
+            LogIn("ben", "wrong11");
+            Assert.True(Shows("#LoginProblem \"Wrong name, e-mail or password.\""));
+            LogIn("ben@example.org", "secret1");
+            Assert.True(InLobby());
+            Assert.Contains("#ProfileName \"ben\"", TextConsole.Screen());
+        }
+
+        [Fact]
+        public void StayLoggedInKeepsTheLoginAcrossARestartAndWithoutItTheLoginIsAskedAgain()
+        {
+            Account("cat");
+            LogIn("cat", "secret1", _remember: true);
+            Assert.True(InLobby());
+            Restart();
+            OpenMultiplayer();
+            Assert.True(InLobby());
+
+            LogOut();
+            LogIn("cat", "secret1");
+            Assert.True(InLobby());
+            Restart();
+            OpenMultiplayer();
+            Assert.NotNull(TextConsole.Find("LoginPane"));
+        }
+
+        [Fact]
+        public void ForgotPasswordShowsTheSentPane()
+        {
+            Account("dan");
+            TextConsole.Type("LoginIdentifier", "dan@example.org");
+            TextConsole.Click("LoginForgot");
+            TextConsole.Click("ForgotSubmit");
+            Assert.True(Until(() => TextConsole.Find("ForgotSent") != null));
+        }
+
+        [Fact]
+        public void TheProfileShowsTheAccountAndChangesThePassword()
+        {
+            Account("eve");
+            LogIn("eve", "secret1");
+            Assert.True(InLobby());
+            TextConsole.Click("TabProfile");
+            Assert.Contains("#AccountName \"eve\"", TextConsole.Screen());
+            Assert.Contains("#AccountEmail \"eve@example.org\"", TextConsole.Screen());
+
+            void Change(string _old)
+            {
+                TextConsole.Type("PasswordOld", _old);
+                TextConsole.Type("PasswordNew", "newpass1");
+                TextConsole.Type("PasswordRepeat", "newpass1");
+                TextConsole.Click("PasswordSubmit");
+            }
+            Change("nope123");
+            Assert.True(Shows("#PasswordProblem \"The current password is wrong.\""));
+            Change("secret1");
+            Assert.True(Shows("#PasswordProblem \"Your password has been changed.\""));
+
+            LogOut();
+            LogIn("eve", "newpass1");
+            Assert.True(InLobby());
+        }
+
+        [Fact]
+        public void LogOutReturnsToTheLoginPane()
+        {
+            Account("fay");
+            LogIn("fay", "secret1", _remember: true);
+            Assert.True(InLobby());
+            LogOut();
+            Assert.Null(TextConsole.Find("MultiplayerMenu"));
+            Restart();
+            OpenMultiplayer();
+            Assert.NotNull(TextConsole.Find("LoginPane"));
+        }
+
+        [Fact]
+        public void ThePrivacyAndWebsiteLinksOpenTheConfiguredAddresses()
+        {
+            Account("gus");
+            TextConsole.Click("LoginCreate");
+            TextConsole.Click("CreatePrivacy");
+            Assert.Contains(ApiConfig.Current.WebsiteUrl + "/privacy", Application.openedUrls);
+            TextConsole.Click("CreateBack");
+            LogIn("gus", "secret1");
+            Assert.True(InLobby());
+            TextConsole.Click("TabProfile");
+            TextConsole.Click("OpenWebsite");
+            Assert.Contains(ApiConfig.Current.WebsiteUrl + "/players/gus", Application.openedUrls);
+        }
+
+        [Fact]
+        public void TheTabsSwitchThePanels()
+        {
+            Account("hal");
+            LogIn("hal", "secret1");
+            Assert.True(InLobby());
+            foreach (var (tab, panel) in new[] { ("TabPlayground", "PanelPlayground"), ("TabCustomize", "PanelCustomize"), ("TabProfile", "PanelProfile"), ("TabArena", "PanelArena") })
+            {
+                TextConsole.Click(tab);
+                Assert.NotNull(TextConsole.Find(panel));
+                Assert.Single(new[] { "PanelArena", "PanelPlayground", "PanelCustomize", "PanelProfile" }, _p => TextConsole.Find(_p) != null);
+            }
+        }
+
+        [Fact]
+        public void ThePlayTabAndItsSettingsAreRememberedAcrossARestart()
+        {
+            Account("ivy");
+            LogIn("ivy", "secret1", _remember: true);
+            Assert.True(InLobby());
+            TextConsole.Type("Setting_botCount_Select", "2");
+            TextConsole.Click("TabPlayground");
+            Restart();
+            OpenMultiplayer();
+            Assert.True(InLobby());
+            Assert.NotNull(TextConsole.Find("PanelPlayground"));
+            TextConsole.Click("TabArena");
+            Assert.Contains("#Setting_botCount_Select <2>", TextConsole.Screen());
+        }
+
+        [Fact]
+        public void BackLeavesTheLobbyForTheStartMenu()
+        {
+            Account("jon");
+            LogIn("jon", "secret1");
+            Assert.True(InLobby());
+            TextConsole.Click("Back");
+            Assert.True(Until(() => TextConsole.Find("Multiplayer") != null));
+            Assert.Null(TextConsole.Find("MultiplayerMenu"));
+        }
+    }
+}
