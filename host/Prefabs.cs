@@ -6,15 +6,18 @@ using UnityEngine;
 namespace Host
 {
     /// <summary>
-    /// The prefabs the code loads from Resources, built as the editor would hold them. Models are
+    /// The prefabs and assets the code loads from Resources, built as the editor would hold them. Models are
     /// blank placeholders: one empty object with a renderer per part.
     /// </summary>
     public static class Prefabs
     {
+        public const string PREVIEW_TEXTURE = "2D/Textures/Render Textures/LobbyCharacterPreview";
+
         public static void Register()
         {
-            Resources.prefabs.Clear();
-            Resources.prefabs[CustomizableCatalog.PREFAB_PATH] = CustomizableHero();
+            Resources.built.Clear();
+            Resources.built[CustomizableCatalog.PREFAB_PATH] = CustomizableHero();
+            Resources.built[PREVIEW_TEXTURE] = new RenderTexture(768, 1024, 24) { name = "LobbyCharacterPreview" };
         }
 
         /// <summary>Every race and gender with three parts per part type (none allowed for hat, facial hair and back) and four colours per palette.</summary>

@@ -49,12 +49,15 @@ namespace Host
                 case "press":
                     output.WriteLine(Press(argument));
                     break;
+                case "hover":
+                    output.WriteLine(Hover(argument));
+                    break;
                 case "quit":
                     Application.Quit();
                     if (!Headless.quitRequested) output.WriteLine("(the game holds the quit)");
                     break;
                 case "help":
-                    output.WriteLine("commands: show, click <name>, type <name> <text>, press <action>, wait [seconds], quit");
+                    output.WriteLine("commands: show, click <name>, type <name> <text>, hover <name>, press <action>, wait [seconds], quit");
                     break;
                 default:
                     output.WriteLine($"unknown command '{parts[0]}' (help lists them)");
@@ -99,6 +102,8 @@ namespace Host
                 if (!string.IsNullOrEmpty(_e.name)) _text.Append(" #").Append(_e.name);
                 if (own != null) _text.Append(' ').Append(own);
                 if (!_e.enabledInHierarchy || collapse && !texts[0].enabledInHierarchy) _text.Append(" (disabled)");
+                foreach (string state in new[] { "selected", "active" })
+                    if (_e.GetClasses().Any(_c => _c.EndsWith("--" + state))) _text.Append(" (").Append(state).Append(')');
                 _text.AppendLine();
             }
             if (collapse) return;
@@ -129,12 +134,17 @@ namespace Host
             }
         }
 
-        /// <summary>The first shown element of that name, topmost document first.</summary>
+        /// <summary>The first shown element of that name (else showing that text), topmost document first; "Outer/Inner" is the Inner inside the shown Outer.</summary>
         public static VisualElement Find(string _name)
         {
+            string[] path = _name.Split('/');
             foreach (UIDocument doc in Documents())
             {
-                VisualElement found = Descendants(doc.rootVisualElement).FirstOrDefault(_d => _d.name == _name && ShownInHierarchy(_d));
+                VisualElement found = doc.rootVisualElement;
+                foreach (string step in path)
+                    found = found == null ? null
+                        : Descendants(found).FirstOrDefault(_d => _d.name == step && ShownInHierarchy(_d))
+                        ?? Descendants(found).FirstOrDefault(_d => _d is TextElement t && t.text == step && ShownInHierarchy(_d));
                 if (found != null) return found;
             }
             return null;
@@ -155,6 +165,9 @@ namespace Host
             VisualElement target = e is UnityEngine.UIElements.Button || e is Toggle ? e
                 : Descendants(e).FirstOrDefault(_d => _d is UnityEngine.UIElements.Button || _d is Toggle) ?? e;
             if (!target.enabledInHierarchy) return $"'{_name}' is disabled";
+            // A press, a release, then the click, as a mouse gives them.
+            using (PointerDownEvent down = PointerDownEvent.GetPooled(target.worldBound.center)) target.SendEvent(down);
+            using (PointerUpEvent up = PointerUpEvent.GetPooled(target.worldBound.center)) target.SendEvent(up);
             using (ClickEvent click = ClickEvent.GetPooled(target.worldBound.center)) target.SendEvent(click);
             return $"clicked {_name}";
         }
@@ -176,6 +189,24 @@ namespace Host
                 case DropdownField d: d.value = _text; break;
             }
             return $"{_name} = {_text}";
+        }
+
+        static readonly List<VisualElement> hovered = new();
+
+        /// <summary>Moves the pointer onto the named element: the elements it leaves get a leave event, those it enters (the element and its ancestors) an enter event.</summary>
+        public static string Hover(string _name)
+        {
+            VisualElement e = Find(_name);
+            if (e == null) return $"no shown element '{_name}'";
+            var chain = new List<VisualElement>();
+            for (VisualElement a = e; a != null; a = a.hierarchy.parent) chain.Insert(0, a);
+            foreach (VisualElement left in hovered.Where(_h => !chain.Contains(_h)).Reverse().ToList())
+                using (PointerLeaveEvent leave = PointerLeaveEvent.GetPooled(e.worldBound.center)) left.SendEvent(leave);
+            foreach (VisualElement entered in chain.Where(_c => !hovered.Contains(_c)).ToList())
+                using (PointerEnterEvent enter = PointerEnterEvent.GetPooled(e.worldBound.center)) entered.SendEvent(enter);
+            hovered.Clear();
+            hovered.AddRange(chain);
+            return $"hovering {_name}";
         }
 
         /// <summary>Presses and releases an input action ("Map/Action" or "Action").</summary>

@@ -45,6 +45,28 @@ namespace chronicle.UI {
 		readonly VisualElement logNone;
 		int epoch;
 
+		public SeasonInfo() {
+			Resources.Load<VisualTreeAsset>("2D/UI/Components/Extended/Matchmaking/SeasonInfo/SeasonInfo").CloneTree(this);
+			window = this.Q<Window>("Window");
+			titleText = this.Q<Label>("Title");
+			loading = this.Q("Loading");
+			unavailable = this.Q("Unavailable");
+			retry = this.Q<Button>("Retry");
+			body = this.Q("Body");
+			periodValue = this.Q<Label>("Period");
+			stateValue = this.Q<Label>("State");
+			playlistNone = this.Q("PlaylistNone");
+			regionsBlock = this.Q("RegionsBlock");
+			regions = this.Q("Regions");
+			modes = this.Q("Modes");
+			log = this.Q("Log");
+			logNone = this.Q("LogNone");
+			retry.clicked += OnRetryClicked;
+			window.onClose += OnWindowClosed;
+			// Closed until a season is shown.
+			style.display = DisplayStyle.None;
+		}
+
 		public void Show(string _seasonId) {
 			SeasonId = _seasonId;
 			// Cleared so the loading state never shows the title or sections of the season shown

@@ -108,6 +108,7 @@ namespace chronicle.UI
             search.onSessionLost += OnSearchSessionLost;
             search.openChanged   += OnSearchOpenChanged;
             seasonInfo.onClosed  += OnSeasonInfoClosed;
+            seasonInfo.Fetch      = API.GetSeason;
 
             memory = new LobbyMemory("Lobby_");
             panelArena.Memory = memory;

@@ -92,16 +92,41 @@ namespace ApiServer
             {
                 if (!Authed(_request, accounts, out Account account, out IResult refused)) return refused;
                 JsonObject body = await Body(_request);
-                JsonObject looks = account.Profile["looks"].AsObject();
-                if (body["selectedRace"] is JsonValue race) account.Profile["selectedRace"] = race.GetValue<string>();
-                foreach (var slot in body["activeSlots"] as JsonObject ?? new JsonObject())
-                {
-                    if (looks[slot.Key] is not JsonObject raceLooks) looks[slot.Key] = raceLooks = new JsonObject { ["templates"] = new JsonArray(null, null, null) };
-                    raceLooks["activeSlot"] = slot.Value?.DeepClone();
-                }
-                var slots = new JsonObject();
-                foreach (var entry in looks) slots[entry.Key] = entry.Value?["activeSlot"]?.DeepClone();
-                return Ok(new JsonObject { ["selectedRace"] = account.Profile["selectedRace"]?.DeepClone(), ["activeSlots"] = slots });
+                string race = Text(body, "selectedRace");
+                if (race != "" && !Unlocked(account, race)) return Fail(403, "RACE_LOCKED", "This race is locked");
+                var slots = body["activeSlots"] as JsonObject ?? new JsonObject();
+                foreach (var slot in slots)
+                    if (slot.Value is not JsonValue v || !v.TryGetValue(out int n) || n is < 0 or > 2 || RaceLooks(account, slot.Key)["templates"][n] == null)
+                        return Fail(400, "TEMPLATE_EMPTY", "No template in that slot");
+                if (race != "") account.Profile["selectedRace"] = race;
+                foreach (var slot in slots) RaceLooks(account, slot.Key)["activeSlot"] = slot.Value.DeepClone();
+                var active = new JsonObject();
+                foreach (var entry in account.Profile["looks"].AsObject()) active[entry.Key] = entry.Value?["activeSlot"]?.DeepClone();
+                return Ok(new JsonObject { ["selectedRace"] = account.Profile["selectedRace"]?.DeepClone(), ["activeSlots"] = active });
+            });
+
+            api.MapPost("/me/looks/{race}/slots/{slot:int}", async (HttpRequest _request, string race, int slot) =>
+            {
+                if (!Authed(_request, accounts, out Account account, out IResult refused)) return refused;
+                if (slot is < 0 or > 2) return Fail(400, "VALIDATION_FAILED", "No such slot", "slot");
+                if (!Unlocked(account, race)) return Fail(403, "RACE_LOCKED", "This race is locked");
+                JsonObject look = (await Body(_request))["look"] as JsonObject;
+                if (look == null) return Fail(400, "VALIDATION_FAILED", "No look", "look");
+                string name = Text(look, "name");
+                if (name.Length is < 1 or > 10) return Fail(400, "VALIDATION_FAILED", "A template name has 1 to 10 characters", "name");
+                JsonObject looks = RaceLooks(account, race);
+                looks["templates"][slot] = look.DeepClone();
+                return Ok(looks);
+            });
+
+            api.MapPost("/me/looks/{race}/slots/{slot:int}/delete", (HttpRequest _request, string race, int slot) =>
+            {
+                if (!Authed(_request, accounts, out Account account, out IResult refused)) return refused;
+                if (slot is < 0 or > 2) return Fail(400, "VALIDATION_FAILED", "No such slot", "slot");
+                JsonObject looks = RaceLooks(account, race);
+                looks["templates"][slot] = null;
+                if (looks["activeSlot"]?.GetValue<int>() == slot) looks["activeSlot"] = null;
+                return Ok(looks);
             });
 
             api.MapGet("/me/loadouts", (HttpRequest _request) =>
@@ -175,6 +200,17 @@ namespace ApiServer
                 ["progression"] = new JsonObject { ["perks"] = new JsonObject(), ["races"] = new JsonObject() },
                 ["counters"] = new JsonObject(),
             };
+        }
+
+        static bool Unlocked(Account _account, string _race) => _account.Profile["unlocked"]["races"].AsArray().Any(r => (string)r == _race);
+
+        /// <summary>A race's looks as the profile keeps them: the active slot, a loose look and three templates.</summary>
+        static JsonObject RaceLooks(Account _account, string _race)
+        {
+            JsonObject looks = _account.Profile["looks"].AsObject();
+            if (looks[_race] is not JsonObject raceLooks)
+                looks[_race] = raceLooks = new JsonObject { ["activeSlot"] = null, ["active"] = null, ["templates"] = new JsonArray(null, null, null) };
+            return raceLooks;
         }
 
         static bool PasswordFits(string _password) => _password.Length >= 6 && _password.Length <= 200;

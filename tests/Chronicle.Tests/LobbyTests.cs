@@ -1,27 +1,35 @@
 using chronicle;
 using Host;
 using UnityEngine;
+using UnityEngine.UIElements;
 using Xunit;
 
 namespace Chronicle.Tests
 {
-    /// <summary>The multiplayer lobby's account side against the web API stand-in, driven as a player drives it.</summary>
-    public class LobbyTests : GameTest
+    /// <summary>The multiplayer lobby against the web API stand-in, driven as a player drives it.</summary>
+    public abstract class LobbyTest : GameTest
     {
-        public LobbyTests() { StartApi(Application.version); }
+        protected static string Screen => TextConsole.Screen();
 
-        static bool Shows(string _text) => Until(() => TextConsole.Screen().Contains(_text));
+        /// <summary>The text the named element shows (its own, or its first text's).</summary>
+        protected static string Text(string _name)
+        {
+            VisualElement e = TextConsole.Find(_name);
+            return e is TextElement t ? t.text : e?.Q<TextElement>()?.text;
+        }
 
-        static bool InLobby() => Until(() => TextConsole.Find("MultiplayerMenu") != null);
+        protected static bool Shows(string _text) => Until(() => Screen.Contains(_text));
 
-        static void OpenMultiplayer()
+        protected static bool InLobby() => Until(() => TextConsole.Find("MultiplayerMenu") != null);
+
+        protected static void OpenMultiplayer()
         {
             Assert.True(Until(() => TextConsole.Find("Multiplayer")?.enabledInHierarchy == true));
             TextConsole.Click("Multiplayer");
             Assert.True(Until(() => TextConsole.Find("LoginPane") != null || TextConsole.Find("MultiplayerMenu") != null));
         }
 
-        static void Create(string _name, string _email, string _password = "secret1")
+        protected static void Create(string _name, string _email, string _password = "secret1")
         {
             TextConsole.Click("LoginCreate");
             TextConsole.Type("CreateName", _name);
@@ -31,7 +39,7 @@ namespace Chronicle.Tests
             TextConsole.Click("CreateSubmit");
         }
 
-        static void LogIn(string _login, string _password, bool _remember = false)
+        protected static void LogIn(string _login, string _password, bool _remember = false)
         {
             TextConsole.Type("LoginIdentifier", _login);
             TextConsole.Type("LoginPassword", _password);
@@ -39,7 +47,7 @@ namespace Chronicle.Tests
             TextConsole.Click("LoginSubmit");
         }
 
-        static void LogOut()
+        protected static void LogOut()
         {
             TextConsole.Click("TabProfile");
             TextConsole.Click("Logout");
@@ -47,13 +55,27 @@ namespace Chronicle.Tests
         }
 
         /// <summary>An account made through the create pane, logged out again.</summary>
-        static void Account(string _name)
+        protected static void Account(string _name)
         {
             OpenMultiplayer();
             Create(_name, _name + "@example.org");
             Assert.True(InLobby());
             LogOut();
         }
+
+        /// <summary>A new account, logged in and kept ("Stay logged in").</summary>
+        protected static void LoggedIn(string _name)
+        {
+            Account(_name);
+            LogIn(_name, "secret1", _remember: true);
+            Assert.True(InLobby());
+        }
+    }
+
+    /// <summary>The lobby's account side.</summary>
+    public class LobbyTests : LobbyTest
+    {
+        public LobbyTests() { StartApi(Application.version); }
 
         [Fact]
         public void CreatingAnAccountChecksTheNameInTheFormThenOnTheServer()

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Threading;
 using chronicle;
 using Host;
@@ -45,9 +46,9 @@ namespace Chronicle.Tests
         /// The web API stand-in on the address the game's ApiConfig names, requiring this version;
         /// the game is started again after it, as a user starts the API first.
         /// </summary>
-        protected void StartApi(string _requiredVersion)
+        protected void StartApi(string _requiredVersion, params string[] _settings)
         {
-            api = ApiServer.Api.Build(new[] { "--Api:RequiredVersion=" + _requiredVersion });
+            api = ApiServer.Api.Build(_settings.Append("--Api:RequiredVersion=" + _requiredVersion).ToArray());
             System.Threading.Tasks.Task.Run(() => api.StartAsync()).Wait();
             Restart();
         }

@@ -50,16 +50,16 @@ namespace UnityEngine
         };
         static readonly Dictionary<(string, Type), Object> cache = new();
 
-        /// <summary>Prefabs under Resources, built in code by the program (a path gives the root object, or its component of the asked type).</summary>
-        public static readonly Dictionary<string, GameObject> prefabs = new();
+        /// <summary>Assets under Resources that the program builds in code (prefabs, render textures); a prefab's path gives its root object, or its component of the asked type.</summary>
+        public static readonly Dictionary<string, Object> built = new();
 
         public static T Load<T>(string _path) where T : Object => (T)Load(_path, typeof(T));
         public static Object Load(string _path) => Load(_path, typeof(Object));
         public static Object Load(string _path, Type _type)
         {
             if (cache.TryGetValue((_path, _type), out Object hit) && hit != null) return hit;
-            if (prefabs.TryGetValue(_path, out GameObject prefab))
-                return _type.IsAssignableFrom(typeof(GameObject)) ? prefab : typeof(Component).IsAssignableFrom(_type) ? prefab.GetComponent(_type) : null;
+            if (built.TryGetValue(_path, out Object made))
+                return _type.IsInstanceOfType(made) ? made : made is GameObject prefab && typeof(Component).IsAssignableFrom(_type) ? prefab.GetComponent(_type) : null;
             foreach (var l in loaders)
             {
                 string file = Path.Combine(Root, _path + l.ext);

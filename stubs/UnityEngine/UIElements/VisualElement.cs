@@ -248,6 +248,7 @@ namespace UnityEngine.UIElements {
         public void RemoveFromClassList(string _className) => classes.Remove(_className);
         public void EnableInClassList(string _className, bool _enable) { if (_enable) AddToClassList(_className); else RemoveFromClassList(_className); }
         public bool ClassListContains(string _className) => classes.Contains(_className);
+        public IEnumerable<string> GetClasses() => classes;
 
         // ---- enabled, visible ----
         public const string disabledUssClassName = "unity-disabled";
