@@ -69,6 +69,7 @@ namespace Chronicle.Tests
             Account(_name);
             LogIn(_name, "secret1", _remember: true);
             Assert.True(InLobby());
+            Assert.True(Until(() => chronicle.AccountManager.Instance.Profile != null));
         }
     }
 
