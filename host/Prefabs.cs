@@ -1,7 +1,11 @@
 using System;
 using System.Collections.Generic;
 using chronicle;
+using Fusion;
+using Fusion.Addons.KCC;
+using Fusion.Addons.Physics;
 using UnityEngine;
+using UnityEngine.InputSystem;
 
 namespace Host
 {
@@ -13,15 +17,76 @@ namespace Host
     {
         public const string PREVIEW_TEXTURE = "2D/Textures/Render Textures/LobbyCharacterPreview";
 
+        /// <summary>The runner every session starts from: input, the game mode's spawner, physics stepped by the tick.</summary>
+        public static NetworkRunner runner;
+        public static GameMode_Arena_Deathmatch arenaDeathmatch;
+        public static GameMode_Playground_Football playgroundFootball;
+        public static GameObject footballBall;
+
         public static void Register()
         {
             Resources.built.Clear();
-            Resources.built[CustomizableCatalog.PREFAB_PATH] = CustomizableHero();
+            Resources.built[CustomizableCatalog.PREFAB_PATH] = CustomizableHero().gameObject;
+            runner = Runner();
+            UnitPlayer player = Player();
+            arenaDeathmatch = Mode<GameMode_Arena_Deathmatch>("GameMode_Arena_Deathmatch", player);
+            playgroundFootball = Mode<GameMode_Playground_Football>("GameMode_Playground_Football", player);
+            footballBall = Ball();
             Resources.built[PREVIEW_TEXTURE] = new RenderTexture(768, 1024, 24) { name = "LobbyCharacterPreview" };
         }
 
-        /// <summary>Every race and gender with three parts per part type (none allowed for hat, facial hair and back) and four colours per palette.</summary>
-        static GameObject CustomizableHero()
+        static NetworkRunner Runner()
+        {
+            GameObject root = Headless.CreatePrefab("NetworkRunner");
+            var networkRunner = root.AddComponent<NetworkRunner>();
+            root.AddComponent<InputManager>().inputActions = InputSystem.actions;
+            root.AddComponent<ModeSpawner>();
+            root.AddComponent<RunnerSimulatePhysics3D>();
+            return networkRunner;
+        }
+
+        /// <summary>The hero: a kinematic character controller moved by the unit's speed and dash, the unit, its controller and its telekinesis anchor, the model as a child.</summary>
+        static UnitPlayer Player()
+        {
+            GameObject root = Headless.CreatePrefab("Player");
+            root.AddComponent<NetworkObject>();
+            root.AddComponent<Rigidbody>();
+            root.AddComponent<KCC>();
+            root.AddComponent<UnitDashProcessor>();
+            root.AddComponent<UnitSpeedProcessor>();
+            var unit = root.AddComponent<UnitPlayer>();
+            unit.canEarnXP = true;
+            root.AddComponent<PlayerController>();
+            root.AddComponent<TelekinesisAnchor>();
+            Customizable model = CustomizableHero();
+            model.transform.SetParent(root.transform, false);
+            Scenes.Set(unit, "customizableModel", model);
+            return unit;
+        }
+
+        static T Mode<T>(string _name, UnitPlayer _player) where T : GameMode_Multiplayer
+        {
+            GameObject root = Headless.CreatePrefab(_name);
+            root.AddComponent<NetworkObject>();
+            var mode = root.AddComponent<T>();
+            Scenes.Set(mode, "playerPrefab", _player);
+            Scenes.Set(mode, "perksConfig", ScriptableObject.CreateInstance<PlayerPerksData>());
+            return mode;
+        }
+
+        /// <summary>The football: a loose networked object that a push or a hit moves.</summary>
+        static GameObject Ball()
+        {
+            GameObject root = Headless.CreatePrefab("FootballBall");
+            root.AddComponent<NetworkObject>();
+            root.AddComponent<Rigidbody>();
+            root.AddComponent<SphereCollider>().radius = 0.4f;
+            root.AddComponent<FootballBall>();
+            return root;
+        }
+
+        /// <summary>Every race and gender with three parts per part type (none allowed for hat, facial hair and back) and four colours per palette; each race's model has its eyes, spell and weapon points and an animator.</summary>
+        static Customizable CustomizableHero()
         {
             GameObject root = Headless.CreatePrefab("CustomizableHero");
             var customizable = root.AddComponent<Customizable>();
@@ -31,7 +96,11 @@ namespace Host
             {
                 GameObject model = Headless.CreatePrefab(race.ToString());
                 model.transform.SetParent(root.transform, false);
-                var info = new CustomizableRaceInfo { race = race, genders = new List<CustomizableGenderInfo>() };
+                var info = new CustomizableRaceInfo { race = race, genders = new List<CustomizableGenderInfo>(), animator = model.AddComponent<Animator>() };
+                info.eyes = Point(model, "Eyes", new Vector3(0f, 1.6f, 0.1f));
+                info.spawnPoint_spell = Point(model, "SpellSpawn", new Vector3(0f, 1.3f, 0.5f));
+                info.spawnPoint_weaponRight = Point(model, "WeaponR", new Vector3(0.3f, 1f, 0.2f));
+                info.spawnPoint_weaponLeft = Point(model, "WeaponL", new Vector3(-0.3f, 1f, 0.2f));
                 Scenes.Set(info, "gameObject", model);
                 foreach (CustomizableGender gender in Enum.GetValues(typeof(CustomizableGender)))
                 {
@@ -60,7 +129,15 @@ namespace Host
                 }
                 customizable.raceInfo.Add(info);
             }
-            return root;
+            return customizable;
+        }
+
+        static Transform Point(GameObject _parent, string _name, Vector3 _at)
+        {
+            GameObject point = Headless.CreatePrefab(_name);
+            point.transform.SetParent(_parent.transform, false);
+            point.transform.localPosition = _at;
+            return point.transform;
         }
     }
 }

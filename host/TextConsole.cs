@@ -49,6 +49,13 @@ namespace Host
                 case "press":
                     output.WriteLine(Press(argument));
                     break;
+                case "hold":
+                    string[] held = argument.Split(' ', 2, StringSplitOptions.RemoveEmptyEntries);
+                    output.WriteLine(Hold(held.Length > 0 ? held[0] : "", held.Length > 1 ? held[1] : null));
+                    break;
+                case "release":
+                    output.WriteLine(Hold(argument, "0"));
+                    break;
                 case "hover":
                     output.WriteLine(Hover(argument));
                     break;
@@ -57,7 +64,7 @@ namespace Host
                     if (!Headless.quitRequested) output.WriteLine("(the game holds the quit)");
                     break;
                 case "help":
-                    output.WriteLine("commands: show, click <name>, type <name> <text>, hover <name>, press <action>, wait [seconds], quit");
+                    output.WriteLine("commands: show, click <name>, type <name> <text>, hover <name>, press <action>, hold <action> [x [y]], release <action>, wait [seconds], quit");
                     break;
                 default:
                     output.WriteLine($"unknown command '{parts[0]}' (help lists them)");
@@ -78,8 +85,33 @@ namespace Host
                 // A document with nothing shown (an idle tooltip or loading screen) is left out.
                 if (lines.Length > 0) text.AppendLine($"== {doc.gameObject.name}").Append(lines);
             }
+            text.Append(World());
             return text.ToString();
         }
+
+        /// <summary>The world as text: each unit (name, team, position, health / mana / stamina, statuses) and each loose object.</summary>
+        public static string World()
+        {
+            var text = new System.Text.StringBuilder();
+            var teams = chronicle.GameModeManager.Instance?.gameMode as chronicle.IGameMode_withTeams;
+            foreach (chronicle.UnitBase unit in UnityEngine.Object.FindObjectsByType<chronicle.UnitBase>(FindObjectsSortMode.None))
+            {
+                if (unit.Object == null || !unit.Object.IsValid) continue;
+                string name = unit is chronicle.UnitPlayer player ? player.GetNetworkName() : (unit as chronicle.Unit)?.NameLabel ?? unit.gameObject.name;
+                string team = teams != null && unit.Object.InputAuthority != Fusion.PlayerRef.None ? " team " + teams.TeamOf(unit.Object.InputAuthority) : "";
+                var statuses = new List<string>();
+                for (int i = 0; i < unit.statusEffects.Length; i++)
+                    if (unit.statusEffects[i].defId != 0) statuses.Add(chronicle.StatusCatalog.Get(unit.statusEffects[i].defId)?.name ?? unit.statusEffects[i].defId.ToString());
+                text.Append($"  {unit.GetType().Name} \"{name}\"{team} at {Place(unit.transform.position)}")
+                    .Append($" health {unit.networkCurHealth:0}/{unit.networkMaxHealth:0} mana {unit.networkCurMana:0}/{unit.networkMaxMana:0} stamina {unit.networkCurStamina:0}/{unit.networkMaxStamina:0}")
+                    .AppendLine(statuses.Count > 0 ? " statuses " + string.Join(", ", statuses) : "");
+            }
+            foreach (chronicle.Interactable thing in UnityEngine.Object.FindObjectsByType<chronicle.Interactable>(FindObjectsSortMode.None))
+                if (thing.Object != null && thing.Object.IsValid) text.AppendLine($"  {thing.GetType().Name} at {Place(thing.transform.position)}");
+            return text.Length > 0 ? "== World\n" + text : "";
+        }
+
+        static string Place(Vector3 _v) => string.Format(CultureInfo.InvariantCulture, "({0:0.0}, {1:0.0}, {2:0.0})", _v.x, _v.y, _v.z);
 
         static IEnumerable<UIDocument> Documents() =>
             UnityEngine.Object.FindObjectsByType<UIDocument>(FindObjectsSortMode.None)
@@ -207,6 +239,17 @@ namespace Host
             hovered.Clear();
             hovered.AddRange(chain);
             return $"hovering {_name}";
+        }
+
+        /// <summary>Holds an input action at a value until released: "1" when none is given, "x y" for a stick or the pointer's move.</summary>
+        public static string Hold(string _action, string _value)
+        {
+            InputAction action = InputSystem.actions.FindAction(_action);
+            if (action == null) return $"no input action '{_action}'";
+            float[] v = (_value ?? "1").Split(' ', StringSplitOptions.RemoveEmptyEntries).Select(_s => float.Parse(_s, CultureInfo.InvariantCulture)).ToArray();
+            if (v.Length > 1) action.SetValue(new Vector2(v[0], v[1]));
+            else action.SetValue(v.Length > 0 ? v[0] : 0f);
+            return $"{_action} = {string.Join(' ', v.Select(_f => _f.ToString(CultureInfo.InvariantCulture)))}";
         }
 
         /// <summary>Presses and releases an input action ("Map/Action" or "Action").</summary>

@@ -4,7 +4,7 @@ using UnityEngine;
 namespace chronicle{
 
     //used for making a hierarchical directory of various things
-    public class Category{
+    public class Category : System.IComparable<Category>{
         public string id { get; protected set; }
         public string name { get; protected set; }
         public Texture2D icon { get; protected set; }

@@ -553,12 +553,21 @@ namespace Fusion
             IsRunning = false;
             Unhook();
             if (wasRunning) Debug.Log($"[Fusion] runner shut down: {_shutdownReason}");
-            if (_destroyGameObject && this != null) Destroy(gameObject);
+            if (_destroyGameObject && this != null)
+            {
+                // As Fusion does, the shutdown is over once the runner's object is gone (Destroy finishes at the frame's end).
+                destroyed = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
+                Destroy(gameObject);
+                return destroyed.Task;
+            }
             return Task.CompletedTask;
         }
 
+        [NonSerialized] TaskCompletionSource destroyed;
+
         private void OnDestroy()
         {
+            destroyed?.TrySetResult();
             if (!IsShutdown) Shutdown(false);
             Unhook();
         }

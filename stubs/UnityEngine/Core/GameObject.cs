@@ -26,7 +26,7 @@ namespace UnityEngine
             transform = new Transform();
             transform.gameObject = this;
             components.Add(transform);
-            if (_inScene) sceneField = SceneManager.GetActiveScene();
+            if (_inScene) sceneField = SceneManager.ForNewObjects;
             all.Add(this);
         }
 

@@ -114,7 +114,7 @@ namespace UnityEngine
             if (_position.HasValue) { t.localPosition = sourceGo.transform.localPosition; }
             if (_parent != null) t.SetParent(_parent, _position.HasValue);
             if (_position.HasValue) { t.position = _position.Value; t.rotation = _rotation.Value; }
-            clone.MoveToScene(_parent != null ? _parent.gameObject.scene : SceneManagement.SceneManager.GetActiveScene());
+            clone.MoveToScene(_parent != null ? _parent.gameObject.scene : SceneManagement.SceneManager.ForNewObjects);
             clone.ActivateTree();
             return map[_original];
         }

@@ -51,6 +51,10 @@ namespace UnityEngine.SceneManagement
         public static int sceneCount => loaded.Count;
         public static int sceneCountInBuildSettings => Headless.scenes.Count;
 
+        /// <summary>The scene being built while a load runs its build, else the active one: where a new object goes.</summary>
+        internal static Scene ForNewObjects => building.IsValid() ? building : GetActiveScene();
+        static Scene building;
+
         public static Scene GetActiveScene()
         {
             // Before any scene is loaded, objects land in an untitled scene, as in a new editor scene.
@@ -107,7 +111,10 @@ namespace UnityEngine.SceneManagement
             loaded.Add(scene);
             Scene previous = active;
             if (_mode == LoadSceneMode.Single || !active.IsValid()) active = scene;
-            Headless.BuildScene(scene, Headless.scenes[_index].build);
+            Scene outer = building;
+            building = scene;
+            try { Headless.BuildScene(scene, Headless.scenes[_index].build); }
+            finally { building = outer; }
             if (active != previous) activeSceneChanged?.Invoke(previous, active);
             sceneLoaded?.Invoke(scene, _mode);
         }

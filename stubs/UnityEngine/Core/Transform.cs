@@ -44,7 +44,7 @@ namespace UnityEngine
             parentField?.children.Remove(this);
             parentField = _parent;
             _parent?.children.Add(this);
-            if (_parent == null && gameObject.sceneField.handle == 0) gameObject.sceneField = SceneManagement.SceneManager.GetActiveScene();
+            if (_parent == null && gameObject.sceneField.handle == 0) gameObject.sceneField = SceneManagement.SceneManager.ForNewObjects;
             if (_worldPositionStays) { position = pos; rotation = rot; if (_parent != null) { Vector3 ps = _parent.lossyScale; localScale = new Vector3(Div(scale.x, ps.x), Div(scale.y, ps.y), Div(scale.z, ps.z)); } else localScale = scale; }
             bool isActive = gameObject.activeInHierarchy;
             if (!wasActive && isActive) gameObject.ActivateTree();
