@@ -147,6 +147,7 @@ namespace Host
 
         static string Content(VisualElement _e) => _e switch
         {
+            chronicle.UI.ActionButton a when a.Skill?.definition != null => $"[{chronicle.LabelManager.Translate(a.Skill.definition.name, a.Skill.definition.name)}]",
             TextField f => $"[{(f.isPasswordField ? new string('*', f.value?.Length ?? 0) : f.value)}]",
             Toggle t => (t.value ? "[x]" : "[ ]") + (string.IsNullOrEmpty(t.text) ? "" : $" \"{t.text}\""),
             Slider s => $"<{s.value.ToString(CultureInfo.InvariantCulture)} of {s.lowValue.ToString(CultureInfo.InvariantCulture)}..{s.highValue.ToString(CultureInfo.InvariantCulture)}>",
