@@ -12,18 +12,6 @@ namespace Chronicle.Tests
     {
         public HostTests() { StartApi(UnityEngine.Application.version); }
 
-        static string ActiveScene => UnityEngine.SceneManagement.SceneManager.GetActiveScene().name;
-
-        /// <summary>Logged in, the tab chosen, the map clicked, Host clicked: true once the map runs with the player in it.</summary>
-        static bool Hosted(string _name, string _tab, string _map, string _scene)
-        {
-            LoggedIn(_name);
-            TextConsole.Click(_tab);
-            TextConsole.Click(_map);
-            TextConsole.Click("Host");
-            return Until(() => ActiveScene == _scene && Object.FindObjectsByType<UnitPlayer>(FindObjectsSortMode.None).Length == 1);
-        }
-
         [Fact]
         public void HostingAnArenaMatchLoadsTheMapSpawnsThePlayerAndShowsTheHud()
         {

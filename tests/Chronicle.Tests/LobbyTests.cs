@@ -2,6 +2,7 @@ using chronicle;
 using Host;
 using UnityEngine;
 using UnityEngine.UIElements;
+using Object = UnityEngine.Object;
 using Xunit;
 
 namespace Chronicle.Tests
@@ -70,6 +71,18 @@ namespace Chronicle.Tests
             LogIn(_name, "secret1", _remember: true);
             Assert.True(InLobby());
             Assert.True(Until(() => chronicle.AccountManager.Instance.Profile != null));
+        }
+
+        protected static string ActiveScene => UnityEngine.SceneManagement.SceneManager.GetActiveScene().name;
+
+        /// <summary>Logged in, the tab chosen, the map clicked, Host clicked: true once the map runs with the player in it.</summary>
+        protected static bool Hosted(string _name, string _tab, string _map, string _scene)
+        {
+            LoggedIn(_name);
+            TextConsole.Click(_tab);
+            TextConsole.Click(_map);
+            TextConsole.Click("Host");
+            return Until(() => ActiveScene == _scene && Object.FindObjectsByType<UnitPlayer>(FindObjectsSortMode.None).Length == 1);
         }
     }
 

@@ -1,0 +1,66 @@
+using chronicle;
+using Host;
+using UnityEngine;
+using Xunit;
+
+namespace Chronicle.Tests
+{
+    /// <summary>Playing a hosted match from standard input: moving and the HUD windows.</summary>
+    public class PlayTests : LobbyTest
+    {
+        public PlayTests() { StartApi(Application.version); }
+
+        static UnitPlayer Hero => Object.FindFirstObjectByType<UnitPlayer>();
+
+        /// <summary>Holds the action for the frames, then lets it go.</summary>
+        static void HoldFor(string _action, string _value, int _frames)
+        {
+            TextConsole.Hold(_action, _value);
+            Frames(_frames);
+            TextConsole.Hold(_action, "0");
+        }
+
+        [Fact]
+        public void TheHeroWalksRunsJumpsAndTurns()
+        {
+            Assert.True(Hosted("gil", "TabArena", "Crypt", "Arena_Crypt"));
+            Frames(10);
+            Vector3 start = Hero.transform.position;
+            HoldFor("Player/Move", "0 1", 30);
+            float walked = Vector3.Distance(start, Hero.transform.position);
+            Assert.True(walked > 1f);
+
+            float stamina = Hero.networkCurStamina;
+            TextConsole.Hold("Player/Sprint", "1");
+            start = Hero.transform.position;
+            HoldFor("Player/Move", "0 1", 30);
+            TextConsole.Hold("Player/Sprint", "0");
+            Assert.True(Vector3.Distance(start, Hero.transform.position) > walked);
+            Assert.True(Hero.networkCurStamina < stamina);
+
+            Frames(10);
+            float ground = Hero.transform.position.y;
+            TextConsole.Press("Player/Jump");
+            Assert.True(Until(() => Hero.transform.position.y > ground + 0.3f, 2f));
+            Assert.True(Until(() => Mathf.Abs(Hero.transform.position.y - ground) < 0.05f, 3f));
+
+            float facing = Hero.transform.eulerAngles.y;
+            HoldFor("Player/Look", "20 0", 10);
+            Assert.NotEqual(facing, Hero.transform.eulerAngles.y, 1);
+        }
+
+        [Fact]
+        public void EachHudWindowOpensWithItsContentAndCloses()
+        {
+            Assert.True(Hosted("hue", "TabArena", "Crypt", "Arena_Crypt"));
+            foreach (var (action, window, title) in new[] { ("UI/Perks", "PerkWindow", "PERKS"), ("UI/Character", "CharacterWindow", "CHARACTER"), ("UI/SkillBook", "SkillBookWindow", "SKILL BOOK"), ("UI/Research", "ResearchWindow", null), ("UI/CombatLogWindow", "CombatLogWindow", null) })
+            {
+                TextConsole.Press(action);
+                Assert.True(Until(() => TextConsole.Find(window + "/Window") != null, 2f), window);
+                if (title != null) Assert.Contains(title, TextConsole.Screen());
+                TextConsole.Press(action);
+                Assert.True(Until(() => TextConsole.Find(window + "/Window") == null, 2f), window);
+            }
+        }
+    }
+}
