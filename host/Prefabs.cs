@@ -15,6 +15,7 @@ namespace Host
     /// </summary>
     public static class Prefabs
     {
+        public const string WEAPONS = "Prefabs/Models/Weapons/";
         public const string PREVIEW_TEXTURE = "2D/Textures/Render Textures/LobbyCharacterPreview";
 
         /// <summary>The runner every session starts from: input, the game mode's spawner, physics stepped by the tick.</summary>
@@ -32,6 +33,9 @@ namespace Host
             arenaDeathmatch = Mode<GameMode_Arena_Deathmatch>("GameMode_Arena_Deathmatch", player);
             playgroundFootball = Mode<GameMode_Playground_Football>("GameMode_Playground_Football", player);
             footballBall = Ball();
+            Resources.built[EnemyDirector.PREFAB_PATH] = Enemy();
+            foreach (var (name, axis, hands, weight) in new[] { ("Sword1H", 0, WeaponHands.Right, 1), ("Dagger", -1, WeaponHands.Right, 0), ("Hammer", 1, WeaponHands.Both, 2) })
+                Resources.built[WEAPONS + name] = Weapon(name, axis, hands, weight);
             Resources.built[PREVIEW_TEXTURE] = new RenderTexture(768, 1024, 24) { name = "LobbyCharacterPreview" };
         }
 
@@ -62,6 +66,48 @@ namespace Host
             model.transform.SetParent(root.transform, false);
             Scenes.Set(unit, "customizableModel", model);
             return unit;
+        }
+
+        /// <summary>The arena bot: moved by the same character controller as the hero, steered by its brain; a plain model.</summary>
+        static GameObject Enemy()
+        {
+            GameObject root = Headless.CreatePrefab("Enemy_Skeleton");
+            root.AddComponent<NetworkObject>();
+            root.AddComponent<Rigidbody>();
+            root.AddComponent<KCC>();
+            root.AddComponent<UnitDashProcessor>();
+            root.AddComponent<UnitSpeedProcessor>();
+            var unit = root.AddComponent<UnitEnemy>();
+            Scenes.Set(unit, "statsConfig", Resources.Load<UnitStatsData>("Data/UnitStats/Chronicle/Goblin_Warrior"));
+            root.AddComponent<EnemyBrain>();
+            root.AddComponent<TelekinesisAnchor>();
+            root.AddComponent<ChronicleObject>();
+            GameObject model = Headless.CreatePrefab("Model");
+            model.transform.SetParent(root.transform, false);
+            model.AddComponent<Animator>();
+            unit.eyes = Point(root, "Eyes", new Vector3(0f, 1.6f, 0.1f));
+            unit.spellSpawn = Point(root, "SpellSpawn", new Vector3(0f, 1.3f, 0.5f));
+            unit.weaponSpawnRight = Point(root, "WeaponR", new Vector3(0.3f, 1f, 0.2f));
+            unit.weaponSpawnLeft = Point(root, "WeaponL", new Vector3(-0.3f, 1f, 0.2f));
+            return root;
+        }
+
+        /// <summary>A soul weapon: its step on the weapon axis, its hands and weight, and the blade's box that melee hits are scanned with.</summary>
+        static GameObject Weapon(string _name, int _axisStep, WeaponHands _hands, int _weight)
+        {
+            GameObject root = Headless.CreatePrefab(_name);
+            var weapon = root.AddComponent<Weapon>();
+            weapon.axisStep = _axisStep;
+            weapon.hands = _hands;
+            weapon.weightLevel = _weight;
+            weapon.nameKey = "gameMode.chronicle.weapons." + _name.ToLowerInvariant() + ".name";
+            GameObject blade = Headless.CreatePrefab("Blade");
+            blade.transform.SetParent(root.transform, false);
+            blade.transform.localPosition = new Vector3(0f, 0f, 0.6f);
+            var box = blade.AddComponent<BoxCollider>();
+            box.size = new Vector3(0.3f, 0.3f, 1.2f);
+            weapon.impactVolumes.Add(box);
+            return root;
         }
 
         static T Mode<T>(string _name, UnitPlayer _player) where T : GameMode_Multiplayer

@@ -62,5 +62,22 @@ namespace Chronicle.Tests
                 Assert.True(Until(() => TextConsole.Find(window + "/Window") == null, 2f), window);
             }
         }
+
+        [Fact]
+        public void AnArenaBotComesForTheHeroAndItsBladeHurts()
+        {
+            LoggedIn("ivo");
+            TextConsole.Click("TabArena");
+            TextConsole.Type("Setting_botCount_Select", "1");
+            TextConsole.Click("Crypt");
+            TextConsole.Click("Host");
+            Assert.True(Until(() => Object.FindFirstObjectByType<UnitEnemy>() != null && Hero != null));
+            UnitEnemy bot = Object.FindFirstObjectByType<UnitEnemy>();
+            float apart = Vector3.Distance(bot.transform.position, Hero.transform.position);
+            Frames(120);
+            Assert.True(Vector3.Distance(bot.transform.position, Hero.transform.position) < apart);
+            Assert.True(Until(() => Hero.networkCurHealth < Hero.networkMaxHealth, 20f));
+            Assert.Contains("UnitEnemy \"Goblin Warrior\"", TextConsole.World());
+        }
     }
 }

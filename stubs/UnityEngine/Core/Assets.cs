@@ -75,9 +75,10 @@ namespace UnityEngine
         public static T[] LoadAll<T>(string _path) where T : Object
         {
             string dir = Path.Combine(Root, _path);
-            if (!Directory.Exists(dir)) return Array.Empty<T>();
-            return Directory.GetFiles(dir, "*", SearchOption.AllDirectories)
-                .Select(_f => Path.ChangeExtension(Path.GetRelativePath(Root, _f), null).Replace('\\', '/'))
+            IEnumerable<string> files = Directory.Exists(dir)
+                ? Directory.GetFiles(dir, "*", SearchOption.AllDirectories).Select(_f => Path.ChangeExtension(Path.GetRelativePath(Root, _f), null).Replace('\\', '/'))
+                : Enumerable.Empty<string>();
+            return files.Concat(built.Keys.Where(_k => _k.StartsWith(_path.TrimEnd('/') + "/")))
                 .Distinct().Select(Load<T>).Where(_a => _a != null).ToArray();
         }
 

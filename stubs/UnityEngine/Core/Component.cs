@@ -11,6 +11,8 @@ namespace UnityEngine
         public GameObject gameObject { get; internal set; }
         public Transform transform => gameObject.transform;
         public string tag { get => gameObject.tag; set => gameObject.tag = value; }
+        /// <summary>A component's name is its GameObject's.</summary>
+        public override string name { get => gameObject != null ? gameObject.name : base.name; set { if (gameObject != null) gameObject.name = value; else base.name = value; } }
 
         public T GetComponent<T>() => gameObject.GetComponent<T>();
         public Component GetComponent(Type _type) => gameObject.GetComponent(_type);

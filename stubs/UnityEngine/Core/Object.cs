@@ -17,7 +17,7 @@ namespace UnityEngine
         readonly int instanceId = ++nextId;
         internal bool destroyed;
 
-        public string name { get; set; } = "";
+        public virtual string name { get; set; } = "";
         public HideFlags hideFlags { get; set; }
 
         public int GetInstanceID() => instanceId;
@@ -112,9 +112,10 @@ namespace UnityEngine
                     CopyFields(src, (Component)pair.Value, map);
             Transform t = clone.transform;
             if (_position.HasValue) { t.localPosition = sourceGo.transform.localPosition; }
+            // A child shares its root's scene; only a new root is moved into one.
             if (_parent != null) t.SetParent(_parent, _position.HasValue);
+            else clone.MoveToScene(SceneManagement.SceneManager.ForNewObjects);
             if (_position.HasValue) { t.position = _position.Value; t.rotation = _rotation.Value; }
-            clone.MoveToScene(_parent != null ? _parent.gameObject.scene : SceneManagement.SceneManager.ForNewObjects);
             clone.ActivateTree();
             return map[_original];
         }
