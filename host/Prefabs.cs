@@ -23,6 +23,8 @@ namespace Host
         public static GameMode_Arena_Deathmatch arenaDeathmatch;
         public static GameMode_Playground_Football playgroundFootball;
         public static GameObject footballBall;
+        public static GameObject stone;
+        public static GameObject push, orb, thorn, wall;
 
         public static void Register()
         {
@@ -33,6 +35,11 @@ namespace Host
             arenaDeathmatch = Mode<GameMode_Arena_Deathmatch>("GameMode_Arena_Deathmatch", player);
             playgroundFootball = Mode<GameMode_Playground_Football>("GameMode_Playground_Football", player);
             footballBall = Ball();
+            stone = Stone();
+            push = Shape("Push", null, false);
+            orb = Shape("Orb", typeof(SphereCollider), false);
+            thorn = Shape("Thorn", typeof(CapsuleCollider), false);
+            wall = Shape("Wall", typeof(BoxCollider), true);
             Resources.built[EnemyDirector.PREFAB_PATH] = Enemy();
             foreach (var (name, axis, hands, weight) in new[] { ("Sword1H", 0, WeaponHands.Right, 1), ("Dagger", -1, WeaponHands.Right, 0), ("Hammer", 1, WeaponHands.Both, 2) })
                 Resources.built[WEAPONS + name] = Weapon(name, axis, hands, weight);
@@ -128,6 +135,32 @@ namespace Host
             root.AddComponent<Rigidbody>();
             root.AddComponent<SphereCollider>().radius = 0.4f;
             root.AddComponent<FootballBall>();
+            return root;
+        }
+
+        /// <summary>A loose stone for telekinesis: lifted, pulled or flung.</summary>
+        static GameObject Stone()
+        {
+            GameObject root = Headless.CreatePrefab("Stone");
+            root.AddComponent<NetworkObject>();
+            root.AddComponent<Rigidbody>();
+            root.AddComponent<SphereCollider>().radius = 0.3f;
+            Scenes.Set(root.AddComponent<Interactable>(), "allowedInteractions", InteractionTypes.Levitate | InteractionTypes.Force | InteractionTypes.Pull);
+            return root;
+        }
+
+        /// <summary>What a cast spawns: the push's short-lived interaction, or a created shape with its body and a collider small enough to leave its caster.</summary>
+        static GameObject Shape(string _name, Type _collider, bool _kinematic)
+        {
+            GameObject root = Headless.CreatePrefab(_name);
+            root.AddComponent<NetworkObject>();
+            root.AddComponent<SkillInteraction>();
+            if (_collider == null) return root;
+            root.AddComponent<Rigidbody>().isKinematic = _kinematic;
+            var collider = (Collider)root.AddComponent(_collider);
+            if (collider is SphereCollider sphere) sphere.radius = 0.2f;
+            if (collider is CapsuleCollider capsule) { capsule.radius = 0.1f; capsule.height = 0.4f; }
+            root.AddComponent<ElementMaterial>().renderers.Add(root.AddComponent<MeshRenderer>());
             return root;
         }
 

@@ -78,6 +78,7 @@ namespace UnityEngine
             quitRequested = false;
             fixedAccumulator = 0;
             Time.Reset();
+            UnityEngine.InputSystem.InputSystem.Reset();
         }
 
         static void SceneManagerLoadFirst() => SceneManager.LoadScene(scenes[0].path, LoadSceneMode.Single);

@@ -32,6 +32,9 @@ namespace UnityEngine.InputSystem {
         static InputActionAsset actionsField;
 
         /// <summary>The project-wide actions, loaded on first use.</summary>
+        /// <summary>A fresh start's input: the actions read again, no press remembered from an earlier run.</summary>
+        internal static void Reset() => actionsField = null;
+
         public static InputActionAsset actions {
             get {
                 if (actionsField == null) {
