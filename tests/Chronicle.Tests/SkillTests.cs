@@ -49,5 +49,34 @@ namespace Chronicle.Tests
             Frames(30);
             Assert.True(Vector3.Distance(start, Hero.transform.position) > 2f);
         }
+
+        static Interactable StoneAhead => UnityEngine.Object.FindObjectsByType<Interactable>(FindObjectsSortMode.None)
+            .OrderBy(_s => Vector3.Distance(_s.transform.position, Hero.transform.position)).FirstOrDefault();
+
+        [Fact]
+        public void TelekinesisLiftsAndFlingsTheStoneAhead()
+        {
+            StoredBar("lux", GameMode_withChronicle.SkillID.Levitate, GameMode_withChronicle.SkillID.Push);
+            Interactable stone = StoneAhead;
+            float ground = stone.transform.position.y;
+            TextConsole.Press("Player/Action_1");
+            Assert.True(Until(() => stone.transform.position.y > ground + 0.3f, 3f));
+            Frames(60);
+            Vector3 lifted = stone.transform.position;
+            TextConsole.Press("Player/Action_2");
+            Assert.True(Until(() => stone == null || Vector3.Distance(stone.transform.position, lifted) > 2f, 3f));
+        }
+
+        [Fact]
+        public void AnOrbIsCastForManaAndTheWeaponSwingsForStamina()
+        {
+            StoredBar("mia", GameMode_withChronicle.SkillID.CreateShape_Orb, GameMode_withChronicle.SkillID.WeaponAttack_Light);
+            TextConsole.Press("Player/Action_1");
+            Assert.True(Until(() => Hero.networkCurMana < Hero.networkMaxMana, 2f));
+            Assert.True(Until(() => UnityEngine.Object.FindObjectsByType<SkillInteraction>(FindObjectsSortMode.None).Length > 0, 2f));
+            Frames(60);
+            TextConsole.Press("Player/Action_2");
+            Assert.True(Until(() => Hero.networkCurStamina < Hero.networkMaxStamina, 2f));
+        }
     }
 }
