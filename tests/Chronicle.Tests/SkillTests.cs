@@ -78,5 +78,30 @@ namespace Chronicle.Tests
             TextConsole.Press("Player/Action_2");
             Assert.True(Until(() => Hero.networkCurStamina < Hero.networkMaxStamina, 2f));
         }
+
+        [Fact]
+        public void ASkillMadeInTheForgeIsSavedToTheAccountAndKeptForTheNextMatch()
+        {
+            Assert.True(Hosted("ned", "TabArena", "Crypt", "Arena_Crypt"));
+            TextConsole.Press("UI/SkillBook");
+            Assert.True(Until(() => TextConsole.Find("SkillBookWindow/Window") != null, 2f));
+            TextConsole.Click("gameMode.chronicle.skills.push.name");
+            Assert.True(Until(() => TextConsole.Find("Add") != null, 2f));
+            TextConsole.Click("Add");
+            Assert.Contains(Hero.skills, _s => _s.definition.id == (int)GameMode_withChronicle.SkillID.Push);
+            // Logging out sends what the account has not saved yet; the next login reads it back.
+            // Menu closes the open windows first, then opens the game menu.
+            Assert.True(Until(() => { if (TextConsole.Find("Quit") != null) return true; TextConsole.Press("UI/Menu"); Frames(5); return false; }));
+            TextConsole.Click("Back");
+            Assert.True(InLobby());
+            LogOut();
+            LogIn("ned", "secret1");
+            Assert.True(InLobby() && Until(() => AccountManager.Instance.Loadouts?.Loaded == true));
+            TextConsole.Click("TabArena");
+            TextConsole.Click("Crypt");
+            TextConsole.Click("Host");
+            Assert.True(Until(() => ActiveScene == "Arena_Crypt" && Hero != null && Hero.skills != null));
+            Assert.Contains(Hero.skills, _s => _s.definition.id == (int)GameMode_withChronicle.SkillID.Push);
+        }
     }
 }
