@@ -77,6 +77,10 @@ namespace Chronicle.Tests
             Frames(120);
             Assert.True(Vector3.Distance(bot.transform.position, Hero.transform.position) < apart);
             Assert.True(Until(() => Hero.networkCurHealth < Hero.networkMaxHealth, 20f));
+            // The combat log records the hit the hero took, and its window lists it.
+            Assert.True(Until(() => CombatLog.Local.Count(CombatLogTab.DamageReceived) > 0, 5f));
+            TextConsole.Press("UI/CombatLogWindow");
+            Assert.True(Until(() => TextConsole.Find("CombatLogWindow/Window") != null, 2f));
             Assert.Contains("UnitEnemy \"Goblin Warrior\"", TextConsole.World());
         }
     }

@@ -45,5 +45,32 @@ namespace Chronicle.Tests
             Assert.False(TextConsole.Find("Multiplayer").enabledInHierarchy);
             Assert.NotNull(TextConsole.Find("VersionChecking"));
         }
+
+        [Fact]
+        public void ResistanceScalesDamageWithinItsBounds()
+        {
+            Assert.Equal(50f, DamageMath.Resist(100f, 0.5f), 3);
+            Assert.Equal(25f, DamageMath.Resist(100f, 0.9f), 3);
+            Assert.Equal(200f, DamageMath.Resist(100f, -3f), 3);
+        }
+
+        [Fact]
+        public void ACooldownHoldsUntilTheLaterWindowOpens()
+        {
+            Assert.True(CooldownMath.IsBlocked(10f, 10.5f));
+            Assert.False(CooldownMath.IsBlocked(10f, 10f));
+            Assert.Equal(3f, CooldownMath.Remaining(10f, 11f, 13f), 3);
+            Assert.Equal(0f, CooldownMath.Remaining(14f, 11f, 13f), 3);
+        }
+
+        [Fact]
+        public void TheXpCurveRampsThenClimbsToItsCap()
+        {
+            XpCurve curve = XpCurve.Default;
+            Assert.Equal(0.0625f, curve.Factor(0.25f), 4);
+            Assert.Equal(1.25f, curve.Factor(0.875f), 4);
+            Assert.Equal(1.5f, curve.Factor(2f), 4);
+            Assert.Equal(0f, curve.Factor(float.NaN), 4);
+        }
     }
 }
