@@ -134,7 +134,10 @@ namespace Host
             root.AddComponent<NetworkObject>();
             root.AddComponent<Rigidbody>();
             root.AddComponent<SphereCollider>().radius = 0.4f;
-            root.AddComponent<FootballBall>();
+            var ball = root.AddComponent<FootballBall>();
+            // Pushed, pulled or lifted like a stone, and it stays in play when flung.
+            Scenes.Set(ball, "allowedInteractions", InteractionTypes.Levitate | InteractionTypes.Force | InteractionTypes.Pull);
+            Scenes.Set(ball, "destroyAfterForce", false);
             return root;
         }
 

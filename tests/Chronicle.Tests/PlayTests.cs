@@ -83,5 +83,18 @@ namespace Chronicle.Tests
             Assert.True(Until(() => TextConsole.Find("CombatLogWindow/Window") != null, 2f));
             Assert.Contains("UnitEnemy \"Goblin Warrior\"", TextConsole.World());
         }
+
+        [Fact]
+        public void APushedBallScoresInTheOtherGoal()
+        {
+            Assert.True(Hosted("jon", "TabPlayground", "Crypt Pitch", "Playground_Football_Crypt"));
+            Assert.True(Until(() => Object.FindFirstObjectByType<FootballBall>() != null && TextConsole.Find("ActionButton_3") != null));
+            Frames(30);
+            // Lifted first, then pushed on along the hero's look.
+            TextConsole.Press("Player/Action_3");
+            Frames(60);
+            TextConsole.Press("Player/Action_4");
+            Assert.True(Until(() => Text("Blue") == "1" || Text("Red") == "1", 10f), TextConsole.World());
+        }
     }
 }
