@@ -72,6 +72,8 @@ namespace Host
             Customizable model = CustomizableHero();
             model.transform.SetParent(root.transform, false);
             Scenes.Set(unit, "customizableModel", model);
+            // Shown over other players' heroes; the unit switches it on for them.
+            unit.plate = Plate(root, false);
             return unit;
         }
 
@@ -96,6 +98,7 @@ namespace Host
             unit.spellSpawn = Point(root, "SpellSpawn", new Vector3(0f, 1.3f, 0.5f));
             unit.weaponSpawnRight = Point(root, "WeaponR", new Vector3(0.3f, 1f, 0.2f));
             unit.weaponSpawnLeft = Point(root, "WeaponL", new Vector3(-0.3f, 1f, 0.2f));
+            unit.plate = Plate(root, true);
             return root;
         }
 
@@ -212,6 +215,17 @@ namespace Host
                 customizable.raceInfo.Add(info);
             }
             return customizable;
+        }
+
+        /// <summary>The name plate over a unit: its own UI document.</summary>
+        static chronicle.UI.UI_UnitPlate Plate(GameObject _unit, bool _shown)
+        {
+            GameObject plate = Headless.CreatePrefab("Plate");
+            plate.transform.SetParent(_unit.transform, false);
+            plate.transform.localPosition = new Vector3(0f, 2.2f, 0f);
+            plate.SetActive(_shown);
+            plate.AddComponent<UnityEngine.UIElements.UIDocument>().visualTreeAsset = Resources.Load<UnityEngine.UIElements.VisualTreeAsset>("2D/UI/Interfaces/UI_UnitPlate/UI_UnitPlate");
+            return plate.AddComponent<chronicle.UI.UI_UnitPlate>();
         }
 
         static Transform Point(GameObject _parent, string _name, Vector3 _at)

@@ -82,6 +82,8 @@ namespace Chronicle.Tests
             TextConsole.Press("UI/CombatLogWindow");
             Assert.True(Until(() => TextConsole.Find("CombatLogWindow/Window") != null, 2f));
             Assert.Contains("UnitEnemy \"Goblin Warrior\"", TextConsole.World());
+            // The bot's name plate shows over it.
+            Assert.True(Until(() => TextConsole.Screen().Contains("== Plate"), 2f));
         }
 
         [Fact]

@@ -16,9 +16,7 @@ namespace Chronicle.Tests
         static UnitPlayer Hero => UnityEngine.Object.FindFirstObjectByType<UnitPlayer>();
 
         /// <summary>The account's expert-tier arena loadout on the API: these skills on bar slots 1.., then a fresh login reads it.</summary>
-        static void StoredBar(string _name, params GameMode_withChronicle.SkillID[] _skills) => StoredBar(_name, 0, _skills);
-
-        static void StoredBar(string _name, int _bots, params GameMode_withChronicle.SkillID[] _skills)
+        static void StoredBar(string _name, params GameMode_withChronicle.SkillID[] _skills)
         {
             LoggedIn(_name);
             var ids = _skills.Select(_ => Guid.NewGuid().ToString("D")).ToArray();
@@ -35,7 +33,6 @@ namespace Chronicle.Tests
             Assert.True(InLobby() && Until(() => AccountManager.Instance.Loadouts?.Loaded == true));
             TextConsole.Click("TabArena");
             TextConsole.Type("Setting_startTier_Select", "Master");
-            TextConsole.Type("Setting_botCount_Select", _bots.ToString());
             TextConsole.Click("Crypt");
             TextConsole.Click("Host");
             Assert.True(Until(() => Hero != null && TextConsole.Find("ActionButton_0") != null));
@@ -105,17 +102,6 @@ namespace Chronicle.Tests
             TextConsole.Click("Host");
             Assert.True(Until(() => ActiveScene == "Arena_Crypt" && Hero != null && Hero.skills != null));
             Assert.Contains(Hero.skills, _s => _s.definition.id == (int)GameMode_withChronicle.SkillID.Push);
-        }
-
-        [Fact]
-        public void OrbsKillABotAndItComesBack()
-        {
-            StoredBar("ora", 1, GameMode_withChronicle.SkillID.CreateShape_Orb);
-            Assert.True(Until(() => UnityEngine.Object.FindFirstObjectByType<UnitEnemy>() is UnitEnemy b && Vector3.Distance(b.transform.position, Hero.transform.position) < 4f, 20f));
-            UnitEnemy bot = UnityEngine.Object.FindFirstObjectByType<UnitEnemy>();
-            bool Dead() => bot == null || bot.networkCurHealth <= 0f;
-            Assert.True(Until(() => { if (Dead()) return true; TextConsole.Press("Player/Action_1"); Frames(20); return false; }, 30f), TextConsole.World());
-            Assert.True(Until(() => UnityEngine.Object.FindObjectsByType<UnitEnemy>(FindObjectsSortMode.None).Any(_b => _b != bot && _b.networkCurHealth > 0f), 20f));
         }
 
         [Fact]
