@@ -41,7 +41,7 @@ namespace ApiServer
                 _taken = accounts.Exists(a => Same(a.Name, _name)) ? "NAME_TAKEN" : accounts.Exists(a => Same(a.Email, _email)) ? "EMAIL_TAKEN" : null;
                 if (_taken != null) return null;
                 long now = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
-                var account = new Account { Id = Guid.NewGuid().ToString("N"), Name = _name, Email = _email, CreatedAt = now, Profile = _profile };
+                var account = new Account { Id = Guid.NewGuid().ToString("D"), Name = _name, Email = _email, CreatedAt = now, Profile = _profile };
                 account.SetPassword(_password);
                 accounts.Add(account);
                 return account;

@@ -22,6 +22,8 @@ namespace ApiServer
             var config = app.Configuration;
             var accounts = new Accounts();
             var catalog = Catalog.From(config);
+            var tickets = new Dictionary<string, Ticket>();
+            var xpTokens = new Dictionary<string, Ticket>();
             var api = app.MapGroup("/api/v1");
 
             api.MapGet("/info", () => Ok(new
@@ -152,6 +154,46 @@ namespace ApiServer
                 return Ok(new { name = account.Name, season = (object)null, progression = account.Profile["progression"] });
             });
 
+            // --- Match tickets and progression ---------------------------------------------------
+
+            // A player's proof for one session: the host resolves it to the player's progression,
+            // and the XP token lets the host save what the player earned in that session.
+            api.MapPost("/me/match-ticket", async (HttpRequest _request) =>
+            {
+                if (!Authed(_request, accounts, out Account account, out IResult refused)) return refused;
+                JsonObject body = await Body(_request);
+                var ticket = new Ticket { Account = account, Session = Text(body, "session"), Ruleset = Text(body, "ruleset"), ExpiresAt = DateTimeOffset.UtcNow.ToUnixTimeSeconds() + 300 };
+                string id = Secret(), xpToken = Secret();
+                lock (tickets) { tickets[id] = ticket; xpTokens[xpToken] = ticket; }
+                return Ok(new { userId = account.Id, ticket = id, expiresAt = ticket.ExpiresAt, xpToken });
+            });
+
+            api.MapPost("/matches/player", async (HttpRequest _request) =>
+            {
+                if (_request.Headers["X-Client-Key"] != (config["Api:ClientKey"] ?? "")) return Fail(403, "CLIENT_KEY_INVALID", "The client key is wrong");
+                JsonObject body = await Body(_request);
+                Ticket ticket;
+                lock (tickets) tickets.TryGetValue(Text(body, "ticket"), out ticket);
+                if (ticket == null || ticket.Account.Id != Text(body, "userId") || ticket.Session != Text(body, "session") || ticket.ExpiresAt < DateTimeOffset.UtcNow.ToUnixTimeSeconds())
+                    return Fail(403, "MATCH_TICKET_INVALID", "The match ticket is not valid");
+                Season season = catalog.CurrentSeason(DateTimeOffset.UtcNow.ToUnixTimeSeconds());
+                return Ok(new { userId = ticket.Account.Id, name = ticket.Account.Name, seasonId = ticket.Ruleset == "season" ? season?.seasonId : null, ruleset = ticket.Ruleset, progression = ticket.Account.Profile["progression"], counters = ticket.Account.Profile["counters"], xpFactor = 1.0 });
+            });
+
+            // The host's totals for a player after a session: each perk's level and XP, and the counters, replace the stored ones.
+            api.MapPost("/matches/progress", async (HttpRequest _request) =>
+            {
+                if (_request.Headers["X-Client-Key"] != (config["Api:ClientKey"] ?? "")) return Fail(403, "CLIENT_KEY_INVALID", "The client key is wrong");
+                Ticket ticket;
+                lock (tickets) xpTokens.TryGetValue(_request.Headers["X-Match-Xp-Token"].ToString(), out ticket);
+                if (ticket == null) return Fail(403, "MATCH_XP_TOKEN_INVALID", "The XP token is not valid");
+                JsonObject body = await Body(_request);
+                JsonObject perks = ticket.Account.Profile["progression"]["perks"].AsObject(), counters = ticket.Account.Profile["counters"].AsObject();
+                foreach (var perk in body["perks"] as JsonObject ?? new JsonObject()) perks[perk.Key] = perk.Value?.DeepClone();
+                foreach (var counter in body["counters"] as JsonObject ?? new JsonObject()) counters[counter.Key] = counter.Value?.DeepClone();
+                return Ok(new { userId = ticket.Account.Id, session = ticket.Session, seasonDropped = false, applied = new { perks, races = ticket.Account.Profile["progression"]["races"], counters } });
+            });
+
             // --- Seasons, playlists, pools -----------------------------------------------------
 
             api.MapGet("/seasons", () =>
@@ -188,6 +230,11 @@ namespace ApiServer
 
             return app;
         }
+
+        /// <summary>32 random bytes, base64url: the form match tickets and XP tokens take on the wire.</summary>
+        static string Secret() => Convert.ToBase64String(System.Security.Cryptography.RandomNumberGenerator.GetBytes(32)).TrimEnd('=').Replace('+', '-').Replace('/', '_');
+
+        class Ticket { public Account Account; public string Session, Ruleset; public long ExpiresAt; }
 
         static JsonObject NewProfile(IConfiguration _config)
         {

@@ -98,5 +98,27 @@ namespace Chronicle.Tests
             TextConsole.Press("Player/Action_4");
             Assert.True(Until(() => Text("Blue") == "1" || Text("Red") == "1", 10f), TextConsole.World());
         }
+
+        [Fact]
+        public void ProgressionXpEarnedInAMatchIsSavedToTheAccount()
+        {
+            LoggedIn("kim");
+            TextConsole.Click("TabArena");
+            TextConsole.Click("Ruleset_Progression");
+            TextConsole.Click("Crypt");
+            TextConsole.Click("Host");
+            Assert.True(Until(() => ActiveScene == "Arena_Crypt" && Hero != null));
+            TextConsole.Hold("Player/Sprint", "1");
+            HoldFor("Player/Move", "0 1", 120);
+            TextConsole.Hold("Player/Sprint", "0");
+            Assert.True(Until(() => { if (TextConsole.Find("Quit") != null) return true; TextConsole.Press("UI/Menu"); Frames(5); return false; }));
+            TextConsole.Click("Back");
+            Assert.True(InLobby());
+
+            Restart();
+            OpenMultiplayer();
+            Assert.True(InLobby() && Until(() => AccountManager.Instance.Profile != null));
+            Assert.Contains(AccountManager.Instance.Profile.progression.perks.Values, _p => _p.xp > 0f);
+        }
     }
 }
