@@ -244,7 +244,8 @@ namespace ApiServer
                 ["selectedRace"] = null,
                 ["unlocked"] = new JsonObject { ["races"] = races, ["cosmetics"] = new JsonArray() },
                 ["looks"] = new JsonObject(),
-                ["progression"] = new JsonObject { ["perks"] = new JsonObject(), ["races"] = new JsonObject() },
+                // The perks a new account starts with (the base health, mana and stamina, the soul), from the settings.
+                ["progression"] = new JsonObject { ["perks"] = new JsonObject(_config.GetSection("Api:NewAccount:Perks").GetChildren().Select(p => KeyValuePair.Create(p.Key, (JsonNode)new JsonObject { ["level"] = int.Parse(p.Value), ["xp"] = 0 }))), ["races"] = new JsonObject() },
                 ["counters"] = new JsonObject(),
             };
         }
