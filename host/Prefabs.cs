@@ -56,15 +56,22 @@ namespace Host
             return networkRunner;
         }
 
-        /// <summary>The hero: a kinematic character controller moved by the unit's speed and dash, the unit, its controller and its telekinesis anchor, the model as a child.</summary>
-        static UnitPlayer Player()
+        /// <summary>What a unit moves with: networked, a kinematic body under the character controller, driven by the unit's speed and dash.</summary>
+        static GameObject UnitRoot(string _name)
         {
-            GameObject root = Headless.CreatePrefab("Player");
+            GameObject root = Headless.CreatePrefab(_name);
             root.AddComponent<NetworkObject>();
             root.AddComponent<Rigidbody>();
             root.AddComponent<KCC>();
             root.AddComponent<UnitDashProcessor>();
             root.AddComponent<UnitSpeedProcessor>();
+            return root;
+        }
+
+        /// <summary>The hero: a kinematic character controller moved by the unit's speed and dash, the unit, its controller and its telekinesis anchor, the model as a child.</summary>
+        static UnitPlayer Player()
+        {
+            GameObject root = UnitRoot("Player");
             var unit = root.AddComponent<UnitPlayer>();
             unit.canEarnXP = true;
             root.AddComponent<PlayerController>();
@@ -80,12 +87,7 @@ namespace Host
         /// <summary>The arena bot: moved by the same character controller as the hero, steered by its brain; a plain model.</summary>
         static GameObject Enemy()
         {
-            GameObject root = Headless.CreatePrefab("Enemy_Skeleton");
-            root.AddComponent<NetworkObject>();
-            root.AddComponent<Rigidbody>();
-            root.AddComponent<KCC>();
-            root.AddComponent<UnitDashProcessor>();
-            root.AddComponent<UnitSpeedProcessor>();
+            GameObject root = UnitRoot("Enemy_Skeleton");
             var unit = root.AddComponent<UnitEnemy>();
             Scenes.Set(unit, "statsConfig", Resources.Load<UnitStatsData>("Data/UnitStats/Chronicle/Goblin_Warrior"));
             root.AddComponent<EnemyBrain>();
