@@ -36,8 +36,7 @@ namespace ApiServer
 
             api.MapPost("/user/create", async (HttpRequest _request) =>
             {
-                if (_request.Headers["X-Client-Key"] != (config["Api:ClientKey"] ?? ""))
-                    return Fail(403, "CLIENT_KEY_INVALID", "Account creation needs the client key");
+                if (!ClientKeyGiven(_request, config)) return Fail(403, "CLIENT_KEY_INVALID", "Account creation needs the client key");
                 JsonObject body = await Body(_request);
                 string name = Text(body, "name"), email = Text(body, "email"), password = Text(body, "password");
                 string field = !NAME.IsMatch(name) ? "name" : !EMAIL.IsMatch(email) ? "email" : !PasswordFits(password) ? "password" : null;
@@ -170,7 +169,7 @@ namespace ApiServer
 
             api.MapPost("/matches/player", async (HttpRequest _request) =>
             {
-                if (_request.Headers["X-Client-Key"] != (config["Api:ClientKey"] ?? "")) return Fail(403, "CLIENT_KEY_INVALID", "The client key is wrong");
+                if (!ClientKeyGiven(_request, config)) return Fail(403, "CLIENT_KEY_INVALID", "The client key is wrong");
                 JsonObject body = await Body(_request);
                 Ticket ticket;
                 lock (tickets) tickets.TryGetValue(Text(body, "ticket"), out ticket);
@@ -183,7 +182,7 @@ namespace ApiServer
             // The host's totals for a player after a session: each perk's level and XP, and the counters, replace the stored ones.
             api.MapPost("/matches/progress", async (HttpRequest _request) =>
             {
-                if (_request.Headers["X-Client-Key"] != (config["Api:ClientKey"] ?? "")) return Fail(403, "CLIENT_KEY_INVALID", "The client key is wrong");
+                if (!ClientKeyGiven(_request, config)) return Fail(403, "CLIENT_KEY_INVALID", "The client key is wrong");
                 Ticket ticket;
                 lock (tickets) xpTokens.TryGetValue(_request.Headers["X-Match-Xp-Token"].ToString(), out ticket);
                 if (ticket == null) return Fail(403, "MATCH_XP_TOKEN_INVALID", "The XP token is not valid");
@@ -262,6 +261,9 @@ namespace ApiServer
         }
 
         static bool PasswordFits(string _password) => _password.Length >= 6 && _password.Length <= 200;
+
+        /// <summary>Whether the request carries the client key the settings name (X-Client-Key).</summary>
+        static bool ClientKeyGiven(HttpRequest _request, IConfiguration _config) => _request.Headers["X-Client-Key"] == (_config["Api:ClientKey"] ?? "");
 
         static string Token(HttpRequest _request)
         {
