@@ -16,7 +16,7 @@ namespace Chronicle.Tests
         static UnitPlayer Hero => UnityEngine.Object.FindFirstObjectByType<UnitPlayer>();
 
         /// <summary>The account's expert-tier arena loadout on the API: these skills on bar slots 1.., then a fresh login reads it.</summary>
-        static void StoredBar(string _name, params GameMode_withChronicle.SkillID[] _skills)
+        static void StoredBar(string _name, int _bots, params GameMode_withChronicle.SkillID[] _skills)
         {
             LoggedIn(_name);
             var ids = _skills.Select(_ => Guid.NewGuid().ToString("D")).ToArray();
@@ -33,6 +33,7 @@ namespace Chronicle.Tests
             Assert.True(InLobby() && Until(() => AccountManager.Instance.Loadouts?.Loaded == true));
             TextConsole.Click("TabArena");
             TextConsole.Type("Setting_startTier_Select", "Master");
+            TextConsole.Type("Setting_botCount_Select", _bots.ToString());
             TextConsole.Click("Crypt");
             TextConsole.Click("Host");
             Assert.True(Until(() => Hero != null && TextConsole.Find("ActionButton_0") != null));
@@ -42,7 +43,7 @@ namespace Chronicle.Tests
         [Fact]
         public void TheStoredBarShowsAndADashCarriesTheHero()
         {
-            StoredBar("kai", GameMode_withChronicle.SkillID.Dash);
+            StoredBar("kai", 0, GameMode_withChronicle.SkillID.Dash);
             Assert.Contains("#ActionButton_0 [", TextConsole.Screen());
             Vector3 start = Hero.transform.position;
             TextConsole.Press("Player/Action_1");
@@ -56,7 +57,7 @@ namespace Chronicle.Tests
         [Fact]
         public void TelekinesisLiftsAndFlingsTheStoneAhead()
         {
-            StoredBar("lux", GameMode_withChronicle.SkillID.Levitate, GameMode_withChronicle.SkillID.Push);
+            StoredBar("lux", 0, GameMode_withChronicle.SkillID.Levitate, GameMode_withChronicle.SkillID.Push);
             Interactable stone = StoneAhead;
             float ground = stone.transform.position.y;
             TextConsole.Press("Player/Action_1");
@@ -70,13 +71,49 @@ namespace Chronicle.Tests
         [Fact]
         public void AnOrbIsCastForManaAndTheWeaponSwingsForStamina()
         {
-            StoredBar("mia", GameMode_withChronicle.SkillID.CreateShape_Orb, GameMode_withChronicle.SkillID.WeaponAttack_Light);
+            StoredBar("mia", 0, GameMode_withChronicle.SkillID.CreateShape_Orb, GameMode_withChronicle.SkillID.WeaponAttack_Light);
             TextConsole.Press("Player/Action_1");
             Assert.True(Until(() => Hero.networkCurMana < Hero.networkMaxMana, 2f));
             Assert.True(Until(() => UnityEngine.Object.FindObjectsByType<SkillInteraction>(FindObjectsSortMode.None).Length > 0, 2f));
             Frames(60);
             TextConsole.Press("Player/Action_2");
             Assert.True(Until(() => Hero.networkCurStamina < Hero.networkMaxStamina, 2f));
+        }
+
+        /// <summary>Turns the hero's look onto the unit, a few degrees a step.</summary>
+        static void Face(Component _unit)
+        {
+            Vector3 to = _unit.transform.position - Hero.transform.position;
+            float angle = Mathf.DeltaAngle(Hero.transform.eulerAngles.y, Mathf.Atan2(to.x, to.z) * Mathf.Rad2Deg);
+            while (Mathf.Abs(angle) > 5f)
+            {
+                TextConsole.Hold("Player/Look", $"{Mathf.Clamp(angle, -5f, 5f)} 0");
+                Frames(2);
+                TextConsole.Hold("Player/Look", "0 0");
+                to = _unit.transform.position - Hero.transform.position;
+                angle = Mathf.DeltaAngle(Hero.transform.eulerAngles.y, Mathf.Atan2(to.x, to.z) * Mathf.Rad2Deg);
+            }
+        }
+
+        [Fact]
+        public void OrbsKillAnArenaBotAndTheDirectorSpawnsItAgain()
+        {
+            StoredBar("ola", 1, GameMode_withChronicle.SkillID.CreateShape_Orb);
+            UnitEnemy bot = null;
+            Assert.True(Until(() => (bot = UnityEngine.Object.FindFirstObjectByType<UnitEnemy>()) != null));
+            // The bot comes for the hero; orbs cast along the hero's look meet it until it falls.
+            Assert.True(Until(() =>
+            {
+                if (bot == null) return true;
+                Face(bot);
+                TextConsole.Press("Player/Action_1");
+                Frames(20);
+                return false;
+            }, 30f), TextConsole.World());
+            Assert.True(CombatLog.Local.Count(CombatLogTab.DamageDone) > 0);
+            Assert.Null(UnityEngine.Object.FindFirstObjectByType<UnitEnemy>());
+            // Five seconds of match time on, the director spawns the slot's bot afresh.
+            Assert.True(Until(() => UnityEngine.Object.FindFirstObjectByType<UnitEnemy>() is { } again && again.networkCurHealth == again.networkMaxHealth, 15f));
         }
 
         [Fact]
@@ -107,7 +144,7 @@ namespace Chronicle.Tests
         [Fact]
         public void TheWeaponSwitchStepsAlongTheSoulWeapons()
         {
-            StoredBar("pam", GameMode_withChronicle.SkillID.WeaponAttack_Light);
+            StoredBar("pam", 0, GameMode_withChronicle.SkillID.WeaponAttack_Light);
             int before = Hero.GetCurrentWeapon().axisStep;
             TextConsole.Press("Player/WeaponNext");
             Assert.True(Until(() => Hero.GetCurrentWeapon()?.axisStep != before, 3f));
