@@ -127,7 +127,7 @@ namespace Chronicle.Tests
             Assert.Contains("#ToNext \"20 min to level 2\"", Screen);
             TextConsole.Click("Tree");
             Assert.NotNull(TextConsole.Find("RaceWindow/Races"));
-            TextConsole.Click("gameMode.chronicle.perks.race.human.quickStudy.name");
+            TextConsole.Click("Quick Study");
             Assert.NotNull(TextConsole.Find("DetailScroll/Human level 2"));
         }
     }

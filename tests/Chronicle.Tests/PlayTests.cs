@@ -100,7 +100,7 @@ namespace Chronicle.Tests
         }
 
         [Fact]
-        public void ProgressionXpEarnedInAMatchIsSavedToTheAccount()
+        public void ProgressionXpShowsOnThePerkWindowAndIsSavedToTheAccount()
         {
             LoggedIn("kim");
             TextConsole.Click("TabArena");
@@ -111,6 +111,9 @@ namespace Chronicle.Tests
             TextConsole.Hold("Player/Sprint", "1");
             HoldFor("Player/Move", "0 1", 120);
             TextConsole.Hold("Player/Sprint", "0");
+            // The stamina the run spent shows as XP on the perk window.
+            TextConsole.Press("UI/Perks");
+            Assert.True(Until(() => System.Text.RegularExpressions.Regex.IsMatch(Screen, "XPBar #XPBar \"[1-9][0-9.]*%\""), 2f));
             Assert.True(Until(() => { if (TextConsole.Find("Quit") != null) return true; TextConsole.Press("UI/Menu"); Frames(5); return false; }));
             TextConsole.Click("Back");
             Assert.True(InLobby());

@@ -122,7 +122,7 @@ namespace Chronicle.Tests
             Assert.True(Hosted("ned", "TabArena", "Crypt", "Arena_Crypt"));
             TextConsole.Press("UI/SkillBook");
             Assert.True(Until(() => TextConsole.Find("SkillBookWindow/Window") != null, 2f));
-            TextConsole.Click("gameMode.chronicle.skills.push.name");
+            TextConsole.Click("Push");
             Assert.True(Until(() => TextConsole.Find("Add") != null, 2f));
             TextConsole.Click("Add");
             Assert.Contains(Hero.skills, _s => _s.definition.id == (int)GameMode_withChronicle.SkillID.Push);
