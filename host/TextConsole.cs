@@ -101,7 +101,7 @@ namespace Host
                 string team = teams != null && unit.Object.InputAuthority != Fusion.PlayerRef.None ? " team " + teams.TeamOf(unit.Object.InputAuthority) : "";
                 var statuses = new List<string>();
                 for (int i = 0; i < unit.statusEffects.Length; i++)
-                    if (unit.statusEffects[i].defId != 0) statuses.Add(chronicle.StatusCatalog.Get(unit.statusEffects[i].defId)?.name ?? unit.statusEffects[i].defId.ToString());
+                    if (unit.statusEffects[i].defId != 0) statuses.Add(chronicle.StatusCatalog.Get(unit.statusEffects[i].defId) is { } status ? chronicle.LabelManager.Translate(status.name) : unit.statusEffects[i].defId.ToString());
                 text.Append($"  {unit.GetType().Name} \"{name}\"{team} at {Place(unit.transform.position)} facing {unit.transform.eulerAngles.y:0}")
                     .Append($" health {unit.networkCurHealth:0}/{unit.networkMaxHealth:0} mana {unit.networkCurMana:0}/{unit.networkMaxMana:0} stamina {unit.networkCurStamina:0}/{unit.networkMaxStamina:0}")
                     .AppendLine(statuses.Count > 0 ? " statuses " + string.Join(", ", statuses) : "");

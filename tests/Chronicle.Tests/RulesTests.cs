@@ -64,6 +64,20 @@ namespace Chronicle.Tests
         }
 
         [Fact]
+        public void AStatusPulsesAfterItIsAppliedAndEndsWithItsDuration()
+        {
+            var burn = new StatusNetworked { defId = (byte)StatusID.Burn, startTick = 100, durationTicks = 50 };
+            Assert.Equal(0, StatusMath.DotPulseTicks(burn, 100, 20));
+            Assert.Equal(20, StatusMath.DotPulseTicks(burn, 120, 20));
+            Assert.Equal(0, StatusMath.DotPulseTicks(burn, 130, 20));
+            // The last tick deals the part since the last pulse.
+            Assert.Equal(9, StatusMath.DotPulseTicks(burn, 149, 20));
+            Assert.True(StatusMath.IsLive(burn, 149));
+            Assert.False(StatusMath.IsLive(burn, 150));
+            Assert.False(StatusMath.IsExpired(new StatusNetworked { defId = (byte)StatusID.ManaShield, startTick = 100 }, 100000));
+        }
+
+        [Fact]
         public void TheXpCurveRampsThenClimbsToItsCap()
         {
             XpCurve curve = XpCurve.Default;

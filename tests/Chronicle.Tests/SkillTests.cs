@@ -15,15 +15,17 @@ namespace Chronicle.Tests
 
         static UnitPlayer Hero => UnityEngine.Object.FindFirstObjectByType<UnitPlayer>();
 
-        /// <summary>The account's expert-tier arena loadout on the API: these skills on bar slots 1.., then a fresh login reads it.</summary>
-        static void StoredBar(string _name, int _bots, params GameMode_withChronicle.SkillID[] _skills)
+        static void StoredBar(string _name, int _bots, params GameMode_withChronicle.SkillID[] _skills) => StoredBar(_name, _bots, new JObject(), _skills);
+
+        /// <summary>The account's expert-tier arena loadout on the API: these skills on bar slots 1.. (the first with these slot levels), then a fresh login reads it.</summary>
+        static void StoredBar(string _name, int _bots, JObject _firstSlots, params GameMode_withChronicle.SkillID[] _skills)
         {
             LoggedIn(_name);
             var ids = _skills.Select(_ => Guid.NewGuid().ToString("D")).ToArray();
             var slots = new JArray(Enumerable.Range(0, 8).Select(i => i < ids.Length ? (JToken)ids[i] : JValue.CreateNull()));
             var loadout = new JObject
             {
-                ["skills"] = new JArray(_skills.Select((s, i) => new JObject { ["id"] = ids[i], ["skill"] = (int)s, ["data"] = new JObject() })),
+                ["skills"] = new JArray(_skills.Select((s, i) => new JObject { ["id"] = ids[i], ["skill"] = (int)s, ["data"] = i == 0 ? _firstSlots : new JObject() })),
                 ["bars"] = new JArray(new JObject { ["slots"] = slots, ["weapon"] = 0 }),
             };
             var saved = API.SaveLoadout(LoadoutScope.ARENA_SWIFT_EXPERT, loadout);
@@ -95,11 +97,15 @@ namespace Chronicle.Tests
             }
         }
 
+        static bool Burning(UnitBase _unit) => Enumerable.Range(0, _unit.statusEffects.Length).Any(i => _unit.statusEffects[i].defId == (byte)StatusID.Burn);
+
         [Fact]
-        public void OrbsKillAnArenaBotAndTheDirectorSpawnsItAgain()
+        public void HotOrbsBurnAndKillAnArenaBotAndTheDirectorSpawnsItAgain()
         {
-            StoredBar("ola", 1, GameMode_withChronicle.SkillID.CreateShape_Orb);
+            // Slot 4 of the orb is its temperature level.
+            StoredBar("ola", 1, new JObject { ["4"] = 2 }, GameMode_withChronicle.SkillID.CreateShape_Orb);
             UnitEnemy bot = null;
+            bool burnt = false;
             Assert.True(Until(() => (bot = UnityEngine.Object.FindFirstObjectByType<UnitEnemy>()) != null));
             // The bot comes for the hero; orbs cast along the hero's look meet it until it falls.
             Assert.True(Until(() =>
@@ -108,12 +114,47 @@ namespace Chronicle.Tests
                 Face(bot);
                 TextConsole.Press("Player/Action_1");
                 Frames(20);
+                burnt |= bot != null && Burning(bot);
                 return false;
             }, 30f), TextConsole.World());
+            Assert.True(burnt);
             Assert.True(CombatLog.Local.Count(CombatLogTab.DamageDone) > 0);
             Assert.Null(UnityEngine.Object.FindFirstObjectByType<UnitEnemy>());
             // Five seconds of match time on, the director spawns the slot's bot afresh.
             Assert.True(Until(() => UnityEngine.Object.FindFirstObjectByType<UnitEnemy>() is { } again && again.networkCurHealth == again.networkMaxHealth, 15f));
+        }
+
+        /// <summary>Presses the bar slot once its skill is off cooldown; gives the mana the hero had then.</summary>
+        static float Cast(int _slot)
+        {
+            Skill skill = Hero.GetActionBar().slots[_slot - 1];
+            Assert.True(Until(() => Hero.CooldownRemaining(skill) <= 0f, 5f));
+            float mana = Hero.networkCurMana;
+            TextConsole.Press("Player/Action_" + _slot);
+            return mana;
+        }
+
+        [Fact]
+        public void TheShieldBuffShapesGatherAndOrbitEachTakeEffect()
+        {
+            StoredBar("sol", 0, GameMode_withChronicle.SkillID.ManaShield, GameMode_withChronicle.SkillID.WeaponBuff,
+                GameMode_withChronicle.SkillID.CreateShape_Thorn, GameMode_withChronicle.SkillID.CreateShape_Wall, GameMode_withChronicle.SkillID.Gather, GameMode_withChronicle.SkillID.Orbit);
+            Cast(1);
+            Assert.True(Until(() => TextConsole.World().Contains("statuses Mana Shield"), 2f));
+            // The buff bar gives the shield its cell.
+            Assert.True(Until(() => TextConsole.Find("BuffRow")?.childCount == 1, 2f));
+            Cast(2);
+            Assert.True(Until(() => Hero.GetWeaponBuff(Hero.GetCurrentWeapon().axisStep).elementLevel > 0, 2f));
+            foreach (int shape in new[] { 3, 4 })
+            {
+                float mana = Cast(shape);
+                Assert.True(Until(() => Hero.networkCurMana < mana && UnityEngine.Object.FindObjectsByType<SkillInteraction>(FindObjectsSortMode.None).Length > 0, 2f), shape.ToString());
+            }
+            // Gather draws the stone ahead in and the orbit takes it up.
+            Interactable stone = StoneAhead;
+            Cast(5);
+            Cast(6);
+            Assert.True(Until(() => stone.transform.position.y > 0.8f, 3f), TextConsole.World());
         }
 
         [Fact]
