@@ -1,6 +1,7 @@
 using System;
 using System.Linq;
 using chronicle;
+using Fusion;
 using Host;
 using Newtonsoft.Json.Linq;
 using UnityEngine;
@@ -82,17 +83,17 @@ namespace Chronicle.Tests
             Assert.True(Until(() => Hero.networkCurStamina < Hero.networkMaxStamina, 2f));
         }
 
-        /// <summary>Turns the hero's look onto the unit, a few degrees a step.</summary>
-        static void Face(Component _unit)
+        /// <summary>Turns the hero's look onto the point, a few degrees a step.</summary>
+        static void Face(Vector3 _at)
         {
-            Vector3 to = _unit.transform.position - Hero.transform.position;
+            Vector3 to = _at - Hero.transform.position;
             float angle = Mathf.DeltaAngle(Hero.transform.eulerAngles.y, Mathf.Atan2(to.x, to.z) * Mathf.Rad2Deg);
             while (Mathf.Abs(angle) > 5f)
             {
                 TextConsole.Hold("Player/Look", $"{Mathf.Clamp(angle, -5f, 5f)} 0");
                 Frames(2);
                 TextConsole.Hold("Player/Look", "0 0");
-                to = _unit.transform.position - Hero.transform.position;
+                to = _at - Hero.transform.position;
                 angle = Mathf.DeltaAngle(Hero.transform.eulerAngles.y, Mathf.Atan2(to.x, to.z) * Mathf.Rad2Deg);
             }
         }
@@ -111,7 +112,7 @@ namespace Chronicle.Tests
             Assert.True(Until(() =>
             {
                 if (bot == null) return true;
-                Face(bot);
+                Face(bot.transform.position);
                 TextConsole.Press("Player/Action_1");
                 Frames(20);
                 burnt |= bot != null && Burning(bot);
@@ -122,6 +123,37 @@ namespace Chronicle.Tests
             Assert.Null(UnityEngine.Object.FindFirstObjectByType<UnitEnemy>());
             // Five seconds of match time on, the director spawns the slot's bot afresh.
             Assert.True(Until(() => UnityEngine.Object.FindFirstObjectByType<UnitEnemy>() is { } again && again.networkCurHealth == again.networkMaxHealth, 15f));
+        }
+
+        [Fact]
+        public void OrbsKillAJoinedPlayerWhoRespawnsTenSecondsLater()
+        {
+            StoredBar("oda", 0, GameMode_withChronicle.SkillID.CreateShape_Orb);
+            NetworkRunner joiner = UnityEngine.Object.Instantiate(Prefabs.runner);
+            joiner.StartGame(new StartGameArgs { GameMode = Fusion.GameMode.Client, SessionName = NetworkManager.Instance.runner.SessionInfo.Name });
+            UnitPlayer other = null;
+            Assert.True(Until(() => (other = UnityEngine.Object.FindObjectsByType<UnitPlayer>(FindObjectsSortMode.None).FirstOrDefault(_u => _u != Hero)) != null));
+            PlayerRef victim = other.Object.InputAuthority;
+            // Walk to a spot beside the other hero, clear of the stone before it, then cast at it.
+            Vector3 toCentre = -other.transform.position.normalized;
+            Vector3 spot = other.transform.position + toCentre * 0.5f + new Vector3(-toCentre.z, 0f, toCentre.x) * 3.5f;
+            for (int i = 0; i < 100 && Vector3.Distance(Hero.transform.position, spot) > 1.5f; i++)
+            {
+                Face(spot);
+                TextConsole.Hold("Player/Move", "0 1");
+                Frames(15);
+                TextConsole.Hold("Player/Move", "0 0");
+            }
+            Assert.True(Until(() =>
+            {
+                if (other.isDead) return true;
+                Face(other.transform.position);
+                TextConsole.Press("Player/Action_1");
+                Frames(30);
+                return false;
+            }, 30f), TextConsole.World());
+            Assert.True(Until(() => UnityEngine.Object.FindObjectsByType<UnitPlayer>(FindObjectsSortMode.None)
+                .Any(_u => _u != other && _u.Object.InputAuthority == victim && !_u.isDead && _u.networkCurHealth == _u.networkMaxHealth), 20f));
         }
 
         /// <summary>Presses the bar slot once its skill is off cooldown; gives the mana the hero had then.</summary>
