@@ -54,6 +54,29 @@ namespace Chronicle.Tests
             Assert.True(Vector3.Distance(start, Hero.transform.position) > 2f);
         }
 
+        /// <summary>One wheel step on the action bar.</summary>
+        static void Scroll(string _step)
+        {
+            TextConsole.Hold("Player/ActionBarScroll", _step);
+            Frames(1);
+            TextConsole.Hold("Player/ActionBarScroll", "0");
+            Frames(10);
+        }
+
+        [Fact]
+        public void TheBarScrollsOffItsSkillsButNotOnThroughEmptyBars()
+        {
+            StoredBar("sky", 0, GameMode_withChronicle.SkillID.Dash);
+            Scroll("1");
+            Assert.Equal(1, Hero.activeActionBar);
+            Assert.DoesNotContain("#ActionButton_0 [", TextConsole.Screen());
+            Scroll("1");
+            Assert.Equal(1, Hero.activeActionBar);
+            Scroll("-1");
+            Assert.Equal(0, Hero.activeActionBar);
+            Assert.Contains("#ActionButton_0 [Dash]", TextConsole.Screen());
+        }
+
         static Interactable StoneAhead => UnityEngine.Object.FindObjectsByType<Interactable>(FindObjectsSortMode.None)
             .OrderBy(_s => Vector3.Distance(_s.transform.position, Hero.transform.position)).FirstOrDefault();
 
