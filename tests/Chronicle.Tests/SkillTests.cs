@@ -16,10 +16,10 @@ namespace Chronicle.Tests
 
         static UnitPlayer Hero => UnityEngine.Object.FindFirstObjectByType<UnitPlayer>();
 
-        static void StoredBar(string _name, int _bots, params GameMode_withChronicle.SkillID[] _skills) => StoredBar(_name, _bots, new JObject(), _skills);
+        static void StoredBar(string _name, int _bots, params GameMode_withChronicle.SkillID[] _skills) => StoredBar(LoadoutScope.ARENA_SWIFT_EXPERT, _name, _bots, new JObject(), _skills);
 
-        /// <summary>The account's expert-tier arena loadout on the API: these skills on bar slots 1.. (the first with these slot levels), then a fresh login reads it.</summary>
-        static void StoredBar(string _name, int _bots, JObject _firstSlots, params GameMode_withChronicle.SkillID[] _skills)
+        /// <summary>The account's arena loadout of the scope (expert tier or progression) on the API: these skills on bar slots 1.. (the first with these slot levels), then a fresh login reads it and hosts such a match.</summary>
+        static void StoredBar(string _scope, string _name, int _bots, JObject _firstSlots, params GameMode_withChronicle.SkillID[] _skills)
         {
             LoggedIn(_name);
             var ids = _skills.Select(_ => Guid.NewGuid().ToString("D")).ToArray();
@@ -29,13 +29,14 @@ namespace Chronicle.Tests
                 ["skills"] = new JArray(_skills.Select((s, i) => new JObject { ["id"] = ids[i], ["skill"] = (int)s, ["data"] = i == 0 ? _firstSlots : new JObject() })),
                 ["bars"] = new JArray(new JObject { ["slots"] = slots, ["weapon"] = 0 }),
             };
-            var saved = API.SaveLoadout(LoadoutScope.ARENA_SWIFT_EXPERT, loadout);
+            var saved = API.SaveLoadout(_scope, loadout);
             Assert.True(Until(() => saved.IsCompleted) && saved.GetAwaiter().GetResult().Ok);
             LogOut();
             LogIn(_name, "secret1", _remember: true);
             Assert.True(InLobby() && Until(() => AccountManager.Instance.Loadouts?.Loaded == true));
             TextConsole.Click("TabArena");
-            TextConsole.Type("Setting_startTier_Select", "Master");
+            if (_scope == LoadoutScope.ARENA_PROGRESSION) TextConsole.Click("Ruleset_Progression");
+            else TextConsole.Type("Setting_startTier_Select", "Master");
             TextConsole.Type("Setting_botCount_Select", _bots.ToString());
             TextConsole.Click("Crypt");
             TextConsole.Click("Host");
@@ -127,7 +128,7 @@ namespace Chronicle.Tests
         public void HotOrbsBurnAndKillAnArenaBotAndTheDirectorSpawnsItAgain()
         {
             // Slot 4 of the orb is its temperature level.
-            StoredBar("ola", 1, new JObject { ["4"] = 2 }, GameMode_withChronicle.SkillID.CreateShape_Orb);
+            StoredBar(LoadoutScope.ARENA_SWIFT_EXPERT, "ola", 1, new JObject { ["4"] = 2 }, GameMode_withChronicle.SkillID.CreateShape_Orb);
             UnitEnemy bot = null;
             bool burnt = false;
             Assert.True(Until(() => (bot = UnityEngine.Object.FindFirstObjectByType<UnitEnemy>()) != null));
@@ -177,6 +178,30 @@ namespace Chronicle.Tests
             }, 30f), TextConsole.World());
             Assert.True(Until(() => UnityEngine.Object.FindObjectsByType<UnitPlayer>(FindObjectsSortMode.None)
                 .Any(_u => _u != other && _u.Object.InputAuthority == victim && !_u.isDead && _u.networkCurHealth == _u.networkMaxHealth), 20f));
+        }
+
+        [Fact]
+        public void SwordHitsOnABotRaiseTheSwordPerkWithALevelUpNotice()
+        {
+            StoredBar(LoadoutScope.ARENA_PROGRESSION, "sid", 1, new JObject(), GameMode_withChronicle.SkillID.WeaponAttack_Light);
+            PerkState sword = Hero.perksDict[(int)GameMode_withChronicle.PerkID.SoulWeapon_Sword];
+            int level = sword.level;
+            Assert.True(Until(() =>
+            {
+                UnitEnemy bot = UnityEngine.Object.FindFirstObjectByType<UnitEnemy>();
+                float apart = bot == null ? 99f : Vector3.Distance(bot.transform.position, Hero.transform.position);
+                // The bot stops at its own reach; the hero steps in to the blade's.
+                if (apart < 6f)
+                {
+                    Face(bot.transform.position);
+                    if (apart > 1.6f) { TextConsole.Hold("Player/Move", "0 1"); Frames(5); TextConsole.Hold("Player/Move", "0 0"); }
+                    else TextConsole.Press("Player/Action_1");
+                }
+                Frames(20);
+                return sword.level > level;
+            }, 30f));
+            Assert.True(Shows("Label #Title \"Level up\""));
+            Assert.True(Shows("Soul Sword reached level "));
         }
 
         /// <summary>Presses the bar slot once its skill is off cooldown; gives the mana the hero had then.</summary>
