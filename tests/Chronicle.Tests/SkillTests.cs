@@ -78,6 +78,29 @@ namespace Chronicle.Tests
             Assert.Contains("#ActionButton_0 [Dash]", TextConsole.Screen());
         }
 
+        [Fact]
+        public void PullIsRefusedWithoutATargetAndDrawsTheStoneTheHeroLooksDownAt()
+        {
+            StoredBar("pia", 0, GameMode_withChronicle.SkillID.Pull);
+            Interactable stone = StoneAhead;
+            Vector3 before = stone.transform.position;
+            // Looking over it, the press is refused and the bar says why.
+            TextConsole.Press("Player/Action_1");
+            Assert.True(Shows("Label #ReasonText \"No target\""));
+            // Down onto the stone, a quarter turn below the horizon.
+            Vector3 toStone = stone.transform.position - Hero.eyes.position;
+            while (Hero.eyes.forward.y > toStone.normalized.y)
+            {
+                TextConsole.Hold("Player/Look", "0 -1");
+                Frames(1);
+            }
+            TextConsole.Hold("Player/Look", "0 0");
+            TextConsole.Press("Player/Action_1");
+            // The stone flies into the hero's hold, nearer and off the floor.
+            Assert.True(Until(() => Vector3.Distance(stone.transform.position, Hero.transform.position) < Vector3.Distance(before, Hero.transform.position) - 1f
+                && stone.transform.position.y > before.y + 0.3f, 3f), TextConsole.World());
+        }
+
         static Interactable StoneAhead => UnityEngine.Object.FindObjectsByType<Interactable>(FindObjectsSortMode.None)
             .OrderBy(_s => Vector3.Distance(_s.transform.position, Hero.transform.position)).FirstOrDefault();
 
