@@ -3,7 +3,7 @@
 // Settings (appsettings.json, environment variables such as Api__RequiredVersion, or command-line
 // arguments such as --Api:RequiredVersion=1.0.0): the address it listens on, the version a build
 // must have to play multiplayer, the matchmaking switch the info read carries, the client key
-// account creation must send, what a new account starts with, and the seasons, playlists and regions.
+// account creation must send, the key a host's match records must carry, what a new account starts with, and the seasons, playlists and regions.
 using System.Text.Json.Nodes;
 using System.Text.RegularExpressions;
 
@@ -24,6 +24,7 @@ namespace ApiServer
             var catalog = Catalog.From(config);
             var tickets = new Dictionary<string, Ticket>();
             var xpTokens = new Dictionary<string, Ticket>();
+            var records = new Dictionary<string, JsonObject>();
             var api = app.MapGroup("/api/v1");
 
             api.MapGet("/info", () => Ok(new
@@ -150,7 +151,9 @@ namespace ApiServer
             {
                 Account account = accounts.ByName(name);
                 if (account == null) return Fail(404, "PLAYER_NOT_FOUND", "No such player");
-                return Ok(new { name = account.Name, season = (object)null, progression = account.Profile["progression"] });
+                List<JsonObject> played;
+                lock (records) played = records.Values.Where(r => r["participants"] is JsonArray rows && rows.Any(p => Text(p.AsObject(), "userId") == account.Id || Text(p.AsObject(), "name") == account.Name)).Select(r => r.DeepClone().AsObject()).ToList();
+                return Ok(new { name = account.Name, season = (object)null, progression = account.Profile["progression"], matches = played });
             });
 
             // --- Match tickets and progression ---------------------------------------------------
@@ -191,6 +194,22 @@ namespace ApiServer
                 foreach (var perk in body["perks"] as JsonObject ?? new JsonObject()) perks[perk.Key] = perk.Value?.DeepClone();
                 foreach (var counter in body["counters"] as JsonObject ?? new JsonObject()) counters[counter.Key] = counter.Value?.DeepClone();
                 return Ok(new { userId = ticket.Account.Id, session = ticket.Session, seasonDropped = false, applied = new { perks, races = ticket.Account.Profile["progression"]["races"], counters } });
+            });
+
+            // A host's record of a match: snapshots while it runs, the last one final. A snapshot
+            // older than the kept one, or any after the final one, is not applied.
+            api.MapPut("/matches/{id}/record", async (HttpRequest _request, string id) =>
+            {
+                if (_request.Headers["X-Match-Record-Key"] != (config["Api:MatchRecordKey"] ?? "")) return Fail(403, "MATCH_RECORD_KEY_INVALID", "The match record key is wrong");
+                JsonObject body = await Body(_request);
+                int seq = body["seq"] is JsonValue s && s.TryGetValue(out int n) ? n : 0;
+                bool final = body["final"] is JsonValue f && f.TryGetValue(out bool b) && b, applied;
+                lock (records)
+                {
+                    applied = !records.TryGetValue(id, out JsonObject kept) || !kept["final"].GetValue<bool>() && kept["seq"].GetValue<int>() < seq;
+                    if (applied) { body["matchId"] = id; body["seq"] = seq; body["final"] = final; records[id] = body; }
+                }
+                return Ok(new { matchId = id, seq, final, applied });
             });
 
             // --- Seasons, playlists, pools -----------------------------------------------------
@@ -243,7 +262,7 @@ namespace ApiServer
                 ["selectedRace"] = null,
                 ["unlocked"] = new JsonObject { ["races"] = races, ["cosmetics"] = new JsonArray() },
                 ["looks"] = new JsonObject(),
-                // The perks a new account starts with (the base health, mana and stamina, the soul), from the settings.
+                // The perks a new account starts with, from the settings.
                 ["progression"] = new JsonObject { ["perks"] = new JsonObject(_config.GetSection("Api:NewAccount:Perks").GetChildren().Select(p => KeyValuePair.Create(p.Key, (JsonNode)new JsonObject { ["level"] = int.Parse(p.Value), ["xp"] = 0 }))), ["races"] = new JsonObject() },
                 ["counters"] = new JsonObject(),
             };
