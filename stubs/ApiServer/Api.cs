@@ -25,6 +25,7 @@ namespace ApiServer
             var tickets = new Dictionary<string, Ticket>();
             var xpTokens = new Dictionary<string, Ticket>();
             var records = new Dictionary<string, JsonObject>();
+            var queue = new Matchmaking();
             var api = app.MapGroup("/api/v1");
 
             api.MapGet("/info", () => Ok(new
@@ -236,6 +237,61 @@ namespace ApiServer
                     season = season == null ? null : new { season.seasonId, season.name, season.startsAt, season.endsAt, season.playlist },
                     progression = catalog.Progression == null ? null : new { playlist = catalog.Progression },
                 });
+            });
+
+            // --- Matchmaking ----------------------------------------------------------------------
+
+            api.MapPost("/matchmaking", async (HttpRequest _request) =>
+            {
+                if (!Authed(_request, accounts, out Account account, out IResult refused)) return refused;
+                JsonObject body = await Body(_request);
+                string ruleset = Text(body, "ruleset"), mode = Text(body, "mode"), region = Text(body, "region");
+                Season season = catalog.CurrentSeason(DateTimeOffset.UtcNow.ToUnixTimeSeconds());
+                Playlist playlist = ruleset == "season" ? season?.playlist : ruleset == "progression" ? catalog.Progression : null;
+                PlaylistMode entry = playlist?.modes?.Find(m => m.mode == mode);
+                if (entry == null) return Fail(400, "MATCHMAKING_MODE_UNAVAILABLE", "The playlist offers no such mode", "mode");
+                if (region == "") region = playlist.regions?.FirstOrDefault() ?? "";
+                if (playlist.regions?.Contains(region) == false) return Fail(400, "MATCHMAKING_REGION_UNAVAILABLE", "The playlist is not played in that region", "region");
+                if (queue.Open(account) != null) return Fail(409, "MATCHMAKING_ALREADY_QUEUED", "A search is already running");
+                MatchRequest request = queue.Add(new MatchRequest { Account = account, Ruleset = ruleset, Mode = mode, Region = region, SeasonId = ruleset == "season" ? season.seasonId : null, Needed = entry.rules?.minPlayers ?? 1 });
+                return Ok(new { requestId = request.Id, status = request.Status });
+            });
+
+            // Registered before /matchmaking/{id}, which would take "active" for an id.
+            api.MapGet("/matchmaking/active", (HttpRequest _request) =>
+            {
+                if (!Authed(_request, accounts, out Account account, out IResult refused)) return refused;
+                MatchRequest open = queue.Open(account);
+                return Ok(new { request = open == null ? null : new { requestId = open.Id, status = open.Status, ruleset = open.Ruleset, mode = open.Mode, region = open.Region, seasonId = open.SeasonId }, held = (object)null });
+            });
+
+            api.MapGet("/matchmaking/{id}", (HttpRequest _request, string id) =>
+            {
+                if (!Authed(_request, accounts, out Account account, out IResult refused)) return refused;
+                MatchRequest request = queue.Get(id);
+                if (request == null || request.Account != account) return Fail(404, "MATCHMAKING_NOT_FOUND", "No such search");
+                return Ok(new
+                {
+                    requestId = request.Id, status = request.Status, found = queue.Found(request), needed = request.Needed, waitSeconds = (double?)null,
+                    queuedSeconds = DateTimeOffset.UtcNow.ToUnixTimeSeconds() - request.CreatedAt, assignment = (object)null,
+                    ruleset = request.Ruleset, mode = request.Mode, region = request.Region, seasonId = request.SeasonId,
+                });
+            });
+
+            api.MapDelete("/matchmaking/{id}", (HttpRequest _request, string id) =>
+            {
+                if (!Authed(_request, accounts, out Account account, out IResult refused)) return refused;
+                MatchRequest request = queue.Get(id);
+                if (request == null || request.Account != account) return Fail(404, "MATCHMAKING_NOT_FOUND", "No such search");
+                if (!queue.Cancel(request)) return Fail(409, "MATCHMAKING_NOT_QUEUED", "The search is no longer waiting");
+                return Ok(new { requestId = request.Id, status = request.Status });
+            });
+
+            // No seat is held for anyone: no game server has taken a group yet.
+            api.MapPost("/matchmaking/rejoin", (HttpRequest _request) =>
+            {
+                if (!Authed(_request, accounts, out Account account, out IResult refused)) return refused;
+                return Fail(404, "MATCHMAKING_NO_HELD_SEAT", "No seat is held for you");
             });
 
             // No game server has registered with this stand-in, so every region reads red.
