@@ -103,6 +103,15 @@ namespace Chronicle.Tests
         }
 
         [Fact]
+        public void UnderTheHostSwitchARankedRulesetIsHostedFromTheTab()
+        {
+            LoggedIn("ham");
+            TextConsole.Click("Ruleset_Season");
+            Assert.True(Until(() => TextConsole.Find("Host") != null));
+            Assert.Null(TextConsole.Find("Search"));
+        }
+
+        [Fact]
         public void ASecondRunnerJoinsTheHostedMatchAndTheHostSpawnsItsPlayer()
         {
             Assert.True(Hosted("fin", "TabArena", "Crypt", "Arena_Crypt"));

@@ -41,6 +41,19 @@ namespace Chronicle.Tests
         }
 
         [Fact]
+        public void UnderTheServerSwitchARankedRulesetIsSearchedNotHosted()
+        {
+            LoggedIn("rex");
+            TextConsole.Click("Ruleset_Season");
+            Assert.True(Until(() => TextConsole.Find("Search") != null));
+            Assert.Null(TextConsole.Find("Host"));
+            // No game server is up, which the page says while still letting the search start.
+            Assert.Contains("#QueueEmpty \"All servers are busy: the search may take long\"", Screen);
+            TextConsole.Click("Ruleset_Swift");
+            Assert.True(Until(() => TextConsole.Find("Host") != null));
+        }
+
+        [Fact]
         public void TheSearchCountsTheQueueAndCancelLeavesIt()
         {
             LoggedIn("ria");
