@@ -122,6 +122,8 @@ namespace Chronicle.Tests
             OpenMultiplayer();
             Assert.True(InLobby() && Until(() => AccountManager.Instance.Profile != null));
             Assert.Contains(AccountManager.Instance.Profile.progression.perks.Values, _p => _p.xp > 0f);
+            // The time played as a human is race XP, kept on the race's perk.
+            Assert.True(AccountManager.Instance.Profile.progression.perks[((int)GameMode_withChronicle.PerkID.Race_Human).ToString()].xp > 0f);
         }
     }
 }
