@@ -87,7 +87,7 @@ namespace Chronicle.Tests
         }
 
         [Fact]
-        public void APushedBallScoresInTheOtherGoal()
+        public void APushedBallScoresInTheOtherGoalAndTheScoreboardShowsIt()
         {
             Assert.True(Hosted("jon", "TabPlayground", "Crypt Pitch", "Playground_Football_Crypt"));
             Assert.True(Until(() => Object.FindFirstObjectByType<FootballBall>() != null && TextConsole.Find("ActionButton_3") != null));
@@ -97,6 +97,10 @@ namespace Chronicle.Tests
             Frames(60);
             TextConsole.Press("Player/Action_4");
             Assert.True(Until(() => Text("Blue") == "1" || Text("Red") == "1", 10f), TextConsole.World());
+            // Held, the scoreboard shows the goal on the scoring team and its scorer's row.
+            TextConsole.Hold("UI/MatchStats", "1");
+            Assert.True(Shows("Label \"1 GOALS · 0 / 0 / 0\""));
+            TextConsole.Hold("UI/MatchStats", "0");
         }
 
         [Fact]
