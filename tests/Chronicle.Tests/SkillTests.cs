@@ -119,15 +119,20 @@ namespace Chronicle.Tests
         }
 
         [Fact]
-        public void AnOrbIsCastForManaAndTheWeaponSwingsForStamina()
+        public void AnOrbIsCastForManaAndTheWeaponSwingsLightAndHeavyForStamina()
         {
-            StoredBar("mia", 0, GameMode_withChronicle.SkillID.CreateShape_Orb, GameMode_withChronicle.SkillID.WeaponAttack_Light);
+            StoredBar("mia", 0, GameMode_withChronicle.SkillID.CreateShape_Orb, GameMode_withChronicle.SkillID.WeaponAttack_Light, GameMode_withChronicle.SkillID.WeaponAttack_Heavy);
             TextConsole.Press("Player/Action_1");
             Assert.True(Until(() => Hero.networkCurMana < Hero.networkMaxMana, 2f));
             Assert.True(Until(() => UnityEngine.Object.FindObjectsByType<SkillInteraction>(FindObjectsSortMode.None).Length > 0, 2f));
             Frames(60);
             TextConsole.Press("Player/Action_2");
             Assert.True(Until(() => Hero.networkCurStamina < Hero.networkMaxStamina, 2f));
+            // The heavy swing costs more than the light one.
+            float light = Hero.networkMaxStamina - Hero.networkCurStamina;
+            Assert.True(Until(() => Hero.networkCurStamina == Hero.networkMaxStamina, 10f));
+            Cast(3);
+            Assert.True(Until(() => Hero.networkMaxStamina - Hero.networkCurStamina > light, 2f));
         }
 
         /// <summary>Turns the hero's look onto the point, a few degrees a step.</summary>
