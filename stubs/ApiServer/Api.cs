@@ -268,8 +268,8 @@ namespace ApiServer
             api.MapGet("/matchmaking/{id}", (HttpRequest _request, string id) =>
             {
                 if (!Authed(_request, accounts, out Account account, out IResult refused)) return refused;
-                MatchRequest request = queue.Get(id);
-                if (request == null || request.Account != account) return Fail(404, "MATCHMAKING_NOT_FOUND", "No such search");
+                MatchRequest request = queue.Of(account, id);
+                if (request == null) return Fail(404, "MATCHMAKING_NOT_FOUND", "No such search");
                 return Ok(new
                 {
                     requestId = request.Id, status = request.Status, found = queue.Found(request), needed = request.Needed, waitSeconds = (double?)null,
@@ -281,8 +281,8 @@ namespace ApiServer
             api.MapDelete("/matchmaking/{id}", (HttpRequest _request, string id) =>
             {
                 if (!Authed(_request, accounts, out Account account, out IResult refused)) return refused;
-                MatchRequest request = queue.Get(id);
-                if (request == null || request.Account != account) return Fail(404, "MATCHMAKING_NOT_FOUND", "No such search");
+                MatchRequest request = queue.Of(account, id);
+                if (request == null) return Fail(404, "MATCHMAKING_NOT_FOUND", "No such search");
                 if (!queue.Cancel(request)) return Fail(409, "MATCHMAKING_NOT_QUEUED", "The search is no longer waiting");
                 return Ok(new { requestId = request.Id, status = request.Status });
             });

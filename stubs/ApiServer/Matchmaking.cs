@@ -22,7 +22,8 @@ namespace ApiServer
         /// <summary>The account's request still in a queue, or null.</summary>
         public MatchRequest Open(Account _account) { lock (gate) return requests.Values.FirstOrDefault(r => r.Account == _account && r.Status == "queued"); }
 
-        public MatchRequest Get(string _id) { lock (gate) return requests.TryGetValue(_id, out MatchRequest r) ? r : null; }
+        /// <summary>The account's own request of that id, or null.</summary>
+        public MatchRequest Of(Account _account, string _id) { lock (gate) return requests.TryGetValue(_id, out MatchRequest r) && r.Account == _account ? r : null; }
 
         public MatchRequest Add(MatchRequest _request)
         {

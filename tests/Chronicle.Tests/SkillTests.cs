@@ -138,15 +138,12 @@ namespace Chronicle.Tests
         /// <summary>Turns the hero's look onto the point, a few degrees a step.</summary>
         static void Face(Vector3 _at)
         {
-            Vector3 to = _at - Hero.transform.position;
-            float angle = Mathf.DeltaAngle(Hero.transform.eulerAngles.y, Mathf.Atan2(to.x, to.z) * Mathf.Rad2Deg);
-            while (Mathf.Abs(angle) > 5f)
+            float Off() => Mathf.DeltaAngle(Hero.transform.eulerAngles.y, Mathf.Atan2(_at.x - Hero.transform.position.x, _at.z - Hero.transform.position.z) * Mathf.Rad2Deg);
+            for (float angle = Off(); Mathf.Abs(angle) > 5f; angle = Off())
             {
                 TextConsole.Hold("Player/Look", $"{Mathf.Clamp(angle, -5f, 5f)} 0");
                 Frames(2);
                 TextConsole.Hold("Player/Look", "0 0");
-                to = _at - Hero.transform.position;
-                angle = Mathf.DeltaAngle(Hero.transform.eulerAngles.y, Mathf.Atan2(to.x, to.z) * Mathf.Rad2Deg);
             }
         }
 
