@@ -215,8 +215,8 @@ namespace Chronicle.Tests
             {
                 UnitEnemy bot = UnityEngine.Object.FindFirstObjectByType<UnitEnemy>();
                 float apart = bot == null ? 99f : Vector3.Distance(bot.transform.position, Hero.transform.position);
-                // The bot stops at its own reach; the hero steps in to the blade's.
-                if (apart < 6f)
+                // The bot stops at its own reach, or hangs back; the hero steps in to the blade's.
+                if (bot != null)
                 {
                     Face(bot.transform.position);
                     if (apart > 1.6f) { TextConsole.Hold("Player/Move", "0 1"); Frames(5); TextConsole.Hold("Player/Move", "0 0"); }
@@ -224,9 +224,10 @@ namespace Chronicle.Tests
                 }
                 Frames(20);
                 return sword.level > level;
-            }, 30f));
-            Assert.True(Shows("Label #Title \"Level up\""));
-            Assert.True(Shows("Soul Sword reached level "));
+            }, 60f), TextConsole.World());
+            // Notices show one at a time for ten seconds each, so others the hits raised may come first.
+            Assert.True(Until(() => Screen.Contains("Soul Sword reached level "), 35f));
+            Assert.Contains("Label #Title \"Level up\"", Screen);
         }
 
         /// <summary>Presses the bar slot once its skill is off cooldown; gives the mana the hero had then.</summary>
