@@ -1,4 +1,5 @@
 using System;
+using System.Runtime.InteropServices;
 using System.Threading;
 using UnityEngine;
 
@@ -11,16 +12,27 @@ namespace Host
     public static class Program
     {
         /// <summary>Unity's part at start: the build's scenes, the load hooks, the first scene.</summary>
-        public static void Start()
+        public static void Start(bool _server = false)
         {
             Headless.Reset();
-            Scenes.Register();
+            Scenes.Register(_server);
             Prefabs.Register();
             Headless.Boot(typeof(chronicle.LabelManager).Assembly);
         }
 
         public static int Main(string[] _args)
         {
+            // With the server's settings (any argument, or SERVER_ID or ASSIGN_SESSION in the
+            // environment) the program runs as the dedicated server build, which takes no commands
+            // and quits on SIGTERM as a Unity player does.
+            if (_args.Length > 0 || Environment.GetEnvironmentVariable("SERVER_ID") != null || Environment.GetEnvironmentVariable("ASSIGN_SESSION") != null)
+            {
+                Start(true);
+                using var sigterm = PosixSignalRegistration.Create(PosixSignal.SIGTERM, _context => { _context.Cancel = true; Headless.Post(() => Application.Quit()); });
+                Headless.Run();
+                return Application.exitCode;
+            }
+
             Start();
             var console = new TextConsole(Console.Out);
             var reader = new Thread(() =>

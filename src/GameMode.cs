@@ -191,7 +191,15 @@ namespace chronicle {
         public void OnInput(NetworkRunner runner, NetworkInput input) {}
         public void OnInputMissing(NetworkRunner runner, PlayerRef player, NetworkInput input) {}
 
-        public void OnConnectRequest(NetworkRunner runner, NetworkRunnerCallbackArgs.ConnectRequest request, byte[] token) {}
+        // A dedicated match's door: only a joiner the pool reserved here, or one the match already knows, comes in.
+        public void OnConnectRequest(NetworkRunner runner, NetworkRunnerCallbackArgs.ConnectRequest request, byte[] token) {
+            if (!DedicatedMatch.Active) return;
+            ConnectVerdict verdict = ConnectGate.Decide(token, DedicatedMatch.Inbox, DedicatedMatch.View, DedicatedMatch.Clock);
+            if (verdict == ConnectVerdict.Accept) return;
+            ProgressionJoinWire.TryReadUserId(token, out string userId);
+            UnityEngine.Debug.Log(ConnectGate.Line(verdict, userId));
+            request.Refuse();
+        }
         public void OnConnectFailed(NetworkRunner runner, NetAddress remoteAddress, NetConnectFailedReason reason) {}
 
         public void OnUserSimulationMessage(NetworkRunner runner, SimulationMessagePtr message) {}

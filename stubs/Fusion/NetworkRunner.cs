@@ -138,6 +138,8 @@ namespace Fusion
             PlayerRef player = target.NewPlayer();
             var request = new NetworkRunnerCallbackArgs.ConnectRequest();
             host.Call(_c => _c.OnConnectRequest(host, request, _args.ConnectionToken));
+            if (request.refused)
+                return Fail(ShutdownReason.ConnectionRefused, $"session '{target.name}' refused the connection");
 
             GameMode = GameMode.Client;
             session = target;

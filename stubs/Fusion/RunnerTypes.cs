@@ -30,6 +30,7 @@ namespace Fusion
         AlreadyRunning = 15,
         InvalidArguments = 16,
         ConnectionTimeout = 18,
+        ConnectionRefused = 19,
         OperationTimeout = 20,
     }
 
@@ -91,6 +92,9 @@ namespace Fusion
         /// <summary>A client's request to join, handed to the server's OnConnectRequest with its token.</summary>
         public class ConnectRequest
         {
+            /// <summary>Set by the server's Refuse; a request nobody refuses is accepted.</summary>
+            internal bool refused;
+            public void Refuse() => refused = true;
         }
     }
 

@@ -1,0 +1,117 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using chronicle;
+using Fusion;
+using UnityEngine;
+using Xunit;
+
+namespace Chronicle.Tests
+{
+    /// <summary>The dedicated server: the program run with the server's settings, as the README's server command runs it.</summary>
+    public class ServerTests : GameTest
+    {
+        static readonly string[] ASSIGNED = { "-assign-session", "s1", "-assign-ruleset", "season", "-assign-mode", "Arena_Deathmatch", "-assign-map", "Arena_Crypt", "-assign-fill-seconds", "5" };
+
+        protected readonly List<string> lines = new List<string>();
+
+        /// <summary>The server process, its output lines collected as they come.</summary>
+        protected Process Server(string[] _args, params (string key, string value)[] _environment)
+        {
+            var start = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardError = true, UseShellExecute = false };
+            start.ArgumentList.Add(typeof(Host.Program).Assembly.Location);
+            foreach (string arg in _args) start.ArgumentList.Add(arg);
+            foreach (var (key, value) in _environment) start.Environment[key] = value;
+            Process server = Process.Start(start);
+            DataReceivedEventHandler keep = (_, _line) => { if (_line.Data != null) lock (lines) lines.Add(_line.Data); };
+            server.OutputDataReceived += keep;
+            server.ErrorDataReceived += keep;
+            server.BeginOutputReadLine();
+            server.BeginErrorReadLine();
+            return server;
+        }
+
+        protected bool Printed(string _line, float _seconds = 30f)
+        {
+            return Until(() => { lock (lines) return lines.Contains(_line); }, _seconds);
+        }
+
+        protected string[] Reports()
+        {
+            lock (lines) return lines.Where(l => l.StartsWith(ServerReport.PREFIX)).ToArray();
+        }
+
+        [Fact]
+        public void ABadSettingPrintsItsLineAndExitsOne()
+        {
+            Process server = Server(new[] { "-port", "99999" });
+            Assert.True(server.WaitForExit(30000));
+            Assert.Equal(ServerLifecycle.EXIT_FAILED, server.ExitCode);
+            Assert.Contains("[error] [Server] PORT: must be a port 1..65535 (got '99999')", lines);
+        }
+
+        [Fact]
+        public void AnAssignedMatchNobodyJoinsIsAbortedUnfilledReportedAndExitsZero()
+        {
+            Process server = Server(ASSIGNED);
+            Assert.True(server.WaitForExit(60000));
+            Assert.Equal(ServerLifecycle.EXIT_OK, server.ExitCode);
+            Assert.Equal(new[] { "[Server] ready s1", "[Server] phase filling", "[Server] phase aborted", "[Server] ended s1 aborted_unfilled" }, Reports().Skip(2));
+        }
+
+        [Fact]
+        public void TheDrainFlagFinishesTheMatchWritesDrainedAndSigtermExitsZero()
+        {
+            File.Delete(ServerDrain.FLAG_FILE);
+            Process server = Server(ASSIGNED);
+            try
+            {
+                Assert.True(Printed("[Server] phase filling"));
+                File.WriteAllText(ServerDrain.FLAG_FILE, "");
+                Assert.True(Printed("[Server] drain flag seen"));
+                Assert.True(Printed(ServerDrain.DRAINED_LINE));
+                Assert.True(Until(() => File.ReadAllText(ServerDrain.STATE_FILE) == ServerDrain.STATE_DRAINED));
+                Assert.False(server.HasExited);
+                Process.Start("kill", "-TERM " + server.Id).WaitForExit();
+                Assert.True(server.WaitForExit(30000));
+                Assert.Equal(ServerLifecycle.EXIT_OK, server.ExitCode);
+            }
+            finally
+            {
+                File.Delete(ServerDrain.FLAG_FILE);
+                if (!server.HasExited) server.Kill();
+            }
+        }
+
+        [Fact]
+        public void TheServersDoorAdmitsAReservedJoinerAndRefusesABadToken()
+        {
+            // The same match given through the environment, which the settings read as well.
+            var settings = new Dictionary<string, string> { ["ASSIGN_SESSION"] = "s1", ["ASSIGN_RULESET"] = "season", ["ASSIGN_MODE"] = "Arena_Deathmatch", ["ASSIGN_MAP"] = "Arena_Crypt" };
+            foreach (var setting in settings) Environment.SetEnvironmentVariable(setting.Key, setting.Value);
+            try
+            {
+                new GameObject("ServerBoot").AddComponent<ServerBoot>();
+                Assert.True(Until(() => DedicatedMatch.View != null));
+            }
+            finally
+            {
+                foreach (var setting in settings) Environment.SetEnvironmentVariable(setting.Key, null);
+            }
+
+            // The pool's reservation for the joiner, as a beat hands it on.
+            string userId = Guid.NewGuid().ToString("D");
+            DedicatedMatch.Inbox.Offer(userId, 60.0, DedicatedMatch.Clock);
+            string ticket = Convert.ToBase64String(new byte[32]).TrimEnd('=');
+            byte[] token = ProgressionJoinWire.Encode(CustomizableCatalog.Default, userId, ticket, HeroLooks.ForMultiplayer());
+
+            StartGameResult Join(byte[] _token) => new GameObject("Client").AddComponent<NetworkRunner>()
+                .StartGame(new StartGameArgs { GameMode = Fusion.GameMode.Client, SessionName = "s1", ConnectionToken = _token }).Result;
+            Assert.True(Join(token).Ok);
+            Assert.Equal(ShutdownReason.ConnectionRefused, Join(new byte[] { 1, 2, 3 }).ShutdownReason);
+        }
+    }
+}
