@@ -3,7 +3,8 @@
 // Settings (appsettings.json, environment variables such as Api__RequiredVersion, or command-line
 // arguments such as --Api:RequiredVersion=1.0.0): the address it listens on, the version a build
 // must have to play multiplayer, the matchmaking switch the info read carries, the client key
-// account creation must send, the key a host's match records must carry, what a new account starts with, and the seasons, playlists and regions.
+// account creation must send, the key a host's match records must carry, what a new account starts with, the seasons, playlists and regions,
+// and how often the pool's game servers beat. Matchmaking seats full groups on the game servers registered with the pool.
 using System.Text.Json.Nodes;
 using System.Text.RegularExpressions;
 
@@ -24,9 +25,54 @@ namespace ApiServer
             var catalog = Catalog.From(config);
             var tickets = new Dictionary<string, Ticket>();
             var xpTokens = new Dictionary<string, Ticket>();
+            var identities = new Dictionary<string, Ticket>();
             var records = new Dictionary<string, JsonObject>();
             var queue = new Matchmaking();
+            var servers = new Dictionary<string, PoolServer>();
+            int beatSeconds = config.GetValue("Api:Pool:HeartbeatSeconds", 2);
             var api = app.MapGroup("/api/v1");
+
+            // A match ticket and XP token for one session, as POST /me/match-ticket hands them out.
+            Ticket MatchTicket(Account _account, string _session, string _ruleset, out string _id, out string _xpToken)
+            {
+                var ticket = new Ticket { Account = _account, Session = _session, Ruleset = _ruleset, ExpiresAt = DateTimeOffset.UtcNow.ToUnixTimeSeconds() + 300 };
+                _id = Secret(); _xpToken = Secret();
+                lock (tickets) { tickets[_id] = ticket; xpTokens[_xpToken] = ticket; }
+                return ticket;
+            }
+
+            // A seat as a player is handed it: the session, and a match ticket and XP token for it.
+            object Assigned(Account _account, string _region, Seating _seating)
+            {
+                MatchTicket(_account, _seating.sessionName, _seating.ruleset, out string ticket, out string xpToken);
+                return new { _seating.sessionName, region = _region, _seating.ruleset, _seating.mode, _seating.map, ticket, xpToken };
+            }
+
+            bool Online(PoolServer _server, long _now) => _now - _server.BeatAt <= 3 * beatSeconds;
+
+            // Seats the oldest requests of one queue on a free server when enough of them carry the server's
+            // build and scene hash and their playlist offers a map the server has. Under the pool's lock.
+            void Seat(PoolServer _server, long _now)
+            {
+                if (!Online(_server, _now) || _server.State != "idle" || _server.Assignment != null) return;
+                Season season = catalog.CurrentSeason(_now);
+                foreach (var group in queue.Waiting().Where(r => r.Region == _server.Region && r.BuildVersion == _server.BuildVersion && r.SceneHash == _server.SceneHash).GroupBy(r => (r.Ruleset, r.Mode)))
+                {
+                    MatchRequest first = group.First();
+                    PlaylistMode entry = PlaylistOf(catalog, season, first.Ruleset)?.modes?.Find(m => m.mode == first.Mode);
+                    string map = entry?.maps?.Find(_server.Maps.Contains);
+                    if (map == null || group.Count() < entry.rules.minPlayers) continue;
+                    List<MatchRequest> seated = group.Take(entry.rules.capacity).ToList();
+                    var seating = new Seating("mm-" + Guid.NewGuid().ToString("N")[..12], first.Ruleset, first.SeasonId, first.Mode, map, first.Ruleset + "/" + first.Mode + "/" + first.Region, entry.rules);
+                    if (!queue.Seat(seated, seating.sessionName, r => Assigned(r.Account, r.Region, seating))) continue;
+                    _server.Assignment = seating;
+                    _server.Reserved = seated.Select(r => (object)new { userId = r.Account.Id, requestId = r.Id, secondsLeft = 60 }).ToList();
+                    return;
+                }
+            }
+
+            // The server holding a seat for the account, as its last beat said, or null. Under the pool's lock.
+            PoolServer Holding(Account _account, long _now) => servers.Values.FirstOrDefault(s => s.Assignment != null && s.Held.TryGetValue(_account.Id, out long until) && until > _now);
 
             api.MapGet("/info", () => Ok(new
             {
@@ -165,22 +211,35 @@ namespace ApiServer
             {
                 if (!Authed(_request, accounts, out Account account, out IResult refused)) return refused;
                 JsonObject body = await Body(_request);
-                var ticket = new Ticket { Account = account, Session = Text(body, "session"), Ruleset = Text(body, "ruleset"), ExpiresAt = DateTimeOffset.UtcNow.ToUnixTimeSeconds() + 300 };
-                string id = Secret(), xpToken = Secret();
-                lock (tickets) { tickets[id] = ticket; xpTokens[xpToken] = ticket; }
+                Ticket ticket = MatchTicket(account, Text(body, "session"), Text(body, "ruleset"), out string id, out string xpToken);
                 return Ok(new { userId = account.Id, ticket = id, expiresAt = ticket.ExpiresAt, xpToken });
             });
 
             api.MapPost("/matches/player", async (HttpRequest _request) =>
             {
                 if (!ClientKeyGiven(_request, config)) return Fail(403, "CLIENT_KEY_INVALID", "The client key is wrong");
-                JsonObject body = await Body(_request);
-                Ticket ticket;
-                lock (tickets) tickets.TryGetValue(Text(body, "ticket"), out ticket);
-                if (ticket == null || ticket.Account.Id != Text(body, "userId") || ticket.Session != Text(body, "session") || ticket.ExpiresAt < DateTimeOffset.UtcNow.ToUnixTimeSeconds())
-                    return Fail(403, "MATCH_TICKET_INVALID", "The match ticket is not valid");
+                Ticket ticket = Valid(tickets, await Body(_request));
+                if (ticket == null) return Fail(403, "MATCH_TICKET_INVALID", "The match ticket is not valid");
                 Season season = catalog.CurrentSeason(DateTimeOffset.UtcNow.ToUnixTimeSeconds());
                 return Ok(new { userId = ticket.Account.Id, name = ticket.Account.Name, seasonId = ticket.Ruleset == "season" ? season?.seasonId : null, ruleset = ticket.Ruleset, progression = ticket.Account.Profile["progression"], counters = ticket.Account.Profile["counters"], xpFactor = 1.0 });
+            });
+
+            // A player's proof of who they are, for one session on a game server.
+            api.MapPost("/me/identity-ticket", async (HttpRequest _request) =>
+            {
+                if (!Authed(_request, accounts, out Account account, out IResult refused)) return refused;
+                var ticket = new Ticket { Account = account, Session = Text(await Body(_request), "session"), ExpiresAt = DateTimeOffset.UtcNow.ToUnixTimeSeconds() + 300 };
+                string id = Secret();
+                lock (identities) identities[id] = ticket;
+                return Ok(new { userId = account.Id, ticket = id, expiresAt = ticket.ExpiresAt });
+            });
+
+            api.MapPost("/matches/identity", async (HttpRequest _request) =>
+            {
+                if (!ClientKeyGiven(_request, config)) return Fail(403, "CLIENT_KEY_INVALID", "The client key is wrong");
+                Ticket ticket = Valid(identities, await Body(_request));
+                if (ticket == null) return Fail(403, "IDENTITY_TICKET_INVALID", "The identity ticket is not valid");
+                return Ok(new { userId = ticket.Account.Id, name = ticket.Account.Name });
             });
 
             // The host's totals for a player after a session: each perk's level and XP, and the counters, replace the stored ones.
@@ -247,13 +306,13 @@ namespace ApiServer
                 JsonObject body = await Body(_request);
                 string ruleset = Text(body, "ruleset"), mode = Text(body, "mode"), region = Text(body, "region");
                 Season season = catalog.CurrentSeason(DateTimeOffset.UtcNow.ToUnixTimeSeconds());
-                Playlist playlist = ruleset == "season" ? season?.playlist : ruleset == "progression" ? catalog.Progression : null;
+                Playlist playlist = PlaylistOf(catalog, season, ruleset);
                 PlaylistMode entry = playlist?.modes?.Find(m => m.mode == mode);
                 if (entry == null) return Fail(400, "MATCHMAKING_MODE_UNAVAILABLE", "The playlist offers no such mode", "mode");
                 if (region == "") region = playlist.regions?.FirstOrDefault() ?? "";
                 if (playlist.regions?.Contains(region) == false) return Fail(400, "MATCHMAKING_REGION_UNAVAILABLE", "The playlist is not played in that region", "region");
                 if (queue.Open(account) != null) return Fail(409, "MATCHMAKING_ALREADY_QUEUED", "A search is already running");
-                MatchRequest request = queue.Add(new MatchRequest { Account = account, Ruleset = ruleset, Mode = mode, Region = region, SeasonId = ruleset == "season" ? season.seasonId : null, Needed = entry.rules?.minPlayers ?? 1 });
+                MatchRequest request = queue.Add(new MatchRequest { Account = account, Ruleset = ruleset, Mode = mode, Region = region, SeasonId = ruleset == "season" ? season.seasonId : null, BuildVersion = Text(body, "buildVersion"), SceneHash = Text(body, "sceneHash"), Needed = entry.rules?.minPlayers ?? 1 });
                 return Ok(new { requestId = request.Id, status = request.Status });
             });
 
@@ -262,7 +321,12 @@ namespace ApiServer
             {
                 if (!Authed(_request, accounts, out Account account, out IResult refused)) return refused;
                 MatchRequest open = queue.Open(account);
-                return Ok(new { request = open == null ? null : new { requestId = open.Id, status = open.Status, ruleset = open.Ruleset, mode = open.Mode, region = open.Region, seasonId = open.SeasonId }, held = (object)null });
+                long now = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
+                object held = null;
+                lock (servers)
+                    if (Holding(account, now) is PoolServer s)
+                        held = new { s.Assignment.sessionName, region = s.Region, s.Assignment.ruleset, s.Assignment.mode, s.Assignment.map, secondsLeft = s.Held[account.Id] - now };
+                return Ok(new { request = open == null ? null : new { requestId = open.Id, status = open.Status, ruleset = open.Ruleset, mode = open.Mode, region = open.Region, seasonId = open.SeasonId }, held });
             });
 
             api.MapGet("/matchmaking/{id}", (HttpRequest _request, string id) =>
@@ -270,10 +334,11 @@ namespace ApiServer
                 if (!Authed(_request, accounts, out Account account, out IResult refused)) return refused;
                 MatchRequest request = queue.Of(account, id);
                 if (request == null) return Fail(404, "MATCHMAKING_NOT_FOUND", "No such search");
+                lock (servers) foreach (PoolServer server in servers.Values) Seat(server, DateTimeOffset.UtcNow.ToUnixTimeSeconds());
                 return Ok(new
                 {
                     requestId = request.Id, status = request.Status, found = queue.Found(request), needed = request.Needed, waitSeconds = (double?)null,
-                    queuedSeconds = DateTimeOffset.UtcNow.ToUnixTimeSeconds() - request.CreatedAt, assignment = (object)null,
+                    queuedSeconds = DateTimeOffset.UtcNow.ToUnixTimeSeconds() - request.CreatedAt, assignment = request.Assignment,
                     ruleset = request.Ruleset, mode = request.Mode, region = request.Region, seasonId = request.SeasonId,
                 });
             });
@@ -287,20 +352,112 @@ namespace ApiServer
                 return Ok(new { requestId = request.Id, status = request.Status });
             });
 
-            // No seat is held for anyone: no game server has taken a group yet.
-            api.MapPost("/matchmaking/rejoin", (HttpRequest _request) =>
+            // A seat a game server holds for a player who left its match: taken up again, or given up.
+            api.MapPost("/matchmaking/rejoin", async (HttpRequest _request) =>
             {
                 if (!Authed(_request, accounts, out Account account, out IResult refused)) return refused;
-                return Fail(404, "MATCHMAKING_NO_HELD_SEAT", "No seat is held for you");
+                bool accept = Flag(await Body(_request), "accept") == true;
+                lock (servers)
+                {
+                    PoolServer server = Holding(account, DateTimeOffset.UtcNow.ToUnixTimeSeconds());
+                    if (server == null) return Fail(404, "MATCHMAKING_NO_HELD_SEAT", "No seat is held for you");
+                    if (accept) return Ok(Assigned(account, server.Region, server.Assignment));
+                    server.Declined.Add(account.Id);
+                    server.Held.Remove(account.Id);
+                    return Ok(new { declined = true });
+                }
             });
 
-            // No game server has registered with this stand-in, so every region reads red.
-            api.MapGet("/pool/status", () => Ok(new
+            // --- Server pool ---------------------------------------------------------------------
+
+            // A game server (re)registers: it starts idle, with nothing assigned.
+            api.MapPost("/pool/servers/{serverId}", async (HttpRequest _request, string serverId) =>
             {
-                state = "red",
-                regions = catalog.Regions.Select(r => new { region = r, state = "red", servers = new { total = 0, online = 0, free = 0 }, matches = new { running = 0, joinable = 0 }, queued = 0 }),
-                at = DateTimeOffset.UtcNow.ToUnixTimeSeconds(),
-            }));
+                JsonObject body = await Body(_request);
+                var server = new PoolServer { Region = Text(body, "region"), BuildVersion = Text(body, "buildVersion"), SceneHash = Text(body, "sceneHash"), Maps = Texts(body, "maps"), BeatAt = DateTimeOffset.UtcNow.ToUnixTimeSeconds() };
+                lock (servers) servers[serverId] = server;
+                return Ok(new { heartbeatSeconds = beatSeconds, requiredVersion = config["Api:RequiredVersion"] });
+            });
+
+            // A beat: what the server reports is kept, an idle one may be given a group, and what is
+            // pending for it (an assignment not yet ready, declined seats, a drain request) is answered.
+            api.MapPost("/pool/servers/{serverId}/heartbeat", async (HttpRequest _request, string serverId) =>
+            {
+                JsonObject body = await Body(_request);
+                long now = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
+                lock (servers)
+                {
+                    if (!servers.TryGetValue(serverId, out PoolServer server)) return Fail(404, "POOL_SERVER_UNKNOWN", "No such pool server");
+                    server.State = Text(body, "state");
+                    server.Players = Texts(body, "players");
+                    server.Phase = Text(body, "phase");
+                    server.Held = (body["held"] as JsonArray ?? new JsonArray()).Select(h => h.AsObject()).ToDictionary(h => Text(h, "userId"), h => now + (long)h["secondsLeft"].GetValue<double>());
+                    server.BeatAt = now;
+                    Seat(server, now);
+                    bool repeat = server.Assignment != null && !server.Ready;
+                    IResult answer = Ok(new { assignment = repeat ? server.Assignment : null, reserved = repeat ? server.Reserved : new List<object>(), declined = server.Declined.ToList(), drain = server.Drain, reregister = server.Reregister, requiredVersion = config["Api:RequiredVersion"] });
+                    server.Declined.Clear();
+                    server.Drain = false;
+                    server.Reregister = null;
+                    return answer;
+                }
+            });
+
+            // The pool operator asks a server to drain; its next beat carries the request.
+            api.MapPost("/pool/servers/{serverId}/drain", async (HttpRequest _request, string serverId) =>
+            {
+                bool? reregister = Flag(await Body(_request), "reregister");
+                lock (servers)
+                {
+                    if (!servers.TryGetValue(serverId, out PoolServer server)) return Fail(404, "POOL_SERVER_UNKNOWN", "No such pool server");
+                    server.Drain = true;
+                    server.Reregister = reregister;
+                }
+                return Ok(new { });
+            });
+
+            // A server's reports: ready for its assignment, its match phase, a player's conduct, its session ended, draining.
+            api.MapPost("/pool/servers/{serverId}/{report}", async (HttpRequest _request, string serverId, string report, ILogger<PoolServer> _log) =>
+            {
+                JsonObject body = await Body(_request);
+                lock (servers)
+                {
+                    if (!servers.TryGetValue(serverId, out PoolServer server)) return Fail(404, "POOL_SERVER_UNKNOWN", "No such pool server");
+                    switch (report)
+                    {
+                        case "ready": server.Ready = true; server.Session = Text(body, "session"); break;
+                        case "phase": server.Phase = Text(body, "phase"); break;
+                        case "conduct": _log.LogWarning("Conduct report from {Server} in {Session}: {UserId} {Kind}", serverId, Text(body, "session"), Text(body, "userId"), Text(body, "kind")); break;
+                        case "ended":
+                            queue.End(Text(body, "session"));
+                            server.State = "idle"; server.Assignment = null; server.Session = null; server.Ready = false; server.Held.Clear();
+                            break;
+                        case "draining": server.State = "draining"; break;
+                        default: return Fail(404, "POOL_REPORT_UNKNOWN", "No such report");
+                    }
+                }
+                return Ok(new { });
+            });
+
+            // Each region's servers (online: beaten within three heartbeats; free: online, idle and
+            // unassigned), its matches and its waiting requests; green with a free server, yellow with one online.
+            api.MapGet("/pool/status", () =>
+            {
+                long now = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
+                List<MatchRequest> waiting = queue.Waiting();
+                var regions = new List<object>();
+                var states = new List<string>();
+                lock (servers)
+                    foreach (string region in catalog.Regions)
+                    {
+                        List<PoolServer> here = servers.Values.Where(s => s.Region == region).ToList();
+                        int online = here.Count(s => Online(s, now)), free = here.Count(s => Online(s, now) && s.State == "idle" && s.Assignment == null);
+                        string state = free > 0 ? "green" : online > 0 ? "yellow" : "red";
+                        states.Add(state);
+                        regions.Add(new { region, state, servers = new { total = here.Count, online, free }, matches = new { running = here.Count(s => s.Session != null), joinable = here.Count(s => s.Session != null && s.Phase == "filling") }, queued = waiting.Count(r => r.Region == region) });
+                    }
+                return Ok(new { state = states.Contains("green") ? "green" : states.Contains("yellow") ? "yellow" : "red", regions, at = now });
+            });
 
             return app;
         }
@@ -309,6 +466,17 @@ namespace ApiServer
         static string Secret() => Convert.ToBase64String(System.Security.Cryptography.RandomNumberGenerator.GetBytes(32)).TrimEnd('=').Replace('+', '-').Replace('/', '_');
 
         class Ticket { public Account Account; public string Session, Ruleset; public long ExpiresAt; }
+
+        /// <summary>The ticket the body names, when it belongs to the body's userId and session and has not expired; else null.</summary>
+        static Ticket Valid(Dictionary<string, Ticket> _tickets, JsonObject _body)
+        {
+            Ticket ticket;
+            lock (_tickets) _tickets.TryGetValue(Text(_body, "ticket"), out ticket);
+            return ticket != null && ticket.Account.Id == Text(_body, "userId") && ticket.Session == Text(_body, "session") && ticket.ExpiresAt >= DateTimeOffset.UtcNow.ToUnixTimeSeconds() ? ticket : null;
+        }
+
+        /// <summary>The playlist a ruleset queues from: the current season's, or progression's.</summary>
+        static Playlist PlaylistOf(Catalog _catalog, Season _season, string _ruleset) => _ruleset == "season" ? _season?.playlist : _ruleset == "progression" ? _catalog.Progression : null;
 
         static JsonObject NewProfile(IConfiguration _config)
         {
@@ -363,6 +531,10 @@ namespace ApiServer
         }
 
         static string Text(JsonObject _body, string _name) => _body[_name] is JsonValue v && v.TryGetValue(out string s) ? s : "";
+
+        static List<string> Texts(JsonObject _body, string _name) => (_body[_name] as JsonArray ?? new JsonArray()).Select(n => (string)n).ToList();
+
+        static bool? Flag(JsonObject _body, string _name) => _body[_name] is JsonValue v && v.TryGetValue(out bool b) ? b : null;
 
         static IResult Ok(object _data) => Results.Json(new { success = true, data = _data });
 

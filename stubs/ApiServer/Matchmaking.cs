@@ -1,13 +1,15 @@
 // Stand-in for the game's web API: the matchmaking queue. A request waits in the queue of its
 // playlist (ruleset, mode and region); the requests of one queue are counted together against the
-// players its mode's rules need. A full group is seated on a free game server of the pool; no game
-// server registers with this stand-in yet, so a full group keeps waiting.
+// players its mode's rules need. A full group is seated on a free game server of the pool (Pool.cs);
+// while none fits, it keeps waiting.
 namespace ApiServer
 {
     public class MatchRequest
     {
-        public string Id, Ruleset, Mode, Region, SeasonId, Status = "queued";
+        public string Id, Ruleset, Mode, Region, SeasonId, BuildVersion, SceneHash, Session, Status = "queued";
         public Account Account;
+        // The seat GET /matchmaking/{id} hands out once the request is assigned.
+        public object Assignment;
         public long CreatedAt;
         public int Needed;
 
@@ -38,6 +40,23 @@ namespace ApiServer
 
         /// <summary>The requests waiting in the request's queue, itself included.</summary>
         public int Found(MatchRequest _request) { lock (gate) return requests.Values.Count(r => r.Status == "queued" && r.SameQueue(_request)); }
+
+        /// <summary>The requests waiting in any queue, oldest first.</summary>
+        public List<MatchRequest> Waiting() { lock (gate) return requests.Values.Where(r => r.Status == "queued").OrderBy(r => r.CreatedAt).ToList(); }
+
+        /// <summary>Seats the group in a session, each request given the seat _seat makes; false when one stopped waiting meanwhile.</summary>
+        public bool Seat(List<MatchRequest> _group, string _session, Func<MatchRequest, object> _seat)
+        {
+            lock (gate)
+            {
+                if (_group.Any(r => r.Status != "queued")) return false;
+                foreach (MatchRequest r in _group) { r.Status = "assigned"; r.Session = _session; r.Assignment = _seat(r); }
+                return true;
+            }
+        }
+
+        /// <summary>The requests seated in the session are done with.</summary>
+        public void End(string _session) { lock (gate) foreach (MatchRequest r in requests.Values.Where(r => r.Session == _session)) r.Status = "ended"; }
 
         /// <summary>Takes a queued request out of its queue; false when it was not waiting any more.</summary>
         public bool Cancel(MatchRequest _request)
