@@ -11,78 +11,75 @@ using Xunit;
 
 namespace Chronicle.Tests
 {
-    /// <summary>The dedicated server: the program run with the server's settings, as the README's server command runs it.</summary>
-    public class ServerTests : GameTest
+    /// <summary>The program run as the dedicated server in a process of its own, its output lines collected as they come.</summary>
+    public sealed class ServerProcess
     {
-        static readonly string[] ASSIGNED = { "-assign-session", "s1", "-assign-ruleset", "season", "-assign-mode", "Arena_Deathmatch", "-assign-map", "Arena_Crypt", "-assign-fill-seconds", "5" };
+        public readonly List<string> lines = new List<string>();
+        public readonly Process process;
 
-        protected readonly List<string> lines = new List<string>();
-
-        /// <summary>The server process, its output lines collected as they come.</summary>
-        protected Process Server(string[] _args, params (string key, string value)[] _environment)
+        public ServerProcess(string[] _args, params (string key, string value)[] _environment)
         {
             var start = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardError = true, UseShellExecute = false };
             start.ArgumentList.Add(typeof(Host.Program).Assembly.Location);
             foreach (string arg in _args) start.ArgumentList.Add(arg);
             foreach (var (key, value) in _environment) start.Environment[key] = value;
-            Process server = Process.Start(start);
+            process = Process.Start(start);
             DataReceivedEventHandler keep = (_, _line) => { if (_line.Data != null) lock (lines) lines.Add(_line.Data); };
-            server.OutputDataReceived += keep;
-            server.ErrorDataReceived += keep;
-            server.BeginOutputReadLine();
-            server.BeginErrorReadLine();
-            return server;
+            process.OutputDataReceived += keep;
+            process.ErrorDataReceived += keep;
+            process.BeginOutputReadLine();
+            process.BeginErrorReadLine();
         }
 
-        protected bool Printed(string _line, float _seconds = 30f)
-        {
-            return Until(() => { lock (lines) return lines.Contains(_line); }, _seconds);
-        }
+        public bool Printed(string _line) { lock (lines) return lines.Contains(_line); }
 
-        protected string[] Reports()
-        {
-            lock (lines) return lines.Where(l => l.StartsWith(ServerReport.PREFIX)).ToArray();
-        }
+        public string[] Reports() { lock (lines) return lines.Where(l => l.StartsWith(ServerReport.PREFIX)).ToArray(); }
+    }
+
+    /// <summary>The dedicated server: the program run with the server's settings, as the README's server command runs it.</summary>
+    public class ServerTests : GameTest
+    {
+        static readonly string[] ASSIGNED = { "-assign-session", "s1", "-assign-ruleset", "season", "-assign-mode", "Arena_Deathmatch", "-assign-map", "Arena_Crypt", "-assign-fill-seconds", "5" };
 
         [Fact]
         public void ABadSettingPrintsItsLineAndExitsOne()
         {
-            Process server = Server(new[] { "-port", "99999" });
-            Assert.True(server.WaitForExit(30000));
-            Assert.Equal(ServerLifecycle.EXIT_FAILED, server.ExitCode);
-            Assert.Contains("[error] [Server] PORT: must be a port 1..65535 (got '99999')", lines);
+            var server = new ServerProcess(new[] { "-port", "99999" });
+            Assert.True(server.process.WaitForExit(30000));
+            Assert.Equal(ServerLifecycle.EXIT_FAILED, server.process.ExitCode);
+            Assert.True(server.Printed("[error] [Server] PORT: must be a port 1..65535 (got '99999')"));
         }
 
         [Fact]
         public void AnAssignedMatchNobodyJoinsIsAbortedUnfilledReportedAndExitsZero()
         {
-            Process server = Server(ASSIGNED);
-            Assert.True(server.WaitForExit(60000));
-            Assert.Equal(ServerLifecycle.EXIT_OK, server.ExitCode);
-            Assert.Equal(new[] { "[Server] ready s1", "[Server] phase filling", "[Server] phase aborted", "[Server] ended s1 aborted_unfilled" }, Reports().Skip(2));
+            var server = new ServerProcess(ASSIGNED);
+            Assert.True(server.process.WaitForExit(60000));
+            Assert.Equal(ServerLifecycle.EXIT_OK, server.process.ExitCode);
+            Assert.Equal(new[] { "[Server] ready s1", "[Server] phase filling", "[Server] phase aborted", "[Server] ended s1 aborted_unfilled" }, server.Reports().Skip(2));
         }
 
         [Fact]
         public void TheDrainFlagFinishesTheMatchWritesDrainedAndSigtermExitsZero()
         {
             File.Delete(ServerDrain.FLAG_FILE);
-            Process server = Server(ASSIGNED);
+            var server = new ServerProcess(ASSIGNED);
             try
             {
-                Assert.True(Printed("[Server] phase filling"));
+                Assert.True(Until(() => server.Printed("[Server] phase filling"), 30f));
                 File.WriteAllText(ServerDrain.FLAG_FILE, "");
-                Assert.True(Printed("[Server] drain flag seen"));
-                Assert.True(Printed(ServerDrain.DRAINED_LINE));
+                Assert.True(Until(() => server.Printed(ServerDrain.DRAINED_LINE), 30f));
+                Assert.Equal(new[] { "[Server] drain flag seen", "[Server] phase aborted" }, server.Reports().Skip(4).Take(2));
                 Assert.True(Until(() => File.ReadAllText(ServerDrain.STATE_FILE) == ServerDrain.STATE_DRAINED));
-                Assert.False(server.HasExited);
-                Process.Start("kill", "-TERM " + server.Id).WaitForExit();
-                Assert.True(server.WaitForExit(30000));
-                Assert.Equal(ServerLifecycle.EXIT_OK, server.ExitCode);
+                Assert.False(server.process.HasExited);
+                Process.Start("kill", "-TERM " + server.process.Id).WaitForExit();
+                Assert.True(server.process.WaitForExit(30000));
+                Assert.Equal(ServerLifecycle.EXIT_OK, server.process.ExitCode);
             }
             finally
             {
                 File.Delete(ServerDrain.FLAG_FILE);
-                if (!server.HasExited) server.Kill();
+                if (!server.process.HasExited) server.process.Kill();
             }
         }
 
