@@ -2,6 +2,7 @@ using System.Linq;
 using chronicle;
 using Fusion;
 using Host;
+using Newtonsoft.Json.Linq;
 using UnityEngine;
 using Xunit;
 
@@ -119,6 +120,19 @@ namespace Chronicle.Tests
             NetworkRunner joiner = Object.Instantiate(Prefabs.runner);
             joiner.StartGame(new StartGameArgs { GameMode = Fusion.GameMode.Client, SessionName = hosted.Name });
             Assert.True(Until(() => Object.FindObjectsByType<UnitPlayer>(FindObjectsSortMode.None).Length == 2));
+        }
+
+        [Fact]
+        public void AJoinerProvingItsAccountWithAnIdentityTicketIsNamedAfterIt()
+        {
+            Assert.True(Hosted("gus", "TabArena", "Crypt", "Arena_Crypt"));
+            string session = NetworkManager.Instance.runner.SessionInfo.Name;
+            // Another account's identity ticket for this session, as a logged-in joiner brings it.
+            using var http = ApiAccount("gia", out string userId);
+            string ticket = (string)Post(http, "/me/identity-ticket", new JObject { ["session"] = session })["data"]["ticket"];
+            NetworkRunner joiner = Object.Instantiate(Prefabs.runner);
+            joiner.StartGame(new StartGameArgs { GameMode = Fusion.GameMode.Client, SessionName = session, ConnectionToken = ProgressionJoinWire.Encode(CustomizableCatalog.Default, userId, ticket, HeroLooks.ForMultiplayer()) });
+            Assert.True(Until(() => Object.FindObjectsByType<UnitPlayer>(FindObjectsSortMode.None).Any(u => u.GetNetworkName() == "gia")));
         }
     }
 }

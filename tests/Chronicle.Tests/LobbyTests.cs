@@ -1,5 +1,9 @@
+using System.Net.Http;
+using System.Net.Http.Headers;
+using System.Text;
 using chronicle;
 using Host;
+using Newtonsoft.Json.Linq;
 using UnityEngine;
 using UnityEngine.UIElements;
 using Object = UnityEngine.Object;
@@ -71,6 +75,24 @@ namespace Chronicle.Tests
             LogIn(_name, "secret1", _remember: true);
             Assert.True(InLobby());
             Assert.True(Until(() => chronicle.AccountManager.Instance.Profile != null));
+        }
+
+        protected static JObject Post(HttpClient _http, string _path, JObject _body)
+        {
+            var sent = _http.PostAsync("http://127.0.0.1:3001/api/v1" + _path, new StringContent(_body.ToString(), Encoding.UTF8, "application/json")).Result;
+            return JObject.Parse(sent.Content.ReadAsStringAsync().Result);
+        }
+
+        /// <summary>Another account, created and logged in over HTTP: a client sending its token.</summary>
+        protected static HttpClient ApiAccount(string _name, out string _userId)
+        {
+            var http = new HttpClient();
+            http.DefaultRequestHeaders.Add("X-Client-Key", "local-client-key");
+            Post(http, "/user/create", new JObject { ["name"] = _name, ["email"] = _name + "@example.org", ["password"] = "secret1" });
+            JToken login = Post(http, "/user/login", new JObject { ["login"] = _name, ["password"] = "secret1" })["data"];
+            _userId = (string)login["id"];
+            http.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", (string)login["sessionToken"]);
+            return http;
         }
 
         protected static string ActiveScene => UnityEngine.SceneManagement.SceneManager.GetActiveScene().name;

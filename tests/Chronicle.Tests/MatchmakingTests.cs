@@ -1,12 +1,12 @@
 using System.Linq;
 using System.Net.Http;
-using System.Net.Http.Headers;
-using System.Text;
 using chronicle;
 using chronicle.UI;
+using Fusion;
 using Host;
 using Newtonsoft.Json.Linq;
 using UnityEngine;
+using Object = UnityEngine.Object;
 using Xunit;
 
 namespace Chronicle.Tests
@@ -17,23 +17,56 @@ namespace Chronicle.Tests
         // The season's fill is cut to 5 s, so a match nobody reaches is aborted soon.
         public MatchmakingTests() { StartApi(Application.version, "--Api:Matchmaking=server", "--Api:Seasons:0:playlist:modes:0:rules:fillSeconds=5"); }
 
-        static JObject Post(HttpClient _http, string _path, JObject _body)
-        {
-            var sent = _http.PostAsync("http://127.0.0.1:3001/api/v1" + _path, new StringContent(_body.ToString(), Encoding.UTF8, "application/json")).Result;
-            return JObject.Parse(sent.Content.ReadAsStringAsync().Result);
-        }
-
         /// <summary>Another account, created and searching the season's deathmatch over HTTP; gives how many its search finds in the queue.</summary>
         static int AnotherSearches(string _name)
         {
-            using var http = new HttpClient();
-            http.DefaultRequestHeaders.Add("X-Client-Key", "local-client-key");
-            Post(http, "/user/create", new JObject { ["name"] = _name, ["email"] = _name + "@example.org", ["password"] = "secret1" });
-            string token = (string)Post(http, "/user/login", new JObject { ["login"] = _name, ["password"] = "secret1" })["data"]["sessionToken"];
-            http.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", token);
+            using HttpClient http = ApiAccount(_name, out _);
             string request = (string)Post(http, "/matchmaking", new JObject { ["ruleset"] = "season", ["mode"] = "Arena_Deathmatch", ["region"] = "eu", ["buildVersion"] = BuildVersion.Current(), ["sceneHash"] = SceneListHash.OfRunningBuild() })["data"]["requestId"];
             return (int)JObject.Parse(http.GetStringAsync("http://127.0.0.1:3001/api/v1/matchmaking/" + request).Result)["data"]["found"];
         }
+
+        /// <summary>
+        /// A pool server played over HTTP by the test: it registers with this build's identity and
+        /// beats as told, so the API seats groups on it and offers the seats it holds.
+        /// </summary>
+        sealed class PoolServerByHand
+        {
+            readonly HttpClient http = new HttpClient();
+            readonly string route;
+
+            public PoolServerByHand(string _id)
+            {
+                route = "/pool/servers/" + _id;
+                Post(http, route, new JObject { ["region"] = "eu", ["buildVersion"] = BuildVersion.Current(), ["sceneHash"] = SceneListHash.OfRunningBuild(), ["maps"] = new JArray("Arena_Crypt") });
+            }
+
+            public JToken Beat(params string[] _held) => Post(http, route + "/heartbeat", new JObject
+            {
+                ["state"] = "idle", ["players"] = new JArray(), ["phase"] = null,
+                ["held"] = new JArray(_held.Select(id => new JObject { ["userId"] = id, ["secondsLeft"] = 60 })),
+            })["data"];
+
+            /// <summary>The session of the group the API seats on it, once a beat carries it.</summary>
+            public string Assigned()
+            {
+                string session = null;
+                Assert.True(Until(() => (session = (string)Beat()["assignment"]?["sessionName"]) != null));
+                Post(http, route + "/ready", new JObject { ["session"] = session });
+                return session;
+            }
+        }
+
+        /// <summary>The assigned session hosted in this process, as its pool server starts it.</summary>
+        static NetworkRunner HostSession(string _session)
+        {
+            NetworkRunner server = new GameObject("PoolServer").AddComponent<NetworkRunner>();
+            // Kept across the joiner's scene loads, as a server's runner is.
+            Object.DontDestroyOnLoad(server.gameObject);
+            Assert.True(server.StartGame(new StartGameArgs { GameMode = Fusion.GameMode.Server, SessionName = _session, CustomLobbyName = DedicatedStart.LOBBY, IsVisible = false }).Result.Ok);
+            return server;
+        }
+
+        static bool JoinedTo(string _session) => Until(() => NetworkManager.ActiveRunner() is { IsClient: true, IsRunning: true } runner && runner.SessionInfo.Name == _session, 30f);
 
         static void Search()
         {
@@ -104,6 +137,49 @@ namespace Chronicle.Tests
             {
                 if (!server.process.HasExited) server.process.Kill();
             }
+        }
+
+        [Fact]
+        public void AGroupSeatedOnAPoolServerJoinsItsSessionHostedInThisProcess()
+        {
+            var pool = new PoolServerByHand("srv-h");
+            Assert.Equal(1, AnotherSearches("hia"));
+            LoggedIn("hip");
+            Search();
+            // The join is retried while the session is missing, and goes through once it is up.
+            string session = pool.Assigned();
+            HostSession(session);
+            Assert.True(JoinedTo(session));
+        }
+
+        [Fact]
+        public void ASeatHeldOnAPoolServerIsOfferedAtLobbyEntryDeclinedThenAccepted()
+        {
+            var pool = new PoolServerByHand("srv-r");
+            AnotherSearches("ria2");
+            AnotherSearches("rib2");
+            string session = pool.Assigned();
+            LoggedIn("rip");
+            string me = AccountManager.Instance.User.id;
+
+            // The server's beat says it holds a seat for the player: the lobby offers it once entered again.
+            pool.Beat(me);
+            LogOut();
+            LogIn("rip", "secret1");
+            Assert.True(Until(() => TextConsole.Find("RejoinAccept") != null));
+            TextConsole.Click("RejoinDecline");
+            Assert.True(Until(() => TextConsole.Find("RejoinAccept") == null));
+            Assert.Equal(me, (string)pool.Beat()["declined"][0]);
+
+            // Held again and offered after a restart: accepted, it joins the session.
+            pool.Beat(me);
+            Restart();
+            OpenMultiplayer();
+            LogIn("rip", "secret1");
+            Assert.True(Until(() => TextConsole.Find("RejoinAccept") != null));
+            HostSession(session);
+            TextConsole.Click("RejoinAccept");
+            Assert.True(JoinedTo(session));
         }
     }
 }
