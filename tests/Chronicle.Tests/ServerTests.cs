@@ -6,6 +6,7 @@ using System.Linq;
 using System.Threading;
 using chronicle;
 using Fusion;
+using Newtonsoft.Json.Linq;
 using UnityEngine;
 using Xunit;
 
@@ -37,7 +38,7 @@ namespace Chronicle.Tests
     }
 
     /// <summary>The dedicated server: the program run with the server's settings, as the README's server command runs it.</summary>
-    public class ServerTests : GameTest
+    public class ServerTests : LobbyTest
     {
         static readonly string[] ASSIGNED = { "-assign-session", "s1", "-assign-ruleset", "season", "-assign-mode", "Arena_Deathmatch", "-assign-map", "Arena_Crypt", "-assign-fill-seconds", "5" };
 
@@ -83,11 +84,11 @@ namespace Chronicle.Tests
             }
         }
 
-        [Fact]
-        public void TheServersDoorAdmitsAReservedJoinerAndRefusesABadToken()
+        /// <summary>The server booted in this process on an assigned match given through the environment, which the settings read as well.</summary>
+        static void BootedHere(params (string key, string value)[] _more)
         {
-            // The same match given through the environment, which the settings read as well.
             var settings = new Dictionary<string, string> { ["ASSIGN_SESSION"] = "s1", ["ASSIGN_RULESET"] = "season", ["ASSIGN_MODE"] = "Arena_Deathmatch", ["ASSIGN_MAP"] = "Arena_Crypt" };
+            foreach (var (key, value) in _more) settings[key] = value;
             foreach (var setting in settings) Environment.SetEnvironmentVariable(setting.Key, setting.Value);
             try
             {
@@ -98,6 +99,36 @@ namespace Chronicle.Tests
             {
                 foreach (var setting in settings) Environment.SetEnvironmentVariable(setting.Key, null);
             }
+        }
+
+        static StartGameResult Join(byte[] _token) => new GameObject("Client").AddComponent<NetworkRunner>()
+            .StartGame(new StartGameArgs { GameMode = Fusion.GameMode.Client, SessionName = "s1", ConnectionToken = _token }).Result;
+
+        [Fact]
+        public void TwoReservedPlayersFillAnAssignedMatchWhichPlaysToItsEndAndTheServerQuits()
+        {
+            StartApi(Application.version);
+            BootedHere(("ASSIGN_MATCH_SECONDS", "60"));
+            foreach (string name in new[] { "dua", "dub" })
+            {
+                // Each player's match ticket for the session, as the assignment hands it out, and
+                // the pool's reservation.
+                using var http = ApiAccount(name, out string userId);
+                JToken ticket = Post(http, "/me/match-ticket", new JObject { ["session"] = "s1", ["ruleset"] = "season" })["data"];
+                DedicatedMatch.Inbox.Offer(userId, 60.0, DedicatedMatch.Clock);
+                Assert.True(Join(ProgressionJoinWire.Encode(CustomizableCatalog.Default, userId, (string)ticket["ticket"], HeroLooks.ForMultiplayer(), (string)ticket["xpToken"])).Ok);
+            }
+            var mode = (GameMode_Multiplayer)chronicle.GameMode.Instance;
+            Assert.True(Until(() => mode.Phase == MatchPhase.Playing));
+            for (int i = 0; i < 2000 && !Headless.quitRequested; i++) Headless.Step(0.2f);
+            Assert.True(Until(() => Headless.quitRequested, 20f));
+            Assert.Equal(ServerLifecycle.EXIT_OK, Application.exitCode);
+        }
+
+        [Fact]
+        public void TheServersDoorAdmitsAReservedJoinerAndRefusesABadToken()
+        {
+            BootedHere();
 
             // The pool's reservation for the joiner, as a beat hands it on.
             string userId = Guid.NewGuid().ToString("D");
@@ -105,8 +136,6 @@ namespace Chronicle.Tests
             string ticket = Convert.ToBase64String(new byte[32]).TrimEnd('=');
             byte[] token = ProgressionJoinWire.Encode(CustomizableCatalog.Default, userId, ticket, HeroLooks.ForMultiplayer());
 
-            StartGameResult Join(byte[] _token) => new GameObject("Client").AddComponent<NetworkRunner>()
-                .StartGame(new StartGameArgs { GameMode = Fusion.GameMode.Client, SessionName = "s1", ConnectionToken = _token }).Result;
             Assert.True(Join(token).Ok);
             Assert.Equal(ShutdownReason.ConnectionRefused, Join(new byte[] { 1, 2, 3 }).ShutdownReason);
         }
