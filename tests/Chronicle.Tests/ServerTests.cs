@@ -105,6 +105,28 @@ namespace Chronicle.Tests
             .StartGame(new StartGameArgs { GameMode = Fusion.GameMode.Client, SessionName = "s1", ConnectionToken = _token }).Result;
 
         [Fact]
+        public void APoolServerDrainedByABeatWritesDrainedAndSigtermExitsZero()
+        {
+            StartApi(Application.version);
+            var server = new ServerProcess(new string[0], ("API_URL", "http://127.0.0.1:3001"), ("SERVER_ID", "srv-d"), ("POOL_ID", "local"), ("PUBLIC_IP", "127.0.0.1"));
+            try
+            {
+                Assert.True(Until(() => server.Printed("[Server] pool registered srv-d"), 30f));
+                using var http = new System.Net.Http.HttpClient();
+                Post(http, "/pool/servers/srv-d/drain", new JObject { ["reregister"] = false });
+                Assert.True(Until(() => server.Printed(ServerDrain.POOL_DRAIN_LINE), 30f));
+                Assert.True(Until(() => File.ReadAllText(ServerDrain.STATE_FILE) == ServerDrain.STATE_DRAINED));
+                Process.Start("kill", "-TERM " + server.process.Id).WaitForExit();
+                Assert.True(server.process.WaitForExit(30000));
+                Assert.Equal(ServerLifecycle.EXIT_OK, server.process.ExitCode);
+            }
+            finally
+            {
+                if (!server.process.HasExited) server.process.Kill();
+            }
+        }
+
+        [Fact]
         public void TwoReservedPlayersFillAnAssignedMatchWhichPlaysToItsEndAndTheServerQuits()
         {
             StartApi(Application.version);
@@ -123,6 +145,8 @@ namespace Chronicle.Tests
             for (int i = 0; i < 2000 && !Headless.quitRequested; i++) Headless.Step(0.2f);
             Assert.True(Until(() => Headless.quitRequested, 20f));
             Assert.Equal(ServerLifecycle.EXIT_OK, Application.exitCode);
+            // The result the match handed on stays in this process for a lobby a server never opens.
+            MatchResultHandoff.Clear();
         }
 
         [Fact]
