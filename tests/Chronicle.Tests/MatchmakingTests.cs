@@ -140,6 +140,19 @@ namespace Chronicle.Tests
         }
 
         [Fact]
+        public void ThePoolLightShowsARegisteredServerFree()
+        {
+            new PoolServerByHand("srv-l");
+            LoggedIn("lia");
+            TextConsole.Click("Ruleset_Season");
+            Assert.True(Until(() => TextConsole.Find("Search") != null));
+            TextConsole.Hover("StatusDot");
+            Assert.True(Shows("Label \"SERVERS FREE\""));
+            Assert.Contains("Label \"server free\"", Screen);
+            Assert.DoesNotContain("#QueueEmpty", Screen);
+        }
+
+        [Fact]
         public void AGroupSeatedOnAPoolServerJoinsItsSessionHostedInThisProcess()
         {
             var pool = new PoolServerByHand("srv-h");
