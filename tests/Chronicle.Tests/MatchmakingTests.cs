@@ -180,6 +180,7 @@ namespace Chronicle.Tests
             LogOut();
             LogIn("rip", "secret1");
             Assert.True(Until(() => TextConsole.Find("RejoinAccept") != null));
+            Assert.Contains("\"A seat is held for you in your last match\"", Screen);
             TextConsole.Click("RejoinDecline");
             Assert.True(Until(() => TextConsole.Find("RejoinAccept") == null));
             Assert.Equal(me, (string)pool.Beat()["declined"][0]);
