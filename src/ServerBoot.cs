@@ -214,9 +214,7 @@ namespace chronicle
                 return;
 
             lifecycle.MatchOver(_end);
-            Debug.Log(ServerReport.Ended(assignment.sessionName, _end));
-            plane?.Ended(assignment.sessionName, _end);
-            await NetworkManager.Instance.GetComponent<FusionBootstrap>().Shutdown();
+            await CloseMatch(_end);
             DedicatedMatch.Host = null;
             await SettleReports();
             lifecycle.Saved();
@@ -224,6 +222,14 @@ namespace chronicle
                 Drained(ServerDrain.DRAINED_LINE);
             else
                 Quit();
+        }
+
+        /// <summary>The match's end is logged and reported, and its session shut down.</summary>
+        private async Task CloseMatch(DedicatedMatchEnd _end)
+        {
+            Debug.Log(ServerReport.Ended(assignment.sessionName, _end));
+            plane?.Ended(assignment.sessionName, _end);
+            await NetworkManager.Instance.GetComponent<FusionBootstrap>().Shutdown();
         }
 
         private Task SettleReports()
@@ -251,11 +257,7 @@ namespace chronicle
         private async Task Terminate(ServerState? _before)
         {
             if (_before.HasValue && ServerLifecycle.AbortsRecord(_before.Value))
-            {
-                Debug.Log(ServerReport.Ended(assignment.sessionName, DedicatedMatchEnd.Shutdown));
-                plane?.Ended(assignment.sessionName, DedicatedMatchEnd.Shutdown);
-                await NetworkManager.Instance.GetComponent<FusionBootstrap>().Shutdown();
-            }
+                await CloseMatch(DedicatedMatchEnd.Shutdown);
 
             await SettleReports();
             lifecycle.FinishDrain();

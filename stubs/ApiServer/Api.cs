@@ -389,7 +389,6 @@ namespace ApiServer
                 {
                     if (!servers.TryGetValue(serverId, out PoolServer server)) return Fail(404, "POOL_SERVER_UNKNOWN", "No such pool server");
                     server.State = Text(body, "state");
-                    server.Players = Texts(body, "players");
                     server.Phase = Text(body, "phase");
                     server.Held = (body["held"] as JsonArray ?? new JsonArray()).Select(h => h.AsObject()).ToDictionary(h => Text(h, "userId"), h => now + (long)h["secondsLeft"].GetValue<double>());
                     server.BeatAt = now;

@@ -8,7 +8,7 @@ namespace ApiServer
     public class PoolServer
     {
         public string Region, BuildVersion, SceneHash, State = "idle", Phase, Session;
-        public List<string> Maps, Players = new(), Declined = new();
+        public List<string> Maps, Declined = new();
         // Each held player's id and when (unix seconds) the last beat said the seat lapses.
         public Dictionary<string, long> Held = new();
         public long BeatAt;

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
-using System.Threading;
 using chronicle;
 using Fusion;
 using Newtonsoft.Json.Linq;
