@@ -59,12 +59,16 @@ namespace Host
                 case "hover":
                     output.WriteLine(Hover(argument));
                     break;
+                case "drag":
+                    string[] ends = argument.Split(' ', 2, StringSplitOptions.RemoveEmptyEntries);
+                    output.WriteLine(Drag(ends.Length > 0 ? ends[0] : "", ends.Length > 1 ? ends[1] : ""));
+                    break;
                 case "quit":
                     Application.Quit();
                     if (!Headless.quitRequested) output.WriteLine("(the game holds the quit)");
                     break;
                 case "help":
-                    output.WriteLine("commands: show, click <name>, type <name> <text>, hover <name>, press <action>, hold <action> [x [y]], release <action>, wait [seconds], quit");
+                    output.WriteLine("commands: show, click <name>, type <name> <text>, hover <name>, drag <name> <name>, press <action>, hold <action> [x [y]], release <action>, wait [seconds], quit");
                     break;
                 default:
                     output.WriteLine($"unknown command '{parts[0]}' (help lists them)");
@@ -240,6 +244,20 @@ namespace Host
             hovered.Clear();
             hovered.AddRange(chain);
             return $"hovering {_name}";
+        }
+
+        /// <summary>Drags the named element (or the draggable it wraps) onto another (or the drop target it wraps): a press, a move to the other's centre, the release there.</summary>
+        public static string Drag(string _from, string _to)
+        {
+            VisualElement from = Find(_from), to = Find(_to);
+            if (from == null || to == null) return $"no shown element '{(from == null ? _from : _to)}'";
+            VisualElement source = from is chronicle.UI.Draggable ? from : Descendants(from).FirstOrDefault(_d => _d is chronicle.UI.Draggable) ?? from;
+            VisualElement target = to is chronicle.UI.DragTarget ? to : Descendants(to).FirstOrDefault(_d => _d is chronicle.UI.DragTarget) ?? to;
+            Vector2 start = source.worldBound.center, end = target.worldBound.center;
+            using (PointerDownEvent down = PointerDownEvent.GetPooled(start)) source.SendEvent(down);
+            using (PointerMoveEvent move = PointerMoveEvent.GetPooled(end)) source.SendEvent(move);
+            using (PointerUpEvent up = PointerUpEvent.GetPooled(end)) source.SendEvent(up);
+            return $"dragged {_from} to {_to}";
         }
 
         /// <summary>Holds an input action at a value until released: "1" when none is given, "x y" for a stick or the pointer's move.</summary>

@@ -263,15 +263,21 @@ namespace Chronicle.Tests
             Assert.True(Until(() => stone.transform.position.y > 0.8f, 3f), TextConsole.World());
         }
 
-        [Fact]
-        public void ASkillMadeInTheForgeIsSavedToTheAccountAndKeptForTheNextMatch()
+        /// <summary>Hosts an arena match and makes a Push in the skill forge (the skill book's Push, then Add).</summary>
+        static void ForgedPush(string _name)
         {
-            Assert.True(Hosted("ned", "TabArena", "Crypt", "Arena_Crypt"));
+            Assert.True(Hosted(_name, "TabArena", "Crypt", "Arena_Crypt"));
             TextConsole.Press("UI/SkillBook");
             Assert.True(Until(() => TextConsole.Find("SkillBookWindow/Window") != null, 2f));
             TextConsole.Click("Push");
             Assert.True(Until(() => TextConsole.Find("Add") != null, 2f));
             TextConsole.Click("Add");
+        }
+
+        [Fact]
+        public void ASkillMadeInTheForgeIsSavedToTheAccountAndKeptForTheNextMatch()
+        {
+            ForgedPush("ned");
             Assert.Contains(Hero.skills, _s => _s.definition.id == (int)GameMode_withChronicle.SkillID.Push);
             // Logging out sends what the account has not saved yet; the next login reads it back.
             // Menu closes the open windows first, then opens the game menu.
@@ -286,6 +292,17 @@ namespace Chronicle.Tests
             TextConsole.Click("Host");
             Assert.True(Until(() => ActiveScene == "Arena_Crypt" && Hero != null && Hero.skills != null));
             Assert.Contains(Hero.skills, _s => _s.definition.id == (int)GameMode_withChronicle.SkillID.Push);
+        }
+
+        [Fact]
+        public void ASkillIsDraggedFromTheForgeOntoTheBarAndOnToAnotherSlot()
+        {
+            ForgedPush("una");
+            Assert.Equal("dragged SkillList/Icon to ActionButton_0", TextConsole.Drag("SkillList/Icon", "ActionButton_0"));
+            Assert.True(Until(() => TextConsole.Screen().Contains("#ActionButton_0 [Push]"), 2f), TextConsole.Screen());
+            TextConsole.Drag("ActionButton_0", "ActionButton_2");
+            Assert.True(Until(() => TextConsole.Screen().Contains("#ActionButton_2 [Push]"), 2f), TextConsole.Screen());
+            Assert.DoesNotContain("#ActionButton_0 [", TextConsole.Screen());
         }
 
         [Fact]

@@ -47,12 +47,17 @@ namespace UnityEngine.UIElements {
                     using ChangeEvent<string> evt = ChangeEvent<string>.GetPooled(textField, value);
                     evt.target = this;
                     textField = value;
+                    LayoutChanged();
                     SendEvent(evt);
-                } else textField = value;
+                } else { textField = value; LayoutChanged(); }
             }
         }
 
-        public void SetValueWithoutNotify(string _newValue) => textField = _newValue ?? "";
+        public void SetValueWithoutNotify(string _newValue) {
+            if (textField == (_newValue ?? "")) return;
+            textField = _newValue ?? "";
+            LayoutChanged();
+        }
     }
 
     public class Label : TextElement {

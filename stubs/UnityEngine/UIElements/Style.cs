@@ -393,7 +393,9 @@ namespace UnityEngine.UIElements {
         }
 
         void Set<T>(T _value, [CallerMemberName] string _name = null) where T : struct, IStyleKeyword {
+            if (values.TryGetValue(_name, out object was) && was.Equals(_value)) return;
             if (_value.keyword == StyleKeyword.Null) values.Remove(_name); else values[_name] = _value;
+            VisualElement.LayoutChanged();
         }
 
         /// <summary>The inline value when one is set with a value (not a keyword).</summary>
@@ -404,7 +406,7 @@ namespace UnityEngine.UIElements {
         }
 
         /// <summary>Sets a property by name from a parsed value (UXML inline style).</summary>
-        internal void SetRaw(string _name, object _value) => values[_name] = _value;
+        internal void SetRaw(string _name, object _value) { values[_name] = _value; VisualElement.LayoutChanged(); }
     }
 
     // ---- resolvedStyle: the inline value, else the initial value (no style sheets are applied) ----

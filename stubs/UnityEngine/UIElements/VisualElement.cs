@@ -109,6 +109,7 @@ namespace UnityEngine.UIElements {
                     _child.hierarchyParent.hierarchy.Remove(_child);
                 }
                 owner.children.Insert(Math.Clamp(_index, 0, owner.children.Count), _child);
+                LayoutChanged();
                 _child.hierarchyParent = owner;
                 _child.logicalParent = owner;
                 if (owner.elementPanel != null) _child.SetPanel(owner.elementPanel);
@@ -123,6 +124,7 @@ namespace UnityEngine.UIElements {
             public void RemoveAt(int _index) {
                 VisualElement child = owner.children[_index];
                 owner.children.RemoveAt(_index);
+                LayoutChanged();
                 child.hierarchyParent = null;
                 child.logicalParent = null;
                 if (child.elementPanel != null) child.SetPanel(null);
@@ -132,7 +134,7 @@ namespace UnityEngine.UIElements {
                 while (owner.children.Count > 0) RemoveAt(owner.children.Count - 1);
             }
 
-            public void Sort(Comparison<VisualElement> _comp) => owner.children.Sort(_comp);
+            public void Sort(Comparison<VisualElement> _comp) { owner.children.Sort(_comp); LayoutChanged(); }
         }
 
         public virtual VisualElement contentContainer => this;
@@ -188,7 +190,7 @@ namespace UnityEngine.UIElements {
 
 
 
-        public void Sort(Comparison<VisualElement> _comp) { if (contentContainer == this) children.Sort(_comp); else contentContainer?.Sort(_comp); }
+        public void Sort(Comparison<VisualElement> _comp) { if (contentContainer == this) hierarchy.Sort(_comp); else contentContainer?.Sort(_comp); }
 
         public T GetFirstAncestorOfType<T>() where T : class {
             for (VisualElement p = hierarchyParent; p != null; p = p.hierarchyParent)
@@ -217,6 +219,7 @@ namespace UnityEngine.UIElements {
                     e.elementPanel = null;
                 }
             }
+            LayoutChanged();
             if (_panel == null) return;
             foreach (VisualElement e in subtree) {
                 e.elementPanel = _panel;
@@ -283,21 +286,100 @@ namespace UnityEngine.UIElements {
 
         public override bool canGrabFocus => focusable && elementPanel != null && enabledInHierarchy && displayedInHierarchy && visible;
 
-        // ---- layout (not computed: the inline size and offsets; percents of the parent) ----
-        /// <summary>The element's rectangle in its parent: left/top and width/height from the inline style, else zero; the panel root is the screen.</summary>
+        // ---- layout: a plain flow, as Yoga lays out elements no style sheet sizes (none are applied here) ----
+        // An in-flow element follows its earlier siblings along its parent's flex direction (a column
+        // unless set inline) and stretches across it; its own size is the inline one, else its content's
+        // (its in-flow children, or its text at a fixed glyph size). Absolute elements sit at their inline
+        // left/top. Results are kept until something that can move an element changes.
+        static int layoutVersion;
+        static Vector2Int layoutScreen;
+        int layoutAt = -1, contentAt = -1;
+        Rect layoutKept;
+        Vector2 contentKept;
+
+        /// <summary>Drops every kept layout: a style, the tree or a text changed.</summary>
+        internal static void LayoutChanged() => layoutVersion++;
+
+        static bool LayoutCurrent(int _at) {
+            var screen = new Vector2Int(Screen.width, Screen.height);
+            if (screen != layoutScreen) { layoutScreen = screen; layoutVersion++; }
+            return _at == layoutVersion;
+        }
+
+        bool InFlow => resolvedStyle.display != DisplayStyle.None && resolvedStyle.position != Position.Absolute;
+
+        /// <summary>An inline length in pixels (a percent counts as unset here, as it is while content is measured).</summary>
+        float Px(string _name) => inlineStyle.Has(_name, out StyleLength v) && v.value.unit != LengthUnit.Percent && !v.value.IsAuto() && !v.value.IsNone() ? v.value.value : 0f;
+        float Edge(string _side) => Px("padding" + _side) + (inlineStyle.Has("border" + _side + "Width", out StyleFloat b) ? b.value : 0f);
+
+        /// <summary>The element's own size with nothing stretching it: the inline size, else its content's, padding and border included.</summary>
+        internal Vector2 ContentSize() {
+            if (LayoutCurrent(contentAt)) return contentKept;
+            float w = 0f, h = 0f;
+            if (this is TextElement t && t.text.Length > 0) {
+                string[] lines = t.text.Split('\n');
+                float size = resolvedStyle.fontSize;
+                w = lines.Max(_l => _l.Length) * size * 0.6f;
+                h = lines.Length * size * 1.25f;
+            }
+            bool row = IsRow;
+            foreach (VisualElement c in children.Where(_c => _c.InFlow)) {
+                Vector2 cs = c.ContentSize();
+                float cw = cs.x + c.Px("marginLeft") + c.Px("marginRight"), ch = cs.y + c.Px("marginTop") + c.Px("marginBottom");
+                if (row) { w += cw; h = Mathf.Max(h, ch); } else { w = Mathf.Max(w, cw); h += ch; }
+            }
+            w += Edge("Left") + Edge("Right");
+            h += Edge("Top") + Edge("Bottom");
+            if (inlineStyle.Has("width", out StyleLength sw) && sw.value.unit != LengthUnit.Percent && !sw.value.IsAuto()) w = sw.value.value;
+            if (inlineStyle.Has("height", out StyleLength sh) && sh.value.unit != LengthUnit.Percent && !sh.value.IsAuto()) h = sh.value.value;
+            contentKept = new Vector2(Mathf.Max(w, Px("minWidth")), Mathf.Max(h, Px("minHeight")));
+            contentAt = layoutVersion;
+            return contentKept;
+        }
+
+        bool IsRow => resolvedStyle.flexDirection == FlexDirection.Row || resolvedStyle.flexDirection == FlexDirection.RowReverse;
+
+        /// <summary>The element's rectangle in its parent; the panel root is the screen.</summary>
         public Rect layout {
             get {
-                if (elementPanel != null && elementPanel.visualTree == this) return new Rect(0, 0, Screen.width, Screen.height);
-                if (fillsParent) { Rect p = hierarchyParent?.layout ?? new Rect(0, 0, Screen.width, Screen.height); return new Rect(0, 0, p.width, p.height); }
-                if (resolvedStyle.display == DisplayStyle.None) return new Rect(0, 0, 0, 0);
-                float w = inlineStyle.Has("width", out StyleLength sw) ? ResolveLength(sw.value, true) : 0f;
-                float h = inlineStyle.Has("height", out StyleLength sh) ? ResolveLength(sh.value, false) : 0f;
-                if (inlineStyle.Has("minWidth", out StyleLength mw)) w = Mathf.Max(w, ResolveLength(mw.value, true));
-                if (inlineStyle.Has("minHeight", out StyleLength mh)) h = Mathf.Max(h, ResolveLength(mh.value, false));
-                float x = inlineStyle.Has("left", out StyleLength sl) ? ResolveLength(sl.value, true) : 0f;
-                float y = inlineStyle.Has("top", out StyleLength st) ? ResolveLength(st.value, false) : 0f;
-                return new Rect(x, y, w, h);
+                if (LayoutCurrent(layoutAt)) return layoutKept;
+                layoutKept = ComputeLayout();
+                layoutAt = layoutVersion;
+                return layoutKept;
             }
+        }
+
+        Rect ComputeLayout() {
+            if (elementPanel != null && elementPanel.visualTree == this) return new Rect(0, 0, Screen.width, Screen.height);
+            Rect p = hierarchyParent?.layout ?? new Rect(0, 0, Screen.width, Screen.height);
+            if (fillsParent) return new Rect(0, 0, p.width, p.height);
+            if (resolvedStyle.display == DisplayStyle.None) return new Rect(0, 0, 0, 0);
+            Vector2 own = ContentSize();
+            bool hasW = inlineStyle.Has("width", out StyleLength sw), hasH = inlineStyle.Has("height", out StyleLength sh);
+            float w = hasW ? ResolveLength(sw.value, true) : own.x;
+            float h = hasH ? ResolveLength(sh.value, false) : own.y;
+            float x = inlineStyle.Has("left", out StyleLength sl) ? ResolveLength(sl.value, true) : 0f;
+            float y = inlineStyle.Has("top", out StyleLength st) ? ResolveLength(st.value, false) : 0f;
+            VisualElement parentElement = hierarchyParent;
+            if (parentElement != null && InFlow) {
+                bool row = parentElement.IsRow;
+                Align align = resolvedStyle.alignSelf == Align.Auto ? parentElement.resolvedStyle.alignItems : resolvedStyle.alignSelf;
+                float inset = parentElement.Edge(row ? "Top" : "Left") + parentElement.Edge(row ? "Bottom" : "Right");
+                if (align == Align.Stretch && row && !hasH) h = p.height - inset - Px("marginTop") - Px("marginBottom");
+                if (align == Align.Stretch && !row && !hasW) w = p.width - inset - Px("marginLeft") - Px("marginRight");
+                float along = parentElement.Edge(row ? "Left" : "Top");
+                foreach (VisualElement c in parentElement.children) {
+                    if (c == this) break;
+                    if (!c.InFlow) continue;
+                    Rect r = c.layout;
+                    along += row ? c.Px("marginLeft") + r.width + c.Px("marginRight") : c.Px("marginTop") + r.height + c.Px("marginBottom");
+                }
+                if (row) { x += along + Px("marginLeft"); y += parentElement.Edge("Top") + Px("marginTop"); }
+                else { y += along + Px("marginTop"); x += parentElement.Edge("Left") + Px("marginLeft"); }
+            }
+            if (inlineStyle.Has("minWidth", out StyleLength mw)) w = Mathf.Max(w, ResolveLength(mw.value, true));
+            if (inlineStyle.Has("minHeight", out StyleLength mh)) h = Mathf.Max(h, ResolveLength(mh.value, false));
+            return new Rect(x, y, Mathf.Max(0f, w), Mathf.Max(0f, h));
         }
 
         internal float ResolveLength(Length _length, bool _horizontal) {
