@@ -309,11 +309,16 @@ namespace UnityEngine.UIElements {
         bool InFlow => resolvedStyle.display != DisplayStyle.None && resolvedStyle.position != Position.Absolute;
 
         /// <summary>An inline length in pixels (a percent counts as unset here, as it is while content is measured).</summary>
-        float Px(string _name) => inlineStyle.Has(_name, out StyleLength v) && v.value.unit != LengthUnit.Percent && !v.value.IsAuto() && !v.value.IsNone() ? v.value.value : 0f;
+        float Px(string _name) => PxSet(_name, out float px) ? px : 0f;
+        bool PxSet(string _name, out float _px) {
+            bool set = inlineStyle.Has(_name, out StyleLength v) && v.value.unit != LengthUnit.Percent && !v.value.IsAuto() && !v.value.IsNone();
+            _px = set ? v.value.value : 0f;
+            return set;
+        }
         float Edge(string _side) => Px("padding" + _side) + (inlineStyle.Has("border" + _side + "Width", out StyleFloat b) ? b.value : 0f);
 
         /// <summary>The element's own size with nothing stretching it: the inline size, else its content's, padding and border included.</summary>
-        internal Vector2 ContentSize() {
+        Vector2 ContentSize() {
             if (LayoutCurrent(contentAt)) return contentKept;
             float w = 0f, h = 0f;
             if (this is TextElement t && t.text.Length > 0) {
@@ -330,8 +335,8 @@ namespace UnityEngine.UIElements {
             }
             w += Edge("Left") + Edge("Right");
             h += Edge("Top") + Edge("Bottom");
-            if (inlineStyle.Has("width", out StyleLength sw) && sw.value.unit != LengthUnit.Percent && !sw.value.IsAuto()) w = sw.value.value;
-            if (inlineStyle.Has("height", out StyleLength sh) && sh.value.unit != LengthUnit.Percent && !sh.value.IsAuto()) h = sh.value.value;
+            if (PxSet("width", out float iw)) w = iw;
+            if (PxSet("height", out float ih)) h = ih;
             contentKept = new Vector2(Mathf.Max(w, Px("minWidth")), Mathf.Max(h, Px("minHeight")));
             contentAt = layoutVersion;
             return contentKept;
