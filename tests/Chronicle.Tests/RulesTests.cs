@@ -38,6 +38,12 @@ namespace Chronicle.Tests
         }
 
         [Fact]
+        public void EveryFixedCombatLogKeyResolvesToAPhrase()
+        {
+            Assert.All(CombatLogKeys.Fixed(), _key => Assert.NotEqual(_key, LabelManager.Translate(_key)));
+        }
+
+        [Fact]
         public void WithoutTheApiMultiplayerStaysHeld()
         {
             // Half a second: the refused connection comes back well within it.
