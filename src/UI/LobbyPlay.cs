@@ -1192,7 +1192,8 @@ namespace chronicle.UI
 
         void OnSettingChanged(int _index)
         {
-            ReadSettings();
+            // A restore pushing its values into the selects is not read back while it runs.
+            if (quiet == 0) ReadSettings();
             // Pushes the value back, so the tier select and the host select show the same value.
             ShowSettings();
             UpdateSessions();

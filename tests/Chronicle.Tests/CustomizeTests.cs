@@ -126,9 +126,15 @@ namespace Chronicle.Tests
             Assert.Equal("1", Text("RaceCard/Ring"));
             Assert.Contains("#ToNext \"20 min to level 2\"", Screen);
             TextConsole.Click("Tree");
+            Frames(5);
             Assert.NotNull(TextConsole.Find("RaceWindow/Races"));
+            Assert.Contains("\"Silver Tongue\"", Screen);
+            Assert.Contains("\"Damage taken as Human: 10000 · 0/10000\"", Screen);
+            Assert.DoesNotContain("gameMode.", Screen);
             TextConsole.Click("Quick Study");
             Assert.NotNull(TextConsole.Find("DetailScroll/Human level 2"));
+            TextConsole.Click("RaceWindow/CloseButton");
+            Assert.True(Until(() => TextConsole.Find("RaceWindow/Races") == null));
         }
     }
 

@@ -18,7 +18,7 @@ namespace Chronicle.Tests
         {
             LoggedIn("ann");
             TextConsole.Click("TabArena");
-            TextConsole.Type("Setting_botCount_Select", "0");
+            TextConsole.Type("Setting_botCount_Select", "None");
             TextConsole.Click("Crypt");
             TextConsole.Click("Host");
             Assert.True(Until(() => TextConsole.Find("LoadScreen") != null, 2f));

@@ -237,14 +237,19 @@ namespace Chronicle.Tests
             Account("ivy");
             LogIn("ivy", "secret1", _remember: true);
             Assert.True(InLobby());
-            TextConsole.Type("Setting_botCount_Select", "2");
+            TextConsole.Type("Setting_startTier_Select", "Adept");
+            TextConsole.Type("Setting_botCount_Select", "1");
             TextConsole.Click("TabPlayground");
             Restart();
             OpenMultiplayer();
             Assert.True(InLobby());
             Assert.NotNull(TextConsole.Find("PanelPlayground"));
             TextConsole.Click("TabArena");
-            Assert.Contains("#Setting_botCount_Select <2>", TextConsole.Screen());
+            Assert.Contains("#Setting_startTier_Select <Adept>", TextConsole.Screen());
+            Assert.Contains("#Setting_botCount_Select <1>", TextConsole.Screen());
+            TextConsole.Click("Crypt");
+            TextConsole.Click("Host");
+            Assert.True(Until(() => Object.FindObjectsByType<UnitEnemy>(FindObjectsSortMode.None).Length == 1));
         }
 
         [Fact]

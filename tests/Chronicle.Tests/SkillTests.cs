@@ -37,7 +37,7 @@ namespace Chronicle.Tests
             TextConsole.Click("TabArena");
             if (_scope == LoadoutScope.ARENA_PROGRESSION) TextConsole.Click("Ruleset_Progression");
             else TextConsole.Type("Setting_startTier_Select", "Master");
-            TextConsole.Type("Setting_botCount_Select", _bots.ToString());
+            TextConsole.Type("Setting_botCount_Select", _bots > 0 ? _bots.ToString() : "None");
             TextConsole.Click("Crypt");
             TextConsole.Click("Host");
             Assert.True(Until(() => Hero != null && TextConsole.Find("ActionButton_0") != null));

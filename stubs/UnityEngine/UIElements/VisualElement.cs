@@ -290,7 +290,8 @@ namespace UnityEngine.UIElements {
         // An in-flow element follows its earlier siblings along its parent's flex direction (a column
         // unless set inline) and stretches across it; its own size is the inline one, else its content's
         // (its in-flow children, or its text at a fixed glyph size). Absolute elements sit at their inline
-        // left/top. Results are kept until something that can move an element changes.
+        // left/top. A scroll view's viewport is not sized by its content. Results are kept until something
+        // that can move an element changes.
         static int layoutVersion;
         static Vector2Int layoutScreen;
         int layoutAt = -1, contentAt = -1;
@@ -328,7 +329,9 @@ namespace UnityEngine.UIElements {
                 h = lines.Length * size * 1.25f;
             }
             bool row = IsRow;
-            foreach (VisualElement c in children.Where(_c => _c.InFlow)) {
+            // A scroll view's viewport takes the size it is given; its content overflows it (and scrolls).
+            bool viewport = hierarchyParent is ScrollView sv && sv.contentViewport == this;
+            foreach (VisualElement c in children.Where(_c => _c.InFlow && !viewport)) {
                 Vector2 cs = c.ContentSize();
                 float cw = cs.x + c.Px("marginLeft") + c.Px("marginRight"), ch = cs.y + c.Px("marginTop") + c.Px("marginBottom");
                 if (row) { w += cw; h = Mathf.Max(h, ch); } else { w = Mathf.Max(w, cw); h += ch; }
