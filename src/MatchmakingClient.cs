@@ -57,9 +57,9 @@ namespace chronicle
         readonly Func<double> clock;
 
         /// <summary>
-        /// Negative means never started, which SearchSeconds reads as zero.
+        /// NaN means never started, which SearchSeconds reads as zero.
         /// </summary>
-        double startedAt = -1;
+        double startedAt = double.NaN;
         /// <summary>
         /// Set once the machine settles, so SearchSeconds freezes rather than keeps counting on a
         /// finished screen.
@@ -118,7 +118,7 @@ namespace chronicle
         public double? WaitSeconds { get; private set; }
 
         /// <summary>Seconds spent queued. Zero before the search has started.</summary>
-        public double SearchSeconds => startedAt < 0 ? 0 : (endedAt ?? clock()) - startedAt;
+        public double SearchSeconds => double.IsNaN(startedAt) ? 0 : (endedAt ?? clock()) - startedAt;
 
         /// <summary>The machine's failure code; null otherwise.</summary>
         public string FailureCode { get; private set; }

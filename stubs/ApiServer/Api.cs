@@ -50,20 +50,22 @@ namespace ApiServer
 
             bool Online(PoolServer _server, long _now) => _now - _server.BeatAt <= 3 * beatSeconds;
 
-            // Seats the oldest requests of one queue on a free server when enough of them carry the server's
-            // build and scene hash and their playlist offers a map the server has. Under the pool's lock.
+            // Seats the oldest requests of one queue (a mode of a playlist, with the requests for any of its
+            // modes) on a free server when enough of them carry the server's build and scene hash and the
+            // mode offers a map the server has. Under the pool's lock.
             void Seat(PoolServer _server, long _now)
             {
                 if (!Online(_server, _now) || _server.State != "idle" || _server.Assignment != null) return;
                 Season season = catalog.CurrentSeason(_now);
-                foreach (var group in queue.Waiting().Where(r => r.Region == _server.Region && r.BuildVersion == _server.BuildVersion && r.SceneHash == _server.SceneHash).GroupBy(r => (r.Ruleset, r.Mode)))
+                foreach (var ruleset in queue.Waiting().Where(r => r.Region == _server.Region && r.BuildVersion == _server.BuildVersion && r.SceneHash == _server.SceneHash).GroupBy(r => r.Ruleset))
+                foreach (PlaylistMode entry in PlaylistOf(catalog, season, ruleset.Key)?.modes ?? new List<PlaylistMode>())
                 {
-                    MatchRequest first = group.First();
-                    PlaylistMode entry = PlaylistOf(catalog, season, first.Ruleset)?.modes?.Find(m => m.mode == first.Mode);
-                    string map = entry?.maps?.Find(_server.Maps.Contains);
-                    if (map == null || group.Count() < entry.rules.minPlayers) continue;
+                    List<MatchRequest> group = ruleset.Where(r => r.Mode == entry.mode || r.Mode == Matchmaking.ANY).ToList();
+                    string map = entry.maps?.Find(_server.Maps.Contains);
+                    if (map == null || group.Count < entry.rules.minPlayers) continue;
                     List<MatchRequest> seated = group.Take(entry.rules.capacity).ToList();
-                    var seating = new Seating("mm-" + Guid.NewGuid().ToString("N")[..12], first.Ruleset, first.SeasonId, first.Mode, map, first.Ruleset + "/" + first.Mode + "/" + first.Region, entry.rules);
+                    MatchRequest first = seated[0];
+                    var seating = new Seating("mm-" + Guid.NewGuid().ToString("N")[..12], first.Ruleset, first.SeasonId, entry.mode, map, first.Ruleset + "/" + entry.mode + "/" + first.Region, entry.rules);
                     if (!queue.Seat(seated, seating.sessionName, r => Assigned(r.Account, r.Region, seating))) continue;
                     _server.Assignment = seating;
                     _server.Reserved = seated.Select(r => (object)new { userId = r.Account.Id, requestId = r.Id, secondsLeft = 60 }).ToList();
@@ -307,11 +309,11 @@ namespace ApiServer
                 string ruleset = Text(body, "ruleset"), mode = Text(body, "mode"), region = Text(body, "region");
                 Season season = catalog.CurrentSeason(DateTimeOffset.UtcNow.ToUnixTimeSeconds());
                 Playlist playlist = PlaylistOf(catalog, season, ruleset);
-                PlaylistMode entry = playlist?.modes?.Find(m => m.mode == mode);
-                if (entry == null) return Fail(400, "MATCHMAKING_MODE_UNAVAILABLE", "The playlist offers no such mode", "mode");
+                PlaylistMode entry = playlist?.modes?.Find(m => m.mode == mode || mode == Matchmaking.ANY);
+                if (entry == null) return Fail(400, "MATCHMAKING_NOT_IN_PLAYLIST", "The playlist offers no such mode", "mode");
                 if (region == "") region = playlist.regions?.FirstOrDefault() ?? "";
-                if (playlist.regions?.Contains(region) == false) return Fail(400, "MATCHMAKING_REGION_UNAVAILABLE", "The playlist is not played in that region", "region");
-                if (queue.Open(account) != null) return Fail(409, "MATCHMAKING_ALREADY_QUEUED", "A search is already running");
+                if (playlist.regions?.Contains(region) == false) return Fail(400, "MATCHMAKING_NOT_IN_PLAYLIST", "The playlist is not played in that region", "region");
+                if (queue.Open(account) != null) return Fail(409, "MATCHMAKING_REQUEST_OPEN", "A search is already running");
                 MatchRequest request = queue.Add(new MatchRequest { Account = account, Ruleset = ruleset, Mode = mode, Region = region, SeasonId = ruleset == "season" ? season.seasonId : null, BuildVersion = Text(body, "buildVersion"), SceneHash = Text(body, "sceneHash"), Needed = entry.rules?.minPlayers ?? 1 });
                 return Ok(new { requestId = request.Id, status = request.Status });
             });
@@ -348,7 +350,7 @@ namespace ApiServer
                 if (!Authed(_request, accounts, out Account account, out IResult refused)) return refused;
                 MatchRequest request = queue.Of(account, id);
                 if (request == null) return Fail(404, "MATCHMAKING_NOT_FOUND", "No such search");
-                if (!queue.Cancel(request)) return Fail(409, "MATCHMAKING_NOT_QUEUED", "The search is no longer waiting");
+                if (!queue.Cancel(request)) return Fail(409, "MATCHMAKING_NOT_CANCELLABLE", "The search is no longer waiting");
                 return Ok(new { requestId = request.Id, status = request.Status });
             });
 
@@ -360,7 +362,7 @@ namespace ApiServer
                 lock (servers)
                 {
                     PoolServer server = Holding(account, DateTimeOffset.UtcNow.ToUnixTimeSeconds());
-                    if (server == null) return Fail(404, "MATCHMAKING_NO_HELD_SEAT", "No seat is held for you");
+                    if (server == null) return Fail(404, "MATCHMAKING_NO_SEAT", "No seat is held for you");
                     if (accept) return Ok(Assigned(account, server.Region, server.Assignment));
                     server.Declined.Add(account.Id);
                     server.Held.Remove(account.Id);
@@ -402,10 +404,11 @@ namespace ApiServer
                 }
             });
 
-            // The pool operator asks a server to drain; its next beat carries the request.
+            // The pool operator asks a server to drain; its next beat carries the request. It drains for
+            // good unless the body asks {"reregister":true}.
             api.MapPost("/pool/servers/{serverId}/drain", async (HttpRequest _request, string serverId) =>
             {
-                bool? reregister = Flag(await Body(_request), "reregister");
+                bool reregister = Flag(await Body(_request), "reregister") ?? false;
                 lock (servers)
                 {
                     if (!servers.TryGetValue(serverId, out PoolServer server)) return Fail(404, "POOL_SERVER_UNKNOWN", "No such pool server");

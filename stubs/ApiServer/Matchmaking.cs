@@ -1,6 +1,6 @@
 // Stand-in for the game's web API: the matchmaking queue. A request waits in the queue of its
-// playlist (ruleset, mode and region); the requests of one queue are counted together against the
-// players its mode's rules need. A full group is seated on a free game server of the pool (Pool.cs);
+// playlist (ruleset, mode and region), a request for any mode in the queue of each of its playlist's
+// modes; the requests of one queue are counted together against the players its mode's rules need. A full group is seated on a free game server of the pool (Pool.cs);
 // while none fits, it keeps waiting.
 namespace ApiServer
 {
@@ -13,11 +13,14 @@ namespace ApiServer
         public long CreatedAt;
         public int Needed;
 
-        public bool SameQueue(MatchRequest _other) => _other.Ruleset == Ruleset && _other.Mode == Mode && _other.Region == Region;
+        public bool SameQueue(MatchRequest _other) => _other.Ruleset == Ruleset && _other.Region == Region && (_other.Mode == Mode || _other.Mode == Matchmaking.ANY || Mode == Matchmaking.ANY);
     }
 
     public class Matchmaking
     {
+        /// <summary>The mode a quick join asks for: any mode of the playlist.</summary>
+        public const string ANY = "any";
+
         readonly object gate = new();
         readonly Dictionary<string, MatchRequest> requests = new();
 

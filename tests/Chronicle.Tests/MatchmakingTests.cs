@@ -17,11 +17,11 @@ namespace Chronicle.Tests
         // The season's fill is cut to 5 s, so a match nobody reaches is aborted soon.
         public MatchmakingTests() { StartApi(Application.version, "--Api:Matchmaking=server", "--Api:Seasons:0:playlist:modes:0:rules:fillSeconds=5"); }
 
-        /// <summary>Another account, created and searching the season's deathmatch over HTTP; gives how many its search finds in the queue.</summary>
-        static int AnotherSearches(string _name)
+        /// <summary>Another account (or another client of an account), searching a ruleset's deathmatch over HTTP; gives how many its search finds in the queue.</summary>
+        static int AnotherSearches(string _name, string _ruleset = "season")
         {
             using HttpClient http = ApiAccount(_name, out _);
-            string request = (string)Post(http, "/matchmaking", new JObject { ["ruleset"] = "season", ["mode"] = "Arena_Deathmatch", ["region"] = "eu", ["buildVersion"] = BuildVersion.Current(), ["sceneHash"] = SceneListHash.OfRunningBuild() })["data"]["requestId"];
+            string request = (string)Post(http, "/matchmaking", new JObject { ["ruleset"] = _ruleset, ["mode"] = "Arena_Deathmatch", ["region"] = "eu", ["buildVersion"] = BuildVersion.Current(), ["sceneHash"] = SceneListHash.OfRunningBuild() })["data"]["requestId"];
             return (int)JObject.Parse(http.GetStringAsync("http://127.0.0.1:3001/api/v1/matchmaking/" + request).Result)["data"]["found"];
         }
 
@@ -68,9 +68,9 @@ namespace Chronicle.Tests
 
         static bool JoinedTo(string _session) => Until(() => NetworkManager.ActiveRunner() is { IsClient: true, IsRunning: true } runner && runner.SessionInfo.Name == _session, 30f);
 
-        static void Search()
+        static void Search(string _ruleset = "Ruleset_Season")
         {
-            TextConsole.Click("Ruleset_Season");
+            TextConsole.Click(_ruleset);
             Assert.True(Until(() => TextConsole.Find("Search") is { enabledInHierarchy: true }));
             TextConsole.Click("Search");
         }
@@ -103,12 +103,37 @@ namespace Chronicle.Tests
         }
 
         [Fact]
-        public void ARequestOfTheSameQueueCountsTowardsTheSeats()
+        public void AQuickJoinSearchCountsItsQueueAndIsSeatedWithANamedModesRequest()
         {
-            Assert.Equal(1, AnotherSearches("rob"));
+            Assert.Equal(1, AnotherSearches("rob", "progression"));
             LoggedIn("rue");
-            Search();
+            Search("Ruleset_Progression");
             Assert.True(Shows("#FoundLine \"2 of 2 players found\""));
+            Assert.Contains("#QueueLine \"Progression · Quick join\"", Screen);
+            Assert.NotNull(new PoolServerByHand("srv-q").Assigned());
+        }
+
+        [Fact]
+        public void ASecondSearchWhileOneIsOpenTakesUpTheOpenOne()
+        {
+            LoggedIn("tia");
+            // The account's other client opens a search after the lobby was entered.
+            AnotherSearches("tia");
+            string open = (string)JObject.Parse(ApiAccount("tia", out _).GetStringAsync("http://127.0.0.1:3001/api/v1/matchmaking/active").Result)["data"]["request"]["requestId"];
+            Search();
+            Assert.True(Shows("#FoundLine \"1 of 2 players found\""));
+            Assert.Equal(open, MatchmakingLobby.Client.RequestId);
+        }
+
+        [Fact]
+        public void AResumedSearchsClockCountsOnFromItsQueuedTime()
+        {
+            LoggedIn("cid");
+            AnotherSearches("cid");
+            System.Threading.Thread.Sleep(3000);
+            Restart();
+            OpenMultiplayer();
+            Assert.True(Until(() => System.Text.RegularExpressions.Regex.IsMatch(Text("Clock") ?? "", @"^0:0[3-9]$")));
         }
 
         [Fact]
@@ -194,6 +219,24 @@ namespace Chronicle.Tests
             HostSession(session);
             TextConsole.Click("RejoinAccept");
             Assert.True(JoinedTo(session));
+        }
+
+        [Fact]
+        public void AcceptingASeatThatLapsedMeanwhileSaysItIsGone()
+        {
+            var pool = new PoolServerByHand("srv-g");
+            AnotherSearches("gia");
+            AnotherSearches("gib");
+            pool.Assigned();
+            LoggedIn("gip");
+            pool.Beat(AccountManager.Instance.User.id);
+            LogOut();
+            LogIn("gip", "secret1");
+            Assert.True(Until(() => TextConsole.Find("RejoinAccept") != null));
+            // The server's next beat no longer holds it.
+            pool.Beat();
+            TextConsole.Click("RejoinAccept");
+            Assert.True(Shows("\"The match no longer holds your seat\""));
         }
     }
 }

@@ -112,7 +112,7 @@ namespace Chronicle.Tests
             {
                 Assert.True(Until(() => server.Printed("[Server] pool registered srv-d"), 30f));
                 using var http = new System.Net.Http.HttpClient();
-                Post(http, "/pool/servers/srv-d/drain", new JObject { ["reregister"] = false });
+                Post(http, "/pool/servers/srv-d/drain", new JObject());
                 Assert.True(Until(() => server.Printed(ServerDrain.POOL_DRAIN_LINE), 30f));
                 Assert.True(Until(() => File.ReadAllText(ServerDrain.STATE_FILE) == ServerDrain.STATE_DRAINED));
                 Process.Start("kill", "-TERM " + server.process.Id).WaitForExit();
