@@ -101,7 +101,7 @@ namespace Host
             foreach (chronicle.UnitBase unit in UnityEngine.Object.FindObjectsByType<chronicle.UnitBase>(FindObjectsSortMode.None))
             {
                 if (unit.Object == null || !unit.Object.IsValid) continue;
-                string name = unit is chronicle.UnitPlayer player ? player.GetNetworkName() : (unit as chronicle.Unit)?.NameLabel ?? unit.gameObject.name;
+                string name = unit is chronicle.UnitPlayer player ? player.GetNetworkName() : ((unit as chronicle.Unit)?.NameLabel is { } label ? chronicle.LabelManager.Translate(label) : unit.gameObject.name);
                 string team = teams != null && unit.Object.InputAuthority != Fusion.PlayerRef.None ? " team " + teams.TeamOf(unit.Object.InputAuthority) : "";
                 var statuses = new List<string>();
                 for (int i = 0; i < unit.statusEffects.Length; i++)
@@ -128,8 +128,8 @@ namespace Host
         {
             if (!Shown(_e)) return;
             List<VisualElement> texts = Descendants(_e).Where(_d => _d is TextElement || IsField(_d)).ToList();
-            // A control of the game's own wrapping one text (its Label, Button) is one line.
-            bool collapse = _e.GetType().Assembly != typeof(VisualElement).Assembly && texts.Count == 1 && Shown(texts[0]);
+            // A control of the game's own wrapping one text (its Label, Button) is one line; one wrapping an empty text shows its parts.
+            bool collapse = _e.GetType().Assembly != typeof(VisualElement).Assembly && texts.Count == 1 && Shown(texts[0]) && Content(texts[0]) != null;
             string own = collapse ? Content(texts[0]) : Content(_e);
             bool print = !string.IsNullOrEmpty(_e.name) || own != null;
             if (print)
@@ -152,6 +152,10 @@ namespace Host
         static string Content(VisualElement _e) => _e switch
         {
             chronicle.UI.ActionButton a when a.Skill?.definition != null => $"[{chronicle.LabelManager.Translate(a.Skill.definition.name, a.Skill.definition.name)}]",
+            // A category tab shows an icon; its category's name (its tooltip) stands for it.
+            chronicle.UI.CategoryTab c when c.Category != null => $"\"{chronicle.LabelManager.Translate(c.Category.name)}\"",
+            // A buff bar cell shows an icon and its time; the status it stands for (its tooltip) is named.
+            _ when _e.ClassListContains("buffBar_buff") => BuffCell(_e),
             TextField f => $"[{(f.isPasswordField ? new string('*', f.value?.Length ?? 0) : f.value)}]",
             Toggle t => (t.value ? "[x]" : "[ ]") + (string.IsNullOrEmpty(t.text) ? "" : $" \"{t.text}\""),
             Slider s => $"<{s.value.ToString(CultureInfo.InvariantCulture)} of {s.lowValue.ToString(CultureInfo.InvariantCulture)}..{s.highValue.ToString(CultureInfo.InvariantCulture)}>",
@@ -160,6 +164,21 @@ namespace Host
             TextElement t when !string.IsNullOrEmpty(t.text) => $"\"{t.text}\"",
             _ => null,
         };
+
+        /// <summary>The status a buff bar cell shows, found through the bar's entry that holds the cell's time label.</summary>
+        static string BuffCell(VisualElement _cell)
+        {
+            chronicle.UI.BuffBar bar = _cell.GetFirstAncestorOfType<chronicle.UI.BuffBar>();
+            const System.Reflection.BindingFlags ALL = System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic;
+            if (bar?.Player == null || typeof(chronicle.UI.BuffBar).GetField("entries", ALL)?.GetValue(bar) is not System.Collections.IEnumerable entries) return null;
+            foreach (object entry in entries)
+            {
+                if ((entry.GetType().GetField("time", ALL)?.GetValue(entry) as VisualElement)?.hierarchy.parent != _cell) continue;
+                byte id = bar.Player.statusEffects[(int)entry.GetType().GetField("slot", ALL).GetValue(entry)].defId;
+                return chronicle.StatusCatalog.Get(id) is { } status ? $"[{chronicle.LabelManager.Translate(status.name)}]" : null;
+            }
+            return null;
+        }
 
         static IEnumerable<VisualElement> Descendants(VisualElement _e)
         {
@@ -181,7 +200,7 @@ namespace Host
                 foreach (string step in path)
                     found = found == null ? null
                         : Descendants(found).FirstOrDefault(_d => _d.name == step && ShownInHierarchy(_d))
-                        ?? Descendants(found).FirstOrDefault(_d => _d is TextElement t && t.text == step && ShownInHierarchy(_d));
+                        ?? Descendants(found).FirstOrDefault(_d => (_d is TextElement || _d is chronicle.UI.CategoryTab) && Content(_d) == $"\"{step}\"" && ShownInHierarchy(_d));
                 if (found != null) return found;
             }
             return null;
@@ -203,8 +222,8 @@ namespace Host
                 : Descendants(e).FirstOrDefault(_d => _d is UnityEngine.UIElements.Button || _d is Toggle) ?? e;
             if (!target.enabledInHierarchy) return $"'{_name}' is disabled";
             // A press, a release, then the click, as a mouse gives them.
-            using (PointerDownEvent down = PointerDownEvent.GetPooled(target.worldBound.center)) target.SendEvent(down);
-            using (PointerUpEvent up = PointerUpEvent.GetPooled(target.worldBound.center)) target.SendEvent(up);
+            Pointer<PointerDownEvent, MouseDownEvent>(target, target.worldBound.center);
+            Pointer<PointerUpEvent, MouseUpEvent>(target, target.worldBound.center);
             using (ClickEvent click = ClickEvent.GetPooled(target.worldBound.center)) target.SendEvent(click);
             return $"clicked {_name}";
         }
@@ -238,9 +257,9 @@ namespace Host
             var chain = new List<VisualElement>();
             for (VisualElement a = e; a != null; a = a.hierarchy.parent) chain.Insert(0, a);
             foreach (VisualElement left in hovered.Where(_h => !chain.Contains(_h)).Reverse().ToList())
-                using (PointerLeaveEvent leave = PointerLeaveEvent.GetPooled(e.worldBound.center)) left.SendEvent(leave);
+                Pointer<PointerLeaveEvent, MouseLeaveEvent>(left, e.worldBound.center);
             foreach (VisualElement entered in chain.Where(_c => !hovered.Contains(_c)).ToList())
-                using (PointerEnterEvent enter = PointerEnterEvent.GetPooled(e.worldBound.center)) entered.SendEvent(enter);
+                Pointer<PointerEnterEvent, MouseEnterEvent>(entered, e.worldBound.center);
             hovered.Clear();
             hovered.AddRange(chain);
             return $"hovering {_name}";
@@ -254,10 +273,18 @@ namespace Host
             VisualElement source = from is chronicle.UI.Draggable ? from : Descendants(from).FirstOrDefault(_d => _d is chronicle.UI.Draggable) ?? from;
             VisualElement target = to is chronicle.UI.DragTarget ? to : Descendants(to).FirstOrDefault(_d => _d is chronicle.UI.DragTarget) ?? to;
             Vector2 start = source.worldBound.center, end = target.worldBound.center;
-            using (PointerDownEvent down = PointerDownEvent.GetPooled(start)) source.SendEvent(down);
-            using (PointerMoveEvent move = PointerMoveEvent.GetPooled(end)) source.SendEvent(move);
-            using (PointerUpEvent up = PointerUpEvent.GetPooled(end)) source.SendEvent(up);
+            Pointer<PointerDownEvent, MouseDownEvent>(source, start);
+            Pointer<PointerMoveEvent, MouseMoveEvent>(source, end);
+            Pointer<PointerUpEvent, MouseUpEvent>(source, end);
             return $"dragged {_from} to {_to}";
+        }
+
+        /// <summary>A pointer event, then the compatibility mouse event Unity sends after it for a mouse.</summary>
+        static void Pointer<TPointer, TMouse>(VisualElement _target, Vector2 _at)
+            where TPointer : PointerEventBase<TPointer>, new() where TMouse : MouseEventBase<TMouse>, new()
+        {
+            using (TPointer p = PointerEventBase<TPointer>.GetPooled(_at)) _target.SendEvent(p);
+            using (TMouse m = MouseEventBase<TMouse>.GetPooled(_at)) _target.SendEvent(m);
         }
 
         /// <summary>Holds an input action at a value until released: "1" when none is given, "x y" for a stick or the pointer's move.</summary>

@@ -132,7 +132,7 @@ namespace chronicle
       chronicle.UI.NotificationList.QueueNotification( definition.icon, LabelManager.Translate( $"{key}.title" ), LabelManager.Translate( $"{key}.text", new Dictionary<string, string>() {
         { "perk", perkName },
         { "level", level.ToString() },
-        { "gain", definition.FormatStringForLevel( LabelManager.Translate( currentLevelInfo.gainDescriptionOverride ?? definition.gainDescription ), level, 0 ) },
+        { "gain", definition.FormatStringForLevel( LabelManager.Translate( currentLevelInfo.gainDescriptionOverride ?? definition.gainDescription ?? "general.perk.defaultGain" ), level, 0 ) },
       } ), 10, _onClick: onClick );
     }
 

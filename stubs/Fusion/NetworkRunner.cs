@@ -14,6 +14,8 @@ namespace Fusion
     /// A peer of a session. A server-side runner (Single, Host, Server) owns the session and simulates it:
     /// each frame it calls IBeforeUpdate, then for each tick due it gathers input (OnInput of every runner
     /// in the session that provides input) and calls FixedUpdateNetwork on its behaviours, then Render.
+    /// As in Fusion, the ticks run after Unity's FixedUpdate and before Update, Render after Update and
+    /// before LateUpdate.
     /// A Client runner joins a session a runner of this process serves, by name; it shares that world,
     /// providing its player's input and getting the client callbacks.
     /// </summary>
@@ -189,14 +191,16 @@ namespace Fusion
         {
             if (hooked) return;
             hooked = true;
-            Headless.onUpdate += FrameUpdate;
+            Headless.onBeforeUpdate += FrameUpdate;
+            Headless.onUpdate += RenderUpdate;
         }
 
         void Unhook()
         {
             if (!hooked) return;
             hooked = false;
-            Headless.onUpdate -= FrameUpdate;
+            Headless.onBeforeUpdate -= FrameUpdate;
+            Headless.onUpdate -= RenderUpdate;
         }
 
         // ---------------------------------------------------------------- lobby
@@ -473,7 +477,11 @@ namespace Fusion
                 accumulator -= DeltaTime;
                 Simulate();
             }
-            if (!IsRunning) return;
+        }
+
+        void RenderUpdate()
+        {
+            if (this == null || !IsRunning || GameMode == GameMode.Client) return;
             foreach (SimulationBehaviour b in Simulated())
                 if (Active(b)) Guard(b.Render);
         }

@@ -15,11 +15,11 @@ namespace Chronicle.Tests
     {
         public MatchTests() { StartApi(Application.version); }
 
-        /// <summary>Plays the match's ten minutes on, a fifth of a second a frame, until its end shows.</summary>
+        /// <summary>Plays the match's ten minutes (and a few seconds' slack) on, a fifth of a second a frame, until its end shows.</summary>
         static bool PlayedToTheEnd()
         {
             string clock = Text("Clock");
-            for (int i = 0; i < GameMode_Arena_Deathmatch.MATCH_SECONDS * 5 && TextConsole.Find("PostMatchScore/BackToLobby") == null; i++)
+            for (int i = 0; i < (GameMode_Arena_Deathmatch.MATCH_SECONDS + 5) * 5 && TextConsole.Find("PostMatchScore/BackToLobby") == null; i++)
                 UnityEngine.Headless.Step(0.2f);
             return clock != "00:00" && Text("Clock") == "00:00" && Until(() => TextConsole.Find("PostMatchScore/BackToLobby") != null, 5f);
         }

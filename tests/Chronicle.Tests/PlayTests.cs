@@ -58,9 +58,26 @@ namespace Chronicle.Tests
                 TextConsole.Press(action);
                 Assert.True(Until(() => TextConsole.Find(window + "/Window") != null, 2f), window);
                 if (title != null) Assert.Contains(title, TextConsole.Screen());
+                // Its words come from the language file, a perk's tooltip too.
+                if (window == "PerkWindow") Assert.Equal("hovering PerkWindow/PerkIcon", TextConsole.Hover("PerkWindow/PerkIcon"));
+                Assert.True(Until(() => window != "PerkWindow" || Screen.Contains("#Text \"Health · Level"), 2f), Screen);
+                Assert.DoesNotContain("gameMode.", Screen);
                 TextConsole.Press(action);
                 Assert.True(Until(() => TextConsole.Find(window + "/Window") == null, 2f), window);
             }
+        }
+
+        [Fact]
+        public void TheCharacterWindowPortraitWearsTheHerosLook()
+        {
+            LoggedIn("lev");
+            TextConsole.Click("TabArena");
+            TextConsole.Type("LookRace", "Dwarf");
+            TextConsole.Click("Crypt");
+            TextConsole.Click("Host");
+            Assert.True(Until(() => Hero != null && TextConsole.Find("ActionButton_0") != null));
+            TextConsole.Press("UI/Character");
+            Assert.True(Until(() => Object.FindFirstObjectByType<CharacterViewer>()?.Model?.selectedRace?.race == CustomizableRace.Dwarf, 3f));
         }
 
         [Fact]
@@ -83,7 +100,7 @@ namespace Chronicle.Tests
             Assert.True(Until(() => TextConsole.Find("CombatLogWindow/Window") != null, 2f));
             Assert.Contains("UnitEnemy \"Goblin Warrior\"", TextConsole.World());
             // The bot's name plate shows over it.
-            Assert.True(Until(() => TextConsole.Screen().Contains("== Plate"), 2f));
+            Assert.True(Until(() => TextConsole.Screen().Contains("Label #Name \"Goblin Warrior\""), 2f), Screen);
         }
 
         [Fact]
@@ -99,7 +116,7 @@ namespace Chronicle.Tests
             Assert.True(Until(() => Text("Blue") == "1" || Text("Red") == "1", 10f), TextConsole.World());
             // Held, the scoreboard shows the goal on the scoring team and its scorer's row.
             TextConsole.Hold("UI/MatchStats", "1");
-            Assert.True(Shows("Label \"1 GOALS · 0 / 0 / 0\""));
+            Assert.True(Shows("Label \"GOALS: 1 · 0 / 0 / 0\""));
             TextConsole.Hold("UI/MatchStats", "0");
         }
 

@@ -227,6 +227,8 @@ namespace Chronicle.Tests
             }, 60f), TextConsole.World());
             // Notices show one at a time for ten seconds each, so others the hits raised may come first.
             Assert.True(Until(() => Screen.Contains("Soul Sword reached level "), 35f));
+            // The notice says what the level gives.
+            Assert.Matches("Soul Sword reached level \\d+: [^\"\\s]", Screen);
             Assert.Contains("Label #Title \"Level up\"", Screen);
         }
 
@@ -248,7 +250,7 @@ namespace Chronicle.Tests
             Cast(1);
             Assert.True(Until(() => TextConsole.World().Contains("statuses Mana Shield"), 2f));
             // The buff bar gives the shield its cell.
-            Assert.True(Until(() => TextConsole.Find("BuffRow")?.childCount == 1, 2f));
+            Assert.True(Until(() => Screen.Contains("VisualElement [Mana Shield]"), 2f));
             Cast(2);
             Assert.True(Until(() => Hero.GetWeaponBuff(Hero.GetCurrentWeapon().axisStep).elementLevel > 0, 2f));
             foreach (int shape in new[] { 3, 4 })
@@ -263,13 +265,15 @@ namespace Chronicle.Tests
             Assert.True(Until(() => stone.transform.position.y > 0.8f, 3f), TextConsole.World());
         }
 
-        /// <summary>Hosts an arena match and makes a Push in the skill forge (the skill book's Push, then Add).</summary>
-        static void ForgedPush(string _name)
+        /// <summary>Hosts an arena match and makes a skill in the skill forge (the skill book's tab, its skill, then Add).</summary>
+        static void Forged(string _name, string _tab, string _skill)
         {
             Assert.True(Hosted(_name, "TabArena", "Crypt", "Arena_Crypt"));
             TextConsole.Press("UI/SkillBook");
             Assert.True(Until(() => TextConsole.Find("SkillBookWindow/Window") != null, 2f));
-            TextConsole.Click("Push");
+            TextConsole.Click(_tab);
+            Assert.True(Until(() => TextConsole.Find("SkillBookWindow/" + _skill) != null, 2f), Screen);
+            TextConsole.Click(_skill);
             Assert.True(Until(() => TextConsole.Find("Add") != null, 2f));
             TextConsole.Click("Add");
         }
@@ -277,7 +281,7 @@ namespace Chronicle.Tests
         [Fact]
         public void ASkillMadeInTheForgeIsSavedToTheAccountAndKeptForTheNextMatch()
         {
-            ForgedPush("ned");
+            Forged("ned", "Telekinesis", "Push");
             Assert.Contains(Hero.skills, _s => _s.definition.id == (int)GameMode_withChronicle.SkillID.Push);
             // Logging out sends what the account has not saved yet; the next login reads it back.
             // Menu closes the open windows first, then opens the game menu.
@@ -295,14 +299,22 @@ namespace Chronicle.Tests
         }
 
         [Fact]
-        public void ASkillIsDraggedFromTheForgeOntoTheBarAndOnToAnotherSlot()
+        public void ASkillOfAnotherBookTabIsForgedDraggedOntoTheBarMovedOnAndCast()
         {
-            ForgedPush("una");
+            Forged("una", "Movement", "Dash");
             Assert.Equal("dragged SkillList/Icon to ActionButton_0", TextConsole.Drag("SkillList/Icon", "ActionButton_0"));
-            Assert.True(Until(() => TextConsole.Screen().Contains("#ActionButton_0 [Push]"), 2f), TextConsole.Screen());
+            Assert.True(Until(() => TextConsole.Screen().Contains("#ActionButton_0 [Dash]"), 2f), TextConsole.Screen());
             TextConsole.Drag("ActionButton_0", "ActionButton_2");
-            Assert.True(Until(() => TextConsole.Screen().Contains("#ActionButton_2 [Push]"), 2f), TextConsole.Screen());
+            Assert.True(Until(() => TextConsole.Screen().Contains("#ActionButton_2 [Dash]"), 2f), TextConsole.Screen());
             Assert.DoesNotContain("#ActionButton_0 [", TextConsole.Screen());
+            // The book's key turns the forge back into the book, then shuts it, and the bar takes the keys again.
+            TextConsole.Press("UI/SkillBook");
+            Assert.True(Until(() => TextConsole.Find("SkillBookWindow/Window") != null, 2f));
+            TextConsole.Press("UI/SkillBook");
+            Assert.True(Until(() => TextConsole.Find("SkillBookWindow/Window") == null, 2f));
+            Vector3 start = Hero.transform.position;
+            TextConsole.Press("Player/Action_3");
+            Assert.True(Until(() => Vector3.Distance(start, Hero.transform.position) > 1.5f, 2f), TextConsole.World());
         }
 
         [Fact]

@@ -21,6 +21,8 @@ namespace UnityEngine
 
         /// <summary>Build settings: each scene's path and the code that builds its root objects.</summary>
         public static readonly List<(string path, Action build)> scenes = new();
+        /// <summary>Called once a frame after the fixed steps, before Start and Update (the network's ticks run here).</summary>
+        public static event Action onBeforeUpdate;
         /// <summary>Called once a frame after Update (other stand-ins hook here: network, UI).</summary>
         public static event Action onUpdate;
         /// <summary>Called at each fixed step after the behaviours' FixedUpdate.</summary>
@@ -125,6 +127,7 @@ namespace UnityEngine
                 ResumeRoutines(WaitPhase.FixedUpdate);
                 Time.inFixedTimeStep = false;
             }
+            onBeforeUpdate?.Invoke();
             foreach (MonoBehaviour m in Active()) EnsureStarted(m);
             foreach (MonoBehaviour m in Active()) Send(m, "Update");
             RunInvocations();
