@@ -653,14 +653,14 @@ namespace chronicle
         Task ReportsSent();
     }
 
-    /// <summary>
-    /// The default revision of uint.MaxValue is used when no revision is passed in.
-    /// </summary>
     /// <summary>What every unit stat is: a scaler or a resource (see Stat).</summary>
     public interface IStat
     {
     }
 
+    /// <summary>
+    /// The default revision of uint.MaxValue is used when no revision is passed in.
+    /// </summary>
     public interface IStatResource : IStat
     {
         float current { get; }

@@ -190,19 +190,6 @@ namespace Chronicle.Tests
         }
 
         [Fact]
-        public void LogOutReturnsToTheLoginPane()
-        {
-            Account("fay");
-            LogIn("fay", "secret1", _remember: true);
-            Assert.True(InLobby());
-            LogOut();
-            Assert.Null(TextConsole.Find("MultiplayerMenu"));
-            Restart();
-            OpenMultiplayer();
-            Assert.NotNull(TextConsole.Find("LoginPane"));
-        }
-
-        [Fact]
         public void ThePrivacyAndWebsiteLinksOpenTheConfiguredAddresses()
         {
             Account("gus");

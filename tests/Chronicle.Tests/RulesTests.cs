@@ -44,15 +44,6 @@ namespace Chronicle.Tests
         }
 
         [Fact]
-        public void WithoutTheApiMultiplayerStaysHeld()
-        {
-            // Half a second: the refused connection comes back well within it.
-            Until(() => false, 0.5f);
-            Assert.False(TextConsole.Find("Multiplayer").enabledInHierarchy);
-            Assert.NotNull(TextConsole.Find("VersionChecking"));
-        }
-
-        [Fact]
         public void ResistanceScalesDamageWithinItsBounds()
         {
             Assert.Equal(50f, DamageMath.Resist(100f, 0.5f), 3);

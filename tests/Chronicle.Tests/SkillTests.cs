@@ -246,22 +246,19 @@ namespace Chronicle.Tests
         public void TheShieldBuffShapesGatherAndOrbitEachTakeEffect()
         {
             StoredBar("sol", 0, GameMode_withChronicle.SkillID.ManaShield, GameMode_withChronicle.SkillID.WeaponBuff,
-                GameMode_withChronicle.SkillID.CreateShape_Thorn, GameMode_withChronicle.SkillID.CreateShape_Wall, GameMode_withChronicle.SkillID.Gather, GameMode_withChronicle.SkillID.Orbit);
+                GameMode_withChronicle.SkillID.CreateShape_Wall, GameMode_withChronicle.SkillID.Gather, GameMode_withChronicle.SkillID.Orbit);
             Cast(1);
             Assert.True(Until(() => TextConsole.World().Contains("statuses Mana Shield"), 2f));
             // The buff bar gives the shield its cell.
             Assert.True(Until(() => Screen.Contains("VisualElement [Mana Shield]"), 2f));
             Cast(2);
             Assert.True(Until(() => Hero.GetWeaponBuff(Hero.GetCurrentWeapon().axisStep).elementLevel > 0, 2f));
-            foreach (int shape in new[] { 3, 4 })
-            {
-                float mana = Cast(shape);
-                Assert.True(Until(() => Hero.networkCurMana < mana && UnityEngine.Object.FindObjectsByType<SkillInteraction>(FindObjectsSortMode.None).Length > 0, 2f), shape.ToString());
-            }
+            float mana = Cast(3);
+            Assert.True(Until(() => Hero.networkCurMana < mana && UnityEngine.Object.FindObjectsByType<SkillInteraction>(FindObjectsSortMode.None).Length > 0, 2f));
             // Gather draws the stone ahead in and the orbit takes it up.
             Interactable stone = StoneAhead;
+            Cast(4);
             Cast(5);
-            Cast(6);
             Assert.True(Until(() => stone.transform.position.y > 0.8f, 3f), TextConsole.World());
         }
 

@@ -85,7 +85,7 @@ namespace Chronicle.Tests
     public class StartTests : GameTest
     {
         [Fact]
-        public void TheManagersStartInLoadOrderWithTheDefaultLanguage()
+        public void TheStartSceneHoldsTheManagersAndLoadsTheDefaultLanguage()
         {
             Assert.Equal("Start", UnityEngine.SceneManagement.SceneManager.GetActiveScene().name);
             Assert.NotNull(GlobalManager.Instance);
