@@ -1,7 +1,7 @@
 // Stand-in for the game's web API: the matchmaking queue. A request waits in the queue of its
 // playlist (ruleset, mode and region), a request for any mode in the queue of each of its playlist's
-// modes; the requests of one queue are counted together against the players its mode's rules need. A full group is seated on a free game server of the pool (Pool.cs);
-// while none fits, it keeps waiting.
+// modes; the requests of one queue are counted together against the players its mode's rules need.
+// A full group is seated on a free game server of the pool (Pool.cs); while none fits, it keeps waiting.
 namespace ApiServer
 {
     public class MatchRequest

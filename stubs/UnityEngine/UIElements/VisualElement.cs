@@ -331,7 +331,7 @@ namespace UnityEngine.UIElements {
             bool row = IsRow;
             // A scroll view's viewport takes the size it is given; its content overflows it (and scrolls).
             bool viewport = hierarchyParent is ScrollView sv && sv.contentViewport == this;
-            foreach (VisualElement c in children.Where(_c => _c.InFlow && !viewport)) {
+            foreach (VisualElement c in viewport ? Enumerable.Empty<VisualElement>() : children.Where(_c => _c.InFlow)) {
                 Vector2 cs = c.ContentSize();
                 float cw = cs.x + c.Px("marginLeft") + c.Px("marginRight"), ch = cs.y + c.Px("marginTop") + c.Px("marginBottom");
                 if (row) { w += cw; h = Mathf.Max(h, ch); } else { w = Mathf.Max(w, cw); h += ch; }
