@@ -442,7 +442,7 @@ namespace ApiServer
             });
 
             // Each region's servers (online: beaten within three heartbeats; free: online, idle and
-            // unassigned), its matches and its waiting requests; green with a free server, yellow with one online.
+            // unassigned), the matches on its online servers and its waiting requests; green with a free server, yellow with one online.
             api.MapGet("/pool/status", () =>
             {
                 long now = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
@@ -456,7 +456,7 @@ namespace ApiServer
                         int online = here.Count(s => Online(s, now)), free = here.Count(s => Online(s, now) && s.State == "idle" && s.Assignment == null);
                         string state = free > 0 ? "green" : online > 0 ? "yellow" : "red";
                         states.Add(state);
-                        regions.Add(new { region, state, servers = new { total = here.Count, online, free }, matches = new { running = here.Count(s => s.Session != null), joinable = here.Count(s => s.Session != null && s.Phase == "filling") }, queued = waiting.Count(r => r.Region == region) });
+                        regions.Add(new { region, state, servers = new { total = here.Count, online, free }, matches = new { running = here.Count(s => Online(s, now) && s.Session != null), joinable = here.Count(s => Online(s, now) && s.Session != null && s.Phase == "filling") }, queued = waiting.Count(r => r.Region == region) });
                     }
                 return Ok(new { state = states.Contains("green") ? "green" : states.Contains("yellow") ? "yellow" : "red", regions, at = now });
             });
