@@ -58,8 +58,8 @@ namespace ApiServer
             }
         }
 
-        /// <summary>The requests seated in the session are done with.</summary>
-        public void End(string _session) { lock (gate) foreach (MatchRequest r in requests.Values.Where(r => r.Session == _session)) r.Status = "ended"; }
+        /// <summary>The requests seated in the session are done with: a client still polling one reads it failed.</summary>
+        public void End(string _session) { lock (gate) foreach (MatchRequest r in requests.Values.Where(r => r.Session == _session)) r.Status = "failed"; }
 
         /// <summary>Takes a queued request out of its queue; false when it was not waiting any more.</summary>
         public bool Cancel(MatchRequest _request)

@@ -144,6 +144,7 @@ namespace Chronicle.Tests
                 LoggedIn("pip");
                 Search();
                 Assert.True(Until(() => server.Printed("[Server] phase filling"), 20f));
+                Assert.True(Until(() => MatchmakingLobby.Client.State == MatchmakingState.Joining));
                 // Nobody reaches the match: its fill is aborted, reported, and the server exits.
                 Assert.True(server.process.WaitForExit(30000));
                 Assert.Equal(ServerLifecycle.EXIT_OK, server.process.ExitCode);
