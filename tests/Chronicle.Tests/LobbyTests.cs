@@ -31,7 +31,8 @@ namespace Chronicle.Tests
         {
             Assert.True(Until(() => TextConsole.Find("Multiplayer")?.enabledInHierarchy == true));
             TextConsole.Click("Multiplayer");
-            Assert.True(Until(() => TextConsole.Find("LoginPane") != null || TextConsole.Find("MultiplayerMenu") != null));
+            // A resumed search opens its screen over the lobby, which hides the lobby meanwhile.
+            Assert.True(Until(() => TextConsole.Find("LoginPane") != null || TextConsole.Find("MultiplayerMenu") != null || TextConsole.Find("SearchWindow") != null));
         }
 
         protected static void Create(string _name, string _email, string _password = "secret1")

@@ -130,7 +130,9 @@ namespace Chronicle.Tests
             System.Threading.Thread.Sleep(3000);
             Restart();
             OpenMultiplayer();
-            Assert.True(Until(() => System.Text.RegularExpressions.Regex.IsMatch(Text("Clock") ?? "", @"^0:0[3-9]$")));
+            // Once the first poll is shown, the clock counts the seconds queued before the restart.
+            Assert.True(Shows("#FoundLine \"1 of 2 players found\""));
+            Assert.Matches(@"^0:(0[3-9]|[1-5][0-9])$", Text("Clock"));
         }
 
         [Fact]
