@@ -49,7 +49,7 @@ namespace Chronicle.Tests
             public string Assigned()
             {
                 string session = null;
-                Assert.True(Until(() => (session = (string)Beat()["assignment"]?["sessionName"]) != null));
+                Assert.True(Until(() => (session = (string)(Beat()["assignment"] as JObject)?["sessionName"]) != null));
                 Post(http, route + "/ready", new JObject { ["session"] = session });
                 return session;
             }
