@@ -86,8 +86,7 @@ namespace Chronicle.Tests
                 SessionProperties = FusionBootstrap.SessionPropertiesFor("Arena_Crypt", GameModeType.Arena_Deathmatch, MatchRulesetType.Swift) });
             TextConsole.Click("TabArena");
             TextConsole.Click("ModeJoin");
-            // The menu compares the lobby's sessions once per 5 s of game time, which a loaded machine runs slower than real time.
-            Assert.True(Until(() => TextConsole.Find("Elsewhere") != null, 30f));
+            Assert.True(Until(() => TextConsole.Find("Elsewhere") != null));
             TextConsole.Click("Ruleset_Progression");
             Assert.True(Until(() => TextConsole.Find("Elsewhere") == null));
             TextConsole.Click("TabPlayground");

@@ -53,12 +53,16 @@ namespace Chronicle.Tests
             Restart();
         }
 
-        /// <summary>Runs frames in real time until the condition holds (HTTP answers come back on the loop).</summary>
+        /// <summary>
+        /// Runs frames in real time until the condition holds (HTTP answers come back on the loop),
+        /// and no fewer frames than the seconds hold in game time, which slow frames on a loaded
+        /// machine would otherwise cut short.
+        /// </summary>
         protected static bool Until(Func<bool> _condition, float _seconds = 10f)
         {
             OnMainThread();
             DateTime end = DateTime.UtcNow.AddSeconds(_seconds);
-            while (DateTime.UtcNow < end)
+            for (int frame = 0; DateTime.UtcNow < end || frame < _seconds * 60f; frame++)
             {
                 Headless.Step(1f / 60f);
                 if (_condition()) return true;
