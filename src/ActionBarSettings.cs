@@ -110,9 +110,10 @@ namespace chronicle
 		public Skill.SkillNetworked[] ToNetworkedSkills()
 		{
 			Skill.SkillNetworked[] networked = new Skill.SkillNetworked[8];
-			// Empty slots are not skipped, so every slot must hold a skill here.
+			// Empty slots are skipped and keep the default value.
 			for (int i = 0; i < this.slots.Count; i++)
-				networked[i] = this.slots[i].networked;
+				if (this.slots[i] != null)
+					networked[i] = this.slots[i].networked;
 			return networked;
 		}
 
