@@ -37,11 +37,11 @@ namespace chronicle
 		[SerializeField] private string matchRecordKey = "";
 
 		/// <summary>
-		/// Only the release URLs are read, so the editor fields do not affect any request made
-		/// here.
+		/// The editor URLs are read in the editor and in development builds, the release URLs
+		/// otherwise.
 		/// </summary>
-		public string ApiUrl => Trim(releaseApiUrl);
-		public string WebsiteUrl => Trim(releaseWebsiteUrl);
+		public string ApiUrl => Trim(Application.isEditor || Debug.isDebugBuild ? editorApiUrl : releaseApiUrl);
+		public string WebsiteUrl => Trim(Application.isEditor || Debug.isDebugBuild ? editorWebsiteUrl : releaseWebsiteUrl);
 		/// <summary>
 		/// A null serialized value becomes an empty string, so callers never see null.
 		/// </summary>
