@@ -25,6 +25,11 @@ namespace chronicle
 
 		private void Awake()
 		{
+			soundAtTime.Sort((a, b) => a.start.CompareTo(b.start));
+		}
+
+		private void Start()
+		{
 			if (bgMusic != null)
 			{
 				bgMusicSource = CreateSource(bgMusic, volume);
@@ -32,8 +37,6 @@ namespace chronicle
 				bgMusicSource.outputAudioMixerGroup = AudioManager.Instance.GetAudioMixerGroup(type);
 				bgMusicSource.Play();
 			}
-			
-			soundAtTime.Sort((a, b) => a.start.CompareTo(b.start));
 		}
 
 		private void Update()
