@@ -121,7 +121,7 @@ public class CameraManager : MonoBehaviour
                     // Free mode sits at distance along the normalised offset in the target's local
                     // space; offset (0,1,0) and distance 10 put it 10 units above.
                     mainCamera.transform.position = targetEyes.TransformPoint(offsetPosition.normalized * distance);
-                    MainCameraLookInDirection(-offsetPosition, Vector3.up);
+                    MainCameraLookInDirection(targetEyes.TransformDirection(-offsetPosition), Vector3.up);
                     break;
 
                 case MainCameraMode.Ego:
@@ -155,7 +155,7 @@ public class CameraManager : MonoBehaviour
                 switch (mode) {
                     case MainCameraMode.Free:
                         mainCamera.transform.position = targetEyes.TransformPoint(offsetPosition.normalized * distance);
-                        MainCameraLookInDirection(-offsetPosition, Vector3.up);
+                        MainCameraLookInDirection(targetEyes.TransformDirection(-offsetPosition), Vector3.up);
                         break;
 
                     case MainCameraMode.Ego:
