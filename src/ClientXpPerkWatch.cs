@@ -38,6 +38,9 @@ namespace chronicle
 				PerkDefinition _def = _state.definition;
 				Func<int, float> _xpToLeave = l => _def.GetRequiredXP(l);
 
+				// Records the current level and XP as the baseline, so the first gain counts.
+				tracker.Observe(_state.id, _state.level, _state.currentXP, _xpToLeave);
+
 				Action _handler = () =>
 				{
 					float _gain = tracker.Observe(_captured.id, _captured.level, _captured.currentXP, _xpToLeave);
