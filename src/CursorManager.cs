@@ -110,10 +110,11 @@ namespace chronicle
         private void OnDestroy()
         {
             // Frees the cursor so it is not left locked and hidden once the manager is gone.
-            Unlock();
-
             if (_instance == this)
+            {
+                Unlock();
                 _instance = null;
+            }
         }
     }
 }
