@@ -30,6 +30,7 @@ namespace chronicle {
 			// material alone
 			material = new Material(SkillManager.Instance.element_air);
 			renderers.ForEach(r => r.material = material);
+			ApplyMaterial();
 		}
 
 		void OnDestroy() {
