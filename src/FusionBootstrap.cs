@@ -240,7 +240,7 @@ namespace chronicle
 
 			UnityEngine.Debug.Log(EvraRex.Debug.Colorize("[Fusion]:", EvraRex.Debug.yellow) + " runner created");
 
-			runner = runnerPrefab ? Instantiate(runnerPrefab) : gameObject.AddComponent<NetworkRunner>();
+			runner = runnerPrefab ? Instantiate(runnerPrefab) : new GameObject("NetworkRunner").AddComponent<NetworkRunner>();
 			// Only client-side runners supply input; a dedicated server does not.
 			runner.ProvideInput = _provideInput;
 
