@@ -1543,7 +1543,8 @@ namespace chronicle
 
             // The match clock restarts at the moment play begins, not when filling opened.
             MatchStartTick = now;
-            MatchEndTick = now + MatchClock.DurationTicks(DedicatedMatch.Host.MatchSeconds, Runner.DeltaTime);
+            int durationTicks = MatchClock.DurationTicks(DedicatedMatch.Host.MatchSeconds, Runner.DeltaTime);
+            MatchEndTick = durationTicks > 0 ? now + durationTicks : 0;
             PhaseDeadlineTick = 0;
             raceXpClock.Rebase(now);
             // From here on, HostXpSaver treats the players' progress as played.
