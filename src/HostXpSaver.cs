@@ -151,6 +151,13 @@ namespace chronicle
 				return source.Awaitable;
 			}
 
+			if (Unplayed)
+			{
+				Debug.Log($"{EvraRex.Debug.Api} Discard MatchProgress {{{entry.Label}}} - unsent (the match never started)");
+				source.SetResult();
+				return source.Awaitable;
+			}
+
 			SaveWaiter waiter = new SaveWaiter(source);
 			// Registered before Start, because a send that finishes without awaiting would
 			// otherwise find no waiter to finish.
