@@ -40,6 +40,7 @@ namespace chronicle
 
         private bool isDoneLoading = false;
         private float startTime;
+        private bool isShowing = false;
         private Coroutine dotsCoroutine;
 
         private void Awake()
@@ -71,9 +72,9 @@ namespace chronicle
 
         void Update()
         {
-            // startTime is reset to 0 by HideLoadingScreen, so this fires once per showing;
+            // isShowing is cleared by HideLoadingScreen, so this fires once per showing;
             // isDoneLoading is set by SetReadyToStart after its wait.
-            if (isDoneLoading && startTime > 0) {
+            if (isDoneLoading && isShowing) {
                 HideLoadingScreen();
             }
         }
@@ -98,6 +99,7 @@ namespace chronicle
             Instance.isDoneLoading = false;
             // Baseline for the minimum-show check in SetReadyToStart; a fresh Prepare restarts it.
             Instance.startTime = Time.time;
+            Instance.isShowing = true;
             Instance.progress.Current = 0;
             Instance.progress.MaxValue = 100;
             Instance.loadScreen.style.display = DisplayStyle.Flex;
@@ -135,6 +137,7 @@ namespace chronicle
         {
             Instance.isDoneLoading = false;
             Instance.startTime = 0;
+            Instance.isShowing = false;
             Instance.loadScreen.style.display = DisplayStyle.None;
             Instance.StopDotsAnimation();
         }
