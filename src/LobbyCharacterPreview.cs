@@ -371,7 +371,7 @@ namespace chronicle
                     measureMesh = new Mesh { hideFlags = HideFlags.HideAndDontSave };
                 }
 
-                skinned.BakeMesh(measureMesh, true);
+                skinned.BakeMesh(measureMesh, false);
                 measureMesh.RecalculateBounds();
 
                 if (measureMesh.vertexCount > 0)
