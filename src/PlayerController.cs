@@ -83,6 +83,8 @@ namespace chronicle
 			if (_input.barScroll != 0)
 			{
 				unit?.ScrollActionBar(_input.barScroll);
+				_input.barScroll = 0;
+				unit.currentInput = _input;
 			}
 
 			if (_input.buttons.WasPressed(unit.previousButtons, FusionInputButton.TelekinesisMark))
