@@ -30,9 +30,9 @@ namespace chronicle
             // footprint of 0.707, so the height extent of 1 wins and size is 1.08.
             float size = Mathf.Max(_box.extents.y, footprint / aspect) * pad;
 
-            // Dividing out the pad centres the view on the box's own middle. In the example above,
+            // The view is centred on the box's own vertical middle. In the example above,
             // the centre is 1.
-            return (_box.min.y + size / pad, size);
+            return (_box.center.y, size);
         }
     }
 }
