@@ -107,7 +107,7 @@ namespace chronicle
             //Reconstructs the skill
             //Giving precedence to player perks that may have been modified during gameplay - e.g. new blueprints tested resulting in different skill behaviour
             //But fallback to perks that are recorded onto the projectile - e.g. if player does a skill, and perks are updated before it enters a state authority
-            Dictionary<int, PerkState> playerUnitPerks = (GameModeManager.Instance.gameMode as IGameMode_withPlayer).GetPlayerPerks(this.networkedOwner) ?? caster.perksDict;
+            Dictionary<int, PerkState> playerUnitPerks = (GameModeManager.Instance.gameMode as IGameMode_withPlayer).GetPlayerPerks(this.networkedOwner) ?? caster?.perksDict ?? new Dictionary<int, PerkState>();
             this.skill = networkedSkill.ToSkill(playerUnitPerks);
 
             // Resolves the hit on the reconstructed skill and arms delayed XP when the ledger pays on an enemy hit.
