@@ -166,7 +166,7 @@ namespace chronicle
 		public override void Apply()
 		{
 			// a unit that has left the world takes no effect
-			if (this.target != null && !this.target.InWorld)	{ return; }
+			if (this.target == null || !this.target.InWorld)	{ return; }
 			if (this.effect.hit != null)	{ this.target.ApplyDamage( DamageResult.Hit( this.effect.hit, this.source, false ) ); }
 			// A status with defId 0 is skipped; when there is no source, PlayerRef.None is used.
 			this.effect.statuses.ForEach( ( s ) => { if (s.defId != 0) this.target.ApplyStatus( s.defId, s.durationTicks, this.source ?? PlayerRef.None, s.v0, s.v1, s.v2 ); } );
