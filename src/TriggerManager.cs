@@ -87,7 +87,7 @@ namespace chronicle
             }
 
             // Invoke callback
-            currentEvents.ForEach((e) => _callback(e));
+            new List<T>(currentEvents).ForEach((e) => _callback(e));
         }
 
         private void Subscribe<T>(Dictionary<GameObject, List<T>> _dict, GameObject _target, T _action, bool _subscribe)
