@@ -332,8 +332,9 @@ namespace chronicle.UI
                 if (data != null)
                 {
                     if (!SkillUnlocks.CanPlace(data.skill, player.perksDict)) { return; }
-                    // The target is written before the source is cleared; dropping a slot onto
-                    // itself therefore leaves it empty.
+                    // A slot dropped onto itself changes nothing; otherwise the target is written
+                    // before the source is cleared.
+                    if ((int)data.actionBarID == (int)actionBarID && data.slotIndex == (int)actionID) { return; }
                     player.SetActionBarSlot((int)actionBarID, (int)actionID, data.skill);
                     player.SetActionBarSlot((int)data.actionBarID, data.slotIndex, null);
                     GameModeManager.Instance.SafePlayerData();

@@ -5,6 +5,7 @@ using Fusion;
 using Host;
 using Newtonsoft.Json.Linq;
 using UnityEngine;
+using UnityEngine.UIElements;
 using Xunit;
 
 namespace Chronicle.Tests
@@ -304,6 +305,14 @@ namespace Chronicle.Tests
             TextConsole.Drag("ActionButton_0", "ActionButton_2");
             Assert.True(Until(() => TextConsole.Screen().Contains("#ActionButton_2 [Dash]"), 2f), TextConsole.Screen());
             Assert.DoesNotContain("#ActionButton_0 [", TextConsole.Screen());
+            // A slot dragged off and let go over itself keeps its skill.
+            var icon = TextConsole.Find("ActionButton_2").Q<chronicle.UI.Draggable>();
+            Vector2 home = icon.worldBound.center;
+            Pointer<PointerDownEvent>(icon, home);
+            Pointer<PointerMoveEvent>(icon, TextConsole.Find("ActionButton_3").worldBound.center);
+            Pointer<PointerUpEvent>(icon, home);
+            Frames(10);
+            Assert.Contains("#ActionButton_2 [Dash]", TextConsole.Screen());
             // The book's key turns the forge back into the book, then shuts it, and the bar takes the keys again.
             TextConsole.Press("UI/SkillBook");
             Assert.True(Until(() => TextConsole.Find("SkillBookWindow/Window") != null, 2f));
@@ -312,6 +321,11 @@ namespace Chronicle.Tests
             Vector3 start = Hero.transform.position;
             TextConsole.Press("Player/Action_3");
             Assert.True(Until(() => Vector3.Distance(start, Hero.transform.position) > 1.5f, 2f), TextConsole.World());
+        }
+
+        static void Pointer<T>(VisualElement _at, Vector2 _position) where T : PointerEventBase<T>, new()
+        {
+            using (T e = PointerEventBase<T>.GetPooled(_position)) _at.SendEvent(e);
         }
 
         [Fact]
