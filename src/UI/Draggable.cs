@@ -145,6 +145,9 @@ namespace chronicle.UI
                     InternalStartDrag(evt);
                 else
                     return;
+
+                if (currentlyDraggedItem != this)
+                    return;
             }
 
             // After a drag starts, the same move event continues into hover and visual updates.
