@@ -173,14 +173,14 @@ namespace chronicle.UI {
 
         private void OnCardClicked(ClickEvent _evt) {
             // Clicks on the tree button are left to it, so one press does not open the tree twice.
-            if(_evt.target is VisualElement _target && tree.Contains(_target)) return; //the tree's own click
+            if(_evt.target is VisualElement _target && (_target == tree || tree.Contains(_target))) return; //the tree's own click
 
             AudioManager.PlayUISound(SfxManager.Instance?.menuSelect, 1f);
             Open();
         }
 
         private void OnCardSubmitted(NavigationSubmitEvent _evt) {
-            if(_evt.target is VisualElement _target && tree.Contains(_target)) return; //the tree under keyboard focus submits its own click, which already opens it
+            if(_evt.target is VisualElement _target && (_target == tree || tree.Contains(_target))) return; //the tree under keyboard focus submits its own click, which already opens it
             Open();
         }
 
