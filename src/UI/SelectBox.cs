@@ -85,6 +85,8 @@ namespace chronicle.UI
                 return;
             }
 
+            int index = select.index;
+
             if (translate)
             {
 				// Each choice falls back to itself when untranslated or when no label manager
@@ -98,6 +100,10 @@ namespace chronicle.UI
             }
 
             select.choices = choicesTranslated;
+            if (index >= 0 && index < choicesTranslated.Count)
+            {
+                select.SetValueWithoutNotify(choicesTranslated[index]);
+            }
         }
     }
 }
