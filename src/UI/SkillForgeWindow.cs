@@ -263,7 +263,7 @@ namespace chronicle.UI
                 if (item.draggableData is Skill skill)
                 {
                     if (!SkillUnlocks.IsUnlocked(skill, player.perksDict)) return;
-                    SelectedSkill = skill;
+                    ShowSkill(skill);
                 }
                 return;
             }
@@ -272,7 +272,7 @@ namespace chronicle.UI
                 if (item.draggableData is ActionBarSlotInfo info)
                 {
                     if (!SkillUnlocks.IsUnlocked(info.skill, player.perksDict)) return;
-                    SelectedSkill = info.skill;
+                    ShowSkill(info.skill);
                 }
             }
         }
