@@ -38,6 +38,7 @@ namespace chronicle.UI
                 // Setting this may raise slider.onValueChanged and so this element's
                 // onValueChanged, if the slider raises it for programmatic changes.
                 slider.Value = value;
+                this.value.LabelText = slider.Value.ToString();
             }
         }
 
