@@ -74,7 +74,18 @@ namespace chronicle.UI
             text = this.Q<Label>("Value");
             
             UpdateControl();
+            RegisterCallback<AttachToPanelEvent>(OnAttachToPanel);
             RegisterCallback<DetachFromPanelEvent>(OnDetachFromPanel);
+        }
+
+        private void OnAttachToPanel(AttachToPanelEvent evt)
+        {
+            if (stat != null)
+            {
+                stat.onLevelUp -= Refresh;
+                stat.onLevelUp += Refresh;
+                UpdateControl();
+            }
         }
 
         /// <summary>
