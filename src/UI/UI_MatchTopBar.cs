@@ -364,6 +364,7 @@ namespace chronicle.UI
 			postOptionsKey = null;
 			postMode = null;
 			Show(PostMatchScreen.None);
+			CursorManager.SetMenuActive(MenuOpen());
 		}
 
 		void Show(PostMatchScreen _screen)
