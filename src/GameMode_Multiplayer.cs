@@ -2730,7 +2730,7 @@ namespace chronicle
             if (Runner == null || !PlayerDatas.TryGetValue(_player, out PlayerUnitData pd))
                 return;
 
-            if (!raceXpClock.Take(_player.PlayerId, (int)Runner.Tick, Runner.DeltaTime, out CustomizableRace race, out double seconds))
+            if (!raceXpClock.Take(_player.PlayerId, (int)Runner.Tick, Runner.DeltaTime, out CustomizableRace race, out double minutes))
                 return;
 
             // Without a known ruleset, or with one that does not accrue, the accrual taken above
@@ -2738,14 +2738,14 @@ namespace chronicle
             if (!(RulesetOfMatch() is MatchRulesetType Ruleset) || !RaceXp.Accrues(RulesetOfMatch()))
                 return;
 
-            double hours = RaceXp.ForMatch(race, seconds, 1f, Ruleset);
+            double xp = RaceXp.ForMatch(race, minutes, 1f, Ruleset);
 
             // The XP goes through the player's unit when it holds the player's perks, otherwise straight onto the data.
             bool Direct = Players.TryGet(_player, out UnitPlayer Unit) && Unit != null && ReferenceEquals(Unit.perksDict, pd.playerPerks);
             Action<int, float> Grant = Direct
                 ? Unit.GrantXP
                 : GrantWhileDown(pd);
-            bool Gated = RaceXp.Credit(pd.playerPerks, Grant, race, hours, RaceGating.IsExcludedRuleset(Ruleset), pd.gatedByRace);
+            bool Gated = RaceXp.Credit(pd.playerPerks, Grant, race, xp, RaceGating.IsExcludedRuleset(Ruleset), pd.gatedByRace);
 
             // Perks held back by race gating change stat inputs, so every stat is recalculated.
             if (Gated)

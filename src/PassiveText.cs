@@ -56,10 +56,10 @@ namespace chronicle {
 			byId.Sort((a, b) => a.id.CompareTo(b.id));
 			foreach (StatDefinition stat in byId) {
 				if (stat.perks_multiplier.TryGetValue(_perk.id, out float mult)) lines.Add(StatLine(stat.id, _perk.GetValue(_level) * mult, _translate));
-				foreach ((int perkId, float threshold, float extra) in stat.perks_multiplier_above) {
+				foreach ((int perkId, float k, float threshold) in stat.perks_multiplier_above) {
 					// one perk can have several above-thresholds on the same stat, each giving its
 					// own line
-					if (perkId == _perk.id) lines.Add(StatLine(stat.id, StatDefinition.AboveTerm(_perk.GetValue(_level), threshold, extra), _translate));
+					if (perkId == _perk.id) lines.Add(StatLine(stat.id, StatDefinition.AboveTerm(_perk.GetValue(_level), k, threshold), _translate));
 				}
 			}
 			return lines;
