@@ -10,7 +10,7 @@ namespace chronicle
     /// <list type="bullet">
     /// <item><c>key != null</c> — a <see cref="LabelManager"/> key, with named args substituted
     /// into <c>{name}</c> placeholders at resolve time. Every piece carries the key, not a baked
-    /// string, so flipping the language reflows the whole log (issue #18).</item>
+    /// string, so flipping the language reflows the whole log.</item>
     /// <item><c>key == null</c> — verbatim text, such as a number or a slot's resolved name.</item>
     /// </list>
     ///
