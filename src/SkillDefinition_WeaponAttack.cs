@@ -140,8 +140,8 @@ namespace chronicle
 				// the buff on the weapon this swing strikes with gives the element and the status it bites with
 				WeaponBuffNetworked buff = _caster.GetWeaponBuff(weapon.axisStep);
 				LedgerResult damage = ResolveLedger(WeaponAttackMath.DamageLedger(weapon, heavy, WeaponBuffResolver.Element(buff)), _caster.perksDict);
-				// the status is scaled as for definition 1002, not by this skill's own id
-				StatusApplication bite = DamageLedgers.ScaleStatusFor(1002, WeaponBuffResolver.Status(buff), _caster.perksDict);
+				// the status is scaled as for the weapon buff skill that laid it, not by this skill's own id
+				StatusApplication bite = DamageLedgers.ScaleStatusFor((int)GameMode_withChronicle.SkillID.WeaponBuff, WeaponBuffResolver.Status(buff), _caster.perksDict);
 				swingXp = XpCharge.Arm(XpLedger(_caster.perksDict, XpContext.None));
 
 				// a status with no definition is not carried

@@ -821,9 +821,9 @@ namespace chronicle.UI
                 return null;
             }
 
-            // Skill definition 1002 supplies the buff skill; parameter keys 1 and 2 carry the
+            // The weapon buff's definition supplies the buff skill; parameter keys 1 and 2 carry the
             // element and temperature levels.
-            if ( !SkillDefinition.gameSkillDefintions.TryGetValue(1002, out SkillDefinition _definition) )
+            if ( !SkillDefinition.gameSkillDefintions.TryGetValue((int)GameMode_withChronicle.SkillID.WeaponBuff, out SkillDefinition _definition) )
             {
                 return null;
             }
