@@ -41,7 +41,7 @@ namespace chronicle.UI
         /// <summary>Peak bloom alpha at <see cref="BAND_CENTRE"/>.</summary>
         public const float BAND_WHITE = 0.40f;
 
-        /// <summary>Where along the height, 0 bottom to 1 top, the band peaks.</summary>
+        /// <summary>Where along the height, 0 top to 1 bottom, the band peaks.</summary>
         public const float BAND_CENTRE = 0.24f;
 
         /// <summary>Width of the Gaussian, on the same 0 to 1 scale.</summary>
@@ -60,7 +60,7 @@ namespace chronicle.UI
             : texture = Build("BarGloss", WIDTH, HEIGHT, Sample);
 
         /// <param name="_u">0 at the left edge, 1 at the right.</param>
-        /// <param name="_v">0 at the bottom, 1 at the top.</param>
+        /// <param name="_v">0 at the top, 1 at the bottom.</param>
         /// <returns>The composited grey with the overlay alpha, or fully clear
         /// where no layer contributes.</returns>
         public static Color Sample(float _u, float _v)
