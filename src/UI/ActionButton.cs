@@ -334,7 +334,7 @@ namespace chronicle.UI
                     if (!SkillUnlocks.CanPlace(data.skill, player.perksDict)) { return; }
                     // A slot dropped onto itself changes nothing; otherwise the target is written
                     // before the source is cleared.
-                    if ((int)data.actionBarID == (int)actionBarID && data.slotIndex == (int)actionID) { return; }
+                    if (data.actionBarID == actionBarID && data.slotIndex == (int)actionID) { return; }
                     player.SetActionBarSlot((int)actionBarID, (int)actionID, data.skill);
                     player.SetActionBarSlot((int)data.actionBarID, data.slotIndex, null);
                     GameModeManager.Instance.SafePlayerData();
