@@ -148,7 +148,7 @@ namespace Chronicle.Tests
                 Assert.True(Until(() => server.Printed("[Server] phase filling"), 20f));
                 Assert.True(Until(() => MatchmakingLobby.Client.State == MatchmakingState.Joining));
                 // Nobody reaches the match: its fill is aborted, reported, and the server exits.
-                Assert.True(server.process.WaitForExit(30000));
+                Assert.True(server.Exited(30000));
                 Assert.Equal(ServerLifecycle.EXIT_OK, server.process.ExitCode);
                 Assert.Matches(@"^\[Server\] ended mm-[0-9a-f]{12} aborted_unfilled$", server.Reports().Last());
                 // The Fusion stand-in reaches no session of another process: the join is retried

@@ -31,6 +31,14 @@ namespace Chronicle.Tests
             process.BeginErrorReadLine();
         }
 
+        /// <summary>Waits for the exit, then for the last output lines still on their way to the collected ones.</summary>
+        public bool Exited(int _milliseconds)
+        {
+            if (!process.WaitForExit(_milliseconds)) return false;
+            process.WaitForExit();
+            return true;
+        }
+
         public bool Printed(string _line) { lock (lines) return lines.Contains(_line); }
 
         public string[] Reports() { lock (lines) return lines.Where(l => l.StartsWith(ServerReport.PREFIX)).ToArray(); }
@@ -45,7 +53,7 @@ namespace Chronicle.Tests
         public void ABadSettingPrintsItsLineAndExitsOne()
         {
             var server = new ServerProcess(new[] { "-port", "99999" });
-            Assert.True(server.process.WaitForExit(30000));
+            Assert.True(server.Exited(30000));
             Assert.Equal(ServerLifecycle.EXIT_FAILED, server.process.ExitCode);
             Assert.True(server.Printed("[error] [Server] PORT: must be a port 1..65535 (got '99999')"));
         }
@@ -54,7 +62,7 @@ namespace Chronicle.Tests
         public void AnAssignedMatchNobodyJoinsIsAbortedUnfilledReportedAndExitsZero()
         {
             var server = new ServerProcess(ASSIGNED);
-            Assert.True(server.process.WaitForExit(60000));
+            Assert.True(server.Exited(60000));
             Assert.Equal(ServerLifecycle.EXIT_OK, server.process.ExitCode);
             Assert.Equal(new[] { "[Server] ready s1", "[Server] phase filling", "[Server] phase aborted", "[Server] ended s1 aborted_unfilled" }, server.Reports().Skip(2));
         }
@@ -73,7 +81,7 @@ namespace Chronicle.Tests
                 Assert.True(Until(() => File.ReadAllText(ServerDrain.STATE_FILE) == ServerDrain.STATE_DRAINED));
                 Assert.False(server.process.HasExited);
                 Process.Start("kill", "-TERM " + server.process.Id).WaitForExit();
-                Assert.True(server.process.WaitForExit(30000));
+                Assert.True(server.Exited(30000));
                 Assert.Equal(ServerLifecycle.EXIT_OK, server.process.ExitCode);
             }
             finally
@@ -116,7 +124,7 @@ namespace Chronicle.Tests
                 Assert.True(Until(() => server.Printed(ServerDrain.POOL_DRAIN_LINE), 30f));
                 Assert.True(Until(() => File.ReadAllText(ServerDrain.STATE_FILE) == ServerDrain.STATE_DRAINED));
                 Process.Start("kill", "-TERM " + server.process.Id).WaitForExit();
-                Assert.True(server.process.WaitForExit(30000));
+                Assert.True(server.Exited(30000));
                 Assert.Equal(ServerLifecycle.EXIT_OK, server.process.ExitCode);
             }
             finally
